@@ -1,0 +1,29 @@
+namespace Squall.Net
+{
+    /// <summary>
+    /// Which channel each message may travel on.
+    /// </summary>
+    public static class MessageTypes
+    {
+        /// <summary>Message types from here on are the game's own.</summary>
+        private const byte FirstGameMessage = 16;
+
+        public static bool AllowedOn(MessageType type, Channel channel)
+        {
+            // Anything may travel reliably.
+            if (channel == Channel.Reliable)
+                return true;
+
+            switch (type)
+            {
+                // Snapshots may be stale, never wrong.
+                case MessageType.WorldState:
+                case MessageType.StateDelta:
+                    return true;
+            }
+
+            // Game messages: the game picks the channel itself.
+            return (byte)type >= FirstGameMessage;
+        }
+    }
+}

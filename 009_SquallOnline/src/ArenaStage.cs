@@ -1,0 +1,7 @@
+namespace Squall.Online
+{
+    /// <summary>
+    /// Stages of an arena round, in order.
+    /// </summary>
+    public enum ArenaStage { Waiting, Fighting, RoundOver, Ended }
+}
