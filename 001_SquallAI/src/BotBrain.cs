@@ -1005,15 +1005,15 @@ namespace Squall.AI
             {
                 // For a human, we aim two seconds of travel ahead of where he is.
                 spot = mate.Position + Flat(mate.Current.Velocity) * 2f + wide;
-                bool dropping = mate.Motor.Mode is MoveMode.Aboard or MoveMode.Skydive or MoveMode.Glider;
+                bool dropping = mate.Motor.Mode is MoveMode.Riding or MoveMode.Skydiving or MoveMode.Gliding;
                 // While the mate is still in the air, our own height is used, so the spot doesn't
                 // pull us down toward him.
                 spot.y = dropping ? _self.Position.y : mate.Position.y;
             }
-            if (_self.Motor.Mode == MoveMode.Aboard)
+            if (_self.Motor.Mode == MoveMode.Riding)
             {
                 // While both are still aboard, we stay until the mate jumps.
-                if (mate.Motor.Mode == MoveMode.Aboard) return true;
+                if (mate.Motor.Mode == MoveMode.Riding) return true;
                 if (!_followJump)
                 {
                     // We jump after a random 0.2–0.9 s, set once, so the follower leaves just
@@ -1405,7 +1405,7 @@ namespace Squall.AI
             Vector3 toTarget = Flat(_landingSpot - _self.Position);
             float distance = toTarget.magnitude;
 
-            if (motor.Mode == MoveMode.Aboard)
+            if (motor.Mode == MoveMode.Riding)
             {
                 IRideable vessel = _self.Vehicle;
                 if (vessel != null && follow)
@@ -1439,14 +1439,14 @@ namespace Squall.AI
                 float height = motor.HeightAboveGround;
                 float tilt = -10f;
 
-                if (motor.Mode == MoveMode.Skydive)
+                if (motor.Mode == MoveMode.Skydiving)
                 {
                     // open at our height, or once the spot is out of reach of the fall
                     if (height <= _openHeight || distance > FallReach(height))
                         command.Pressed |= CommandButtons.Jump;
                     else if (distance < height * 0.45f) tilt = -70f;
                 }
-                else if (motor.Mode == MoveMode.Glider && height > _openHeight + 60f
+                else if (motor.Mode == MoveMode.Gliding && height > _openHeight + 60f
                          && distance < height * 0.35f)
                     command.Pressed |= CommandButtons.Jump;
 
@@ -1492,7 +1492,7 @@ namespace Squall.AI
             IReadOnlyList<Vector3> points = _director.PointsOfInterest;
             // With no points of interest, we land below ourselves.
             if (points.Count == 0) { _landingSpot = _self.Position; return; }
-            bool aboard = _self.Motor.Mode == MoveMode.Aboard && _self.Vehicle != null;
+            bool aboard = _self.Motor.Mode == MoveMode.Riding && _self.Vehicle != null;
             Vector3 lineStart = Vector3.zero, lineDirection = Vector3.zero;
             float reach = float.MaxValue;
             if (aboard)
@@ -1956,9 +1956,9 @@ namespace Squall.AI
                 }
                 else if (loot is LootContainer container)
                 {
-                    // A fixed want per container kind: military 1.2, chest 0.75, others 0.4.
+                    // A fixed want per container kind: supply drop 1.2, chest 0.75, others 0.4.
                     raw = container.Kind == ContainerKind.Chest ? 0.75f
-                        : container.Kind == ContainerKind.Military ? 1.2f
+                        : container.Kind == ContainerKind.SupplyDrop ? 1.2f
                         : 0.4f;
                 }
                 else continue;
@@ -2067,7 +2067,7 @@ namespace Squall.AI
                 return;
             }
             // Build mode is left on the first tick after the build window closes.
-            if (_self.Building) command.Pressed |= CommandButtons.Build;  // leave build mode
+            if (_self.Building) command.Pressed |= CommandButtons.BuildMode;  // leave build mode
             if (_self.Seated && _goal is not (BotGoal.Drive or BotGoal.Ride))
             {
                 // seated without a reason to be: get out
@@ -2795,7 +2795,7 @@ namespace Squall.AI
             }
             IStorm healStorm = _match.Storm;
             bool inStorm = healStorm != null && healStorm.Active && healStorm.IsOutside(_self.Position);
-            if (_healSlot >= 0 && !inStorm && _self.Motor.Mode is not (MoveMode.Airborne or MoveMode.Swimming or MoveMode.Driving))
+            if (_healSlot >= 0 && !inStorm && _self.Motor.Mode is not (MoveMode.Airborne or MoveMode.Swimming or MoveMode.Seated))
             {
                 bool seen = threat != null && !dormant && Now - threat.LastSensed < 3d;
                 // Under visible danger, healing gets only the hysteresis weight (0.1). When a

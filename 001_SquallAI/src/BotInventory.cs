@@ -35,14 +35,14 @@ namespace Squall.AI
         /// </summary>
         private static float KindValue(WeaponKind kind) => kind switch
         {
-            WeaponKind.Rifle => 1.0f,
+            WeaponKind.AssaultRifle => 1.0f,
             WeaponKind.Shotgun => 0.95f,
-            WeaponKind.PlasmaPistol => 0.9f,
-            WeaponKind.Rail => 0.95f,
-            WeaponKind.Cryo => 1.05f,
-            WeaponKind.Sword => 0.9f,
+            WeaponKind.Pistol => 0.9f,
+            WeaponKind.SniperRifle => 0.95f,
+            WeaponKind.Minigun => 1.05f,
+            WeaponKind.Pickaxe => 0.9f,
             WeaponKind.GrenadeLauncher => 0.8f,
-            WeaponKind.Blaster => 0.6f,
+            WeaponKind.SMG => 0.6f,
             _ => 0f
         };
 
@@ -53,13 +53,13 @@ namespace Squall.AI
         public static (float Ideal, float Dropoff) Range(WeaponKind kind) => kind switch
         {
             WeaponKind.Shotgun => (5f, 10f),
-            WeaponKind.PlasmaPistol => (12f, 18f),
-            WeaponKind.Blaster => (15f, 25f),
-            WeaponKind.Rifle => (35f, 60f),
+            WeaponKind.Pistol => (12f, 18f),
+            WeaponKind.SMG => (15f, 25f),
+            WeaponKind.AssaultRifle => (35f, 60f),
             WeaponKind.GrenadeLauncher => (30f, 30f),
-            WeaponKind.Cryo => (20f, 30f),
-            WeaponKind.Sword => (25f, 20f),
-            WeaponKind.Rail => (80f, 70f),
+            WeaponKind.Minigun => (20f, 30f),
+            WeaponKind.Pickaxe => (25f, 20f),
+            WeaponKind.SniperRifle => (80f, 70f),
             _ => (SafeBlastDistance, 1f)
         };
 

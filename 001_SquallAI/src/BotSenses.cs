@@ -159,10 +159,10 @@ namespace Squall.AI
             Vector3 chest = snapshot.Position + Vector3.up * (snapshot.Crouched ? 0.8f : ChestHeight);
             // The chest is tried first; the head is only checked when the chest is blocked, so
             // peeking over cover still counts.
-            if (!Physics.Linecast(eye, chest, CharacterColliders.WorldMask, QueryTriggerInteraction.Ignore))
+            if (!Physics.Linecast(eye, chest, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                 return true;
-            Vector3 head = CharacterHitboxes.HeadCenter(ref snapshot);
-            return !Physics.Linecast(eye, head, CharacterColliders.WorldMask, QueryTriggerInteraction.Ignore);
+            Vector3 head = CharacterHitboxes.HeadCenter(in snapshot);
+            return !Physics.Linecast(eye, head, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>What this bot knows about one other person.</summary>

@@ -70,7 +70,7 @@ namespace Squall.AI
 
             // Crouch is sent as a press, not a hold, so it acts as a toggle. It is sent only while
             // the state differs and the body is on the ground.
-            if (_crouched != _character.Motor.Crouched && _character.Motor.Mode == MoveMode.Ground)
+            if (_crouched != _character.Motor.Crouched && _character.Motor.Mode == MoveMode.Grounded)
                 command.Pressed |= CommandButtons.Crouch;
 
             // Converts the tick count to seconds, for example tick 120 at a 1/60 tick delta gives

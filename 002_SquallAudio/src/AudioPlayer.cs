@@ -174,7 +174,7 @@ namespace Squall.Audio
             s.volume = volume * UserSettings.Volume(set.Category);
             s.pitch = pitch;
             // UI sounds keep playing while the AudioListener is paused.
-            s.ignoreListenerPause = set.Category == SoundCategory.Ui;
+            s.ignoreListenerPause = set.Category == SoundCategory.Interface;
             s.spatialBlend = set.SpatialBlend;
             s.minDistance = set.MinDistance;
             s.maxDistance = set.MaxDistance;

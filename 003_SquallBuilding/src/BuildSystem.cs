@@ -430,7 +430,7 @@ namespace Squall.Building
             float multiplier = request.Type switch
             {
                 DamageType.Explosion => _settings.ExplosionMultiplier,
-                DamageType.MeleeOverride => _settings.MeleeMultiplier,
+                DamageType.Melee => _settings.MeleeMultiplier,
                 _ => _settings.BulletMultiplier,
             };
 

@@ -83,7 +83,7 @@ namespace Squall.Characters
             }
             // Any upper-body state other than standing: the head sits a little higher and forward,
             // easing down as the character moves.
-            if (s.UpperBody != UpperBodyState.Stand)
+            if (s.UpperBody != UpperBodyAction.None)
             {
                 float recover = Mathf.Clamp01(speed / 2f);
                 height = Mathf.Lerp(1.55f, 1.51f, recover);
@@ -114,9 +114,9 @@ namespace Squall.Characters
         /// </summary>
         public static bool Crawling(bool knocked, MoveMode mode)
         {
-            // Crawl is only a knocked state; an upright character in Crawling or Sliding mode
+            // Crawl is only a knocked state; an upright character in Grounded or Sliding mode
             // keeps the normal zones.
-            return knocked && (mode == MoveMode.Crawling || mode == MoveMode.Sliding);
+            return knocked && (mode == MoveMode.Grounded || mode == MoveMode.Sliding);
         }
 
         /// <summary>

@@ -161,7 +161,7 @@ namespace Squall.Characters
         {
             // Seats and free fall ignore knockback; swimming keeps its mode and only takes the
             // velocity.
-            if (Mode is MoveMode.Riding or MoveMode.Driving or MoveMode.Piloting or MoveMode.Skydiving or MoveMode.Gliding)
+            if (Mode is MoveMode.Riding or MoveMode.Seated or MoveMode.Hanging or MoveMode.Skydiving or MoveMode.Gliding)
                 return;
             if (Mode != MoveMode.Swimming)
                 Mode = MoveMode.Airborne;
@@ -280,7 +280,7 @@ namespace Squall.Characters
                 return;
             }
 
-            if (Mode is MoveMode.Riding or MoveMode.Driving or MoveMode.Piloting)
+            if (Mode is MoveMode.Riding or MoveMode.Seated or MoveMode.Hanging)
                 return;
 
             bool knocked = limits.Knocked;

@@ -74,5 +74,23 @@ namespace Squall.Characters
             else
                 _buffer[_head] = snapshot;
         }
+
+        /// <summary>The state at a tick, blended between the stored ticks around it; clamped to the
+        /// oldest and newest, empty when nothing is stored.</summary>
+        public CharacterSnapshot Sample(double tick)
+        {
+            if (_count == 0) return default;
+            CharacterSnapshot newer = _buffer[_head];
+            if (tick >= newer.Tick) return newer;
+            for (int i = 1; i < _count; i++)
+            {
+                CharacterSnapshot older = _buffer[(_head - i + _buffer.Length) % _buffer.Length];
+                // Only reached while newer.Tick > tick, so the span is never zero.
+                if (older.Tick <= tick)
+                    return CharacterSnapshot.Lerp(older, newer, (float)((tick - older.Tick) / (newer.Tick - older.Tick)));
+                newer = older;
+            }
+            return newer;
+        }
     }
 }

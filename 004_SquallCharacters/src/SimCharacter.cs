@@ -52,6 +52,10 @@ namespace Squall.Characters
         public MovementSettings Movement => _movement;
         public CharacterMotor Motor { get; private set; }
         public ICommandSource CommandSource { get; set; }
+        /// <summary>This tick's command, as the abilities read it.</summary>
+        public CharacterCommand Command => _command;
+        /// <summary>The command the body used this tick.</summary>
+        public CharacterCommand IssuedCommand => _issued;
 
         /// <summary>Health, shield and the elimination flag.</summary>
         public Vitals Vitals { get; set; }
@@ -319,7 +323,7 @@ namespace Squall.Characters
                     var request = new DamageRequest
                     {
                         TargetId = EntityId, InstigatorId = EntityId, Amount = damage,
-                        Type = DamageType.Fall, Zone = HitZone.Chest,
+                        Type = DamageType.Fall, Zone = HitZone.Body,
                         Point = Position, Direction = Vector3.down,
                     };
                     context.Match.ApplyDamage(ref request);
@@ -345,7 +349,7 @@ namespace Squall.Characters
             _bleed -= whole;
             var request = new DamageRequest
             {
-                TargetId = EntityId, Amount = whole, Type = DamageType.Bleed, Zone = HitZone.Chest,
+                TargetId = EntityId, Amount = whole, Type = DamageType.BleedOut, Zone = HitZone.Body,
                 Point = Position, Direction = Vector3.down,
             };
             context.Match.ApplyDamage(ref request);
@@ -394,8 +398,8 @@ namespace Squall.Characters
 
         // What the abilities gate on.
 
-        /// <summary>Falling, either by accident or as the skydive ride (DESIGN.md 5).</summary>
-        public bool InTheAir => Motor.Mode is MoveMode.Skydiving or MoveMode.Gliding or MoveMode.Falling;
+        /// <summary>Falling as the skydive ride, glider open or not (DESIGN.md 5).</summary>
+        public bool InTheAir => Motor.Mode is MoveMode.Skydiving or MoveMode.Gliding;
         // A seat's pose is the vehicle's carry, a hanging one the partner's (DESIGN.md 8).
         public bool Seated => Motor.Mode == MoveMode.Seated;
         public bool Hanging => Motor.Mode == MoveMode.Hanging;
@@ -524,6 +528,9 @@ namespace Squall.Characters
         /// -1 means no command has been issued yet.
         /// </summary>
         private long _issuedTick = -1;
+        /// <summary>The command issued for the tick before <paramref name="tick"/>; empty when not kept.</summary>
+        public CharacterCommand CommandBefore(long tick)
+            => _issuedTick == tick ? _issuedBefore : _issuedTick == tick - 1 ? _issued : default;
         private float _bleed; // a knock-down's bleed-out, carried a fraction to the next whole point
 
         void ISimEntity.TickMovement(in TickContext context) => TickMovement(context);

@@ -35,6 +35,6 @@ namespace Squall.Core
         /// <summary>
         /// Drops height without renormalising, so a length of one is not kept.
         /// </summary>
-        public static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+        public static Vector3 Flat(this Vector3 v) => new Vector3(v.x, 0f, v.z);
     }
 }

@@ -38,7 +38,7 @@ namespace Squall.Core
                 ticks = MaxTicksPerFrame;
                 // Keeps only the sub-tick remainder, so with rate 30 and cap 5 a 1 s stall runs 5
                 // ticks and drops 25.
-                _accumulator = ticks * TickDelta;
+                _accumulator -= DroppedTicks * TickDelta;
             }
             _accumulator -= ticks * TickDelta;
             // Clamped because float rounding can leave the remainder slightly off the [0, 1)

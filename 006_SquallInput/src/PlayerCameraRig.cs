@@ -222,15 +222,15 @@ namespace Squall.Input
             // it has eased back close to the shoulder distance.
             float maxDistance;
             if (state.Mode == MoveMode.Riding) maxDistance = _settings.BusDistance;
-            else if (state.Mode == MoveMode.Driving || state.Mode == MoveMode.Passenger) maxDistance = _settings.CarDistance;
-            else if (state.Mode == MoveMode.Flying || state.Mode == MoveMode.Gliding) maxDistance = _settings.DropDistance;
+            else if (state.Mode == MoveMode.Seated) maxDistance = _settings.CarDistance;
+            else if (state.Mode == MoveMode.Skydiving || state.Mode == MoveMode.Gliding) maxDistance = _settings.DropDistance;
             else maxDistance = Mathf.Lerp(_settings.Distance, _settings.AimDistance, _aimBlend);
             // A zero mode distance, as after a Follow, starts at the target instead of easing in
             // from zero.
             _modeDistance = MathUtil.Damp(_modeDistance <= 0f ? maxDistance : _modeDistance,
                 maxDistance, ModeCameraSharpness, dt);
-            maxDistance = state.Mode == MoveMode.Riding || state.Mode == MoveMode.Flying || state.Mode == MoveMode.Gliding
-                || state.Mode == MoveMode.Driving || state.Mode == MoveMode.Passenger
+            maxDistance = state.Mode == MoveMode.Riding || state.Mode == MoveMode.Skydiving || state.Mode == MoveMode.Gliding
+                || state.Mode == MoveMode.Seated
                 ? _modeDistance
                 : (_modeDistance > _settings.Distance + 0.2f
                     ? _modeDistance
@@ -270,7 +270,7 @@ namespace Squall.Input
                 ? _nearClip
                 : state.Mode == MoveMode.Riding
                     ? _settings.BusNearClip
-                    : state.Mode == MoveMode.Flying || state.Mode == MoveMode.Gliding
+                    : state.Mode == MoveMode.Skydiving || state.Mode == MoveMode.Gliding
                         ? _settings.DropNearClip
                     : _nearClip;
 

@@ -62,10 +62,9 @@ namespace Squall.Items
         static void Drop(SimCharacter character, MatchSimulation match, int slot)
         {
             var inventory = character.GetComponent<CharacterInventory>();
-            // Dropping is refused while airborne, in a vehicle, afloat or not standing; the mode
-            // range check relies on Transition through FreeFall being contiguous in MoveMode.
+            // Dropping is refused while airborne, in a vehicle, afloat or not standing.
             if (inventory == null || !character.IsStanding || character.Vehicle != null
-                || character.Motor.Mode is >= MoveMode.Transition and <= MoveMode.FreeFall || character.Motor.Afloat)
+                || character.Motor.Mode is MoveMode.Airborne or MoveMode.Skydiving or MoveMode.Gliding || character.Motor.Afloat)
             {
                 return;
             }

@@ -86,7 +86,7 @@ namespace Squall.Items
                 {
                     // A floor weapon brings one pickup amount of ammo; a chest gives twice that.
                     var ammoStack = new ItemStack(ammo, null, AmmoRules.PickupAmount(weapon.Ammo));
-                    loot.Scatter(new[] { stack, ammoStack }, transform.position, transform.forward, scatter: 0.45f);
+                    loot.Scatter(new[] { stack, ammoStack }, transform.position, transform.forward, radius: 0.45f);
                     return;
                 }
             }

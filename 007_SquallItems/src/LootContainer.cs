@@ -205,7 +205,7 @@ namespace Squall.Items
             // The scatter starts 0.2 units in front of the container and spreads wider for larger
             // kinds: ammo box 0.9, chest 1.1, supply drop 1.5.
             loot.Scatter(stacks, Position + forward * 0.2f, forward,
-                scatter: _kind switch
+                radius: _kind switch
                 {
                     ContainerKind.AmmoBox => 0.9f,
                     ContainerKind.SupplyDrop => 1.5f,

@@ -143,7 +143,7 @@ namespace Squall.Items
             var swapped = default(ItemStack);
             // Add may eject a held stack into swapped, and that stack is respawned on the ground
             // below.
-            var taken = component.Inventory.Add(offered, true, ref swapped);
+            var taken = component.Inventory.Add(offered, true, out swapped);
             var changed = offered.Count - taken.Count;
             // A swap alone still counts as a collection, even when no count moved.
             if (changed <= 0 && swapped.IsEmpty)

@@ -16,9 +16,9 @@ namespace Squall.Net
 
             switch (type)
             {
-                // Snapshots may be stale, never wrong.
-                case MessageType.WorldState:
-                case MessageType.StateDelta:
+                // Ping and Pong are timed, so they travel unreliably.
+                case MessageType.Ping:
+                case MessageType.Pong:
                     return true;
             }
 

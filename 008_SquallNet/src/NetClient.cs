@@ -114,7 +114,7 @@ namespace Squall.Net
                         // reading taken from the estimated host clock.
                         if (!Host.Receive(evt.Channel, evt.Data, now, HostClock(now), _messages))
                         {
-                            Leave(DisconnectReason.BadMessage);
+                            Leave(DisconnectReason.Protocol);
                             break;
                         }
                         foreach (byte[] message in _messages)
@@ -135,7 +135,7 @@ namespace Squall.Net
             // This only applies while still Connecting. Once joining, the 10-second join wait
             // below takes over.
             if (State == Phase.Connecting && now - _startedAt > ConnectTimeout)
-                Leave(DisconnectReason.TimedOut);
+                Leave(DisconnectReason.Timeout);
             if (State == Phase.Ended || Host == null) return;
 
             while (Host.TryTakeClockSample(out double remote, out double rtt))
@@ -144,7 +144,7 @@ namespace Squall.Net
             // Ten seconds after the join with no welcome ends the session, and so does the
             // connection's own silence or broken timeout.
             if (Host.TimedOut(now) || (State == Phase.Joining && now - _joinSentAt > 10.0))
-            { Leave(DisconnectReason.TimedOut); return; }
+            { Leave(DisconnectReason.Timeout); return; }
             Host.Update(now);
         }
 
@@ -161,7 +161,7 @@ namespace Squall.Net
                     var welcome = WelcomeMessage.Read(reader);
                     // A tick rate of 0 is refused, because HostTick multiplies by it and a zero
                     // rate would freeze the tick.
-                    if (reader.Failed || welcome.TickRate == 0) { Leave(DisconnectReason.BadMessage); return; }
+                    if (reader.Failed || welcome.TickRate == 0) { Leave(DisconnectReason.Protocol); return; }
                     PlayerId = welcome.PlayerId;
                     Name = NetProtocol.CleanName(welcome.Name);
                     Seed = welcome.Seed;
@@ -188,7 +188,7 @@ namespace Squall.Net
                 default:
                     // Game messages are queued only once joined. Before that, and for unknown
                     // control types, they are dropped.
-                    if ((byte)type >= (byte)MessageType.FirstGameMessage && State == Phase.Joined)
+                    if ((byte)type >= (byte)MessageType.FirstGame && State == Phase.Joined)
                         _gameMessages.Enqueue(message);
                     break;
             }
@@ -228,7 +228,7 @@ namespace Squall.Net
             State = Phase.Ended;
             Reason = reason;
             // The transport's own text wins over the generic description of the reason.
-            Detail = !string.IsNullOrEmpty(detail) ? detail : NetProtocol.Describe(reason, isClient: true);
+            Detail = !string.IsNullOrEmpty(detail) ? detail : NetProtocol.Describe(reason, toHost: true);
         }
     }
 }

@@ -136,7 +136,7 @@ namespace Squall.Net
                 if (_batch.Length + record > MaxBatch) Flush();
                 // The Batch type byte goes only at the start of each new batch, which is why the
                 // size check adds 1.
-                if (_batch.Length == 0) _batch.WriteByte((byte)MessageType.Batch);
+                if (_batch.Length == 0) _batch.WriteByte(ReliableFraming.Batch);
                 _batch.WriteVarUInt((uint)length);
                 _batch.WriteBytes(message, 0, length);
             }

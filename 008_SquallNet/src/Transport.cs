@@ -1,9 +1,5 @@
-using System;
-
 namespace Squall.Net
 {
-    public enum TransportEventKind { Connected, Data, Disconnected }
-
     public readonly struct TransportEvent
     {
         public readonly TransportEventKind Kind;
@@ -34,18 +30,6 @@ namespace Squall.Net
 
         public static TransportEvent Disconnected(int peer, string detail) =>
             new TransportEvent(TransportEventKind.Disconnected, peer, Channel.Reliable, null, detail);
-    }
-
-    /// <summary>
-    /// A connection-oriented channel between a host and its players.
-    /// </summary>
-    public interface ITransport : IDisposable
-    {
-        void Update(double now);
-        bool Send(int peer, Channel channel, byte[] data, int length);
-        bool TryReceive(out TransportEvent transportEvent);
-        void Disconnect(int peer);
-        string Describe(int peer);
     }
 
     public static class TransportExtensions

@@ -277,7 +277,7 @@ namespace Squall.Online
             // Only the host moves the match on; clients get their stage from Show.
             if (!context.Match.HasAuthority) return;
 
-            if (Stage == ArenaStage.Preparing)
+            if (Stage == ArenaStage.Waiting)
             {
                 // Begin and the first round share one tick, so the match never sits in Fighting
                 // with no combatants formed.
@@ -480,10 +480,10 @@ namespace Squall.Online
             }
             for (int i = 0; i < ammoPiles && next < order.Count && loot.Catalog != null; i++)
             {
-                // Mostly rifle and pistol, then shells, some magnum, a little heavy.
+                // Mostly medium and light, then shells, some heavy, a few rockets.
                 float roll = random.NextFloat();
-                // Cut-offs give about 30% rifle, 30% pistol, 20% shell, 13% magnum and 7% heavy.
-                AmmoType type = roll < 0.3f ? AmmoType.Rifle : roll < 0.6f ? AmmoType.Pistol : roll < 0.8f ? AmmoType.Shell : roll < 0.93f ? AmmoType.Magnum : AmmoType.Hv;
+                // Cut-offs give about 30% medium, 30% light, 20% shells, 13% heavy and 7% rockets.
+                AmmoType type = roll < 0.3f ? AmmoType.Medium : roll < 0.6f ? AmmoType.Light : roll < 0.8f ? AmmoType.Shells : roll < 0.93f ? AmmoType.Heavy : AmmoType.Rockets;
                 AmmoDefinition clip = loot.Catalog.AmmoFor(type);
                 // With no definition for the rolled type the pile is skipped and no spot is used.
                 if (clip != null) loot.Spawn(Ammo(clip, type), _lootPoints[order[next++]]);

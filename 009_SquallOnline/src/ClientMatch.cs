@@ -64,7 +64,7 @@ namespace Squall.Online
         private CharacterPresenter _presenter;
         private readonly Dictionary<int, Remote> _remotes = new Dictionary<int, Remote>();
         private readonly NetWriter _writer = new NetWriter(1160);
-        private readonly NetReader _reader = new NetReader();
+        private readonly NetReader _reader = new NetReader(null);
 
         private readonly ClientTickSync _sync = new ClientTickSync();
         private readonly RenderClock _render = new RenderClock();
@@ -858,7 +858,7 @@ namespace Squall.Online
             vitals.Health = vitals.Shield = 0;
             vitals.Knocked = false;
             character.Vitals = vitals;
-            ((IDamageable)character).OnEliminated(new EliminationEvent(character.EntityId));
+            ((IDamageable)character).OnEliminated(new EliminationEvent(character.EntityId, 0, 0, default, false, 0));
         }
 
         /// <summary>The story has moved on without this machine: its own character stays put for the rest of the match.</summary>
@@ -1073,7 +1073,7 @@ namespace Squall.Online
         /// </summary>
         private void StepOffBus(in CharacterMotor.State host)
         {
-            if (_local.Vehicle is FlyingBus && host.Mode != MoveMode.Fall)
+            if (_local.Vehicle is FlyingBus && host.Mode != MoveMode.Riding)
             {
                 _local.LeaveVehicle();
                 _local.Motor.LeaveSeat(host.Position, _local.Current.Yaw, Vector3.zero, true);
@@ -1133,8 +1133,8 @@ namespace Squall.Online
             // nowhere near the replayed position even when this machine was deciding the
             // same thing. Those are confirmed by mode alone.
             bool riding
-                = host.Mode == MoveMode.Fall
-                || host.Mode is MoveMode.Tethered or MoveMode.Airborne;
+                = host.Mode == MoveMode.Riding
+                || host.Mode is MoveMode.Hanging or MoveMode.Airborne;
             // The && binds tighter than ||: either a riding mode that matches, or a position
             // within Tolerance with the same mode and crouch, counts as confirmed.
             if (riding && kept.Mode == host.Mode || error <= Tolerance && kept.Mode == host.Mode && kept.Crouched == host.Crouched)
@@ -1200,7 +1200,7 @@ namespace Squall.Online
 
         private void Update()
         {
-            if (_client == null || _client.State != NetClient.Phase.InSession || !Started) return;
+            if (_client == null || _client.State != NetClient.Phase.Joined || !Started) return;
             double now = Time.realtimeSinceStartupAsDouble;
             var clock = _match.Clock;
             float delta = Time.unscaledDeltaTime;

@@ -8,7 +8,7 @@ namespace Squall.Online
     /// The command for a tick whose own command is not available.
     /// <para>
     /// Every axis, held button and press is cleared, along with slot selection and interaction.
-    /// The one exception: while the character is in <see cref="MoveMode.OnFoot"/> and no higher
+    /// The one exception: while the character is in <see cref="MoveMode.Skydiving"/> and no higher
     /// than <see cref="OpenHeight"/> above the ground, a Jump press is issued.
     /// </para>
     /// </summary>
@@ -38,10 +38,10 @@ namespace Squall.Online
             command.InteractTarget = default;
 
             var motor = _character.Motor;
-            // A Jump press is the only input this source ever issues. It is issued only on foot
+            // A Jump press is the only input this source ever issues. It is issued only in free fall
             // and at most OpenHeight above the ground; in any other mode the command stays fully
             // empty.
-            if (motor.Mode == MoveMode.OnFoot && motor.HeightAboveGround <= OpenHeight)
+            if (motor.Mode == MoveMode.Skydiving && motor.HeightAboveGround <= OpenHeight)
             {
                 command.Pressed |= CommandButtons.Jump;
             }

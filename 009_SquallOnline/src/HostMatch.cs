@@ -170,7 +170,7 @@ namespace Squall.Online
             // Those connected before the match loaded are taken from the roster; each gets his
             // body once he says he is ready.
             foreach (var p in host.Players)
-                if (p.State == NetHost.PlayerState.Connected)
+                if (p.State == NetHost.PlayerState.Joined)
                     _players[p.Id] = new Player { Id = p.Id, Name = p.Name, Token = p.Token };
             if (Lobby != null)
             {
@@ -235,14 +235,14 @@ namespace Squall.Online
         {
             switch (hostEvent.Kind)
             {
-                case NetHost.EventKind.Connected:
+                case NetHost.EventKind.Joined:
                 {
                     Player player = new Player { Id = hostEvent.Player, Name = hostEvent.Name, Token = hostEvent.Token };
                     _players[hostEvent.Player] = player;
                     if (hostEvent.Rejoin != 0) OnBack(player, hostEvent.Rejoin);
                     break;
                 }
-                case NetHost.EventKind.Disconnected:
+                case NetHost.EventKind.Left:
                     OnLeft(hostEvent.Player, hostEvent.Reason);
                     break;
                 case NetHost.EventKind.Message:
@@ -299,14 +299,14 @@ namespace Squall.Online
                 // The writer holds one message at a time, so each spawn is written and sent before
                 // the next one.
                 WriteSpawn(character);
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
 
             // The characters bots now play for players who left are no longer in the list above.
             foreach (NetCharacter standIn in _standIns)
             {
                 WriteSpawn(standIn);
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
 
             if (player.Character != null)
@@ -315,14 +315,14 @@ namespace Squall.Online
                 // players who are not yet ready will get it with their own Ready.
                 WriteSpawn(player.Character);
                 foreach (Player other in _players.Values)
-                    if (other != player && other.Ready) Host.Send(other.Id, Channel.Control, _writer);
+                    if (other != player && other.Ready) Host.Send(other.Id, Channel.Reliable, _writer);
             }
             else
             {
                 // No body for him: he watches.
                 Debug.Log($"[Net] {player.Name} came after the start: watching");
                 OnlineMessages.WriteSpectate(_writer, FirstToWatch(player));
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
             // Sent after the spawns, because world messages such as riders and downs name entities
             // the client must already know.
@@ -420,7 +420,7 @@ namespace Squall.Online
             if (WithBots)
             {
                 // A dropped connection, not a choice to leave: the character is held for his return.
-                bool dropped = reason is DisconnectReason.TimedOut or DisconnectReason.Superseded;
+                bool dropped = reason is DisconnectReason.Timeout or DisconnectReason.Lost;
                 SimCharacter body = who.Character.Character;
                 // A character that is down is still held in the arena, where rounds bring it back;
                 // elsewhere only a living character is worth holding, and never after the match
@@ -444,7 +444,7 @@ namespace Squall.Online
             int entity = who.Character.Character.EntityId;
             Object.Destroy(who.Character.Character.gameObject);
             OnlineMessages.WriteDespawn(_writer, entity);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         /// <summary>Hands a character over to the match for good, whoever played it.</summary>
@@ -474,7 +474,7 @@ namespace Squall.Online
             for (int i = 0; i < 2 && body.IsAlive; i++)
             {
                 DamageRequest request = new DamageRequest { TargetId = body.EntityId, Amount = 100000,
-                    Type = DamageType.Generic, Zone = HitZone.Body, Point = body.Position,
+                    Type = DamageType.Bullet, Zone = HitZone.Body, Point = body.Position,
                     Direction = Vector3.down };
                 _match.ApplyDamage(ref request);
             }
@@ -877,7 +877,7 @@ namespace Squall.Online
         {
             RememberHurt(in damage);
             OnlineMessages.WriteDamage(_writer, in damage);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         private void OnElimination(EliminationEvent elimination)
@@ -886,7 +886,7 @@ namespace Squall.Online
             // MayWatch.
             _eliminatedBy[elimination.TargetId] = (elimination.InstigatorId, elimination.FinisherId);
             OnlineMessages.WriteElimination(_writer, in elimination);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         private void OnRespawned(int id)
@@ -897,7 +897,7 @@ namespace Squall.Online
                 NetId = id, Tick = _match.Clock.Tick + 1, Position = character.Position,
                 Yaw = character.transform.eulerAngles.y, Vitals = character.Vitals
             });
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         private void OnExplosion(ExplosionEvent explosion)
@@ -928,7 +928,7 @@ namespace Squall.Online
                 // This is EventRange squared: a client more than 800 from both points gets
                 // nothing.
                 if ((at - from).sqrMagnitude > 800f * 800f && (at - to).sqrMagnitude > 800f * 800f) continue;
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
         }
 
@@ -986,7 +986,7 @@ namespace Squall.Online
         {
             Watch(pickup);
             OnlineMessages.WritePickupSpawn(_writer, InfoOf(pickup));
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         private static PickupInfo InfoOf(WorldPickup pickup) => new PickupInfo
@@ -995,11 +995,11 @@ namespace Squall.Online
         private void OnPickedUp(PickupEvent pickup)
         {
             OnlineMessages.WritePickedUp(_writer, in pickup);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         // Writes a message and sends it to everyone who is ready.
-        private void Send(Action<NetWriter> write) { write(_writer); Broadcast(Channel.Control); }
+        private void Send(Action<NetWriter> write) { write(_writer); Broadcast(Channel.Reliable); }
 
         /// <summary>
         /// What changed in the world since the scene loaded, for a player who has just come in:
@@ -1011,7 +1011,7 @@ namespace Squall.Online
             foreach (int id in _removedBots)
             {
                 OnlineMessages.WriteDespawn(_writer, id);
-                Host.Send(player, Channel.Control, _writer);
+                Host.Send(player, Channel.Reliable, _writer);
                 sent++;
             }
             sent += SendMatchState(player);
@@ -1019,7 +1019,7 @@ namespace Squall.Online
             if (_arena != null && _arena.Stage != ArenaStage.Waiting)
             {
                 OnlineMessages.WriteArenaState(_writer, _arena.Capture());
-                Host.Send(player, Channel.Control, _writer);
+                Host.Send(player, Channel.Reliable, _writer);
                 sent++;
             }
             foreach ((int id, int count) in _scenePickups)
@@ -1029,7 +1029,7 @@ namespace Squall.Online
                 if (!_pickups.TryGetValue(id, out WorldPickup pickup)) OnlineMessages.WriteRemoved(_writer, id);
                 else if (pickup.Stack.Count == count) continue;
                 else OnlineMessages.WritePickupCount(_writer, id, pickup.Stack.Count);
-                Host.Send(player, Channel.Control, _writer);
+                Host.Send(player, Channel.Reliable, _writer);
                 sent++;
             }
             foreach ((int id, LootContainer container) in _containers)
@@ -1037,14 +1037,14 @@ namespace Squall.Online
                 if (container == null) OnlineMessages.WriteRemoved(_writer, id);
                 else if (!container.IsOpen) continue;
                 else OnlineMessages.WriteContainerOpened(_writer, id);
-                Host.Send(player, Channel.Control, _writer);
+                Host.Send(player, Channel.Reliable, _writer);
                 sent++;
             }
             foreach (WorldPickup pickup in _pickups.Values)
                 if (pickup != null && pickup.EntityId > _match.SceneEntityCount)
                 {
                     OnlineMessages.WritePickupSpawn(_writer, InfoOf(pickup));
-                    Host.Send(player, Channel.Control, _writer);
+                    Host.Send(player, Channel.Reliable, _writer);
                     sent++;
                 }
             // Every piece standing: built pieces are not the scene's, so he would not know them.
@@ -1052,7 +1052,7 @@ namespace Squall.Online
                 foreach (BuildPiece piece in _building.Pieces)
                 {
                     OnlineMessages.WritePiecePlaced(_writer, InfoOf(piece));
-                    Host.Send(player, Channel.Control, _writer);
+                    Host.Send(player, Channel.Reliable, _writer);
                     sent++;
                 }
             // Who is riding in which car right now.
@@ -1062,7 +1062,7 @@ namespace Squall.Online
                     SimCharacter rider = car.RiderAt(seat);
                     if (rider == null) continue;
                     OnlineMessages.WriteRiding(_writer, rider.EntityId, car.EntityId, seat);
-                    Host.Send(player, Channel.Control, _writer);
+                    Host.Send(player, Channel.Reliable, _writer);
                     sent++;
                 }
             Debug.Log($"[Net] Sent {sent} changes of the world");
@@ -1127,7 +1127,7 @@ namespace Squall.Online
         /// spawned then would belong to nothing.
         /// </summary>
         private bool CanStillPlay =>
-            (_flow == null || _flow.Stage == MatchStage.Forming) && (_arena == null || _arena.Stage == ArenaStage.Waiting);
+            (_flow == null || _flow.Stage == MatchStage.Waiting) && (_arena == null || _arena.Stage == ArenaStage.Waiting);
 
         /// <summary>Whether there is a place left for another character in this match.</summary>
         private bool HasPlace => _arena == null || _characters.Count < _arena.Rules.ArenaPlaces;
@@ -1157,7 +1157,7 @@ namespace Squall.Online
             _bots.Sort((a, b) => a.Character.EntityId.CompareTo(b.Character.EntityId));
 
             // While the match forms nobody has a team yet: teams are made when the flow forms them.
-            if (_flow.Stage == MatchStage.Forming)
+            if (_flow.Stage == MatchStage.Waiting)
             {
                 // Teams are cleared while forming, because OnFormingTeams pairs only characters
                 // with team 0.
@@ -1176,7 +1176,7 @@ namespace Squall.Online
             if (_drops != null) _drops.Spawned += OnDropSpawned;
 
             // A forming match is paused until every client is ready, or HoldSeconds have passed.
-            if (_flow.Stage == MatchStage.Forming)
+            if (_flow.Stage == MatchStage.Waiting)
             {
                 _holding = true;
                 _holdUntil = Time.realtimeSinceStartupAsDouble + HoldSeconds;
@@ -1258,7 +1258,7 @@ namespace Squall.Online
         {
             _arenaSends++;
             OnlineMessages.WriteArenaState(_writer, _arena.Capture());
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         // ----- Holding and releasing -----------------------------------------------------
@@ -1306,7 +1306,7 @@ namespace Squall.Online
             bot.Character.gameObject.SetActive(false);
             Object.Destroy(bot.Character.gameObject);
             OnlineMessages.WriteDespawn(_writer, id);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
             return at;
         }
 
@@ -1501,13 +1501,13 @@ namespace Squall.Online
         private void OnKnocked(KnockEvent knock)
         {
             OnlineMessages.WriteKnock(_writer, in knock);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         private void OnRevived(ReviveEvent revive)
         {
             OnlineMessages.WriteRevive(_writer, in revive);
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
         }
 
         // ----- The marks -------------------------------------------------------------------
@@ -1553,7 +1553,7 @@ namespace Squall.Online
                 SimCharacter body = player.Character?.Character;
                 if (body == null || body == spotter || body.TeamId != spotter.TeamId || !player.Ready) continue;
                 OnlineMessages.WriteTeamSpot(_writer, spotter.EntityId, enemy.EntityId);
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
         }
 
@@ -1566,7 +1566,7 @@ namespace Squall.Online
                 // A null point clears the ping on the mates' side.
                 if (point != null) OnlineMessages.WriteTeamPing(_writer, pinger.EntityId, point.Value);
                 else OnlineMessages.WriteTeamPingCleared(_writer, pinger.EntityId);
-                Host.Send(player.Id, Channel.Control, _writer);
+                Host.Send(player.Id, Channel.Reliable, _writer);
             }
         }
 
@@ -1575,7 +1575,7 @@ namespace Squall.Online
         private void OnMatchStarted()
         {
             OnlineMessages.WriteMatchStarted(_writer, StartTick, _flow.Bus.LaunchAngle, _flow.Bus.LaunchSide, Teams());
-            Broadcast(Channel.Control);
+            Broadcast(Channel.Reliable);
             Debug.Log($"[Net] The bus set off at tick {StartTick}");
         }
 
@@ -1611,7 +1611,7 @@ namespace Squall.Online
             foreach (NetCharacter bot in _bots)
                 if (bot.Character != null && !bot.Character.IsAlive) downed.Add(bot.Character.EntityId);
             OnlineMessages.WriteDowns(_writer, downed);
-            Host.Send(player, Channel.Control, _writer);
+            Host.Send(player, Channel.Reliable, _writer);
         }
 
         /// <summary>
@@ -1624,16 +1624,16 @@ namespace Squall.Online
         {
             // In the arena only the downs are sent; its state goes separately in SendWorld.
             if (_arena != null) { SendDowns(player); return 1; }
-            if (!FullMatch || _flow.Stage == MatchStage.Forming) return 0;
+            if (!FullMatch || _flow.Stage == MatchStage.Waiting) return 0;
             int sent = 0;
             SendDowns(player);
             sent++;
             OnlineMessages.WriteMatchStarted(_writer, StartTick, _flow.Bus.LaunchAngle, _flow.Bus.LaunchSide, Teams());
-            Host.Send(player, Channel.Control, _writer); sent++;
+            Host.Send(player, Channel.Reliable, _writer); sent++;
             if (_storm != null && _storm.Active && _storm.Phase > 0)
             {
                 OnlineMessages.WriteStormPhase(_writer, _storm.CurrentPhase);
-                Host.Send(player, Channel.Control, _writer); sent++;
+                Host.Send(player, Channel.Reliable, _writer); sent++;
             }
             // Every supply drop there is.
             foreach (SupplyDrop drop in FindObjectsByType<SupplyDrop>())
@@ -1642,7 +1642,7 @@ namespace Squall.Online
                 if (container == null) continue;
                 OnlineMessages.WriteDropSpawned(_writer, container.EntityId, drop.transform.position,
                     drop.transform.eulerAngles.y);
-                Host.Send(player, Channel.Control, _writer); sent++;
+                Host.Send(player, Channel.Reliable, _writer); sent++;
             }
             return sent;
         }
@@ -1665,7 +1665,7 @@ namespace Squall.Online
                     { Tick = _match.Clock.Tick + 1 });
                 // The seat goes only to the character's owner, whose client predicts it; other
                 // clients learn riders from SeatChanged.
-                Host.Send(net.Owner, Channel.Control, _writer);
+                Host.Send(net.Owner, Channel.Reliable, _writer);
             };
         }
 
@@ -1691,7 +1691,7 @@ namespace Squall.Online
                     break;
             }
             OnlineMessages.WriteVehicleSeat(_writer, in seat);
-            Host.Send(net.Owner, Channel.Control, _writer);
+            Host.Send(net.Owner, Channel.Reliable, _writer);
         }
 
         // ----- The cars ----------------------------------------------------------------------

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Squall.Characters;
 using Squall.Characters.Presentation;
 using Squall.Input;
+using Squall.Simulation;
 using UnityEngine;
 
 namespace Squall.Online
@@ -83,6 +84,60 @@ namespace Squall.Online
                 }
             }
             return best;
+        }
+
+        void Update()
+        {
+            if (_input == null || !_self.IsAlive) return;
+            float now = Time.time;
+            Vector3 position = _self.Position;
+
+            // A scene search, so only twice a second.
+            if (now >= _nextLook)
+            {
+                _nextLook = now + 0.5f;
+                _target = Nearest();
+                if (_camera == null && Camera.main != null) _camera = Camera.main.GetComponent<PlayerCameraRig>();
+            }
+            if (_target != null && !_target.IsAlive) _target = null;
+
+            // A new spot near home every few seconds, or once this one is reached.
+            Vector3 toGoal = _goal - position;
+            toGoal.y = 0f;
+            if (now >= _nextGoal || toGoal.magnitude < 1f)
+            {
+                float angle = (float)(_random.NextDouble() * Math.PI * 2d);
+                _goal = _home + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (WanderRadius * (float)Math.Sqrt(_random.NextDouble()));
+                _nextGoal = now + 4f + 4f * (float)_random.NextDouble();
+            }
+
+            // Less than half a metre in a second: something is in the way, so jump.
+            if (now >= _nextJump)
+            {
+                if ((position - _last).sqrMagnitude < 0.25f) _input.SimulatePress(CommandButtons.Jump);
+                _last = position;
+                _nextJump = now + 1f;
+            }
+
+            // The crosshair goes to the body as drawn, else ahead to the goal, at a hand's pace.
+            Vector3 from = _camera != null ? _camera.AimRayOrigin : _self.EyePosition;
+            Vector3 look = _target != null ? DrawnPosition(_target) + Vector3.up * 1.3f - from : toGoal;
+            float yaw = Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg;
+            float pitch = _target != null ? Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg : 0f;
+            float step = TurnRate * Mathf.Rad2Deg * Time.deltaTime;
+            _input.SetLook(Mathf.MoveTowardsAngle(_input.Yaw, yaw, step), Mathf.MoveTowards(_input.Pitch, pitch, step));
+
+            // Bursts of 0.4-1.2 s with pauses of 0.3-0.8 s while someone is in range.
+            if (now >= _burstEnd)
+            {
+                _burstStart = now + 0.3f + 0.5f * (float)_random.NextDouble();
+                _burstEnd = _burstStart + 0.4f + 0.8f * (float)_random.NextDouble();
+            }
+            bool fire = _target != null && now >= _burstStart;
+
+            // The stick is the goal's direction seen from the view.
+            Vector3 local = Quaternion.Euler(0f, -_input.Yaw, 0f) * toGoal.normalized;
+            _input.SimulateHold(new Vector2(local.x, local.z), fire ? CommandButtons.Fire : CommandButtons.None);
         }
     }
 }

@@ -250,7 +250,7 @@ namespace Squall.Online
             UpdateDedicated();
             // The reason the last match ended is kept only while offline, for the menu to show.
             // Going online again clears it.
-            if (LastEnd.Length > 0 && _session.Current != NetSession.Role.Offline)
+            if (LastEnd.Length > 0 && _session.Current != NetSession.Role.None)
             {
                 LastEnd = "";
             }
@@ -596,7 +596,7 @@ namespace Squall.Online
                 return;
             }
             // Going offline wipes every lobby choice, so the next room starts fresh.
-            if (_session.Current == NetSession.Role.Offline
+            if (_session.Current == NetSession.Role.None
                 && (_lobbyOpen || _lobby.Members.Count > 0 || _ready))
             {
                 _lobby.Clear();
@@ -618,7 +618,7 @@ namespace Squall.Online
                 return;
             }
             NetClient client = _session.Client;
-            if (client == null || client.State != NetClient.Phase.Connected || _lobby.Members.Count == 0)
+            if (client == null || client.State != NetClient.Phase.Joined || _lobby.Members.Count == 0)
             {
                 return;
             }
@@ -651,7 +651,7 @@ namespace Squall.Online
                 return;
             }
             NetClient client = _session.Client;
-            if (client == null || client.State != NetClient.Phase.Connected)
+            if (client == null || client.State != NetClient.Phase.Joined)
             {
                 return;
             }
@@ -692,7 +692,7 @@ namespace Squall.Online
                     DisconnectReason reason = hostEvent.Reason;
                     // Only timeouts and lost links keep wanters. A player who left on purpose or
                     // was kicked is not waited for.
-                    bool dropped = reason == DisconnectReason.TimedOut || reason == DisconnectReason.Lost;
+                    bool dropped = reason == DisconnectReason.Timeout || reason == DisconnectReason.Lost;
                     if (dropped && hostEvent.Token != 0UL)
                     {
                         List<int> wantedBy = _lobby.WantersOf(hostEvent.Player);
@@ -903,7 +903,7 @@ namespace Squall.Online
             // Checked before the fields were cleared above. _clientMatch was set only on a client
             // that reached its match scene, so a host never reconnects here.
             bool dropped = wasClient
-                && (_session.EndReason == DisconnectReason.TimedOut || _session.EndReason == DisconnectReason.Lost);
+                && (_session.EndReason == DisconnectReason.Timeout || _session.EndReason == DisconnectReason.Lost);
             // Only a client that timed out or lost its link tries to come back, and only while the
             // room still exists. A kick or a host that closed the room is final.
             if (dropped && !_session.RoomGone)

@@ -259,7 +259,7 @@ namespace Squall.Online
             int stage = reader.ReadByte();
             ArenaFlow.State state = new()
             {
-                Stage = System.Enum.IsDefined(typeof(ArenaStage), stage) ? (ArenaStage)stage : ArenaStage.Running,
+                Stage = System.Enum.IsDefined(typeof(ArenaStage), stage) ? (ArenaStage)stage : ArenaStage.Fighting,
                 Round = (int)Mathf.Min(reader.ReadVarUInt(), 1000u),
                 RoundWinner = reader.ReadVarInt(),
                 MatchWinner = reader.ReadVarInt(),
@@ -643,7 +643,7 @@ namespace Squall.Online
                     Sprinting = (posture & StateFlags.Sprinting) != 0,
                     Mode = System.Enum.IsDefined(typeof(MoveMode), (byte)modes) ? (MoveMode)modes : default(MoveMode),
                     UpperBody = System.Enum.IsDefined(typeof(UpperBodyAction), (byte)upperBody)
-                        ? (UpperBodyAction)upperBody : UpperBodyAction.Idle,
+                        ? (UpperBodyAction)upperBody : UpperBodyAction.None,
                     Position = new Vector3(wire.X / 100f, wire.Y / 100f, wire.Z / 100f),
                     Velocity = new Vector3(wire.VelocityX / 100f, wire.VelocityY / 100f, wire.VelocityZ / 100f),
                     Yaw = Squall.Net.Quantise.Angle(wire.Yaw),
@@ -908,7 +908,7 @@ namespace Squall.Online
             request.Amount = shield + health;
             // The eliminated flag is taken as sent and is not derived from the amounts.
             DamageResult result = new(shield, health, eliminated);
-            return new DamageEvent(ref request, ref result);
+            return new DamageEvent(in request, in result);
         }
 
         public static void WriteElimination(NetWriter writer, in EliminationEvent elimination)
@@ -1151,7 +1151,7 @@ namespace Squall.Online
             int level = reader.ReadVarInt();
             int facing = reader.ReadByte();
             return new PieceSlot(
-                System.Enum.IsDefined(typeof(BuildPieceKind), kind) ? (BuildPieceKind)kind : BuildPieceKind.Foundation,
+                System.Enum.IsDefined(typeof(BuildPieceKind), kind) ? (BuildPieceKind)kind : BuildPieceKind.Floor,
                 x, z, level, facing);
         }
 
@@ -1213,7 +1213,7 @@ namespace Squall.Online
             Vector3 point = ReadPosition(reader);
             int kind = reader.ReadByte();
             return new HarvestEvent(characterId, amount, point,
-                System.Enum.IsDefined(typeof(HarvestKind), kind) ? (HarvestKind)kind : HarvestKind.Tree);
+                System.Enum.IsDefined(typeof(HarvestKind), kind) ? (HarvestKind)kind : HarvestKind.Wood);
         }
 
         public static void WriteMatchStarted(NetWriter writer, long tick, float busAngle, float busSide,

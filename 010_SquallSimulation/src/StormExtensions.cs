@@ -18,7 +18,7 @@ namespace Squall.Simulation
         }
 
         /// <summary>How far beyond the boundary, horizontally; 0 when inside.</summary>
-        public static float DistanceInside(Vector3 position, Vector3 center, float radius)
+        public static float DistanceInside(this Vector3 position, Vector3 center, float radius)
         {
             // Returns distance beyond the boundary despite the name; height is ignored like in
             // IsOutside.

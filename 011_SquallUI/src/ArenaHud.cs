@@ -72,9 +72,9 @@ namespace Squall.UI
             _spectator = gameObject.AddComponent<SpectatorCamera>();
             // The spectator reads the flow's end state through a delegate, so it always sees the
             // current value rather than a copy taken here.
-            _spectator.Configure(_flow.Player, _flow.Combatants, () => _flow.IsOver);
+            _spectator.Configure(_flow.Player, _flow.Combatants, () => _flow.IsOver, null);
 
-            _root = HudElements.Canvas(transform, "ArenaHud");
+            _root = HudElements.Canvas(transform, "ArenaHud", 13);
 
             // A full-screen layer for teammate pins, so screen points can be turned into local
             // positions against the whole canvas.

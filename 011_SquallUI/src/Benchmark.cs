@@ -102,7 +102,7 @@ namespace Squall.UI
                     // pressing Interact once the doors are open.
                     if (_clock > BusSeconds + 5f)
                     {
-                        if (player.Motor.Mode != MoveMode.Ride)
+                        if (player.Motor.Mode != MoveMode.Riding)
                         {
                             _stage = 1;
                         }
@@ -115,7 +115,7 @@ namespace Squall.UI
 
                     break;
                 case 1:
-                    if (player.Motor.Mode != MoveMode.Ride)
+                    if (player.Motor.Mode != MoveMode.Riding)
                     {
                         Vector3 high = new Vector3(6f, 200f, -12f);
                         if (Physics.Raycast(high, Vector3.down, out RaycastHit hit, 400f,

@@ -154,9 +154,9 @@ namespace Squall.UI
                 // With no target, or a result not listed, the reason line is blank.
                 _reason.text = !_builder.HasTarget ? "" : _builder.TargetResult switch
                 {
-                    PlacementResult.OccupiedSpace => "SOMEONE IS IN THE WAY",
-                    PlacementResult.Insufficient => "NOT ENOUGH MATERIAL",
-                    PlacementResult.Obstructed => "NEEDS SUPPORT",
+                    PlacementResult.Blocked => "SOMEONE IS IN THE WAY",
+                    PlacementResult.NoMaterial => "NOT ENOUGH MATERIAL",
+                    PlacementResult.Unsupported => "NEEDS SUPPORT",
                     PlacementResult.Occupied => "ALREADY BUILT",
                     _ => ""
                 };

@@ -255,12 +255,8 @@ namespace Squall.UI
 
             if (_projectileEffects != null)
             {
-                _projectileEffects.ReplayProjectiles = _recorder.Flying(upper, out long flyingTick);
-                _projectileEffects.ReplaySourceTick =
-                    _projectileEffects.ReplayProjectiles != null ? flyingTick : -1;
+                _projectileEffects.ReplayProjectiles = _recorder.Flying(upper);
                 _projectileEffects.ReplayAlpha = alpha;
-                // Hit effects are cleared every frame, so only the ones fired by events are shown.
-                _projectileEffects.ClearHitEffects();
             }
 
             // Events fire once, for ticks after _fired up to upper; a long frame fires all the
@@ -295,7 +291,7 @@ namespace Squall.UI
         /// </summary>
         void FireEvents(long after, long upTo)
         {
-            IReadOnlyList<ReplayRecorder.TimedShot> shots = _recorder.Shots;
+            var shots = _recorder.Shots;
             for (int i = 0; i < shots.Count; i++)
             {
                 (long tick, ShotEvent shot) = shots[i];
@@ -303,7 +299,7 @@ namespace Squall.UI
                 _match.ShowReplayedShot(shot);
             }
 
-            IReadOnlyList<ReplayRecorder.TimedExplosion> explosions = _recorder.Explosions;
+            var explosions = _recorder.Explosions;
             for (int i = 0; i < explosions.Count; i++)
             {
                 (long tick, ExplosionEvent explosion) = explosions[i];
@@ -311,7 +307,7 @@ namespace Squall.UI
                 _match.ShowReplayedExplosion(explosion);
             }
 
-            IReadOnlyList<ReplayRecorder.TimedDamage> damage = _recorder.Damage;
+            var damage = _recorder.Damage;
             for (int i = 0; i < damage.Count; i++)
             {
                 (long tick, DamageEvent dmg) = damage[i];
@@ -326,7 +322,7 @@ namespace Squall.UI
                 {
                     ReplayRecorder.ProjectileEnd end = ends[i];
                     if (end.Tick <= after || end.Tick > upTo) continue;
-                    _projectileEffects.ShowReplayedEnd(end.Track, end.Point, end.Kind);
+                    _projectileEffects.ShowReplayedEnd(end.Projectile, end.Point);
                 }
             }
 

@@ -32,7 +32,7 @@ namespace Squall.UI
         {
             var session = NetSession.Instance;
             // Proceeds when there is no session at all, as well as when it is offline.
-            if (session != null && session.Current != NetSession.Role.Offline) return;
+            if (session != null && session.Current != NetSession.Role.None) return;
 
             var flow = Object.FindAnyObjectByType<MatchFlow>();
             var input = Object.FindAnyObjectByType<PlayerInputSource>();

@@ -548,9 +548,9 @@ namespace Squall.UI
             }
 
             WorldPickup pickup = target as WorldPickup;
-            // Only weapons and armour turn into a swap offer when there is no room for them. Other
+            // Only weapons turn into a swap offer when there is no room for them. Other
             // pickups keep their own wording.
-            bool full = pickup != null && !pickup.Stack.IsEmpty && (pickup.Stack.Item.Category == ItemCategory.Weapon || pickup.Stack.Item.Category == ItemCategory.Armor) && !_inventory.Inventory.HasRoomFor(pickup.Stack.Item);
+            bool full = pickup != null && !pickup.Stack.IsEmpty && pickup.Stack.Item.Category == ItemCategory.Weapon && !_inventory.Inventory.HasRoomFor(pickup.Stack.Item);
             // The fill is set every frame. Only the text is cached.
             _promptFill.fillAmount = _interaction.HoldProgress;
             string wording = target.Prompt;

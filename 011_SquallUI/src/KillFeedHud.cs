@@ -92,7 +92,7 @@ namespace Squall.UI
 				DamageType.Fall => _player != null && elimination.TargetId == _player.EntityId
 					? target + " fell to your death" : target + " fell to their death",
 				DamageType.Storm => target + " was lost in the storm",
-				DamageType.Bled => target + " bled out",
+				DamageType.BleedOut => target + " bled out",
 				DamageType.Vehicle => elimination.InstigatorId == 0 || elimination.InstigatorId == elimination.TargetId
 					? target + " was run over"
 					: NameOf(elimination.InstigatorId) + " ran over " + target,
@@ -106,7 +106,7 @@ namespace Squall.UI
 			// Environmental deaths have no weapon to draw; the icon still needs the weapon id to
 			// have a sprite.
 			var weaponIcon = elimination.Type is not (DamageType.Fall or DamageType.Storm
-				or DamageType.Vehicle or DamageType.Bled);
+				or DamageType.Vehicle or DamageType.BleedOut);
 			AddLine(text, involves ? _style.HeadshotColor : Color.white, elimination.WeaponId, weaponIcon);
 		}
 

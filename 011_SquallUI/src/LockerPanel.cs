@@ -57,9 +57,9 @@ public sealed class LockerPanel
             54f,
             Color.white,
             alignment: TextAlignmentOptions.Left,
-            pivot: topLeft,
-            anchored: new Vector2(60f, -120f),
-            size: new Vector2(500f, 70f));
+            anchor: topLeft,
+            position: new Vector2(60f, -120f),
+            rect: new Vector2(500f, 70f));
 
         var slots = new (string Key, string Title)[]
         {
@@ -104,18 +104,18 @@ public sealed class LockerPanel
                 18f,
                 LobbyUi.Muted,
                 alignment: TextAlignmentOptions.Left,
-                pivot: topLeft,
-                anchored: new Vector2(8f + Icon + 12f, -16f),
-                size: new Vector2(SlotWidth - 8f - Icon - 26f, 28f));
+                anchor: topLeft,
+                position: new Vector2(8f + Icon + 12f, -16f),
+                rect: new Vector2(SlotWidth - 8f - Icon - 26f, 28f));
             slot.Worn = LobbyUi.Label(
                 tile.transform,
                 string.Empty,
                 24f,
                 Color.white,
                 alignment: TextAlignmentOptions.TopLeft,
-                pivot: topLeft,
-                anchored: new Vector2(8f + Icon + 12f, -46f),
-                size: new Vector2(SlotWidth - 8f - Icon - 26f, 70f));
+                anchor: topLeft,
+                position: new Vector2(8f + Icon + 12f, -46f),
+                rect: new Vector2(SlotWidth - 8f - Icon - 26f, 70f));
             slot.Worn.textWrappingMode = TextWrappingModes.Normal;
             _slots.Add(slot);
             // Tiles stack downward from y = -200, each 138 tall plus a 12 gap: the second starts
@@ -137,9 +137,9 @@ public sealed class LockerPanel
             26f,
             LobbyUi.Yellow,
             alignment: TextAlignmentOptions.Left,
-            pivot: topLeft,
-            anchored: new Vector2(Pad, -(Pad - 8f)),
-            size: new Vector2(560f, 40f));
+            anchor: topLeft,
+            position: new Vector2(Pad, -(Pad - 8f)),
+            rect: new Vector2(560f, 40f));
         var g = new GameObject("Grid", typeof(RectTransform));
         g.transform.SetParent(panel.transform, false);
         _grid = (RectTransform)g.transform;
@@ -154,18 +154,18 @@ public sealed class LockerPanel
             40f,
             Color.white,
             alignment: TextAlignmentOptions.BottomLeft,
-            pivot: Vector2.zero,
-            anchored: new Vector2(Pad, Pad + 54f),
-            size: new Vector2(640f - 2 * Pad + 8f, 56f));
+            anchor: Vector2.zero,
+            position: new Vector2(Pad, Pad + 54f),
+            rect: new Vector2(640f - 2 * Pad + 8f, 56f));
         _description = LobbyUi.Label(
             panel.transform,
             string.Empty,
             22f,
             LobbyUi.Muted,
             alignment: TextAlignmentOptions.TopLeft,
-            pivot: Vector2.zero,
-            anchored: new Vector2(Pad, Pad - 6f),
-            size: new Vector2(640f - 2 * Pad + 8f, 60f));
+            anchor: Vector2.zero,
+            position: new Vector2(Pad, Pad - 6f),
+            rect: new Vector2(640f - 2 * Pad + 8f, 60f));
         _description.textWrappingMode = TextWrappingModes.Normal;
         _description.fontStyle = FontStyles.Normal;
 
@@ -293,7 +293,7 @@ public sealed class LockerPanel
             // Every tile is re-rendered on each refresh, since a change in one slot, such as the
             // body, shows up in all the others' previews.
             slot.Icon.texture = _stage.Thumbnail(
-                _look, FramingOf(slot.Key), thumbnail: 160);
+                _look, FramingOf(slot.Key), size: 160);
             // Only the open slot gets a visible yellow frame; the others keep a fully transparent
             // one so the layout does not shift.
             slot.Frame.color = slot.Key == _open ? LobbyUi.Yellow : new Color(1f, 1f, 1f, 0f);
@@ -346,16 +346,16 @@ public sealed class LockerPanel
             HudElements.Anchor(icon.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -4f), new Vector2(Icon, Icon));
             // Each option is previewed by rendering the current look with just this slot swapped,
             // so a hat tile shows the hat on the chosen character and style.
-            icon.texture = _stage.Thumbnail(With(_open, value), FramingOf(_open), thumbnail: 160);
+            icon.texture = _stage.Thumbnail(With(_open, value), FramingOf(_open), size: 160);
             var text = LobbyUi.Label(
                 inner.transform,
                 label.ToUpperInvariant(),
                 17f,
                 Color.white,
                 alignment: TextAlignmentOptions.Center,
-                pivot: new Vector2(0.5f, 0f),
-                anchored: new Vector2(0f, 6f),
-                size: new Vector2(Cell - 12f, 28f));
+                anchor: new Vector2(0.5f, 0f),
+                position: new Vector2(0f, 6f),
+                rect: new Vector2(Cell - 12f, 28f));
             // Long labels shrink down to 11 points instead of wrapping out of the 28-tall strip
             // under the icon.
             text.enableAutoSizing = true;

@@ -293,9 +293,9 @@ namespace Squall.UI
         private void Play()
         {
             // Keep the portraits for the match while the stage is still here to make them.
-            Texture2D portrait = _stage != null ? _stage.Thumbnail(_look, LobbyStage.Framing.Portrait, 300) : null;
+            Texture portrait = _stage != null ? _stage.Thumbnail(_look, LobbyStage.Framing.Portrait, 300) : null;
             // A mate portrait is only made in duos. Solo passes null.
-            Texture2D mate = Duos && _stage != null ? _stage.Thumbnail(PartyMate.Look, LobbyStage.Framing.Portrait, 300) : null;
+            Texture mate = Duos && _stage != null ? _stage.Thumbnail(PartyMate.Look, LobbyStage.Framing.Portrait, 300) : null;
             PartyMate.KeepPortraits(portrait, mate);
 
             _returnTab = MenuTab.Play;
@@ -758,7 +758,7 @@ namespace Squall.UI
                 || (_stage != null && !_stage.Lit)) return;
             // The flag is cleared first, so the portrait is made once per visit.
             _keepOnlinePortrait = false;
-            Texture2D portrait = _stage != null ? _stage.Thumbnail(_look, LobbyStage.Framing.Portrait, 300) : null;
+            Texture portrait = _stage != null ? _stage.Thumbnail(_look, LobbyStage.Framing.Portrait, 300) : null;
             PartyMate.KeepPortraits(portrait, null);
         }
 
@@ -786,7 +786,7 @@ namespace Squall.UI
             return session.Current switch
             {
                 NetSession.Role.Host   => "ONLINE  ·  HOSTING",
-                NetSession.Role.Joined => "ONLINE  ·  IN A ROOM",
+                NetSession.Role.Client => "ONLINE  ·  IN A ROOM",
                 _ => "OFFLINE  ·  VS BOTS",
             };
         }

@@ -475,7 +475,7 @@ namespace Squall.UI
             _fullNext.Set(stormOn ? OnFull(Flat(storm.NextCenter)) : Vector2.zero, stormOn ? storm.NextRadius * scale : 0, stormOn);
 
             // the dropship's route, while it is out
-            bool busOut = _flow != null && _flow.Bus != null && _flow.Bus.Launched && _flow.Stage == MatchStage.DropshipFlight;
+            bool busOut = _flow != null && _flow.Bus != null && _flow.Bus.Launched && _flow.Stage == MatchStage.Bus;
             _busLine.gameObject.SetActive(busOut);
             if (busOut)
             {

@@ -832,14 +832,14 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             prompt = motor.Mode switch
             {
                 // In the vehicle the jump prompt waits for the doors.
-                MoveMode.Skydiving => _player.Vehicle != null && _player.Vehicle.DoorsOpen(now)
+                MoveMode.Riding => _player.Vehicle != null && _player.Vehicle.DoorsOpen(now)
                     ? action + "  JUMP" : "THE DOORS OPEN OVER THE ISLAND",
-                MoveMode.Falling => motor.HeightAboveGround < LowDropHeight
+                MoveMode.Skydiving => motor.HeightAboveGround < LowDropHeight
                     ? $"<color=#FF4D40>{action}  OPEN GLIDER!     {key.Item3} m</color>"
                     : $"{action}  OPEN GLIDER     {key.Item3} m",
-                MoveMode.Parachuting => $"{action}  CLOSE GLIDER     {key.Item3} m",
-                MoveMode.Riding when _player.Vehicle is ChairliftChair => action + "  JUMP OFF",
-                MoveMode.Gripping => action + "  LET GO",
+                MoveMode.Gliding => $"{action}  CLOSE GLIDER     {key.Item3} m",
+                MoveMode.Seated when _player.Vehicle is ChairliftChair => action + "  JUMP OFF",
+                MoveMode.Hanging => action + "  LET GO",
                 _ => string.Empty
             };
         }
@@ -1138,7 +1138,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             return "FELL TO THEIR DEATH";
         }
 
-        if (cause == DamageType.Bleedout)
+        if (cause == DamageType.BleedOut)
         {
             return "BLED OUT";
         }

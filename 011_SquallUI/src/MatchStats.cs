@@ -37,7 +37,7 @@ namespace Squall.UI
         {
             if (shot.ShooterId != self || shot.WeaponId == meleeWeaponId) return;
             if (!shot.Impact) Shots++;                      // an impact belongs to a shot already counted
-            if (shot.Hit == ShotHit.Pawn && shot.TargetId != self && !onTeamMate && (shot.Impact || !shot.Launched))
+            if (shot.Hit == ShotHit.Character && shot.TargetId != self && !onTeamMate && (shot.Impact || !shot.Launched))
                 Hits++;                                     // a launched projectile counts once, when it lands
         }
 
@@ -59,9 +59,9 @@ namespace Squall.UI
             // Headshots counts head-zone damage events, not shots, so one shot hitting the head
             // twice would count twice.
             if (damage.Zone == HitZone.Head) Headshots++;
-            // Only weapon damage sets LongestHit, measured from where this character stands when
+            // Only bullet damage sets LongestHit, measured from where this character stands when
             // the event arrives to the impact point.
-            if (damage.Type == DamageType.Weapon)
+            if (damage.Type == DamageType.Bullet)
                 LongestHit = Mathf.Max(LongestHit, Vector3.Distance(selfPosition, damage.Point));
         }
 
@@ -108,11 +108,11 @@ namespace Squall.UI
 
         public void Moved(MoveMode mode, float distance)
         {
-            // Every mode on foot, including airborne launch and landing, counts as foot travel;
-            // modes other than these and Driven add nothing.
-            if (mode is MoveMode.Grounded or MoveMode.Airborne or MoveMode.Launching or MoveMode.Landing)
+            // Every mode on foot, grounded or airborne, counts as foot travel;
+            // modes other than these and Seated add nothing.
+            if (mode is MoveMode.Grounded or MoveMode.Airborne)
                 DistanceOnFoot += distance;
-            else if (mode == MoveMode.Driven) DistanceDriven += distance;
+            else if (mode == MoveMode.Seated) DistanceDriven += distance;
         }
 
     }

@@ -1159,7 +1159,7 @@ namespace Squall.UI
                 _notice.text = why == "Not connected" || _leftOnPurpose ? "" : why;
 
                 // A room refused for a bad password asks for it, as the list's own prompt does.
-                if (_session.EndReason == DisconnectReason.BadPassword && _joinRoom != null)
+                if (_session.EndReason == DisconnectReason.Password && _joinRoom != null)
                 {
                     AskPassword(new MatchListing { room = _joinRoom, name = _joinShown, locked = true });
                 }
@@ -1224,7 +1224,7 @@ namespace Squall.UI
             NetClient client = _session.Client;
             // A guest counts as in the room only once attached; before that there is no Ready
             // button or ready text.
-            bool underway = hosting || (client != null && client.State == NetClient.Phase.Attached);
+            bool underway = hosting || (client != null && client.State == NetClient.Phase.Joined);
             double now = Time.realtimeSinceStartupAsDouble;
 
             _status.text = _session.Status;

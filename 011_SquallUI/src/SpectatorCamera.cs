@@ -498,12 +498,12 @@ namespace Squall.UI
             _root = HudElements.Canvas(transform, "SpectatorHUD", 13);
 
             _title = HudElements.Text(_root, "Spectating",
-                fontSize: 30f, alignment: TextAlignmentOptions.Center);
+                size: 30f, alignment: TextAlignmentOptions.Center);
             HudElements.Anchor(_title.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -210f), new Vector2(1400f, 42f));
             _title.color = _style != null ? _style.HeadshotColor : Color.yellow;
 
             _hint = HudElements.Text(_root, "Hint",
-                fontSize: 20f, alignment: TextAlignmentOptions.Center);
+                size: 20f, alignment: TextAlignmentOptions.Center);
             HudElements.Anchor(_hint.rectTransform, new Vector2(0.5f, 0f), new Vector2(0f, 150f), new Vector2(1400f, 30f));
             _hint.color = new Color(1f, 1f, 1f, 0.8f);
         }

@@ -327,7 +327,7 @@ namespace Squall.UI
         Vector3 MateDrawn(SimCharacter mate)
         {
             return _matePresenter != null && _matePresenter.isActiveAndEnabled
-                   && _matePresenter.Detail != Characters.Presentation.PresentationDetail.Simulated
+                   && _matePresenter.Detail != Characters.Presentation.PresentationDetail.Hidden
                 ? _matePresenter.transform.position
                 : mate.Position;
         }
@@ -412,8 +412,8 @@ namespace Squall.UI
                 return;
             }
 
-            // Only a contact the mate's bot is pursuing and can see is marked.
-            BotSenses.Contact mateTarget = brain.Goal == BotGoal.Pursue ? brain.Target : null;
+            // Only a contact the mate's bot is fighting and can see is marked.
+            BotSenses.Contact mateTarget = brain.Goal == BotGoal.Fight ? brain.Target : null;
             if (mateTarget == null || !mateTarget.Visible || mateTarget.Character == null
                 || !mateTarget.Character.IsAlive)
             {

@@ -66,6 +66,9 @@ namespace Squall.Vehicles
 
         public SimCharacter Driver => _riders[0];
 
+        /// <summary>The driver command the last step ran on.</summary>
+        public CharacterCommand UsedCommand => _used;
+
         public event Action<SimCharacter, int> SeatChanged;
         public event Action<float> Crashed;
 
@@ -193,9 +196,9 @@ namespace Squall.Vehicles
                 return false;
             }
 
-            // Pressing Enter while seated is the way to get out, so the same button that boarded
+            // Pressing Interact while seated is the way to get out, so the same button that boarded
             // the car also ejects the rider.
-            if (!rider.IsStanding || Wrecked || command.WasPressed(CommandButtons.Enter))
+            if (!rider.IsStanding || Wrecked || command.WasPressed(CommandButtons.Interact))
             {
                 Eject(seat, time);
                 return false;
@@ -451,7 +454,7 @@ namespace Squall.Vehicles
                 var input = Vector2.ClampMagnitude(command.Move, 1f);
                 drive = input.y;
                 turn = input.x;
-                brake = command.IsHeld(CommandButtons.Modifier);
+                brake = command.IsHeld(CommandButtons.Jump);
             }
 
             Drowned = CheckWater();
@@ -818,7 +821,7 @@ namespace Squall.Vehicles
                     TargetId = other.EntityId,
                     InstigatorId = Driver != null ? Driver.EntityId : 0,
                     Amount = Mathf.RoundToInt(speed * settings.RamDamage),
-                    Type = DamageType.Crash,
+                    Type = DamageType.Vehicle,
                     Zone = HitZone.Body,
                     Point = other.Position + Vector3.up,
                     Direction = push

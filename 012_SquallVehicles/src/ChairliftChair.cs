@@ -109,7 +109,7 @@ namespace Squall.Vehicles
 
         // --- IRideable ---
 
-        public MoveMode RideMode => MoveMode.Chairlift;
+        public MoveMode RideMode => MoveMode.Seated;
         public Vector3 Velocity => _velocity;
         public float Yaw => _yaw;
         public bool DoorsOpen(double time) => true;
@@ -139,7 +139,7 @@ namespace Squall.Vehicles
                 Eject(seat, time, Vector3.zero);
                 return false;
             }
-            if (command.WasPressed(CommandButtons.Jump) || command.WasPressed(CommandButtons.Handbrake))
+            if (command.WasPressed(CommandButtons.Jump) || command.WasPressed(CommandButtons.Interact))
             {
                 Eject(seat, time, velocity + Vector3.up * 2f);
                 return false;
@@ -264,10 +264,10 @@ namespace Squall.Vehicles
             {
                 SimCharacter rider = _riders[seat];
                 if (rider == null) continue;
-                // A rider is gone if disabled, riding something else or no longer in chairlift
+                // A rider is gone if disabled, riding something else or no longer in seated
                 // mode. Gone riders are only forgotten, not moved.
                 bool gone = !rider.isActiveAndEnabled || rider.Vehicle != (IRideable)this
-                    || rider.Motor.Mode != MoveMode.Chairlift;
+                    || rider.Motor.Mode != MoveMode.Seated;
                 if (gone)
                 {
                     _riders[seat] = null;

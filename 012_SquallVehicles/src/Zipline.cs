@@ -8,7 +8,7 @@ namespace Squall.Vehicles
 {
     /// <summary>
     /// A cable along a slope: takes riders at either anchor and carries them along it
-    /// at a fixed speed, each hanging below the line (<see cref="MoveMode.Tethered"/>
+    /// at a fixed speed, each hanging below the line (<see cref="MoveMode.Hanging"/>
     /// pins them to the pulley). Riders can share the line; each picks their side.
     /// </summary>
     public sealed class Zipline : MonoBehaviour, ISimEntity, IRideable
@@ -168,7 +168,7 @@ namespace Squall.Vehicles
 
         // --- IRideable ---
 
-        public MoveMode RideMode => MoveMode.Tethered;
+        public MoveMode RideMode => MoveMode.Hanging;
         /// <summary>
         /// Each rider's real velocity goes through Motor.Ride in Carry.
         /// </summary>
@@ -198,7 +198,7 @@ namespace Squall.Vehicles
             Vector3 velocity = tangent * _speed;
             // A rider who is down lets go with no push, before any button is read.
             if (!rider.IsStanding) { Release(index, time, Vector3.zero); return false; }
-            if (command.WasPressed(CommandButtons.Jump) || command.WasPressed(CommandButtons.Handbrake))
+            if (command.WasPressed(CommandButtons.Jump) || command.WasPressed(CommandButtons.Interact))
             { Release(index, time, velocity * 0.5f); return false; }
             float tickDelta = _match != null && _match.Clock != null ? _match.Clock.TickDelta : (1f / 30f);
             // One tick's step as a fraction of the line. At 45 m/s, 1/30 s and 90 m: 0.0167 per
@@ -246,7 +246,7 @@ namespace Squall.Vehicles
             {
                 SimCharacter character = _riders[i].Character;
                 if (character == null || !character.isActiveAndEnabled || character.Vehicle != (IRideable)this
-                    || character.Motor.Mode != MoveMode.Tethered)
+                    || character.Motor.Mode != MoveMode.Hanging)
                 {
                     // Dropped riders are not set down and get no re-entry time.
                     _riders.RemoveAt(i);

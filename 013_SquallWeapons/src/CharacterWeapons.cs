@@ -268,7 +268,7 @@ namespace Squall.Weapons
                     if (before != null && !wasKnocked && before.Vitals.Knocked)
                         _knockedByShot.Add(hit.TargetId);
                 }
-                else if (hit.Kind == ShotHit.Object && hit.Collider != null)
+                else if (hit.Kind == ShotHit.World && hit.Collider != null)
                 {
                     match.DamageObject(hit.Collider, new DamageRequest
                     {
@@ -422,7 +422,7 @@ namespace Squall.Weapons
                 Physics.Raycast(muzzle, toPoint / length, out RaycastHit cover, length - 0.1f, 2561,
                     QueryTriggerInteraction.Ignore))
             {
-                hit.Kind = ShotHit.Object;
+                hit.Kind = ShotHit.World;
                 hit.Point = cover.point;
                 hit.Normal = cover.normal;
                 // Covered means covered: a player at the true point is not a shot that landed.

@@ -33,7 +33,7 @@ namespace Squall.Weapons
             // behind a wall is never hit.
             if (Physics.Raycast(origin, direction, out RaycastHit hit, range, 2561, QueryTriggerInteraction.Ignore))
             {
-                best.Kind = ShotHit.Object;
+                best.Kind = ShotHit.World;
                 best.Point = hit.point;
                 best.Normal = hit.normal;
                 best.Distance = hit.distance;

@@ -190,7 +190,7 @@ namespace Squall.Weapons
                     Direction = p.Velocity.normalized,
                 });
             }
-            else if (hit.Kind == ShotHit.Object && hit.Collider != null)
+            else if (hit.Kind == ShotHit.World && hit.Collider != null)
             {
                 match.DamageObject(hit.Collider, new DamageRequest
                 {
@@ -260,7 +260,7 @@ namespace Squall.Weapons
                     InstigatorId = p.ShooterId,
                     WeaponId = weapon.Id,
                     Amount = amount,
-                    Type = DamageType.Explosive,
+                    Type = DamageType.Explosion,
                     Zone = HitZone.Body,
                     Point = body,
                     Direction = (body - center).normalized,

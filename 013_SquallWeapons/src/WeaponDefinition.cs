@@ -14,7 +14,7 @@ namespace Squall.Weapons
         public WeaponKind Kind = WeaponKind.AssaultRifle;
         public FireMode FireMode;
         public Ballistics Ballistics;
-        public AmmoType Ammo = AmmoType.Rifle;
+        public AmmoType Ammo = AmmoType.Medium;
         [Tooltip("Seconds the trigger must be held before the first shot (a minigun's " +
                  "barrels spinning up); 0 for none. While spinning or firing the " +
                  "carrier walks.")]

@@ -112,7 +112,7 @@ namespace Squall.World
         {
             // Only the authority starts the round from its tick; peers start through Follow with
             // the course it drew.
-            if (Stage != MatchStage.Lobby || !context.Match.HasAuthority) return;
+            if (Stage != MatchStage.Waiting || !context.Match.HasAuthority) return;
             var now = (double)context.Tick * context.DeltaTime;
             _bus.Launch(now, context.Match.Random);
             Begin(now);
@@ -122,7 +122,7 @@ namespace Squall.World
         /// (see <see cref="FlyingBus.LaunchAlong"/> for why it cannot be redrawn).</summary>
         public void Follow(long startTick, float busAngle, float busSide)
         {
-            if (Stage != MatchStage.Lobby) return;
+            if (Stage != MatchStage.Waiting) return;
             var now = (double)startTick * _match.Clock.TickDelta;
             _bus.LaunchAlong(now, busAngle, busSide);
             Begin(now);

@@ -61,8 +61,8 @@ namespace Squall.World
                     TargetId = _character.EntityId,
                     InstigatorId = _character.EntityId,
                     Amount = 10000, // nothing survives the fall
-                    Type = DamageType.Environment,
-                    Zone = HitZone.Pelvis,
+                    Type = DamageType.Fall,
+                    Zone = HitZone.Body,
                     Point = _character.Position,
                     Direction = Vector3.down,
                 };

@@ -253,7 +253,7 @@ namespace Squall.World
                 if (!(hittables[i] is SimCharacter c) || !c.IsAlive) continue;
                 // Swimmers are checked before position, so water is safe at any distance outside
                 // the circle.
-                if (c.Motor.Mode == MoveMode.Water) continue; // outside the circle and a swimmer: safe (DESIGN.md 4.11)
+                if (c.Motor.Mode == MoveMode.Swimming) continue; // outside the circle and a swimmer: safe (DESIGN.md 4.11)
                 if (!this.IsOutside(c.Position)) continue;
                 // Instigator 0 marks damage that comes from no character.
                 match.ApplyDamage(new DamageRequest

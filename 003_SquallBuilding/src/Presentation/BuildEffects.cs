@@ -23,8 +23,8 @@ namespace Squall.Building.Presentation
         [SerializeField, Tooltip("How long the shudder lasts (s).")] private float _shudderTime = 0.18f;
 
         private readonly List<ParticleSystem> _splinters = new List<ParticleSystem>();
-        private readonly Dictionary<Transform, (Vector3 Rest, float Until)> _shaking =
-            new Dictionary<Transform, (Vector3 Rest, float Until)>();
+        private readonly Dictionary<Transform, (Vector3 RestPosition, float Until)> _shaking =
+            new Dictionary<Transform, (Vector3 RestPosition, float Until)>();
         private readonly List<Transform> _done = new List<Transform>();
         private int _nextSplinters;
         private BuildSystem _system;
@@ -87,7 +87,7 @@ namespace Squall.Building.Presentation
                 // A repeat hit only extends the deadline and keeps the first rest pose; re-reading
                 // localPosition here would capture a jittered offset and leave the piece
                 // displaced.
-                if (_shaking.ContainsKey(visual)) _shaking[visual] = (_shaking[visual].Rest, Time.time + _shudderTime);
+                if (_shaking.ContainsKey(visual)) _shaking[visual] = (_shaking[visual].RestPosition, Time.time + _shudderTime);
                 else _shaking[visual] = (visual.localPosition, Time.time + _shudderTime);
             }
         }

@@ -280,8 +280,8 @@ namespace Squall.Characters.Presentation
             float dt = Time.deltaTime;
             bool swimming = shown.Mode == MoveMode.Swimming;
             bool hanging = shown.Mode == MoveMode.Hanging;
-            // Carried, riding and hanging bodies hold grip poses.
-            bool gripping = shown.Mode == MoveMode.Carried || shown.Mode == MoveMode.Riding || hanging;
+            // Riding and hanging bodies hold grip poses.
+            bool gripping = shown.Mode == MoveMode.Riding || hanging;
             // A rider's body is hidden; the renderers stay off until the mode changes.
             SetBodyVisible(shown.Mode != MoveMode.Riding);
             bool crawling = shown.Knocked && shown.Alive
@@ -423,7 +423,7 @@ namespace Squall.Characters.Presentation
             // Only a free, upright, live body at Full detail is posed below; everything else drops
             // the hand weight at once.
             if (Detail != PresentationDetail.Full || !state.Alive || swimming || ShownKnocked
-                || state.Mode == MoveMode.Carried || state.Mode == MoveMode.Riding
+                || state.Mode == MoveMode.Riding
                 || state.Mode == MoveMode.Hanging || state.Mode == MoveMode.Seated)
             {
                 _handWeight = 0f;

@@ -105,9 +105,9 @@ namespace Squall.Items.Presentation
 
                 if (_loopVolume >= 0f)
                 {
-                    // The volume is rescaled every frame, so Sfx volume changes apply while the
+                    // The volume is rescaled every frame, so Effects volume changes apply while the
                     // chest hums.
-                    _loop.volume = _loopVolume * UserSettings.Volume(SoundCategory.Sfx);
+                    _loop.volume = _loopVolume * UserSettings.Volume(SoundCategory.Effects);
                 }
 
                 return;

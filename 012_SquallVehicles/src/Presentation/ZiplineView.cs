@@ -47,7 +47,7 @@ namespace Squall.Vehicles.Presentation
             {
                 var presenter = all[i];
                 if (presenter == null || !presenter.Replaying
-                    || presenter.State.Mode != MoveMode.Zipline || !Under(presenter.State.Position)) continue;
+                    || presenter.State.Mode != MoveMode.Hanging || !Under(presenter.State.Position)) continue;
                 ShowTrolley(count++, presenter.transform);
             }
             return count;
@@ -97,7 +97,7 @@ namespace Squall.Vehicles.Presentation
                 if (!_presenters.TryGetValue(simulationRider, out var character) || character == null)
                     // Presenters live on a child of the character.
                     _presenters[simulationRider] = character = simulationRider.GetComponentInChildren<CharacterPresenter>();
-                if (character == null || character.State.Mode != MoveMode.Zipline) continue;
+                if (character == null || character.State.Mode != MoveMode.Hanging) continue;
                 ShowTrolley(count++, character.transform);
             }
             return count;

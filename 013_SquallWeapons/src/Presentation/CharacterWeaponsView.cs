@@ -38,7 +38,7 @@ namespace Squall.Weapons.Presentation
         public WeaponDefinition ShownWeapon => _shownItem as WeaponDefinition;
 
         public HeldPose Pose => _shownItem is WeaponDefinition weapon ? weapon.Pose
-            : _shownItem is null ? HeldPose.None : HeldPose.Item;
+            : _shownItem is null ? HeldPose.Unarmed : HeldPose.Item;
         public Transform LeftHandGrip => _model != null ? _model.LeftHandGrip : null;
         public Transform Muzzle => _model != null ? _model.Muzzle : null;
         public float ReloadDuration => _weapons != null && _weapons.Weapon != null
@@ -80,17 +80,16 @@ namespace Squall.Weapons.Presentation
         void Start() => Refresh();
 
         /// <summary>Hides the model in movement modes that busy the hands, while knocked down,
-        /// while attacking with a weapon and at distant detail.</summary>
+        /// while attacking with a weapon and at hidden detail.</summary>
         void LateUpdate()
         {
             if (_model == null) return;
             CharacterSnapshot state = _presenter.State;
-            // Relies on the MoveMode order: every mode from Climbing through Downed counts as
-            // busy.
-            bool handsBusy = state.Mode is >= MoveMode.Climbing and <= MoveMode.Downed;
+            // Water, the glider and the zipline trolley busy the hands.
+            bool handsBusy = state.Mode is MoveMode.Swimming or MoveMode.Gliding or MoveMode.Hanging;
             bool visible = !handsBusy && !_presenter.ShownKnocked &&
-                           (state.UpperBody != UpperBodyAction.Attacking || ShownWeapon == null) &&
-                           _presenter.Detail != PresentationDetail.Distant;
+                           (state.UpperBody != UpperBodyAction.Swing || ShownWeapon == null) &&
+                           _presenter.Detail != PresentationDetail.Hidden;
             if (_model.gameObject.activeSelf != visible) _model.gameObject.SetActive(visible);
         }
 

@@ -78,7 +78,7 @@ namespace Squall.World.Presentation
             // Unscaled time keeps the fade running during a pause. A full 0 to 1 swing takes _ease
             // seconds.
             _weights = Vector4.MoveTowards(_weights, Target(), Time.unscaledDeltaTime / Mathf.Max(0.01f, _ease));
-            float env = _volume * UserSettings.Volume(SoundCategory.Environment);
+            float env = _volume * UserSettings.Volume(SoundCategory.Ambience);
             for (int i = 0; i < _sources.Length; i++)
             {
                 if (_sources[i] == null) continue;

@@ -55,7 +55,7 @@ namespace Squall.World.Presentation
             {
                 // The volume is reapplied every frame to follow changes in user settings.
                 // _engineVolume is the authored level captured in Start.
-                _engine.volume = _engineVolume * UserSettings.Volume(SoundCategory.Effect);
+                _engine.volume = _engineVolume * UserSettings.Volume(SoundCategory.Effects);
                 if (!_engine.isPlaying) _engine.Play();
             }
             float spin = _propellerSpeed * 360f * Time.deltaTime;

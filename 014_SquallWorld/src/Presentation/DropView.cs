@@ -52,7 +52,7 @@ namespace Squall.World.Presentation
             bool alive = _presenter.State.Alive;
             // A dead character drops the glider and loop at once. Because alive is false, no
             // landing sound plays.
-            if (!alive) mode = MoveMode.Standing; // the presenter eases it out; this has to let go at once
+            if (!alive) mode = MoveMode.Grounded; // the presenter eases it out; this has to let go at once
             if (mode != _shownMode) ChangeMode(mode, alive);
             if (_glider != null && _leftHand != null && _rightHand != null)
             {
@@ -66,13 +66,12 @@ namespace Squall.World.Presentation
         {
             MoveMode from = _shownMode;
             _shownMode = mode;
-            // Every mode change ends the current loop. A new loop starts only for falling, gliding
-            // or ragdoll.
+            // Every mode change ends the current loop. A new loop starts only for falling or gliding.
             AudioPlayer.StopLoop(_loop);
             _loop = null;
 
             // The glider sits in the hands while gliding
-            bool held = mode == MoveMode.GliderFalling;
+            bool held = mode == MoveMode.Gliding;
             if (held && _glider == null && _gliderPrefab != null)
             {
                 _glider = Instantiate(_gliderPrefab, transform).transform;
@@ -84,11 +83,11 @@ namespace Squall.World.Presentation
                 _glider = null;
             }
 
-            if (mode == MoveMode.Falling)
+            if (mode == MoveMode.Skydiving)
             {
                 // The jump sound plays only when freefall starts from the drop jump. Other falls
                 // get only the wind.
-                if (from == MoveMode.DropJump) AudioPlayer.Play(_jump, transform.position);
+                if (from == MoveMode.Riding) AudioPlayer.Play(_jump, transform.position);
                 _loop = AudioPlayer.PlayLoop(_windLoop, transform);
             }
             else if (held)
@@ -96,12 +95,8 @@ namespace Squall.World.Presentation
                 AudioPlayer.Play(_gliderOpen, transform.position + Vector3.up * 2f);
                 _loop = AudioPlayer.PlayLoop(_gliderLoop, transform);
             }
-            else if (mode == MoveMode.Ragdoll)
-            {
-                _loop = AudioPlayer.PlayLoop(_windLoop, transform);
-            }
-            else if (alive && (from == MoveMode.Falling || from == MoveMode.GliderFalling)
-                && (mode == MoveMode.Standing || mode == MoveMode.Running))
+            else if (alive && (from == MoveMode.Skydiving || from == MoveMode.Gliding)
+                && mode == MoveMode.Grounded)
             {
                 AudioPlayer.Play(_landing, transform.position);
             }

@@ -482,7 +482,7 @@ namespace Squall.World.Presentation
             _nextThunderSource = (_nextThunderSource + 1) % _thunderSources.Length;
             source.transform.position = new Vector3(point.x, eye.y + 30f, point.z);
             source.clip = _thunder[UnityEngine.Random.Range(0, _thunder.Length)];
-            source.volume = UserSettings.Volume(SoundCategory.Combat);
+            source.volume = UserSettings.Volume(SoundCategory.Ambience);
             source.pitch = UnityEngine.Random.Range(0.9f, 1.05f);
             // The thunder waits for the sound to cross the distance at 343 m/s, capped at 8 s. For
             // example, 1715 m gives a 5 s delay, and anything past 2744 m waits 8 s.

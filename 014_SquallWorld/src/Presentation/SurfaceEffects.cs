@@ -89,7 +89,7 @@ namespace Squall.World.Presentation
                 bool near = (at - listener).sqrMagnitude < _range * _range;
 
                 // Into the water: a splash.
-                if (near && m.Mode == MoveMode.Swim && feet.Mode != MoveMode.Swim)
+                if (near && m.Mode == MoveMode.Swimming && feet.Mode != MoveMode.Swimming)
                 {
                     Step(Surface.Water, at, 1.2f);
                     Puff(at, new Color(0.85f, 0.95f, 1f, 0.8f), 1.4f);
@@ -116,7 +116,7 @@ namespace Squall.World.Presentation
                 // Distance covered, by the gait: a step each stride.
                 Vector3 step = at - feet.Last;
                 feet.Last = at;
-                bool onGround = m.Mode is MoveMode.Grounded or MoveMode.Climb or MoveMode.Swim;
+                bool onGround = m.Mode is MoveMode.Grounded or MoveMode.Swimming;
                 // A jump of more than 5 m in one frame (25 = 5²) counts as a teleport and resets
                 // the stride, so no burst of steps follows it.
                 if (!onGround || step.sqrMagnitude > 25f)
@@ -129,14 +129,14 @@ namespace Squall.World.Presentation
                 float speed = new Vector2(m.Velocity.x, m.Velocity.z).magnitude;
                 // The stride lengthens with speed. At 5 m/s a stride is 1.35 + 0.6 = 1.95 m, and
                 // in water it is a fixed 2.4 m.
-                float stride = m.Mode == MoveMode.Swim ? 2.4f : 1.35f + 0.12f * speed;
+                float stride = m.Mode == MoveMode.Swimming ? 2.4f : 1.35f + 0.12f * speed;
                 // Travelled keeps its value while below the stride, but the landing branch above
                 // does not reset it, so the first step after landing may come early.
                 if (feet.Travelled < stride) continue;
                 feet.Travelled = 0;
 
-                // Heard steps are as loud as the gait; climbing is silent.
-                if (!near || m.Mode == MoveMode.Climb) continue;
+                // Heard steps are as loud as the gait.
+                if (!near) continue;
                 float volume = m.Crouched ? 0.30f
                     : speed < 4f ? 0.60f
                     : m.Sprinting ? 1f : 0.85f;
@@ -149,7 +149,7 @@ namespace Squall.World.Presentation
                 if (c == _player || (_player != null && _player.IsTeamMateOf(c)))
                     volume *= _ownVolume;
 
-                Step(m.Mode == MoveMode.Swim ? Surface.Water : SurfaceAt(at), at, volume);
+                Step(m.Mode == MoveMode.Swimming ? Surface.Water : SurfaceAt(at), at, volume);
             }
         }
 

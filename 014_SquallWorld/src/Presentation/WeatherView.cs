@@ -169,7 +169,7 @@ namespace Squall.World.Presentation
             switch (conditions.Time)
             {
                 // The sun is set low and red, and the haze picks the colour up.
-                case TimeOfDay.Sunset:
+                case TimeOfDay.Dusk:
                     look.SunAngles = new Vector3(8f, -80f, 0f);
                     // The green channel reuses FogLiftShare as a plain 0.6, so changing that
                     // constant also shifts the sunset's colour.
@@ -222,14 +222,14 @@ namespace Squall.World.Presentation
             }
 
             // How much of the day's light the storm colours keep.
-            var overall = conditions.Time == TimeOfDay.Sunset ? 0.75f
+            var overall = conditions.Time == TimeOfDay.Dusk ? 0.75f
                         : conditions.Time == TimeOfDay.Night   ? 0.30f : 1f;
 
             switch (conditions.Weather)
             {
                 // An opaque, close fog that reads like a cloud bank settled on the map.
                 case Weather.Fog:
-                    look.FogColor = conditions.Time == TimeOfDay.Sunset
+                    look.FogColor = conditions.Time == TimeOfDay.Dusk
                         ? new Color(0.74f, 0.62f, 0.56f) : conditions.Time == TimeOfDay.Night
                             ? new Color(0.08f, 0.09f, 0.12f) : new Color(0.72f, 0.76f, 0.80f);
                     // Fog starts at 8 m and is complete at 230 m, far closer than any time's own
@@ -525,8 +525,8 @@ namespace Squall.World.Presentation
             // The rain's own loop drops to 35% under a roof.
             if (_rain != null)
             {
-                // Under full cover this is 0.7 × 0.35 = 0.245 before the player's weather volume.
-                _rain.volume = RainVolume * Mathf.Lerp(1f, 0.35f, _roof) * UserSettings.Volume(SoundCategory.Weather);
+                // Under full cover this is 0.7 × 0.35 = 0.245 before the player's ambience volume.
+                _rain.volume = RainVolume * Mathf.Lerp(1f, 0.35f, _roof) * UserSettings.Volume(SoundCategory.Ambience);
                 // The loop is restarted whenever it has stopped, so it plays whenever rain
                 // particles exist.
                 if (!_rain.isPlaying && _rain.clip != null) _rain.Play();

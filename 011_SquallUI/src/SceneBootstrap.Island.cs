@@ -1,0 +1,101 @@
+using Squall.AI;
+using Squall.Input;
+using Squall.Items;
+using Squall.Simulation;
+using Squall.Vehicles;
+using Squall.World;
+using UnityEngine;
+
+namespace Squall.UI
+{
+    /// <summary>The battle royale: flat ground of the island's size, loot at its places, a car,
+    /// a zipline, a chairlift and water by the centre, the player and five bots.</summary>
+    public static partial class SceneBootstrap
+    {
+        private static SupplyDrop _supplyDrop;
+
+        static partial void BuildIsland()
+        {
+            Common();
+            IslandLayout layout = DefaultAssets.Island;
+            float half = layout.Size * 0.5f;
+            MatchSimulation match = MatchRoot();
+            match.gameObject.AddComponent<SupplyDropSystem>().Configure(SupplyDropPrefab(), DefaultAssets.Storm.SupplyDropsPerPhase);
+
+            GameObject flowObject = Inactive("MatchFlow");
+            FlyingBus bus = flowObject.AddComponent<FlyingBus>();
+            bus.Configure(half);
+            StormSystem storm = flowObject.AddComponent<StormSystem>();
+            storm.Configure(DefaultAssets.Storm);
+            MatchFlow flow = flowObject.AddComponent<MatchFlow>();
+            flow.Configure(bus, storm);
+
+            Transform world = Inactive("World").transform;
+            Terrain ground = Put<Terrain>("Terrain", new Vector3(-half, 0f, -half), world);
+            ground.terrainData = new TerrainData { size = new Vector3(layout.Size, layout.MaxHeight, layout.Size) };
+            ground.gameObject.AddComponent<TerrainCollider>();
+            Put<BoxCollider>("Tree", new Vector3(10f, 4f, -25f), world).size = new Vector3(1f, 8f, 1f);
+            Put<BoxCollider>("Rock", new Vector3(-10f, 1f, -25f), world).size = new Vector3(3f, 2f, 3f);
+            BoxCollider pond = Put<BoxCollider>("Pond", new Vector3(-40f, 1f, -40f), world);
+            pond.size = new Vector3(20f, 2f, 20f);
+            pond.isTrigger = true;
+            pond.gameObject.layer = 4;
+            pond.gameObject.AddComponent<WaterVolume>();
+
+            var places = new Vector3[layout.Locations.Length];
+            for (int i = 0; i < places.Length; i++)
+            {
+                Vector3 at = places[i] = new Vector3(layout.Locations[i].Center.x, 0f, layout.Locations[i].Center.y);
+                Container(ContainerKind.Chest, at + new Vector3(6f, 0f, 8f), world);
+                Container(ContainerKind.AmmoBox, at + new Vector3(-6f, 0f, 8f), world);
+                for (int spot = 0; spot < 3; spot++)
+                    Put<FloorLootSpot>("FloorLoot", at + new Vector3(spot * 4f - 4f, 0f, -6f), world).Configure(DefaultAssets.Floor, 1f);
+            }
+
+            Put<Car>("Car", new Vector3(20f, 0f, 0f), world).Configure(DefaultAssets.Car);
+            Put<FuelStation>("FuelStation", new Vector3(24f, 0f, 4f), world);
+            Zipline line = Put<Zipline>("Zipline", new Vector3(-20f, 0f, 50f), world);
+            ZiplineStation start = Put<ZiplineStation>("ZiplineStart", new Vector3(-20f, 0f, 20f), world);
+            ZiplineStation end = Put<ZiplineStation>("ZiplineEnd", new Vector3(-20f, 0f, 80f), world);
+            line.Configure(new Vector3(-20f, 5f, 20f), new Vector3(-20f, 4f, 80f), 1f, 20f, start, end);
+            start.Configure(line, true);
+            end.Configure(line, false);
+            Chairlift lift = Put<Chairlift>("Chairlift", new Vector3(40f, 0f, 40f), world);
+            Vector3 foot = new Vector3(40f, 3.1f, 40f);
+            lift.Configure(new[] { foot + new Vector3(-2f, 0f, 0f), foot + new Vector3(-2f, 0f, 60f), foot + new Vector3(2f, 0f, 60f), foot + new Vector3(2f, 0f, 0f) },
+                new[] { 59f }, 4f);
+            Vector3[] seats = { new Vector3(-0.62f, -3.06f, 0.15f), new Vector3(-0.02f, -3.06f, 0.15f) };
+            for (int i = 0; i < 4; i++) Put<ChairliftChair>("Chair", foot, lift.transform).Configure(lift, i * 32f, seats);
+
+            PlayerInputSource input = Player(new Vector3(0f, 0f, -10f), 0f);
+            var bots = new Component[5];
+            for (int i = 0; i < bots.Length; i++)
+                bots[i] = Bot("Bot " + (i + 1), new Vector3(i * 4f - 8f, 0f, -16f), 0f, BodyNames[i % BodyNames.Length], DefaultAssets.Bots[i % 2]);
+            match.gameObject.AddComponent<BotDirector>().Configure(input.Character, places);
+            PlayerCameraRig rig = MainCamera(input);
+            GameObject hud = HudBuilder.Build(input.Character, rig, flow);
+
+            Activate(match, flow, world, input);
+            Activate(bots);
+            Activate(rig, hud.transform);
+        }
+
+        /// <summary>A chest, ammo box or supply drop with the default tables.</summary>
+        private static LootContainer Container(ContainerKind kind, Vector3 position, Transform parent)
+        {
+            LootContainer container = Put<LootContainer>(kind.ToString(), position, parent);
+            container.Configure(kind, 1f, DefaultAssets.Weapons, DefaultAssets.Supplies, DefaultAssets.AmmoLoot, kind != ContainerKind.SupplyDrop ? null : new[]
+            {
+                new LootContainer.Guaranteed { Item = DefaultAssets.Medkit, Count = 1 },
+                new LootContainer.Guaranteed { Item = DefaultAssets.ShieldPotion, Count = 1 },
+            });
+            return container;
+        }
+
+        private static SupplyDrop SupplyDropPrefab()
+        {
+            if (!_supplyDrop) _supplyDrop = Container(ContainerKind.SupplyDrop, Vector3.zero, Prefabs()).gameObject.AddComponent<SupplyDrop>();
+            return _supplyDrop;
+        }
+    }
+}

@@ -1,0 +1,43 @@
+// The engine's part of the start, which Unity's player does for a built game: run the start-up
+// hooks, load the first scene through the game's bootstrap, run frames until the game quits,
+// then print the visible UI labels as a plain text screen.
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Squall.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+int Option(string name, int fallback)
+{
+    var at = Array.IndexOf(args, name);
+    return at >= 0 && at + 1 < args.Length && int.TryParse(args[at + 1], out var value) ? value : fallback;
+}
+
+var sceneAt = Array.IndexOf(args, "-scene");
+var scene = sceneAt >= 0 && sceneAt + 1 < args.Length ? args[sceneAt + 1] : GameScenes.MainMenu;
+var frames = Option("-frames", -1);
+
+PlayerLoop.SceneBuilder = SceneBootstrap.Build;
+PlayerLoop.SceneNames = SceneBootstrap.Scenes;
+PlayerLoop.Start(scene);
+
+// Frames follow the wall clock, at most 60 a second unless the game lifts the cap.
+var clock = Stopwatch.StartNew();
+var last = 0.0;
+for (var frame = 0; !PlayerLoop.QuitRequested && frame != frames; frame++)
+{
+    var cap = Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : frames >= 0 ? 0.0 : 1.0 / 60;
+    var wait = last + cap - clock.Elapsed.TotalSeconds;
+    if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+    var now = clock.Elapsed.TotalSeconds;
+    PlayerLoop.Frame(frames >= 0 ? 1f / 60 : (float)Math.Min(now - last, 0.1));
+    last = now;
+}
+
+PlayerPrefs.Save();
+Console.WriteLine("---- screen ----");
+foreach (var label in UnityEngine.Object.FindObjectsByType<TMP_Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)))
+    Console.WriteLine(label.text);
