@@ -5,6 +5,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Squall.UI;
 using TMPro;
 using UnityEngine;
@@ -19,6 +20,8 @@ int Option(string name, int fallback)
 var sceneAt = Array.IndexOf(args, "-scene");
 var scene = sceneAt >= 0 && sceneAt + 1 < args.Length ? args[sceneAt + 1] : GameScenes.MainMenu;
 var frames = Option("-frames", -1);
+// -until-input-ends: also stop once standard input closes, so a test can end a run and read its screen.
+var inputEnds = Array.IndexOf(args, "-until-input-ends") >= 0 ? Task.Run(() => { while (Console.In.Read() >= 0) { } }) : null;
 
 PlayerLoop.SceneBuilder = SceneBootstrap.Build;
 PlayerLoop.SceneNames = SceneBootstrap.Scenes;
@@ -27,7 +30,7 @@ PlayerLoop.Start(scene);
 // Frames follow the wall clock, at most 60 a second unless the game lifts the cap.
 var clock = Stopwatch.StartNew();
 var last = 0.0;
-for (var frame = 0; !PlayerLoop.QuitRequested && frame != frames; frame++)
+for (var frame = 0; !PlayerLoop.QuitRequested && frame != frames && inputEnds?.IsCompleted != true; frame++)
 {
     var cap = Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : frames >= 0 ? 0.0 : 1.0 / 60;
     var wait = last + cap - clock.Elapsed.TotalSeconds;

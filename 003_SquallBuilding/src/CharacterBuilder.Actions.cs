@@ -9,19 +9,28 @@ namespace Squall.Building
         void ICharacterAbility.TickActions(SimCharacter character, in TickContext context)
         {
             CharacterCommand command = character.Command;
-            if (command.WasPressed(CommandButtons.BuildMode)) Active = !Active;
+            if (command.WasPressed(CommandButtons.BuildMode))
+            {
+                Active = !Active;
+            }
             // Choosing a piece always enters build mode.
             if (command.SelectPiece != 0)
             {
                 Active = true;
                 Piece = (BuildPieceKind)command.SelectPiece;
             }
-            if (Active && command.WasPressed(CommandButtons.BuildRotate)) Rotation = (Rotation + 1) & 3;
+            if (Active && command.WasPressed(CommandButtons.BuildRotate))
+            {
+                Rotation = (Rotation + 1) & 3;
+            }
             character.Building = Active;
 
             BuildSystem system = Active ? BuildSystem.For(context.Match) : null;
             HasTarget = system != null;
-            if (!HasTarget) return;
+            if (!HasTarget)
+            {
+                return;
+            }
             Target = BuildGrid.Target(Piece, new BuildGrid.Aim
             {
                 Feet = character.Position,
@@ -32,7 +41,10 @@ namespace Squall.Building
             }, _settings);
             PlacementResult result = system.Check(Target, character.EntityId);
             // The check leaves out the builder's pocket; a piece it cannot pay for is shown as such.
-            if (result == PlacementResult.Ok && _inventory.Inventory.Material < system.PieceCost) result = PlacementResult.NoMaterial;
+            if (result == PlacementResult.Ok && _inventory.Inventory.Material < system.PieceCost)
+            {
+                result = PlacementResult.NoMaterial;
+            }
             TargetResult = result;
 
             double now = context.Tick * (double)context.DeltaTime;

@@ -200,6 +200,12 @@ namespace Squall.Online
                             Application.targetFrameRate = Math.Max(1, frameRate);
                         }
                         break;
+                    case "-net-server":
+                        if (value.Length > 0)
+                        {
+                            _session.Url = value;
+                        }
+                        break;
                     case "-online-scene":
                         if (value.Length > 0)
                         {

@@ -47,7 +47,7 @@ namespace Squall.Simulation
 
         /// <summary>
         /// Tick time this command was lifted from, for history-rewinding rules (View reads,
-        /// ranged aim). -1 when the command backs no tick [decisions S54, doc/connect.md].
+        /// ranged aim). 0 when the command backs no tick [decisions S54, doc/connect.md].
         /// </summary>
         public double ViewTick;
 
@@ -62,19 +62,19 @@ namespace Squall.Simulation
         /// </summary>
         public int CycleSlot;
 
-        /// <summary>The pickaxe's slot in SelectSlot; 0-4 name wielded slots.</summary>
+        /// <summary>The pickaxe's slot in SelectSlot; 1-5 name wielded slots, 0 none.</summary>
         public const int SelectPickaxe = 6;
 
-        /// <summary>0 none, else entity id + 1; prediction fills it per record and the authority matches against reach.</summary>
+        /// <summary>0 none, else the entity id; the authority matches it against reach.</summary>
         public int InteractTarget;
 
-        /// <summary>-1 none; Pressed's use bit against a held radial buff consumes it instead of firing — only the body in range hears it.</summary>
+        /// <summary>0 none, else the BuildPieceKind to build.</summary>
         public int SelectPiece;
 
-        /// <summary>Slot edges held so far; -1 when none ([decisions NL11]).</summary>
+        /// <summary>1-based slots to swap; 0 when none ([decisions NL11]).</summary>
         public int SwapSlotA, SwapSlotB;
 
-        /// <summary>Slot edge: drop this slot; -1 none.</summary>
+        /// <summary>Slot edge: drop this 1-based slot; 0 none.</summary>
         public int DropSlot;
     }
 }

@@ -1,4 +1,5 @@
 using Squall.AI;
+using Squall.Characters;
 using Squall.Input;
 using Squall.Items;
 using Squall.Simulation;
@@ -68,12 +69,13 @@ namespace Squall.UI
             for (int i = 0; i < 4; i++) Put<ChairliftChair>("Chair", foot, lift.transform).Configure(lift, i * 32f, seats);
 
             PlayerInputSource input = Player(new Vector3(0f, 0f, -10f), 0f);
+            SimCharacter player = input.GetComponent<SimCharacter>();
             var bots = new Component[5];
             for (int i = 0; i < bots.Length; i++)
                 bots[i] = Bot("Bot " + (i + 1), new Vector3(i * 4f - 8f, 0f, -16f), 0f, BodyNames[i % BodyNames.Length], DefaultAssets.Bots[i % 2]);
-            match.gameObject.AddComponent<BotDirector>().Configure(input.Character, places);
+            match.gameObject.AddComponent<BotDirector>().Configure(player, places);
             PlayerCameraRig rig = MainCamera(input);
-            GameObject hud = HudBuilder.Build(input.Character, rig, flow);
+            GameObject hud = HudBuilder.Build(player, rig, flow);
 
             Activate(match, flow, world, input);
             Activate(bots);
