@@ -250,7 +250,7 @@ namespace Squall.AI
                 bool climbNext = _corner + 1 < _climbs.Count && _climbs[_corner + 1];
                 // Inside CornerReach the bot moves on early only when the line to the next corner
                 // is open and it is no climb; inside CornerReached it moves on regardless.
-                if (distance >= CornerReach || (distance > CornerReached && !climbNext && !LineOpen(position, _corners[_corner + 1])))
+                if (distance >= CornerReach || (distance > CornerReached && (climbNext || !LineOpen(position, _corners[_corner + 1]))))
                     break;
                 _corner++;
             }

@@ -94,6 +94,7 @@ namespace Squall.Characters
             Crouched = false;
             Sprinting = false;
             _airTime = 0;
+            _jumpBuffer = 0;
             _afloatTimer = 0;
             // Fall height is counted from the arrival point, so a teleport never lands as a long
             // fall.

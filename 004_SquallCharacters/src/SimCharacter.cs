@@ -398,8 +398,8 @@ namespace Squall.Characters
 
         // What the abilities gate on.
 
-        /// <summary>Falling as the skydive ride, glider open or not (DESIGN.md 5).</summary>
-        public bool InTheAir => Motor.Mode is MoveMode.Skydiving or MoveMode.Gliding;
+        /// <summary>Falling, or on the bus as the skydive ride (DESIGN.md 5).</summary>
+        public bool InTheAir => Motor.Mode is MoveMode.Skydiving or MoveMode.Gliding or MoveMode.Riding;
         // A seat's pose is the vehicle's carry, a hanging one the partner's (DESIGN.md 8).
         public bool Seated => Motor.Mode == MoveMode.Seated;
         public bool Hanging => Motor.Mode == MoveMode.Hanging;

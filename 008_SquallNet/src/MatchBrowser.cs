@@ -20,6 +20,8 @@ namespace Squall.Net
             else if (http.StartsWith("ws://", StringComparison.OrdinalIgnoreCase))
                 http = "http://" + http.Substring(5);
 
+            // A URL with no path gets a slash after the host, so the cut below keeps the host.
+            if (http.IndexOf('/', http.IndexOf("//") + 2) < 0) http += "/";
             int slash = http.LastIndexOf('/');
             http = http.Substring(0, slash + 1) + "matches";
 

@@ -99,7 +99,7 @@ namespace Squall.UI
                     if (_clock > 5f) _bus.Add(dt);
                     // Frames after the first 5 seconds are counted. After BusSeconds more, the
                     // stage advances: at once if the player has already left the ride, or by
-                    // pressing Interact once the doors are open.
+                    // pressing Jump once the doors are open.
                     if (_clock > BusSeconds + 5f)
                     {
                         if (player.Motor.Mode != MoveMode.Riding)
@@ -108,7 +108,7 @@ namespace Squall.UI
                         }
                         else if (player.Vehicle != null && player.Vehicle.DoorsOpen(player.Match.Clock.Time))
                         {
-                            _input.SimulatePress(CommandButtons.Interact);
+                            _input.SimulatePress(CommandButtons.Jump);
                             _stage = 1;
                         }
                     }

@@ -65,9 +65,6 @@ namespace Squall.UI
             Shotgun.Pellets = 10;
             Shotgun.FireRate = 1f;
             Shotgun.MagazineSize = 5;
-            Shotgun.HipSpread = Shotgun.AimSpread = 5f;
-            Shotgun.FalloffStart = 8f;
-            Shotgun.FalloffEnd = 30f;
             Sniper = Item<WeaponDefinition>(4, "Sniper Rifle", "SR");
             Sniper.Kind = WeaponKind.SniperRifle;
             Sniper.Ammo = AmmoType.Heavy;
@@ -76,7 +73,6 @@ namespace Squall.UI
             Sniper.FireRate = 0.5f;
             Sniper.MagazineSize = 1;
             Sniper.Scoped = true;
-            Sniper.AimZoom = 4f;
             Launcher = Item<WeaponDefinition>(5, "Rocket Launcher", "RL");
             Launcher.Kind = WeaponKind.RocketLauncher;
             Launcher.Ballistics = Ballistics.Projectile;

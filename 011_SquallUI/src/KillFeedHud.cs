@@ -90,7 +90,7 @@ namespace Squall.UI
 			var text = elimination.Type switch
 			{
 				DamageType.Fall => _player != null && elimination.TargetId == _player.EntityId
-					? target + " fell to your death" : target + " fell to their death",
+					? "You fell to your death" : target + " fell to their death",
 				DamageType.Storm => target + " was lost in the storm",
 				DamageType.BleedOut => target + " bled out",
 				DamageType.Vehicle => elimination.InstigatorId == 0 || elimination.InstigatorId == elimination.TargetId

@@ -9,8 +9,8 @@ using UnityEngine;
 
 namespace Squall.UI
 {
-    /// <summary>The battle royale: flat ground of the island's size, loot at its places, a car,
-    /// a zipline, a chairlift and water by the centre, the player and five bots.</summary>
+    // The battle royale: flat ground of the island's size, loot at its places, a car, a zipline,
+    // a chairlift and water by the centre, the player and five bots.
     public static partial class SceneBootstrap
     {
         private static SupplyDrop _supplyDrop;

@@ -12,10 +12,10 @@ using UnityEngine;
 
 namespace Squall.UI
 {
-    /// <summary>What every match scene shares: the match root, the bodies, the player and the camera.</summary>
+    // What every match scene shares: the match root, the bodies, the player and the camera.
     public static partial class SceneBootstrap
     {
-        private static readonly Dictionary<string, GameObject> s_bodies = new();
+        private static readonly Dictionary<string, GameObject> _bodies = new();
         private static Transform _prefabs;
 
         /// <summary>The match root, inactive: the simulation with its systems.</summary>
@@ -82,10 +82,10 @@ namespace Squall.UI
         /// <summary>A body other players spawn from (a prefab).</summary>
         internal static GameObject BodyPrefab(string body)
         {
-            if (s_bodies.TryGetValue(body, out GameObject prefab) && prefab) return prefab;
+            if (_bodies.TryGetValue(body, out GameObject prefab) && prefab) return prefab;
             prefab = Character(body, Vector3.zero, 0f, body, Prefabs()).gameObject;
             prefab.SetActive(true);
-            return s_bodies[body] = prefab;
+            return _bodies[body] = prefab;
         }
 
         /// <summary>The inactive holder of the prefabs, kept across loads: what is under it never wakes.</summary>

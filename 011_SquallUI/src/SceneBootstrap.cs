@@ -90,7 +90,7 @@ namespace Squall.UI
         public static CharacterAppearance BodyModel(string name, Transform parent)
         {
             var go = Inactive(name, parent);
-            var mesh = Inactive("Body", go.transform);
+            var mesh = Inactive(name, go.transform);
             var skin = mesh.AddComponent<SkinnedMeshRenderer>();
             skin.sharedMaterials = new[] { new Material((Shader)null), new Material((Shader)null) };
             mesh.SetActive(true);

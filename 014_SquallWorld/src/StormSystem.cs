@@ -251,9 +251,9 @@ namespace Squall.World
             for (int i = 0; i < hittables.Count; i++)
             {
                 if (!(hittables[i] is SimCharacter c) || !c.IsAlive) continue;
-                // Swimmers are checked before position, so water is safe at any distance outside
-                // the circle.
-                if (c.Motor.Mode == MoveMode.Swimming) continue; // outside the circle and a swimmer: safe (DESIGN.md 4.11)
+                // Swimmers and bus riders are checked before position, so water and the bus are
+                // safe at any distance outside the circle.
+                if (c.Motor.Mode is MoveMode.Swimming or MoveMode.Riding) continue; // a swimmer (DESIGN.md 4.11) or a rider: safe
                 if (!this.IsOutside(c.Position)) continue;
                 // Instigator 0 marks damage that comes from no character.
                 match.ApplyDamage(new DamageRequest

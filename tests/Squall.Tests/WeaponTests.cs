@@ -1,0 +1,93 @@
+using Squall.Characters;
+using Squall.Simulation;
+using Squall.UI;
+using Squall.Weapons;
+using UnityEngine;
+using Xunit;
+
+namespace Squall.Tests
+{
+    public class WeaponTests
+    {
+        [Fact]
+        public void AnAimedRifleShotDealsBodyFalloffAndHeadshotDamage()
+        {
+            var match = World.Match();
+            var shooter = World.Body("Shooter", Vector3.zero);
+            var target = World.Body("Target", new Vector3(0f, 0f, 10f), 180f);
+            shooter.Pocket().Add(new ItemStack(DefaultAssets.Rifle, DefaultAssets.Rarities[0]), false, out _);
+            var orders = World.Orders(shooter);
+            orders.Next.Held = CommandButtons.Aim;
+            match.Run(15);
+
+            int Shoot(Vector3 at)
+            {
+                target.Vitals = target.SpawnVitals;
+                Vector3 to = at - shooter.EyePosition;
+                orders.Next.LookYaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
+                orders.Next.LookPitch = Mathf.Asin(to.y / to.magnitude) * Mathf.Rad2Deg;
+                orders.Next.Pressed = CommandButtons.Fire;
+                match.Run(15);
+                return 100 - target.Vitals.Health;
+            }
+
+            Assert.Equal(30, Shoot(target.Position + Vector3.up));
+            Assert.Equal(45, Shoot(target.EyePosition));
+            target.Teleport(new Vector3(0f, 0f, 110f), 180f);
+            match.Run(1);
+            Assert.Equal(21, Shoot(target.Position + Vector3.up));
+        }
+
+        [Fact]
+        public void AnEmptyMagazineReloadsFromTheReserveAndDryFiresWithout()
+        {
+            var match = World.Match();
+            var shooter = World.Body("Shooter", Vector3.zero);
+            var pocket = shooter.Pocket();
+            pocket.Add(new ItemStack(DefaultAssets.Rifle, null, 1, 2), false, out _);
+            pocket.AddAmmo(AmmoType.Medium, 3);
+            var weapons = shooter.GetComponent<CharacterWeapons>();
+            int dry = 0;
+            weapons.DryFired += _ => dry++;
+            var orders = World.Orders(shooter);
+            match.Run(15);
+
+            orders.Next.Held = CommandButtons.Fire;
+            match.Run(10);
+            Assert.True(weapons.Weapon.Reloading);
+            orders.Next.Held = 0;
+            match.Run(72);
+            Assert.Equal((3, 3, 0), (weapons.Weapon.Magazine, pocket[0].Charge, pocket.Ammo(AmmoType.Medium)));
+
+            orders.Next.Held = CommandButtons.Fire;
+            match.Run(20);
+            Assert.Equal((0, false, 0), (weapons.Weapon.Magazine, weapons.Weapon.Reloading, dry));
+            orders.Next.Held = 0;
+            match.Run(1);
+            orders.Next.Pressed = CommandButtons.Fire;
+            match.Run(1);
+            Assert.Equal(1, dry);
+        }
+
+        [Fact]
+        public void APickaxeSwingHarvestsATreeAndHurtsACharacter()
+        {
+            var match = World.Match();
+            World.Box("Tree", new Vector3(0f, 4f, 1.5f), new Vector3(1f, 8f, 1f));
+            var swinger = World.Body("Swinger", Vector3.zero);
+            var target = World.Body("Target", new Vector3(0f, 0f, -1.5f));
+            var orders = World.Orders(swinger);
+            orders.Next.SelectSlot = CharacterCommand.SelectPickaxe;
+            match.Run(15);
+
+            orders.Next.Pressed = CommandButtons.Fire;
+            match.Run(15);
+            Assert.True(swinger.Pocket().Material > 0);
+
+            orders.Next.LookYaw = 180f;
+            orders.Next.Pressed = CommandButtons.Fire;
+            match.Run(15);
+            Assert.Equal(100 - DefaultAssets.Pickaxe.BaseDamage, target.Vitals.Health);
+        }
+    }
+}
