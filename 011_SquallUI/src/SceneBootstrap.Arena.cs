@@ -16,12 +16,12 @@ namespace Squall.UI
     /// <summary>The arena, the bot range (Greybox) and the sound test, each on flat ground.</summary>
     public static partial class SceneBootstrap
     {
-        /// <summary>Two team lines 126 m apart, loot between them, and every bot the largest format needs, switched on by the flow.</summary>
+        /// <summary>Two team lines 126 m apart (out of a bot's sight), loot between them, and every bot the largest format needs, switched on by the flow.</summary>
         static partial void BuildArena()
         {
             Common();
             MatchSimulation match = MatchRoot();
-            Transform world = Ground(400f);
+            Transform world = Ground();
             var south = new Vector3(0f, 0f, -63f);
             PlayerInputSource input = Player(south, 0f);
             SimCharacter player = input.GetComponent<SimCharacter>();
@@ -44,8 +44,8 @@ namespace Squall.UI
         {
             Common();
             MatchSimulation match = MatchRoot();
-            Transform world = Ground(80f);
-            Vector3 start = new Vector3(1f, 0f, -13.5f);
+            Transform world = Ground();
+            Vector3 start = new Vector3(-1f, 0f, -13.5f);
             PlayerInputSource input = Player(start, 0f);
             SimCharacter player = input.GetComponent<SimCharacter>();
             input.gameObject.AddComponent<RespawnOnElimination>().Configure(player, 3f);
@@ -69,7 +69,7 @@ namespace Squall.UI
         {
             Common();
             MatchSimulation match = MatchRoot();
-            Transform world = Ground(120f);
+            Transform world = Ground();
             string[] surfaces = { "Grass", "Snow", "Sand", "Boardwalk", "Stone", "Pond" };
             for (int i = 0; i < surfaces.Length; i++)
                 Put<BoxCollider>(surfaces[i], new Vector3(i * 6f - 15f, -0.5f, 8f), world).size = new Vector3(6f, 1f, 4f);
@@ -110,11 +110,11 @@ namespace Squall.UI
             Activate(shooters);
         }
 
-        /// <summary>A walled square floor, its top just under ground level, under an inactive world root.</summary>
-        private static Transform Ground(float size)
+        /// <summary>A floor too wide to run off, its top just under ground level, under an inactive world root.</summary>
+        private static Transform Ground()
         {
             Transform world = Inactive("World").transform;
-            Put<BoxCollider>("Ground", new Vector3(0f, -0.52f, 0f), world).size = new Vector3(size, 1f, size);
+            Put<BoxCollider>("Ground", new Vector3(0f, -0.52f, 0f), world).size = new Vector3(400f, 1f, 400f);
             return world;
         }
     }

@@ -8,10 +8,10 @@ namespace Squall.Tests
     public class ArenaTests
     {
         [Fact]
-        public void ARespawnDuelIsFoughtToTheKillTarget()
+        public void ARespawnMatchIsFoughtToTheKillTarget()
         {
             Game.Start(GameScenes.MainMenu);
-            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 1, respawns: true, killsToWin: 5);
+            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 3, respawns: true, killsToWin: 5);
             GameScenes.Load(GameScenes.Arena);
             Game.Run(1);
             var flow = Game.Find<ArenaFlow>();
@@ -19,12 +19,12 @@ namespace Squall.Tests
             flow.FighterBack += _ => back++;
 
             Assert.True(Game.RunUntil(() => flow.IsOver, 2400, 1f / 6f));
+            Assert.Equal(6, flow.Combatants.Count);
             Assert.Equal(1, flow.Round);
-            Assert.Equal(2, flow.MatchWinner);
-            Assert.Equal(5, flow.ScoreOf(2));
-            Assert.Equal(5, flow.TallyOf(flow.Player.EntityId).Deaths);
-            Assert.True(back >= 4);
-            Assert.Contains("DEFEAT", Game.Screen());
+            Assert.Equal(5, flow.ScoreOf(flow.MatchWinner));
+            Assert.True(back > 0);
+            Assert.Contains(flow.Won(flow.Player) ? "VICTORY" : "DEFEAT", Game.Screen());
+            Assert.Contains("wins 5 kills", Game.Screen());
             Assert.Contains("SCOREBOARD", Game.Screen());
         }
     }

@@ -30,7 +30,7 @@ namespace Squall.Tests
             var match = World.Match();
             var builder = World.Body("Builder", Vector3.zero);
             builder.Pocket().AddMaterial(50);
-            World.Body("InTheWay", new Vector3(2f, 0f, 4f));
+            World.Body("InTheWay", new Vector3(2f, 0f, 4f)); // where the wall ahead of the builder goes
             Wall(builder);
             match.Run(2);
             Assert.Equal(PlacementResult.Blocked, builder.GetComponent<CharacterBuilder>().TargetResult);

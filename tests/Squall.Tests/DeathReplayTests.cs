@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Squall.AI;
 using Squall.Input;
 using Squall.Simulation;
@@ -31,7 +32,10 @@ namespace Squall.Tests
             Assert.True(replay.Playing && match.Paused);
             Assert.Contains("REPLAY", Game.Screen());
             Assert.True(Game.RunUntil(() => !replay.Playing, 600));
-            Assert.Equal(killer.EntityId, Assert.Single(shown).ShooterId);
+            var recorder = Game.Find<ReplayRecorder>();
+            long end = recorder.Eliminations.Single(e => e.Event.TargetId == player.EntityId).Tick + (long)(DeathReplay.SecondsAfter * match.Clock.TickRate);
+            Assert.Equal(recorder.Shots.Where(s => s.Tick <= end).Select(s => s.Event), shown);
+            Assert.Contains(shown, s => s.ShooterId == killer.EntityId);
             Assert.Equal((0, false), (fired, match.Paused));
         }
     }

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using Squall.Characters;
 using Squall.Input;
@@ -58,10 +56,11 @@ namespace Squall.Tests
             Assert.Equal(CommandButtons.None, input.Character.IssuedCommand.Held);
 
             input.LookBlocked = false;
+            Keyboard.current[Key.W].Press();
+            match.Run(1);
             input.Paused = true;
             int pauses = 0;
             input.PauseRequested += () => pauses++;
-            Keyboard.current[Key.W].Press();
             Keyboard.current[Key.Escape].Press();
             match.Run(1);
             Assert.Equal(1, pauses);
@@ -75,9 +74,7 @@ namespace Squall.Tests
             var jump = ControlBindings.Entries.First(e => e.Label == "Jump");
             ControlBindings.Assign(ControlBindings.Current, jump, "<Keyboard>/k");
 
-            PlayerLoop.Reset(keepPrefs: true);
-            ControlBindings.Use(InputActionAsset.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Input", "SquallControls.inputactions"))));
-            var match = Player(out var input, fresh: false);
+            var match = Player(out var input, keepPrefs: true);
             Assert.Equal("K", ControlBindings.Display(jump));
             Assert.True(Jumps(match, input, Key.K));
             Assert.False(Jumps(match, input, Key.Space));
@@ -94,11 +91,11 @@ namespace Squall.Tests
             return input.Character.IssuedCommand.WasPressed(CommandButtons.Jump);
         }
 
-        /// <summary>The player as the bootstrap makes one: a body driven by the input, on shipped keys unless kept.</summary>
-        private static MatchSimulation Player(out PlayerInputSource input, bool fresh = true)
+        /// <summary>The player as the bootstrap makes one, its keys loaded as the program starts.</summary>
+        private static MatchSimulation Player(out PlayerInputSource input, bool keepPrefs = false)
         {
-            var match = fresh ? World.Match() : World.Match(keepPrefs: true);
-            if (fresh) ControlBindings.Use(SceneBootstrap.Controls());
+            var match = World.Match(keepPrefs: keepPrefs);
+            ControlBindings.Use(SceneBootstrap.Controls());
             SimCharacter body = World.Body("Player", Vector3.zero, active: false);
             input = body.gameObject.AddComponent<PlayerInputSource>();
             body.gameObject.SetActive(true);

@@ -16,8 +16,8 @@ namespace Squall.Tests
             var match = World.Match();
             var character = World.Body("A", Vector3.zero);
             var pocket = character.Pocket();
-            pocket.Add(new ItemStack(DefaultAssets.Rifle, null), false, out _);
-            pocket.Add(new ItemStack(DefaultAssets.Shotgun, null), false, out _);
+            character.Give(DefaultAssets.Rifle);
+            character.Give(DefaultAssets.Shotgun);
             var weapons = character.GetComponent<CharacterWeapons>();
             var orders = World.Orders(character);
 
@@ -42,18 +42,21 @@ namespace Squall.Tests
         }
 
         [Fact]
-        public void InteractPicksAnItemUpAndHoldingItOpensAChest()
+        public void AmmoUnderfootIsTakenInteractPicksAnItemUpAndHoldingItOpensAChest()
         {
             var match = World.Match();
             var character = World.Body("A", Vector3.zero);
-            var pickup = LootSystem.For(match).Spawn(new ItemStack(DefaultAssets.Rifle, null), new Vector3(0f, 0f, 1.5f));
+            var loot = LootSystem.For(match);
+            loot.Spawn(new ItemStack(DefaultAssets.Ammo[1], null, 30), Vector3.zero);
+            var pickup = loot.Spawn(new ItemStack(DefaultAssets.Rifle, null), Vector3.forward * 1.5f);
             var orders = World.Orders(character);
+            match.Run(1);
+            Assert.Equal((30, true), (character.Pocket().Ammo(AmmoType.Medium), pickup.IsAvailable));
             orders.Next.Pressed = CommandButtons.Interact;
             match.Run(1);
             Assert.Equal(DefaultAssets.Rifle, character.Pocket()[0].Item);
-            Assert.False(pickup.IsAvailable);
 
-            var chest = World.Chest(new Vector3(0f, 0f, -2f));
+            var chest = World.Chest(Vector3.back * 2f);
             orders.Next.Held = CommandButtons.Interact;
             match.Run(10);
             Assert.False(chest.IsOpen);
@@ -67,10 +70,8 @@ namespace Squall.Tests
         {
             var match = World.Match();
             var character = World.Body("A", Vector3.zero);
-            character.Pocket().Add(new ItemStack(DefaultAssets.Medkit, null, 2), false, out _);
-            var vitals = character.Vitals;
-            vitals.Health = 40;
-            character.Vitals = vitals;
+            character.Give(DefaultAssets.Medkit, 2);
+            World.Hit(character, character, 60);
             var user = character.GetComponent<ConsumableUser>();
             var orders = World.Orders(character);
             orders.Next.Pressed = CommandButtons.Fire;

@@ -42,8 +42,9 @@ namespace Squall.Tests
 
             public Peers()
             {
-                HostDll = Build("host/Host.csproj", "Host");
+                Task<string> host = Task.Run(() => Build("host/Host.csproj", "Host"));
                 string server = Build("stubs/SignalServer/SignalServer.csproj", "SignalServer");
+                HostDll = host.Result;
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
                 int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -76,7 +77,7 @@ namespace Squall.Tests
         }
 
         /// <summary>A program the test started, its output read as it comes.</summary>
-        private sealed class Peer : IDisposable
+        internal sealed class Peer : IDisposable
         {
             private readonly Process _process;
             private readonly StringBuilder _output = new StringBuilder();
@@ -443,14 +444,14 @@ namespace Squall.Tests
         [Fact]
         public void TheHostStartsAndTheOverlayMeasuresTheLaggedRoundTrip()
         {
-            using Peer host = _peers.Game("Laggy", "", "-online-host", "-online-start", "2", "-net-lag", "150", "-net-loss", "50");
+            using Peer host = _peers.Game("Laggy", "", "-online-host", "-online-start", "2", "-net-lag", "150", "-net-loss", "50", "-net-autopilot");
             string code = host.WaitFor("Hosting room ([A-Z0-9]+)", 30).Groups[1].Value;
             host.WaitFor("Adding 150 ms to the round trip and 50 % loss", 1);
 
             OpenOnline("Tester");
             Field("Code").text = code;
             Press("You", "Join");
-            host.WaitFor(@"Tester: .* \+150 ms", 30, Frame);
+            host.WaitFor(@"(Peer 1|Tester): .+ \+150 ms", 30, Frame);
             Match link = null;
             Assert.True(RealTime(() => (link = Regex.Match(Game.Screen(), @"(\d+) ms, (\d+) % loss")).Success && int.Parse(link.Groups[2].Value) > 0, 20), Game.Screen());
             Assert.True(int.Parse(link.Groups[1].Value) >= 150, link.Value);
@@ -461,7 +462,12 @@ namespace Squall.Tests
             Assert.True(RealTime(() => (ping = Regex.Match(Game.Screen(), @"PING (\d+) ms  ·  CORRECTIONS")).Success && int.Parse(ping.Groups[1].Value) > 0, 20), Game.Screen());
             Assert.True(int.Parse(ping.Groups[1].Value) >= 150, ping.Value);
             Assert.Equal(GameScenes.Practice, Game.ActiveScene);
-            Assert.True(RealTime(() => Game.Find<OnlineGame>().ClientMatch.RemoteCount > 0, 10));
+
+            // The host's autopilot plays its character by itself, and the client sees it move.
+            SimCharacter remote = null;
+            Assert.True(RealTime(() => (remote = Body("Online Laggy")) != null, 10));
+            Vector3 seen = remote.Position;
+            Assert.True(RealTime(() => Vector3.Distance(seen, remote.Position) > 1f, 10));
         }
 
         private static SimCharacter Body(string name) =>

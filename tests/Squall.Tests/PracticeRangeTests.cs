@@ -19,12 +19,12 @@ namespace Squall.Tests
             Keyboard.current[Key.E].Release();
 
             Assert.True(arena.Active);
-            Assert.Same(DefaultAssets.Sniper, arena.Weapon);
-            Assert.Same(DefaultAssets.Sniper, inventory[0].Item);
-            Assert.True(Game.RunUntil(() => arena.Results.Count > 0, 600, 1f / 6f));
+            Assert.Same(DefaultAssets.Shotgun, arena.Weapon);
+            Assert.Same(DefaultAssets.Shotgun, inventory[0].Item);
+            Assert.True(Game.RunUntil(() => arena.Results.Count > 0, 300, 1f / 6f));
             Assert.Contains("bot won", arena.Results[0]);
             // A respawn empties the inventory: the weapon is back only if the next duel started.
-            Assert.True(Game.RunUntil(() => arena.Player.IsAlive && inventory[0].Item == DefaultAssets.Sniper, 60, 1f / 6f));
+            Assert.True(Game.RunUntil(() => arena.Player.IsAlive && inventory[0].Item == DefaultAssets.Shotgun, 60, 1f / 6f));
         }
     }
 }

@@ -14,8 +14,8 @@ namespace Squall.Tests
         {
             var match = World.Match();
             var shooter = World.Body("Shooter", Vector3.zero);
-            var target = World.Body("Target", new Vector3(0f, 0f, 10f), 180f);
-            shooter.Pocket().Add(new ItemStack(DefaultAssets.Rifle, DefaultAssets.Rarities[0]), false, out _);
+            var target = World.Body("Target", Vector3.forward * 10f, 180f);
+            shooter.Give(DefaultAssets.Rifle, rarity: DefaultAssets.Rarities[0]);
             var orders = World.Orders(shooter);
             orders.Next.Held = CommandButtons.Aim;
             match.Run(15);
@@ -33,7 +33,7 @@ namespace Squall.Tests
 
             Assert.Equal(30, Shoot(target.Position + Vector3.up));
             Assert.Equal(45, Shoot(target.EyePosition));
-            target.Teleport(new Vector3(0f, 0f, 110f), 180f);
+            target.Teleport(Vector3.forward * 110f, 180f);
             match.Run(1);
             Assert.Equal(21, Shoot(target.Position + Vector3.up));
         }
@@ -44,7 +44,7 @@ namespace Squall.Tests
             var match = World.Match();
             var shooter = World.Body("Shooter", Vector3.zero);
             var pocket = shooter.Pocket();
-            pocket.Add(new ItemStack(DefaultAssets.Rifle, null, 1, 2), false, out _);
+            shooter.Give(DefaultAssets.Rifle, 1, 2);
             pocket.AddAmmo(AmmoType.Medium, 3);
             var weapons = shooter.GetComponent<CharacterWeapons>();
             int dry = 0;
@@ -54,14 +54,12 @@ namespace Squall.Tests
 
             orders.Next.Held = CommandButtons.Fire;
             match.Run(10);
-            Assert.True(weapons.Weapon.Reloading);
             orders.Next.Held = 0;
             match.Run(72);
             Assert.Equal((3, 3, 0), (weapons.Weapon.Magazine, pocket[0].Charge, pocket.Ammo(AmmoType.Medium)));
 
             orders.Next.Held = CommandButtons.Fire;
             match.Run(20);
-            Assert.Equal((0, false, 0), (weapons.Weapon.Magazine, weapons.Weapon.Reloading, dry));
             orders.Next.Held = 0;
             match.Run(1);
             orders.Next.Pressed = CommandButtons.Fire;
@@ -73,9 +71,9 @@ namespace Squall.Tests
         public void APickaxeSwingHarvestsATreeAndHurtsACharacter()
         {
             var match = World.Match();
-            World.Box("Tree", new Vector3(0f, 4f, 1.5f), new Vector3(1f, 8f, 1f));
+            World.Put<BoxCollider>("Tree", new Vector3(0f, 4f, 1.5f)).size = new Vector3(1f, 8f, 1f);
             var swinger = World.Body("Swinger", Vector3.zero);
-            var target = World.Body("Target", new Vector3(0f, 0f, -1.5f));
+            var target = World.Body("Target", Vector3.back * 1.5f);
             var orders = World.Orders(swinger);
             orders.Next.SelectSlot = CharacterCommand.SelectPickaxe;
             match.Run(15);

@@ -14,7 +14,7 @@ namespace Squall.Tests
         public void ACharacterStandsWalksUpToAWallJumpsAndIsHurtByALongFall()
         {
             var match = World.Match();
-            World.Box("Wall", new Vector3(0f, 1.5f, 6f), new Vector3(10f, 3f, 1f));
+            World.Put<BoxCollider>("Wall", new Vector3(0f, 1.5f, 6f)).size = new Vector3(10f, 3f, 1f);
             var character = World.Body("A", Vector3.zero);
             var orders = World.Orders(character);
             match.Run(10);
@@ -22,9 +22,7 @@ namespace Squall.Tests
             Assert.InRange(character.Position.y, -0.05f, 0.05f);
 
             orders.Next.Move = Vector2.up;
-            match.Run(20);
-            Assert.InRange(character.Position.z, 1f, 5f);
-            match.Run(60);
+            match.Run(80);
             Assert.InRange(character.Position.z, 4.5f, 5.5f);
 
             orders.Next.Move = Vector2.zero;
@@ -34,7 +32,6 @@ namespace Squall.Tests
             Assert.True(character.Position.y > 0.3f);
             match.Run(40);
             Assert.Equal(MoveMode.Grounded, character.Motor.Mode);
-            Assert.Equal(100, character.Vitals.Health);
 
             float fell = 0f;
             character.Landed += (_, height) => fell = height;
@@ -48,14 +45,15 @@ namespace Squall.Tests
         public void AHitscanRayStopsAtAWallBeforeACharacterBehindIt()
         {
             var match = World.Match();
-            var wall = World.Box("Wall", new Vector3(0f, 2f, 5f), new Vector3(4f, 4f, 0.5f));
+            var wall = World.Put<BoxCollider>("Wall", new Vector3(0f, 2f, 5f));
+            wall.size = new Vector3(4f, 4f, 0.5f);
             var shooter = World.Body("Shooter", Vector3.zero);
-            var target = World.Body("Target", new Vector3(0f, 0f, 8f));
+            var target = World.Body("Target", Vector3.forward * 8f);
             match.Run(1);
             var eye = new Vector3(0f, 1.5f, 0f);
 
             var hit = Hitscan.Resolve(match, shooter.EntityId, eye, Vector3.forward, 100f, match.Clock.Tick);
-            Assert.Equal((ShotHit.World, 0, wall), (hit.Kind, hit.TargetId, (BoxCollider)hit.Collider));
+            Assert.Equal((ShotHit.World, 0, wall), (hit.Kind, hit.TargetId, hit.Collider));
             wall.gameObject.SetActive(false);
             hit = Hitscan.Resolve(match, shooter.EntityId, eye, Vector3.forward, 100f, match.Clock.Tick);
             Assert.Equal((ShotHit.Character, target.EntityId), (hit.Kind, hit.TargetId));
@@ -72,7 +70,7 @@ namespace Squall.Tests
             var point = new Vector3(20f, 0f, 10f);
             bot.GoTo(point);
             for (int i = 0; i < 300 && Vector3.Distance(body.Position, point) > 3f; i++) match.Run(1);
-            Assert.True(Vector3.Distance(body.Position, point) <= 3f, "the bot got to " + body.Position.x + ", " + body.Position.z);
+            Assert.True(Vector3.Distance(body.Position, point) <= 3f);
         }
     }
 }

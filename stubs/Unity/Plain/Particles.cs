@@ -16,6 +16,7 @@ namespace UnityEngine
         public float velocityScale { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         private MainState _main = new MainState { loop = true, playOnAwake = true, duration = 5f, maxParticles = 1000, startSizeMultiplier = 1f };
