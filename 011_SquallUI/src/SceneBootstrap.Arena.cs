@@ -43,7 +43,6 @@ namespace Squall.UI
         static partial void BuildGreybox()
         {
             Common();
-            MatchSimulation match = MatchRoot();
             Transform world = Ground();
             Vector3 start = new Vector3(-1f, 0f, -13.5f);
             PlayerInputSource input = Player(start, 0f);
@@ -54,6 +53,7 @@ namespace Squall.UI
             BotDuelArena arena = Inactive("BotDuelArena").AddComponent<BotDuelArena>();
             arena.Configure(player, bot, DefaultAssets.Bots, weapons, DefaultAssets.Rarities[0], Vector3.zero, new Vector2(12f, 15f),
                 new Vector3(20f, 0f, 0f), start, 0f);
+            MatchSimulation match = MatchRoot(arena.gameObject, bot.gameObject);
             for (int i = 0; i < weapons.Length; i++)
             {
                 MeshRenderer face = Put<MeshRenderer>("Button " + weapons[i].ShortName, new Vector3(i * 2f - 3f, 1f, -15.2f), world);

@@ -18,14 +18,14 @@ namespace Squall.UI
         private static readonly Dictionary<string, GameObject> _bodies = new();
         private static Transform _prefabs;
 
-        /// <summary>The match root, inactive: the simulation with its systems.</summary>
-        internal static MatchSimulation MatchRoot()
+        /// <summary>The match root, inactive: the simulation with its systems, and what an online match switches off.</summary>
+        internal static MatchSimulation MatchRoot(params GameObject[] offlineOnly)
         {
             GameObject root = Inactive("Match");
             MatchSimulation match = root.AddComponent<MatchSimulation>();
             var bodies = new GameObject[BodyNames.Length];
             for (int i = 0; i < bodies.Length; i++) bodies[i] = BodyPrefab(BodyNames[i]);
-            root.AddComponent<OnlineMatchSetup>().Configure(bodies, DefaultAssets.Items, DefaultAssets.Rarities, null);
+            root.AddComponent<OnlineMatchSetup>().Configure(bodies, DefaultAssets.Items, DefaultAssets.Rarities, offlineOnly);
             root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, null, null, null);
             root.AddComponent<LootSystem>().Configure(null, DefaultAssets.Catalog);
             root.AddComponent<ProjectileSystem>();

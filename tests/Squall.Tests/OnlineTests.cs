@@ -27,11 +27,18 @@ using Xunit;
 namespace Squall.Tests
 {
     /// <summary>Online play: two programs on the signalling server where two peers are needed, a loopback network where one process is enough.</summary>
-    public class OnlineTests : IClassFixture<OnlineTests.Peers>
+    public class OnlineTests : IClassFixture<OnlineTests.Peers>, IDisposable
     {
         private readonly Peers _peers;
 
         public OnlineTests(Peers peers) => _peers = peers;
+
+        /// <summary>What a session leaves in the game's statics is not carried to the next test.</summary>
+        public void Dispose()
+        {
+            NetSession.JoinThrough = null;
+            MatchSimulation.Prescribed = null;
+        }
 
         /// <summary>The built host and the signalling server, shared by the online tests.</summary>
         public sealed class Peers : IDisposable
@@ -304,22 +311,15 @@ namespace Squall.Tests
             var network = new LoopbackNetwork();
             var host = new NetHost(network.CreateHost(), new HostSettings { Name = "Keeper", Password = "secret" });
             NetSession.JoinThrough = _ => network.Join();
-            try
+            Field("Code").text = "LOCKED";
+            Press("You", "Join");
+            Assert.True(RealTime(() =>
             {
-                Field("Code").text = "LOCKED";
-                Press("You", "Join");
-                Assert.True(RealTime(() =>
-                {
-                    host.Update(UnityEngine.Time.realtimeSinceStartupAsDouble);
-                    host.Flush();
-                    return Game.Screen().Contains("PASSWORD FOR LOCKED");
-                }, 10), Game.Screen());
-                Assert.Contains("Wrong password", Game.Screen());
-            }
-            finally
-            {
-                NetSession.JoinThrough = null;
-            }
+                host.Update(Time.realtimeSinceStartupAsDouble);
+                host.Flush();
+                return Game.Screen().Contains("PASSWORD FOR LOCKED");
+            }, 10), Game.Screen());
+            Assert.Contains("Wrong password", Game.Screen());
         }
 
         [Fact]
@@ -344,6 +344,8 @@ namespace Squall.Tests
             // The host aims at it and fires: the shots and the damage reach the visitor, naming its body.
             PlayerInputSource input = online.Setup.LocalInput;
             PlayerCameraRig rig = Game.Find<PlayerCameraRig>();
+            input.Character.Give(DefaultAssets.Rifle);
+            input.Character.Pocket().Select(0);
             input.SimulateHold(Vector2.zero, CommandButtons.Fire | CommandButtons.Aim);
             online.RunUntil(() =>
             {
