@@ -111,6 +111,11 @@ namespace Squall.Online
                 _nextGoal = now + 4f + 4f * (float)_random.NextDouble();
             }
 
+            // Off the bus as soon as it lets go, and the glider open as low as a held body opens it.
+            CharacterMotor motor = _self.Motor;
+            if (motor.Mode == MoveMode.Riding || motor.Mode == MoveMode.Skydiving && motor.HeightAboveGround <= HeldCommandSource.OpenHeight)
+                _input.SimulatePress(CommandButtons.Jump);
+
             // Less than half a metre in a second: something is in the way, so jump.
             if (now >= _nextJump)
             {

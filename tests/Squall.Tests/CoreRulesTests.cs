@@ -1,5 +1,7 @@
+using Squall.Characters;
 using Squall.Core;
 using Squall.Net;
+using Squall.Online;
 using Xunit;
 
 namespace Squall.Tests
@@ -40,6 +42,19 @@ namespace Squall.Tests
             Assert.True(MessageTypes.AllowedOn(MessageType.Ping, Channel.Unreliable));
             Assert.True(MessageTypes.AllowedOn(MessageType.Pong, Channel.Unreliable));
             Assert.False(MessageTypes.AllowedOn(MessageType.Join, Channel.Unreliable));
+        }
+
+        [Fact]
+        public void ARidersModeAndActionCrossTheWireAsTheyWere()
+        {
+            foreach (var (mode, action) in new[] { (MoveMode.Hanging, UpperBodyAction.None), (MoveMode.Seated, UpperBodyAction.Reload) })
+            {
+                var state = new CharacterState { NetId = 7, Snapshot = new CharacterSnapshot { Alive = true, Mode = mode, UpperBody = action } };
+                var wire = OnlineMessages.Quantise(state);
+                CharacterSnapshot back = OnlineMessages.StateOf(wire, 1).Snapshot;
+                Assert.Equal(mode, back.Mode);
+                Assert.Equal(action, back.UpperBody);
+            }
         }
     }
 }
