@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Squall.Characters;
 using Squall.Core;
 using Squall.Simulation;
@@ -12,9 +11,6 @@ namespace Squall.Input
     /// <summary>The local player's command source: the "Player" actions, the mouse look and the HUD keys.</summary>
     public sealed class PlayerInputSource : MonoBehaviour, ICommandSource
     {
-        // Beside the game's binaries; read only when neither ControlBindings nor the scene has an asset.
-        private const string ControlsFile = "Input/SquallControls.inputactions";
-
         // Edges latched for the next tick; the first seven are also sent as held.
         private static readonly CommandButtons[] s_buttons =
         {
@@ -111,15 +107,11 @@ namespace Squall.Input
             if (_settings == null) _settings = ScriptableObject.CreateInstance<PlayerCameraSettings>();
             Yaw = MathUtil.WrapAngle(transform.eulerAngles.y);
 
-            // The asset the bindings already use keeps rebinds shared with the settings screen.
+            // The asset the bindings already use keeps rebinds shared with the settings screen;
+            // without one every read is idle.
             if (ControlBindings.Current != null) _actions = ControlBindings.Current;
-            else
-            {
-                if (_actions == null) _actions = LoadControls();
-                ControlBindings.Use(_actions);
-            }
-
-            _map = _actions.FindActionMap("Player");
+            else ControlBindings.Use(_actions);
+            _map = _actions != null ? _actions.FindActionMap("Player") : null;
             _move = Find("Move");
             _look = Find("Look");
             _cycle = Find("Cycle");
@@ -132,15 +124,6 @@ namespace Squall.Input
             _buttons = Array.ConvertAll(s_buttons, button => Find(button.ToString()));
             _slots = Array.ConvertAll(s_slots, Find);
             _pieces = Array.ConvertAll(s_pieces, Find);
-        }
-
-        // Without the file an empty "Player" map stands in, so every read is idle.
-        private static InputActionAsset LoadControls()
-        {
-            string path = Path.Combine(AppContext.BaseDirectory, ControlsFile);
-            return InputActionAsset.FromJson(File.Exists(path)
-                ? File.ReadAllText(path)
-                : "{\"maps\":[{\"name\":\"Player\"}]}");
         }
 
         private InputAction Find(string action) => _map != null ? _map.FindAction(action) : null;

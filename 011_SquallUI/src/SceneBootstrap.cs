@@ -101,9 +101,10 @@ namespace Squall.UI
             return appearance;
         }
 
-        /// <summary>The audio player and the UI event system every scene has.</summary>
+        /// <summary>The audio player, the UI event system and the controls every scene has.</summary>
         public static void Common()
         {
+            if (ControlBindings.Current == null) ControlBindings.Use(Controls());
             new GameObject("AudioPlayer").AddComponent<AudioPlayer>();
             new GameObject("EventSystem").AddComponent<EventSystem>();
         }
