@@ -32,8 +32,10 @@ namespace Squall.UI
             flow.Configure(bus, storm);
 
             Transform world = Inactive("World").transform;
-            Terrain ground = Put<Terrain>("Terrain", new Vector3(-half, 0f, -half), world);
-            ground.terrainData = new TerrainData { size = new Vector3(layout.Size, layout.MaxHeight, layout.Size) };
+            // The ground runs on past the island as far as the bus flies, so no drop falls off the world.
+            float reach = half * 1.7f;
+            Terrain ground = Put<Terrain>("Terrain", new Vector3(-reach, 0f, -reach), world);
+            ground.terrainData = new TerrainData { size = new Vector3(2f * reach, layout.MaxHeight, 2f * reach) };
             ground.gameObject.AddComponent<TerrainCollider>();
             Put<BoxCollider>("Tree", new Vector3(10f, 4f, -25f), world).size = new Vector3(1f, 8f, 1f);
             Put<BoxCollider>("Rock", new Vector3(-10f, 1f, -25f), world).size = new Vector3(3f, 2f, 3f);
