@@ -27,12 +27,12 @@ PlayerLoop.SceneBuilder = SceneBootstrap.Build;
 PlayerLoop.SceneNames = SceneBootstrap.Scenes;
 PlayerLoop.Start(scene);
 
-// Frames follow the wall clock, at most 60 a second unless the game lifts the cap.
+// Frames follow the wall clock: at the game's target frame rate, else 60 a second while vSync is on.
 var clock = Stopwatch.StartNew();
 var last = 0.0;
 for (var frame = 0; !PlayerLoop.QuitRequested && frame != frames && inputEnds?.IsCompleted != true; frame++)
 {
-    var cap = Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : frames >= 0 ? 0.0 : 1.0 / 60;
+    var cap = frames >= 0 ? 0.0 : Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : QualitySettings.vSyncCount > 0 ? 1.0 / 60 : 0.0;
     var wait = last + cap - clock.Elapsed.TotalSeconds;
     if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
     var now = clock.Elapsed.TotalSeconds;
