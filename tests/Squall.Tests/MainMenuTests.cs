@@ -90,6 +90,12 @@ namespace Squall.Tests
             Assert.Equal("Scout", PlayerLook.Load().Body);
             var shown = Game.Find<LobbyStage>().Bodies.Single(b => b.Model.gameObject.activeSelf);
             Assert.Equal("Scout", shown.Name);
+
+            // The match dresses the player in the saved look.
+            Game.Click("BATTLE ROYALE");
+            Game.Click("Play");
+            Game.Run(2);
+            Assert.Equal("Scout", Game.Find<PlayerInputSource>().GetComponentInChildren<CharacterAppearance>().BodyName);
         }
 
         [Fact]
