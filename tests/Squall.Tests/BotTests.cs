@@ -12,8 +12,13 @@ using Xunit;
 
 namespace Squall.Tests
 {
-    public class BotTests
+    public class BotTests : System.IDisposable
     {
+        // The benchmark's fixed match seed: the same fight every run.
+        public BotTests() => MatchSimulation.KeepSceneSeed = true;
+
+        public void Dispose() => MatchSimulation.KeepSceneSeed = false;
+
         [Fact]
         public void ABotReachesTheFootOfAClimbBeforeHeadingUpIt()
         {
