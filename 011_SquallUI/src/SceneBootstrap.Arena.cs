@@ -73,11 +73,7 @@ namespace Squall.UI
             string[] surfaces = { "Grass", "Snow", "Sand", "Boardwalk", "Stone", "Pond" };
             for (int i = 0; i < surfaces.Length; i++)
                 Put<BoxCollider>(surfaces[i], new Vector3(i * 6f - 15f, -0.5f, 8f), world).size = new Vector3(6f, 1f, 4f);
-            BoxCollider pond = Put<BoxCollider>("Water", new Vector3(15f, 0.3f, 8f), world);
-            pond.size = new Vector3(6f, 0.6f, 4f);
-            pond.isTrigger = true;
-            pond.gameObject.layer = 4;
-            pond.gameObject.AddComponent<WaterVolume>();
+            Water("Water", new Vector3(15f, 0.3f, 8f), new Vector3(6f, 0.6f, 4f), world);
             Put<BoxCollider>("Backstop", new Vector3(40f, 2f, -7f), world).size = new Vector3(1f, 4f, 14f);
 
             PlayerInputSource input = Player(Vector3.zero, 0f);

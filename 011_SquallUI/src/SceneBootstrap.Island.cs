@@ -39,11 +39,7 @@ namespace Squall.UI
             ground.gameObject.AddComponent<TerrainCollider>();
             Put<BoxCollider>("Tree", new Vector3(10f, 4f, -25f), world).size = new Vector3(1f, 8f, 1f);
             Put<BoxCollider>("Rock", new Vector3(-10f, 1f, -25f), world).size = new Vector3(3f, 2f, 3f);
-            BoxCollider pond = Put<BoxCollider>("Pond", new Vector3(-40f, 1f, -40f), world);
-            pond.size = new Vector3(20f, 2f, 20f);
-            pond.isTrigger = true;
-            pond.gameObject.layer = 4;
-            pond.gameObject.AddComponent<WaterVolume>();
+            Water("Pond", new Vector3(-40f, 1f, -40f), new Vector3(20f, 2f, 20f), world);
 
             var places = new Vector3[layout.Locations.Length];
             for (int i = 0; i < places.Length; i++)

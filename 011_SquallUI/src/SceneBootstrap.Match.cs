@@ -8,6 +8,7 @@ using Squall.Items;
 using Squall.Online;
 using Squall.Simulation;
 using Squall.Weapons;
+using Squall.World;
 using UnityEngine;
 
 namespace Squall.UI
@@ -104,6 +105,16 @@ namespace Squall.UI
             go.transform.position = position;
             go.SetActive(true);
             return go.AddComponent<T>();
+        }
+
+        /// <summary>A body of water: a trigger box on the water layer.</summary>
+        internal static void Water(string name, Vector3 position, Vector3 size, Transform parent)
+        {
+            BoxCollider box = Put<BoxCollider>(name, position, parent);
+            box.size = size;
+            box.isTrigger = true;
+            box.gameObject.layer = GameLayers.Water;
+            box.gameObject.AddComponent<WaterVolume>();
         }
 
         /// <summary>Wakes the scene's parts in the given order.</summary>
