@@ -12,13 +12,8 @@ using Xunit;
 
 namespace Squall.Tests
 {
-    public class BotTests : System.IDisposable
+    public class BotTests
     {
-        // The benchmark's fixed match seed: the same fight every run.
-        public BotTests() => MatchSimulation.KeepSceneSeed = true;
-
-        public void Dispose() => MatchSimulation.KeepSceneSeed = false;
-
         [Fact]
         public void ABotReachesTheFootOfAClimbBeforeHeadingUpIt()
         {

@@ -15,6 +15,8 @@ namespace Squall.Tests
 
         public static void Start(string scene, bool keepPrefs = false)
         {
+            // Matches keep the scene's seed, as under -benchmark: bots fight the same fight every run.
+            Squall.Simulation.MatchSimulation.KeepSceneSeed = true;
             PlayerLoop.Reset(keepPrefs);
             PlayerLoop.SceneBuilder = SceneBootstrap.Build;
             PlayerLoop.SceneNames = SceneBootstrap.Scenes;
