@@ -1,6 +1,8 @@
 using Squall.AI;
+using Squall.Audio;
 using Squall.Building;
 using Squall.Characters;
+using Squall.Core;
 using Squall.Input;
 using Squall.Items;
 using Squall.Simulation;
@@ -36,6 +38,8 @@ namespace Squall.UI
         public static readonly BotProfile[] Bots = { Make<BotProfile>(), Make<BotProfile>() };
         /// <summary>The island's size and its three places.</summary>
         public static readonly IslandLayout Island = Make<IslandLayout>();
+        /// <summary>The blank placeholder for every missing sound: one second of silence.</summary>
+        public static readonly AudioClip Silence = AudioClip.Create("silence", 44100, 1, 44100, false);
 
         static DefaultAssets()
         {
@@ -123,6 +127,15 @@ namespace Squall.UI
         }
 
         private static T Make<T>() where T : ScriptableObject => ScriptableObject.CreateInstance<T>();
+
+        /// <summary>A sound set of the silent placeholder clip, for missing sound art.</summary>
+        public static SoundSet Sound(SoundCategory category = SoundCategory.Effects)
+        {
+            SoundSet set = Make<SoundSet>();
+            set.Clips = new[] { Silence };
+            set.Category = category;
+            return set;
+        }
 
         private static T Item<T>(int id, string name, string shortName) where T : ItemDefinition
         {

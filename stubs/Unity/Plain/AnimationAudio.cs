@@ -76,7 +76,11 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public float length { get; }
+        public float length { get; private set; }
+
+        /// <summary>A clip of silence: the blank placeholder for missing sound art.</summary>
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
     }
 
     public class AudioListener : Behaviour
