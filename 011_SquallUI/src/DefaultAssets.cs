@@ -10,6 +10,7 @@ using Squall.Vehicles;
 using Squall.Weapons;
 using Squall.World;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 
 namespace Squall.UI
 {
@@ -40,6 +41,8 @@ namespace Squall.UI
         public static readonly IslandLayout Island = Make<IslandLayout>();
         /// <summary>The blank placeholder for every missing sound: one second of silence.</summary>
         public static readonly AudioClip Silence = AudioClip.Create("silence", 44100, 1, 44100, false);
+        /// <summary>The renderer's screen-space ambient occlusion, switched on and off as a whole.</summary>
+        public static readonly ScriptableRendererFeature AmbientOcclusion = Make<ScreenSpaceAmbientOcclusion>();
 
         static DefaultAssets()
         {

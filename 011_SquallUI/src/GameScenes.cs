@@ -22,6 +22,16 @@ namespace Squall.UI
         /// <summary>False in a browser build, where the game cannot quit or change full screen itself.</summary>
         public static bool CanQuit => Application.platform != RuntimePlatform.WebGLPlayer;
 
+        /// <summary>At the start and on every settings change: full screen (where the game can change it) and ambient occlusion follow the settings.</summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        static void ApplySettings()
+        {
+            UserSettings.Changed -= ApplySettings; // one listener, however often the game starts
+            UserSettings.Changed += ApplySettings;
+            if (CanQuit) Screen.fullScreen = UserSettings.Fullscreen;
+            DefaultAssets.AmbientOcclusion.SetActive(UserSettings.AmbientOcclusion);
+        }
+
         public static void Load(string scene)
         {
             // Time and audio are restarted before the load, since a paused round would otherwise

@@ -60,6 +60,24 @@ namespace Squall.Tests
         }
 
         [Fact]
+        public void FullScreenAndAmbientOcclusionApplyAndComeBackAfterARestart()
+        {
+            Game.Start(GameScenes.MainMenu);
+            Game.Click("MenuButton");
+            Game.Click("Settings");
+            Toggle("Full screen").onValueChanged.Invoke(false);
+            Toggle("Ambient occlusion").onValueChanged.Invoke(false);
+            Assert.False(Screen.fullScreen);
+            Assert.False(DefaultAssets.AmbientOcclusion.isActive);
+            Game.Click("Back");
+            Screen.fullScreen = true; // a new program starts full screen, with the renderer's occlusion on
+            DefaultAssets.AmbientOcclusion.SetActive(true);
+            Game.Start(GameScenes.MainMenu, keepPrefs: true);
+            Assert.False(Screen.fullScreen);
+            Assert.False(DefaultAssets.AmbientOcclusion.isActive);
+        }
+
+        [Fact]
         public void ControlsRebindShowsSavesAndResets()
         {
             Game.Start(GameScenes.MainMenu);
@@ -108,5 +126,8 @@ namespace Squall.Tests
 
         private static Slider Slider(string label) =>
             Object.FindObjectsByType<Slider>().First(s => s.transform.parent.name == label);
+
+        private static Toggle Toggle(string label) =>
+            Object.FindObjectsByType<Toggle>().First(t => t.transform.parent.name == label);
     }
 }

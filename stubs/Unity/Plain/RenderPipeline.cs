@@ -1,4 +1,4 @@
-// Stand-in for Unity: UnityEngine.Rendering volumes and the URP overrides (plain state; profiles keep their components).
+// Stand-in for Unity: UnityEngine.Rendering volumes, the URP overrides and renderer features (plain state; profiles keep their components, features their active state).
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -94,4 +94,13 @@ namespace UnityEngine.Rendering.Universal
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
         public ColorParameter color = new ColorParameter(Color.black);
     }
+
+    public abstract class ScriptableRendererFeature : ScriptableObject
+    {
+        public bool isActive { get; private set; } = true;
+
+        public void SetActive(bool active) => isActive = active;
+    }
+
+    public class ScreenSpaceAmbientOcclusion : ScriptableRendererFeature { }
 }
