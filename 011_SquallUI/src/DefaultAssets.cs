@@ -40,6 +40,8 @@ namespace Squall.UI
         public static readonly IslandLayout Island = Make<IslandLayout>();
         /// <summary>The blank placeholder for every missing sound: one second of silence.</summary>
         public static readonly AudioClip Silence = AudioClip.Create("silence", 44100, 1, 44100, false);
+        /// <summary>The footsteps on each surface, in the order of SurfaceEffects' Surface: grass, snow, sand, wood, stone, water.</summary>
+        public static readonly SoundSet[] Steps = { Sound(), Sound(), Sound(), Sound(), Sound(), Sound() };
 
         static DefaultAssets()
         {
@@ -88,6 +90,18 @@ namespace Squall.UI
             Launcher.MagazineSize = 1;
             Launcher.ProjectileSpeed = 60f;
             Launcher.ProjectileGravity = 0f;
+            foreach (WeaponDefinition weapon in new[] { Pickaxe, Rifle, Shotgun, Sniper, Launcher })
+            {
+                weapon.FireSound = Sound();
+                weapon.FireSound.DistantClips = new[] { Silence };
+                weapon.ReloadSound = Sound();
+                weapon.EmptySound = Sound();
+                weapon.EquipSound = Sound();
+                weapon.ProjectileSound = Sound();
+                weapon.ImpactSound = Sound();
+                weapon.ImpactCharacterSound = Sound();
+                weapon.ImpactWoodSound = Sound();
+            }
 
             for (int i = 0; i < Ammo.Length; i++)
             {
@@ -103,6 +117,11 @@ namespace Squall.UI
             ShieldPotion.Shield = 50;
             ShieldPotion.IsDrink = true;
             ShieldPotion.MaxStack = 3;
+            foreach (ConsumableDefinition consumable in new[] { Medkit, ShieldPotion })
+            {
+                consumable.UseSound = Sound();
+                consumable.CompleteSound = Sound();
+            }
             Items = new ItemDefinition[] { Pickaxe, Rifle, Shotgun, Sniper, Launcher, Ammo[0], Ammo[1], Ammo[2], Ammo[3], Ammo[4], Wood, Medkit, ShieldPotion };
 
             Weapons = Table(Entry(Rifle, 4f, 1), Entry(Shotgun, 3f, 1), Entry(Sniper, 1f, 1), Entry(Launcher, 1f, 1));
@@ -114,6 +133,16 @@ namespace Squall.UI
                 Entry(Ammo[1], 2f, 30), Entry(Ammo[3], 1f, 10), Entry(Wood, 1f, 30));
             Catalog.Ammo = Ammo;
             Catalog.Material = Wood;
+
+            Hud.HitSound = Sound();
+            Hud.HeadshotSound = Sound();
+            Hud.EliminationSound = Sound();
+            Hud.NearMissSound = Sound();
+            Hud.KnockedSound = Sound();
+            Hud.RevivedSound = Sound();
+            Hud.KnockSound = Sound();
+            Hud.PingSound = Sound();
+            Hud.EnemyPingSound = Sound();
 
             Bots[1].SkillName = "sharp";
             Bots[1].AimError = 0.8f;

@@ -18,7 +18,8 @@ namespace Squall.UI
             GameObject hud = SceneBootstrap.Inactive("HUD");
             if (flow != null)
             {
-                hud.AddComponent<MatchHud>().Configure(player, style, flow, null, null, null, null, null);
+                hud.AddComponent<MatchHud>().Configure(player, style, flow, DefaultAssets.Sound(), DefaultAssets.Sound(),
+                    DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound());
                 hud.AddComponent<MapHud>().Configure(player, input, flow, DefaultAssets.Island,
                     new Texture2D(16, 16, TextureFormat.RGBA32, false));
             }

@@ -33,10 +33,11 @@ namespace Squall.UI
             var points = new Vector3[64];
             for (int i = 0; i < points.Length; i++) points[i] = new Vector3(i % 8 * 10f - 35f, 0f, i / 8 * 16f - 56f);
             flow.ConfigureLoot(points, DefaultAssets.Weapons, DefaultAssets.Supplies);
+            SurfaceEffects steps = Footsteps(player);
             PlayerCameraRig rig = MainCamera(input);
             GameObject hud = HudBuilder.Build(player, rig, null);
             hud.AddComponent<ArenaHud>();
-            Activate(match, world, input, flow, rig, hud.transform);
+            Activate(match, world, input, flow, steps, rig, hud.transform);
         }
 
         /// <summary>The bot range: a pen with a duel bot, the weapon buttons on its south edge behind the player.</summary>
@@ -59,9 +60,10 @@ namespace Squall.UI
                 MeshRenderer face = Put<MeshRenderer>("Button " + weapons[i].ShortName, new Vector3(i * 2f - 3f, 1f, -15.2f), world);
                 face.gameObject.AddComponent<DuelWeaponButton>().Configure(arena, i, face);
             }
+            SurfaceEffects steps = Footsteps(player);
             PlayerCameraRig rig = MainCamera(input);
             GameObject hud = HudBuilder.Build(player, rig, null);
-            Activate(match, world, input, bot, arena, rig, hud.transform);
+            Activate(match, world, input, bot, arena, steps, rig, hud.transform);
         }
 
         /// <summary>A walker over a strip of each surface, a shooter per weapon taking turns, and the storm on a demo circle, all heard from the player's spot.</summary>
@@ -98,9 +100,8 @@ namespace Squall.UI
             StormSystem storm = stormObject.AddComponent<StormSystem>();
             storm.Configure(DefaultAssets.Storm);
             stormObject.AddComponent<StormDemo>().Configure(storm, Vector3.zero, 60f);
-            stormObject.AddComponent<StormView>().Configure(storm, null, stormObject.AddComponent<AudioSource>());
-            GameObject effects = Inactive("SurfaceEffects");
-            effects.AddComponent<SurfaceEffects>().Configure(player, null, null, null, null, null, null, null);
+            StormWeather(storm);
+            SurfaceEffects effects = Footsteps(player);
             PlayerCameraRig rig = MainCamera(input);
             Activate(match, world, input, runner, stormObject.transform, effects.transform, rig);
             Activate(shooters);

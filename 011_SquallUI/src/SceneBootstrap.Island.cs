@@ -5,6 +5,7 @@ using Squall.Items;
 using Squall.Simulation;
 using Squall.Vehicles;
 using Squall.World;
+using Squall.World.Presentation;
 using UnityEngine;
 
 namespace Squall.UI
@@ -30,6 +31,7 @@ namespace Squall.UI
             storm.Configure(DefaultAssets.Storm);
             MatchFlow flow = flowObject.AddComponent<MatchFlow>();
             flow.Configure(bus, storm);
+            StormWeather(storm);
 
             Transform world = Inactive("World").transform;
             // The ground runs on past the island as far as the bus flies, so no drop falls off the world.
@@ -72,12 +74,13 @@ namespace Squall.UI
             for (int i = 0; i < bots.Length; i++)
                 bots[i] = Bot("Bot " + (i + 1), new Vector3(i * 4f - 8f, 0f, -16f), 0f, BodyNames[i % BodyNames.Length], DefaultAssets.Bots[i % 2]);
             match.gameObject.AddComponent<BotDirector>().Configure(player, places);
+            SurfaceEffects steps = Footsteps(player);
             PlayerCameraRig rig = MainCamera(input);
             GameObject hud = HudBuilder.Build(player, rig, flow);
 
             Activate(match, flow, world, input);
             Activate(bots);
-            Activate(rig, hud.transform);
+            Activate(steps, rig, hud.transform);
         }
 
         /// <summary>A chest, ammo box or supply drop with the default tables.</summary>

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Squall.AI;
+using Squall.Audio;
 using Squall.Building;
 using Squall.Characters;
 using Squall.Characters.Presentation;
@@ -9,6 +10,7 @@ using Squall.Online;
 using Squall.Simulation;
 using Squall.Weapons;
 using Squall.World;
+using Squall.World.Presentation;
 using UnityEngine;
 
 namespace Squall.UI
@@ -78,6 +80,34 @@ namespace Squall.UI
             PlayerCameraRig rig = go.AddComponent<PlayerCameraRig>();
             rig.Configure(DefaultAssets.Camera, input, input.GetComponentInChildren<CharacterPresenter>(true), go.AddComponent<Camera>());
             return rig;
+        }
+
+        /// <summary>The footsteps and landing dust of everyone near the camera, inactive: a set per surface, the player's own quieter.</summary>
+        internal static SurfaceEffects Footsteps(SimCharacter player)
+        {
+            SurfaceEffects effects = Inactive("SurfaceEffects").AddComponent<SurfaceEffects>();
+            SoundSet[] steps = DefaultAssets.Steps;
+            effects.Configure(player, steps[0], steps[1], steps[2], steps[3], steps[4], steps[5], new Material((Shader)null));
+            return effects;
+        }
+
+        /// <summary>The storm's wall, rumble, lightning, thunder and rain, on the storm's (inactive) object.</summary>
+        internal static void StormWeather(StormSystem storm)
+        {
+            StormView view = storm.gameObject.AddComponent<StormView>();
+            view.Configure(storm, new Material((Shader)null), Loop("Rumble", storm.transform, 1f));
+            view.ConfigureWeather(new Material((Shader)null), new[] { DefaultAssets.Silence }, Loop("Rain", storm.transform, 0f),
+                new Material((Shader)null));
+        }
+
+        /// <summary>A looping source of the silent placeholder under the parent: positional (1) or not (0).</summary>
+        private static AudioSource Loop(string name, Transform parent, float spatialBlend)
+        {
+            AudioSource source = Put<AudioSource>(name, parent.position, parent);
+            source.clip = DefaultAssets.Silence;
+            source.loop = true;
+            source.spatialBlend = spatialBlend;
+            return source;
         }
 
         /// <summary>A body other players spawn from (a prefab).</summary>

@@ -68,12 +68,11 @@ namespace Squall.UI
             return _palettes;
         }
 
-        /// <summary>The menus' click (silent: there is no art).</summary>
+        /// <summary>The menus' click (the silent placeholder: there is no art).</summary>
         public static SoundSet Click()
         {
             if (_click != null) return _click;
-            _click = ScriptableObject.CreateInstance<SoundSet>();
-            _click.Category = SoundCategory.Interface;
+            _click = DefaultAssets.Sound(SoundCategory.Interface);
             return _click;
         }
 
@@ -129,7 +128,7 @@ namespace Squall.UI
             stageObject.SetActive(true);
 
             var menu = Inactive("MainMenu");
-            menu.AddComponent<MainMenu>().Configure(new Texture2D(16, 16, TextureFormat.RGBA32, false), null, Click(),
+            menu.AddComponent<MainMenu>().Configure(new Texture2D(16, 16, TextureFormat.RGBA32, false), DefaultAssets.Silence, Click(),
                 "Squall " + typeof(SceneBootstrap).Assembly.GetName().Version, stage, Controls());
             menu.SetActive(true);
         }

@@ -131,6 +131,14 @@ namespace Squall.Tests
         }
 
         [Fact]
+        public void AnEnemyWalkingWithin30MetresShowsItsFootprints()
+        {
+            Island.OnFoot(new Vector3(0f, 0f, -100f));
+            Island.Land(Game.Find<BotBrain>().Character, new Vector3(0f, 0f, -80f), 180f);
+            Assert.True(Game.RunUntil(() => Object.FindObjectsByType<RectTransform>().Any(t => t.name == "Footprints"), 60));
+        }
+
+        [Fact]
         public void ThePauseMenuStopsTheMatchAndItsMainMenuLeavesIt()
         {
             Game.Start("Island");

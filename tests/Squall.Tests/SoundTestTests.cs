@@ -1,10 +1,14 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Squall.AI;
+using Squall.Audio;
 using Squall.Characters;
 using Squall.Simulation;
 using Squall.UI;
 using Squall.World;
 using Squall.World.Presentation;
+using UnityEngine;
 using Xunit;
 
 namespace Squall.Tests
@@ -29,6 +33,37 @@ namespace Squall.Tests
 
             Assert.Equal(6, surfaces.Count);
             Assert.Equal(4, weapons.Count);
+        }
+
+        [Fact]
+        public void EachOfTheRunnersStepsPlaysTheSetOfTheSurfaceUnderIt()
+        {
+            Game.Start(GameScenes.SoundTest);
+            var runner = Game.Find<FootstepTestRunner>().GetComponent<SimCharacter>();
+            var played = (Dictionary<AudioSource, SoundSet>)typeof(AudioPlayer)
+                .GetField("_sourceSets", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AudioPlayer.Instance);
+            var steps = new List<(Vector3 at, Surface under)>();
+            var heard = new HashSet<SoundSet>();
+            void Step(SimCharacter who, float loudness)
+            {
+                if (who == runner) steps.Add((who.transform.position + Vector3.up * 0.1f, SurfaceEffects.SurfaceAt(who.transform.position)));
+            }
+            SurfaceEffects.Stepped += Step;
+            Game.RunUntil(() =>
+            {
+                // The sound each step started where it was: the surface's own set.
+                foreach (var (at, under) in steps)
+                {
+                    SoundSet set = played.Single(p => p.Key.isPlaying && p.Key.transform.position == at).Value;
+                    Assert.Same(DefaultAssets.Steps[(int)under], set);
+                    heard.Add(set);
+                }
+                steps.Clear();
+                return heard.Count == 6;
+            }, 120, 1f / 6f);
+            SurfaceEffects.Stepped -= Step;
+
+            Assert.Equal(6, heard.Count);
         }
 
         [Fact]
