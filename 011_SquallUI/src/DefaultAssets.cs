@@ -2,6 +2,7 @@ using Squall.AI;
 using Squall.Audio;
 using Squall.Building;
 using Squall.Characters;
+using Squall.Characters.Presentation;
 using Squall.Core;
 using Squall.Input;
 using Squall.Items;
@@ -15,13 +16,13 @@ namespace Squall.UI
 {
     /// <summary>
     /// The assets the scenes use, made in code: the smallest item set that has a melee, hitscan,
-    /// scoped and projectile weapon, their ammo, a heal, a shield and the material.
+    /// scoped and projectile weapon, the arena's starting pistol, their ammo, a heal, a shield and the material.
     /// </summary>
     public static class DefaultAssets
     {
         public static readonly RarityDefinition[] Rarities = new RarityDefinition[5];
         public static readonly AmmoDefinition[] Ammo = new AmmoDefinition[AmmoRules.TypeCount];
-        public static readonly WeaponDefinition Pickaxe, Rifle, Shotgun, Sniper, Launcher;
+        public static readonly WeaponDefinition Pickaxe, Rifle, Shotgun, Sniper, Launcher, Pistol;
         public static readonly ConsumableDefinition Medkit, ShieldPotion;
         public static readonly MaterialDefinition Wood;
         /// <summary>Every item, as messages and the kill feed name them.</summary>
@@ -88,6 +89,14 @@ namespace Squall.UI
             Launcher.MagazineSize = 1;
             Launcher.ProjectileSpeed = 60f;
             Launcher.ProjectileGravity = 0f;
+            Pistol = Item<WeaponDefinition>(14, "Pistol", "PIST");
+            Pistol.Kind = WeaponKind.Pistol;
+            Pistol.Ammo = AmmoType.Light;
+            Pistol.FireMode = FireMode.SemiAutomatic;
+            Pistol.BaseDamage = 24;
+            Pistol.FireRate = 4f;
+            Pistol.MagazineSize = 12;
+            Pistol.Pose = HeldPose.Pistol;
 
             for (int i = 0; i < Ammo.Length; i++)
             {
@@ -103,7 +112,7 @@ namespace Squall.UI
             ShieldPotion.Shield = 50;
             ShieldPotion.IsDrink = true;
             ShieldPotion.MaxStack = 3;
-            Items = new ItemDefinition[] { Pickaxe, Rifle, Shotgun, Sniper, Launcher, Ammo[0], Ammo[1], Ammo[2], Ammo[3], Ammo[4], Wood, Medkit, ShieldPotion };
+            Items = new ItemDefinition[] { Pickaxe, Rifle, Shotgun, Sniper, Launcher, Ammo[0], Ammo[1], Ammo[2], Ammo[3], Ammo[4], Wood, Medkit, ShieldPotion, Pistol };
 
             Weapons = Table(Entry(Rifle, 4f, 1), Entry(Shotgun, 3f, 1), Entry(Sniper, 1f, 1), Entry(Launcher, 1f, 1));
             Supplies = Table(Entry(Medkit, 1f, 1), Entry(ShieldPotion, 1f, 1));

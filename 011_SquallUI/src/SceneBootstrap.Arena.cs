@@ -28,6 +28,10 @@ namespace Squall.UI
             var bots = new SimCharacter[MatchRules.MaxArenaTeamSize * 2 - 1];
             for (int i = 0; i < bots.Length; i++)
                 bots[i] = Bot("Bot " + (i + 1), new Vector3(i * 3f - 12f, 0f, 63f), 180f, BodyNames[i % BodyNames.Length], DefaultAssets.Bots[i % 2]).GetComponent<SimCharacter>();
+            // Every fighter starts with a pistol, restocked on every round and respawn.
+            var pistol = new[] { new CharacterInventory.StartingItem { Item = DefaultAssets.Pistol, Rarity = DefaultAssets.Rarities[0], Count = 1 } };
+            foreach (SimCharacter fighter in bots) fighter.GetComponent<CharacterInventory>().Configure(pistol, null, 0, true);
+            player.GetComponent<CharacterInventory>().Configure(pistol, null, 0, true);
             ArenaFlow flow = Inactive("ArenaFlow").AddComponent<ArenaFlow>();
             flow.Configure(player, bots, south);
             var points = new Vector3[64];

@@ -1,6 +1,9 @@
+using System.Linq;
+using Squall.Characters;
 using Squall.Net;
 using Squall.Online;
 using Squall.UI;
+using Squall.Weapons;
 using Xunit;
 
 namespace Squall.Tests
@@ -26,6 +29,26 @@ namespace Squall.Tests
             Assert.Contains(flow.Won(flow.Player) ? "VICTORY" : "DEFEAT", Game.Screen());
             Assert.Contains("wins 5 kills", Game.Screen());
             Assert.Contains("SCOREBOARD", Game.Screen());
+        }
+
+        [Fact]
+        public void EveryFighterStartsTheRoundAndEveryRespawnWithAPistol()
+        {
+            Game.Start(GameScenes.MainMenu);
+            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 3, respawns: true, killsToWin: 5);
+            GameScenes.Load(GameScenes.Arena);
+            Game.Run(1);
+            var flow = Game.Find<ArenaFlow>();
+            Assert.True(Game.RunUntil(() => flow.Round == 1, 60));
+            Game.Run(1);
+            SimCharacter player = flow.Player, bot = flow.Combatants.Last();
+            Assert.All(new[] { player, bot }, f => Assert.Equal(DefaultAssets.Pistol, f.GetComponent<CharacterWeapons>().HeldItem));
+
+            World.Hit(player, bot, 500);
+            World.Hit(bot, player, 500);
+            Assert.True(Game.RunUntil(() => player.IsAlive && bot.IsAlive, 600));
+            Game.Run(1);
+            Assert.All(new[] { player, bot }, f => Assert.Equal(DefaultAssets.Pistol, f.GetComponent<CharacterWeapons>().HeldItem));
         }
     }
 }
