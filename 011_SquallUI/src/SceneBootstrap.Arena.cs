@@ -1,12 +1,10 @@
 using Squall.AI;
 using Squall.Characters;
-using Squall.Characters.Presentation;
 using Squall.Input;
 using Squall.Net;
 using Squall.Online;
 using Squall.Simulation;
 using Squall.Weapons;
-using Squall.Weapons.Presentation;
 using Squall.World;
 using Squall.World.Presentation;
 using UnityEngine;
@@ -64,7 +62,7 @@ namespace Squall.UI
             Activate(match, world, input, bot, arena, rig, hud.transform);
         }
 
-        /// <summary>A walker over a strip of each surface, a shooter per weapon taking turns, and the storm on a demo circle, all heard from the player's spot.</summary>
+        /// <summary>A runner and a crouched walker over a strip of each surface, a shooter per weapon taking turns, and the storm on a demo circle, all heard from the player's spot.</summary>
         static partial void BuildSoundTest()
         {
             Common();
@@ -81,6 +79,8 @@ namespace Squall.UI
             var area = new Bounds(new Vector3(0f, 1f, 0f), new Vector3(16f, 4f, 16f));
             SimCharacter runner = Character("Runner", new Vector3(-17f, 0f, 8f), 90f, BodyNames[1]);
             runner.gameObject.AddComponent<FootstepTestRunner>().Configure(runner, player, new Vector3(-18f, 0f, 8f), new Vector3(18f, 0f, 8f), area);
+            SimCharacter walker = Character("Walker", new Vector3(-17f, 0f, 9.4f), 90f, BodyNames[0]);
+            walker.gameObject.AddComponent<PatrolCommandSource>().Configure(walker, new Vector3(-17f, 0f, 9.4f), new Vector3(17f, 0f, 9.4f), 90f, 0.5f, 0.6f, true);
             WeaponDefinition[] weapons = { DefaultAssets.Rifle, DefaultAssets.Shotgun, DefaultAssets.Sniper, DefaultAssets.Launcher };
             var shooters = new Component[weapons.Length];
             for (int i = 0; i < weapons.Length; i++)
@@ -88,8 +88,6 @@ namespace Squall.UI
                 float z = -4f - i * 2f;
                 SimCharacter shooter = Character("Shooter " + weapons[i].ShortName, new Vector3(8f, 0f, z), 90f, BodyNames[i % BodyNames.Length]);
                 shooter.GetComponent<CharacterInventory>().Configure(new[] { new CharacterInventory.StartingItem { Item = weapons[i], Count = 1 } }, null, 0, false);
-                CharacterPresenter presenter = shooter.GetComponentInChildren<CharacterPresenter>(true);
-                presenter.gameObject.AddComponent<CharacterWeaponsView>().Configure(shooter.GetComponent<CharacterWeapons>(), presenter);
                 shooter.gameObject.AddComponent<GunfireTestShooter>().Configure(shooter, player, new Vector3(40f, 1.5f, z), area, i, weapons.Length);
                 shooters[i] = shooter;
             }
@@ -102,7 +100,7 @@ namespace Squall.UI
             GameObject effects = Inactive("SurfaceEffects");
             effects.AddComponent<SurfaceEffects>().Configure(player, null, null, null, null, null, null, null);
             PlayerCameraRig rig = MainCamera(input);
-            Activate(match, world, input, runner, stormObject.transform, effects.transform, rig);
+            Activate(match, world, input, runner, walker, stormObject.transform, effects.transform, rig);
             Activate(shooters);
         }
 

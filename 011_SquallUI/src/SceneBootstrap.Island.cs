@@ -2,6 +2,7 @@ using Squall.AI;
 using Squall.Characters;
 using Squall.Input;
 using Squall.Items;
+using Squall.Items.Presentation;
 using Squall.Simulation;
 using Squall.Vehicles;
 using Squall.World;
@@ -80,7 +81,7 @@ namespace Squall.UI
             Activate(rig, hud.transform);
         }
 
-        /// <summary>A chest, ammo box or supply drop with the default tables.</summary>
+        /// <summary>A chest, ammo box or supply drop with the default tables, and its view: a lid, and a chest's glow and hum.</summary>
         private static LootContainer Container(ContainerKind kind, Vector3 position, Transform parent)
         {
             LootContainer container = Put<LootContainer>(kind.ToString(), position, parent);
@@ -89,12 +90,33 @@ namespace Squall.UI
                 new LootContainer.Guaranteed { Item = DefaultAssets.Medkit, Count = 1 },
                 new LootContainer.Guaranteed { Item = DefaultAssets.ShieldPotion, Count = 1 },
             });
+            GameObject lid = Inactive("Lid", container.transform);
+            lid.transform.localPosition = new Vector3(0f, 0.8f, -0.4f);
+            lid.SetActive(true);
+            Light glow = null;
+            AudioSource hum = null;
+            if (kind == ContainerKind.Chest)
+            {
+                glow = Put<Light>("Glow", position + Vector3.up, container.transform);
+                hum = container.gameObject.AddComponent<AudioSource>();
+                hum.clip = DefaultAssets.Silence;
+                hum.loop = true;
+            }
+            container.gameObject.AddComponent<ContainerView>().Configure(lid.transform, glow, hum, DefaultAssets.Sound(), -105f);
             return container;
         }
 
+        /// <summary>The supply drop: a container under a balloon, with a beacon and smoke.</summary>
         private static SupplyDrop SupplyDropPrefab()
         {
-            if (!_supplyDrop) _supplyDrop = Container(ContainerKind.SupplyDrop, Vector3.zero, Prefabs()).gameObject.AddComponent<SupplyDrop>();
+            if (_supplyDrop) return _supplyDrop;
+            GameObject crate = Container(ContainerKind.SupplyDrop, Vector3.zero, Prefabs()).gameObject;
+            _supplyDrop = crate.AddComponent<SupplyDrop>();
+            GameObject balloon = Inactive("Balloon", crate.transform);
+            balloon.transform.localPosition = new Vector3(0f, 6f, 0f);
+            balloon.SetActive(true);
+            crate.AddComponent<SupplyDropView>().Configure(balloon.transform, new Material((Shader)null),
+                Put<Light>("Beacon", Vector3.up * 1.5f, crate.transform), DefaultAssets.Sound());
             return _supplyDrop;
         }
     }

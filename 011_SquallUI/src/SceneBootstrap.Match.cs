@@ -1,14 +1,18 @@
 using System.Collections.Generic;
 using Squall.AI;
 using Squall.Building;
+using Squall.Building.Presentation;
 using Squall.Characters;
 using Squall.Characters.Presentation;
 using Squall.Input;
 using Squall.Items;
+using Squall.Items.Presentation;
 using Squall.Online;
 using Squall.Simulation;
 using Squall.Weapons;
+using Squall.Weapons.Presentation;
 using Squall.World;
+using Squall.World.Presentation;
 using UnityEngine;
 
 namespace Squall.UI
@@ -18,6 +22,8 @@ namespace Squall.UI
     {
         private static readonly Dictionary<string, GameObject> _bodies = new();
         private static Transform _prefabs;
+        private static GameObject _glider;
+        private static WorldPickup _pickup;
 
         /// <summary>The match root, inactive: the simulation with its systems, and what an online match switches off.</summary>
         internal static MatchSimulation MatchRoot(params GameObject[] offlineOnly)
@@ -28,12 +34,12 @@ namespace Squall.UI
             for (int i = 0; i < bodies.Length; i++) bodies[i] = BodyPrefab(BodyNames[i]);
             root.AddComponent<OnlineMatchSetup>().Configure(bodies, DefaultAssets.Items, DefaultAssets.Rarities, offlineOnly);
             root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, null, null, null);
-            root.AddComponent<LootSystem>().Configure(null, DefaultAssets.Catalog);
+            root.AddComponent<LootSystem>().Configure(PickupPrefab(), DefaultAssets.Catalog);
             root.AddComponent<ProjectileSystem>();
             return match;
         }
 
-        /// <summary>A character body, inactive: the abilities in tick order and the presenter. The caller adds the command source.</summary>
+        /// <summary>A character body, inactive: the abilities in tick order, the presenter and its views. The caller adds the command source.</summary>
         internal static SimCharacter Character(string name, Vector3 position, float yaw, string body, Transform parent = null)
         {
             GameObject go = Inactive(name, parent);
@@ -46,18 +52,25 @@ namespace Squall.UI
             go.AddComponent<ConsumableUser>();
             go.AddComponent<CharacterWeapons>().Configure(DefaultAssets.Pickaxe);
             GameObject model = BodyModel(body, go.transform).gameObject;
-            model.AddComponent<CharacterPresenter>().Configure(character, model.AddComponent<Animator>(), null);
+            CharacterPresenter presenter = model.AddComponent<CharacterPresenter>();
+            presenter.Configure(character, model.AddComponent<Animator>(), null);
+            model.AddComponent<CharacterWeaponsView>().Configure(go.GetComponent<CharacterWeapons>(), presenter);
+            model.AddComponent<DropView>().Configure(presenter, Glider(),
+                DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound());
+            model.AddComponent<ConsumableView>().Configure(go.GetComponent<ConsumableUser>(), DefaultAssets.Sound());
             model.SetActive(true);
             return character;
         }
 
-        /// <summary>The player, inactive: a body wearing the locker's look, driven by the input.</summary>
+        /// <summary>The player, inactive: a body wearing the locker's look, driven by the input, with the build ghost.</summary>
         internal static PlayerInputSource Player(Vector3 position, float yaw)
         {
             SimCharacter character = Character("Player", position, yaw, BodyNames[0]);
             var outfits = new PlayerOutfit.Body[BodyNames.Length];
             for (int i = 0; i < outfits.Length; i++) outfits[i] = new PlayerOutfit.Body { Name = BodyNames[i], Prefab = BodyPrefab(BodyNames[i]) };
             character.GetComponentInChildren<CharacterAppearance>(true).gameObject.AddComponent<PlayerOutfit>().Configure(BodyNames[0], outfits);
+            character.gameObject.AddComponent<BuildPreview>().Configure(character.GetComponent<CharacterBuilder>(), null, null, null,
+                new Material((Shader)null) { name = "Build valid" }, new Material((Shader)null) { name = "Build invalid" });
             return character.gameObject.AddComponent<PlayerInputSource>();
         }
 
@@ -89,13 +102,55 @@ namespace Squall.UI
             return _bodies[body] = prefab;
         }
 
-        /// <summary>The inactive holder of the prefabs, kept across loads: what is under it never wakes.</summary>
+        /// <summary>The inactive holder of the prefabs, kept across loads: what is under it never wakes. Made anew, it holds each weapon's held model.</summary>
         internal static Transform Prefabs()
         {
             if (_prefabs) return _prefabs;
             GameObject holder = Inactive("Prefabs");
             Object.DontDestroyOnLoad(holder);
-            return _prefabs = holder.transform;
+            _prefabs = holder.transform;
+            foreach (ItemDefinition item in DefaultAssets.Items)
+                if (item is WeaponDefinition weapon) weapon.HeldPrefab = HeldModel(weapon);
+            return _prefabs;
+        }
+
+        /// <summary>A weapon's model in the hand (blank: there is no art); a gun's has a flash at its muzzle.</summary>
+        private static GameObject HeldModel(WeaponDefinition weapon)
+        {
+            GameObject go = Inactive(weapon.name, _prefabs);
+            WeaponModel model = go.AddComponent<WeaponModel>();
+            if (weapon.Ballistics != Ballistics.Melee)
+            {
+                model.Muzzle = new GameObject("Muzzle").transform;
+                model.Muzzle.SetParent(go.transform, false);
+                model.Muzzle.localPosition = new Vector3(0f, 0.1f, 0.6f);
+                GameObject flash = new GameObject("Flash");
+                flash.transform.SetParent(model.Muzzle, false);
+                MeshRenderer sprite = flash.AddComponent<MeshRenderer>();
+                sprite.sharedMaterial = new Material((Shader)null);
+                model.Flash = flash.AddComponent<MuzzleFlash>();
+                model.Flash.Configure(new Renderer[] { sprite }, flash.AddComponent<Light>());
+            }
+            go.SetActive(true);
+            return go;
+        }
+
+        /// <summary>The glider a dropping body holds (blank: there is no art).</summary>
+        private static GameObject Glider()
+        {
+            if (_glider) return _glider;
+            _glider = Inactive("Glider", Prefabs());
+            _glider.SetActive(true);
+            return _glider;
+        }
+
+        /// <summary>The pickup loot is spawned from, with its view. It stays inactive, so a copy wakes only once the loot system has configured it.</summary>
+        private static WorldPickup PickupPrefab()
+        {
+            if (_pickup) return _pickup;
+            _pickup = Inactive("Pickup", Prefabs()).AddComponent<WorldPickup>();
+            _pickup.gameObject.AddComponent<PickupView>().Configure(new Material((Shader)null));
+            return _pickup;
         }
 
         /// <summary>A new object under an inactive parent with one component, woken with its parent.</summary>

@@ -95,6 +95,13 @@ namespace Squall.UI
             skin.sharedMaterials = new[] { new Material((Shader)null), new Material((Shader)null) };
             mesh.SetActive(true);
             var hat = Inactive("Cap", go.transform);
+            // The hands held items and the glider sit in: the bones the animator finds by name.
+            for (var side = -1; side <= 1; side += 2)
+            {
+                var hand = new GameObject(side < 0 ? "LeftHand" : "RightHand").transform;
+                hand.SetParent(go.transform, false);
+                hand.localPosition = new Vector3(0.25f * side, 1.1f, 0.3f);
+            }
             var appearance = go.AddComponent<CharacterAppearance>();
             appearance.Configure(skin, new[] { "top", "bottom" },
                 new[] { new CharacterAppearance.Accessory { Object = hat, Slot = "hat" } }, Palettes(), false);

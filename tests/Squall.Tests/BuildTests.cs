@@ -1,5 +1,7 @@
 using Squall.Building;
+using Squall.Input;
 using Squall.Simulation;
+using Squall.UI;
 using UnityEngine;
 using Xunit;
 
@@ -36,6 +38,23 @@ namespace Squall.Tests
             Assert.Equal(PlacementResult.Blocked, builder.GetComponent<CharacterBuilder>().TargetResult);
             Assert.Empty(BuildSystem.For(match).Pieces);
             Assert.Equal(50, builder.Pocket().Material);
+        }
+
+        [Fact]
+        public void TheBuildGhostTurnsInvalidWhereAPieceCannotGo()
+        {
+            Game.Start(GameScenes.Practice);
+            var input = Game.Find<PlayerInputSource>();
+            input.Character.Pocket().AddMaterial(50);
+            input.SimulatePress(CommandButtons.BuildMode);
+            Game.Run(4);
+            MeshRenderer Ghost() => Assert.Single(Object.FindObjectsByType<MeshRenderer>(), r => r.name.StartsWith("Preview_"));
+            Assert.Equal(("Preview_Wall", "Build valid"), (Ghost().name, Ghost().sharedMaterial.name));
+
+            input.SimulatePress(CommandButtons.Fire);
+            Game.Run(4);
+            Assert.Single(BuildSystem.For(input.Character.Match).Pieces);
+            Assert.Equal("Build invalid", Ghost().sharedMaterial.name);
         }
 
         private static Orders Wall(Squall.Characters.SimCharacter builder)

@@ -1,7 +1,10 @@
 using Squall.Characters;
+using Squall.Characters.Presentation;
+using Squall.Items;
 using Squall.Simulation;
 using Squall.UI;
 using Squall.Weapons;
+using Squall.Weapons.Presentation;
 using UnityEngine;
 using Xunit;
 
@@ -86,6 +89,33 @@ namespace Squall.Tests
             orders.Next.Pressed = CommandButtons.Fire;
             match.Run(15);
             Assert.Equal(100 - DefaultAssets.Pickaxe.BaseDamage, target.Vitals.Health);
+        }
+
+        [Fact]
+        public void APickedUpRifleShowsInTheHandAndItsShotsTracerLeavesTheMuzzle()
+        {
+            var match = World.Match();
+            var shooter = World.Body("Shooter", new Vector3(30f, 0f, 0f));
+            LootSystem.For(match).Spawn(new ItemStack(DefaultAssets.Rifle, null), new Vector3(30f, 0f, 1.5f));
+            var orders = World.Orders(shooter);
+            orders.Next.Pressed = CommandButtons.Interact;
+            match.Run(15);
+            Assert.True(CharacterWeaponsView.TryGet(shooter.EntityId, out var view));
+            Assert.Same(DefaultAssets.Rifle, view.ShownWeapon);
+            Assert.Same(shooter.GetComponentInChildren<CharacterPresenter>().Bone(HumanBodyBones.RightHand), view.Model.transform.parent);
+            Assert.True(view.Model.gameObject.activeInHierarchy);
+
+            // Where the shot's tracer starts: the muzzle its shooter's view gives (ShotEffects).
+            Vector3? from = null;
+            match.ShotShown += shot =>
+            {
+                if (shot.FirstPellet && !shot.Impact && CharacterWeaponsView.TryGet(shot.ShooterId, out var shown) && shown.Muzzle != null)
+                    from = shown.Muzzle.position;
+            };
+            orders.Next.Pressed = CommandButtons.Fire;
+            match.Run(2);
+            Assert.NotNull(from);
+            Assert.True(Vector3.Distance(from.Value, shooter.EyePosition) < 1.5f, "the tracer starts away from the shooter");
         }
     }
 }

@@ -164,8 +164,8 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
             go.AddComponent<BoxCollider>();
             return go;
         }

@@ -61,7 +61,8 @@ namespace UnityEngine
             return (int)hash;
         }
 
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+        /// <summary>The humanoid bone: here the child of the animator's object named after it (e.g. "RightHand").</summary>
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => transform.Find(humanBoneId.ToString());
         public int GetInteger(int id) => _parameters.TryGetValue(id, out float value) ? (int)value : 0;
         public void Rebind() { }
         public void ResetTrigger(int id) => _parameters.Remove(id);
