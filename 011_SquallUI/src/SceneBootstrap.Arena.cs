@@ -22,6 +22,7 @@ namespace Squall.UI
             Common();
             MatchSimulation match = MatchRoot();
             Transform world = Ground();
+            Weather(world);
             var south = new Vector3(0f, 0f, -63f);
             PlayerInputSource input = Player(south, 0f);
             SimCharacter player = input.GetComponent<SimCharacter>();

@@ -1,16 +1,19 @@
 using Squall.AI;
 using Squall.Characters;
+using Squall.Core;
 using Squall.Input;
 using Squall.Items;
 using Squall.Simulation;
 using Squall.Vehicles;
+using Squall.Vehicles.Presentation;
 using Squall.World;
+using Squall.World.Presentation;
 using UnityEngine;
 
 namespace Squall.UI
 {
     // The battle royale: flat ground of the island's size, loot at its places, a car, a zipline,
-    // a chairlift and water by the centre, the player and five bots.
+    // a chairlift and water by the centre, the player and five bots; the bus, weather and ambience shown.
     public static partial class SceneBootstrap
     {
         private static SupplyDrop _supplyDrop;
@@ -37,9 +40,17 @@ namespace Squall.UI
             Terrain ground = Put<Terrain>("Terrain", new Vector3(-reach, 0f, -reach), world);
             ground.terrainData = new TerrainData { size = new Vector3(2f * reach, layout.MaxHeight, 2f * reach) };
             ground.gameObject.AddComponent<TerrainCollider>();
+            ground.gameObject.AddComponent<TreeRenderer>();
             Put<BoxCollider>("Tree", new Vector3(10f, 4f, -25f), world).size = new Vector3(1f, 8f, 1f);
             Put<BoxCollider>("Rock", new Vector3(-10f, 1f, -25f), world).size = new Vector3(3f, 2f, 3f);
             Water("Pond", new Vector3(-40f, 1f, -40f), new Vector3(20f, 2f, 20f), world);
+            Weather(world);
+            Put<AmbiencePlayer>("Ambience", Vector3.zero, world).Configure(null, DefaultAssets.Sound(SoundCategory.Ambience),
+                DefaultAssets.Sound(SoundCategory.Ambience), DefaultAssets.Sound(SoundCategory.Ambience), DefaultAssets.Sound(SoundCategory.Ambience));
+            BusView busView = Put<BusView>("Bus", Vector3.zero, world);
+            GameObject busModel = Inactive("Model", busView.transform);
+            busView.Configure(bus, System.Array.Empty<Transform>(), Loop(busModel));
+            busModel.SetActive(true);
 
             var places = new Vector3[layout.Locations.Length];
             for (int i = 0; i < places.Length; i++)
@@ -51,7 +62,9 @@ namespace Squall.UI
                     Put<FloorLootSpot>("FloorLoot", at + new Vector3(spot * 4f - 4f, 0f, -6f), world).Configure(DefaultAssets.Floor, 1f);
             }
 
-            Put<Car>("Car", new Vector3(20f, 0f, 0f), world).Configure(DefaultAssets.Car);
+            Car car = Put<Car>("Car", new Vector3(20f, 0f, 0f), world);
+            car.Configure(DefaultAssets.Car);
+            CarModel(car);
             Put<FuelStation>("FuelStation", new Vector3(24f, 0f, 4f), world);
             Zipline line = Put<Zipline>("Zipline", new Vector3(-20f, 0f, 50f), world);
             ZiplineStation start = Put<ZiplineStation>("ZiplineStart", new Vector3(-20f, 0f, 20f), world);
@@ -59,12 +72,14 @@ namespace Squall.UI
             line.Configure(new Vector3(-20f, 5f, 20f), new Vector3(-20f, 4f, 80f), 1f, 20f, start, end);
             start.Configure(line, true);
             end.Configure(line, false);
+            line.gameObject.AddComponent<ZiplineView>().Configure(line, new Material((Shader)null));
             Chairlift lift = Put<Chairlift>("Chairlift", new Vector3(40f, 0f, 40f), world);
             Vector3 foot = new Vector3(40f, 3.1f, 40f);
             lift.Configure(new[] { foot + new Vector3(-2f, 0f, 0f), foot + new Vector3(-2f, 0f, 60f), foot + new Vector3(2f, 0f, 60f), foot + new Vector3(2f, 0f, 0f) },
                 new[] { 59f }, 4f);
             Vector3[] seats = { new Vector3(-0.62f, -3.06f, 0.15f), new Vector3(-0.02f, -3.06f, 0.15f) };
             for (int i = 0; i < 4; i++) Put<ChairliftChair>("Chair", foot, lift.transform).Configure(lift, i * 32f, seats);
+            lift.gameObject.AddComponent<ChairliftView>().Configure(lift.GetComponentsInChildren<ChairliftChair>(true));
 
             PlayerInputSource input = Player(new Vector3(0f, 0f, -10f), 0f);
             SimCharacter player = input.GetComponent<SimCharacter>();
@@ -90,6 +105,24 @@ namespace Squall.UI
                 new LootContainer.Guaranteed { Item = DefaultAssets.ShieldPotion, Count = 1 },
             });
             return container;
+        }
+
+        /// <summary>The car's view on a blank model with one material and a seat anchor per seat, silent sounds, blank wreck materials.</summary>
+        private static void CarModel(Car car)
+        {
+            GameObject model = Inactive("Model", car.transform);
+            model.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
+            var seats = new Transform[car.Settings.Seats.Length];
+            for (int i = 0; i < seats.Length; i++)
+            {
+                seats[i] = new GameObject("Seat " + i).transform;
+                seats[i].SetParent(model.transform, false);
+                seats[i].localPosition = car.Settings.Seats[i];
+            }
+            model.SetActive(true);
+            car.gameObject.AddComponent<CarView>().Configure(car, model.transform, System.Array.Empty<Transform>(), seats, DefaultAssets.Sound(),
+                DefaultAssets.Sound(), DefaultAssets.Sound(), new Material((Shader)null), null, null, DefaultAssets.Sound(),
+                new Material((Shader)null), new Material((Shader)null));
         }
 
         private static SupplyDrop SupplyDropPrefab()

@@ -1,14 +1,19 @@
 using System.Collections.Generic;
+using System.Linq;
 using Squall.AI;
 using Squall.Building;
+using Squall.Building.Presentation;
 using Squall.Characters;
 using Squall.Characters.Presentation;
 using Squall.Input;
 using Squall.Items;
+using Squall.Items.Presentation;
 using Squall.Online;
 using Squall.Simulation;
 using Squall.Weapons;
+using Squall.Weapons.Presentation;
 using Squall.World;
+using Squall.World.Presentation;
 using UnityEngine;
 
 namespace Squall.UI
@@ -19,7 +24,7 @@ namespace Squall.UI
         private static readonly Dictionary<string, GameObject> _bodies = new();
         private static Transform _prefabs;
 
-        /// <summary>The match root, inactive: the simulation with its systems, and what an online match switches off.</summary>
+        /// <summary>The match root, inactive: the simulation with its systems, what an online match switches off, and the match-wide effects (blank art).</summary>
         internal static MatchSimulation MatchRoot(params GameObject[] offlineOnly)
         {
             GameObject root = Inactive("Match");
@@ -30,6 +35,11 @@ namespace Squall.UI
             root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, null, null, null);
             root.AddComponent<LootSystem>().Configure(null, DefaultAssets.Catalog);
             root.AddComponent<ProjectileSystem>();
+            root.AddComponent<BuildEffects>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), new Material((Shader)null));
+            root.AddComponent<ItemEffects>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound());
+            root.AddComponent<ProjectileEffects>().Configure(new Material((Shader)null), new Material((Shader)null), new Material((Shader)null));
+            root.AddComponent<ShotEffects>().Configure(new Material((Shader)null), new Material((Shader)null));
+            root.AddComponent<BulletImpactAudio>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Items.OfType<WeaponDefinition>().ToArray());
             return match;
         }
 
@@ -71,13 +81,33 @@ namespace Squall.UI
             return bot;
         }
 
-        /// <summary>The main camera on the player, inactive.</summary>
+        /// <summary>The main camera on the player, inactive, with the fog that lifts with height and the bodies' detail levels (the player's in full).</summary>
         internal static PlayerCameraRig MainCamera(PlayerInputSource input)
         {
             GameObject go = Inactive("Main Camera");
             PlayerCameraRig rig = go.AddComponent<PlayerCameraRig>();
-            rig.Configure(DefaultAssets.Camera, input, input.GetComponentInChildren<CharacterPresenter>(true), go.AddComponent<Camera>());
+            CharacterPresenter presenter = input.GetComponentInChildren<CharacterPresenter>(true);
+            rig.Configure(DefaultAssets.Camera, input, presenter, go.AddComponent<Camera>());
+            go.AddComponent<FogByAltitude>();
+            go.AddComponent<PresentationLod>().Configure(presenter);
             return rig;
+        }
+
+        /// <summary>The match's time of day and weather on the world: a blank rain material and a silent rain loop.</summary>
+        internal static void Weather(Transform parent)
+        {
+            WeatherView weather = Put<WeatherView>("Weather", Vector3.zero, parent);
+            weather.Configure(new Material((Shader)null), Loop(weather.gameObject));
+        }
+
+        /// <summary>A silent loop on that object, left for its view to play.</summary>
+        internal static AudioSource Loop(GameObject go)
+        {
+            AudioSource source = go.AddComponent<AudioSource>();
+            source.clip = DefaultAssets.Silence;
+            source.loop = true;
+            source.playOnAwake = false;
+            return source;
         }
 
         /// <summary>A body other players spawn from (a prefab).</summary>

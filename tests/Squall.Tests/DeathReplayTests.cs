@@ -4,6 +4,10 @@ using Squall.AI;
 using Squall.Input;
 using Squall.Simulation;
 using Squall.UI;
+using Squall.Vehicles;
+using Squall.Vehicles.Presentation;
+using Squall.Weapons;
+using UnityEngine;
 using Xunit;
 
 namespace Squall.Tests
@@ -37,6 +41,30 @@ namespace Squall.Tests
             Assert.Equal(recorder.Shots.Where(s => s.Tick <= end).Select(s => s.Event), shown);
             Assert.Contains(shown, s => s.ShooterId == killer.EntityId);
             Assert.Equal((0, false), (fired, match.Paused));
+        }
+
+        [Fact]
+        public void TheReplayOfADeathByRocketsAtTheWheelShowsTheCarWhereItDroveAndTheRocketsInFlight()
+        {
+            var input = Island.OnFoot(new Vector3(18.5f, 0f, 0f));
+            var player = input.Character;
+            var match = player.Match;
+            var car = Game.Find<Car>();
+            Assert.True(Game.RunUntil(() => VehicleTests.Press(input, player.Vehicle == null), 10));
+            input.SimulateHold(Vector2.up, CommandButtons.None);
+            Game.Run(60);
+            var rockets = ProjectileSystem.For(match);
+            foreach (float y in new[] { 0.7f, 0.9f })
+                rockets.Spawn(Game.Find<BotBrain>().Character.EntityId, DefaultAssets.Launcher, 1f, car.transform.position + new Vector3(0f, y, 30f), Vector3.back, match.Clock.Time);
+            Assert.True(Game.RunUntil(() => !player.IsAlive, 60));
+            Game.Run(300);
+
+            Game.Click("Watch my death");
+            var view = Game.Find<CarView>();
+            Transform model = view.transform.Find("Model");
+            Assert.True(Game.RunUntil(() => view.ReplayPose.HasValue && model.position == view.ReplayPose.Value.Position
+                && Vector3.Distance(model.position, car.transform.position) > 3f, 60));
+            Assert.True(Game.RunUntil(() => Object.FindObjectsByType<LineRenderer>().Any(l => l.name == "Bullet"), 600));
         }
     }
 }

@@ -3,6 +3,7 @@ using Squall.Input;
 using Squall.Simulation;
 using Squall.UI;
 using Squall.Vehicles;
+using Squall.Weapons;
 using UnityEngine;
 using Xunit;
 
@@ -45,9 +46,10 @@ namespace Squall.Tests
             var input = Island.OnFoot(new Vector3(36.6f, 0f, 44f));
             var player = input.Character;
             Assert.True(Game.RunUntil(() => Press(input, player.Vehicle == null), 300));
-            Assert.IsType<ChairliftChair>(player.Vehicle);
+            var chair = Assert.IsType<ChairliftChair>(player.Vehicle);
             Assert.True(Game.RunUntil(() => player.Vehicle == null, 120, Island.Step));
             Assert.True(player.Position.z > 95f, "put off at " + player.Position.z);
+            Assert.True(chair.transform.position.z > 90f, "the chair shown at " + chair.transform.position.z);
 
             Island.Land(player, new Vector3(-20f, 0f, 21.5f));
             Assert.True(Game.RunUntil(() => Press(input, player.Vehicle == null), 10));
@@ -56,8 +58,23 @@ namespace Squall.Tests
             Assert.True(player.Position.z > 75f && player.Vitals.Health == 100, "let go at " + player.Position.z);
         }
 
+        [Fact]
+        public void ACarWreckedByRocketsBurnsWhileTheMatchRunsOnAtItsPace()
+        {
+            var player = Island.OnFoot(new Vector3(0f, 0f, -10f)).Character;
+            var match = player.Match;
+            var car = Game.Find<Car>();
+            foreach (float y in new[] { 0.6f, 0.7f, 0.8f })
+                ProjectileSystem.For(match).Spawn(player.EntityId, DefaultAssets.Launcher, 1f, car.transform.position + new Vector3(0f, y, 10f), Vector3.back, match.Clock.Time);
+            long tick = match.Clock.Tick;
+            Game.Run(60);
+            Assert.True(car.Wrecked);
+            Assert.Equal(tick + match.Clock.TickRate, match.Clock.Tick);
+            Assert.NotNull(car.transform.Find("Model/WreckFlames"));
+        }
+
         /// <summary>Presses Interact while <paramref name="still"/> holds; true once it no longer does.</summary>
-        private static bool Press(PlayerInputSource input, bool still)
+        internal static bool Press(PlayerInputSource input, bool still)
         {
             if (still) input.SimulatePress(CommandButtons.Interact);
             return !still;

@@ -205,7 +205,13 @@ namespace UnityEngine
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => _blocks[materialIndex] = new Dictionary<int, Color>(properties._colors);
+
+        // A null block clears the renderer's (or that slot's) block, as in Unity.
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (properties == null) _blocks.Remove(materialIndex);
+            else _blocks[materialIndex] = new Dictionary<int, Color>(properties._colors);
+        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -254,7 +260,10 @@ namespace UnityEngine
 
     public class LODGroup : Component
     {
-        public LOD[] GetLODs() => Array.Empty<LOD>();
+        private LOD[] _lods = Array.Empty<LOD>();
+
+        public LOD[] GetLODs() => (LOD[])_lods.Clone();
+        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     public class Texture : Object
