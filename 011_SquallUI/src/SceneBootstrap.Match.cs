@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Squall.AI;
 using Squall.Audio;
 using Squall.Building;
@@ -26,7 +27,7 @@ namespace Squall.UI
         private static GameObject _glider;
         private static WorldPickup _pickup;
 
-        /// <summary>The match root, inactive: the simulation with its systems, and what an online match switches off.</summary>
+        /// <summary>The match root, inactive: the simulation with its systems, what an online match switches off, and the match-wide effects (blank art).</summary>
         internal static MatchSimulation MatchRoot(params GameObject[] offlineOnly)
         {
             GameObject root = Inactive("Match");
@@ -37,6 +38,11 @@ namespace Squall.UI
             root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, null, null, null);
             root.AddComponent<LootSystem>().Configure(PickupPrefab(), DefaultAssets.Catalog);
             root.AddComponent<ProjectileSystem>();
+            root.AddComponent<BuildEffects>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), new Material((Shader)null));
+            root.AddComponent<ItemEffects>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound());
+            root.AddComponent<ProjectileEffects>().Configure(new Material((Shader)null), new Material((Shader)null), new Material((Shader)null));
+            root.AddComponent<ShotEffects>().Configure(new Material((Shader)null), new Material((Shader)null));
+            root.AddComponent<BulletImpactAudio>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Items.OfType<WeaponDefinition>().ToArray());
             return match;
         }
 
@@ -85,12 +91,15 @@ namespace Squall.UI
             return bot;
         }
 
-        /// <summary>The main camera on the player, inactive.</summary>
+        /// <summary>The main camera on the player, inactive, with the fog that lifts with height and the bodies' detail levels (the player's in full).</summary>
         internal static PlayerCameraRig MainCamera(PlayerInputSource input)
         {
             GameObject go = Inactive("Main Camera");
             PlayerCameraRig rig = go.AddComponent<PlayerCameraRig>();
-            rig.Configure(DefaultAssets.Camera, input, input.GetComponentInChildren<CharacterPresenter>(true), go.AddComponent<Camera>());
+            CharacterPresenter presenter = input.GetComponentInChildren<CharacterPresenter>(true);
+            rig.Configure(DefaultAssets.Camera, input, presenter, go.AddComponent<Camera>());
+            go.AddComponent<FogByAltitude>();
+            go.AddComponent<PresentationLod>().Configure(presenter);
             return rig;
         }
 
@@ -112,13 +121,21 @@ namespace Squall.UI
                 new Material((Shader)null));
         }
 
-        /// <summary>A looping source of the silent placeholder under the parent: positional (1) or not (0).</summary>
-        private static AudioSource Loop(string name, Transform parent, float spatialBlend)
+        /// <summary>The match's time of day and weather on the world: a blank rain material and a silent rain loop.</summary>
+        internal static void Weather(Transform parent)
+        {
+            WeatherView weather = Put<WeatherView>("Weather", Vector3.zero, parent);
+            weather.Configure(new Material((Shader)null), Loop("Rain", weather.transform, 0f));
+        }
+
+        /// <summary>A looping source of the silent placeholder under the parent, left for its view to play: positional (1) or not (0).</summary>
+        internal static AudioSource Loop(string name, Transform parent, float spatialBlend)
         {
             AudioSource source = Put<AudioSource>(name, parent.position, parent);
             source.clip = DefaultAssets.Silence;
             source.loop = true;
             source.spatialBlend = spatialBlend;
+            source.playOnAwake = false;
             return source;
         }
 
