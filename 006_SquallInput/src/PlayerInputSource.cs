@@ -85,6 +85,9 @@ namespace Squall.Input
         /// <summary>The next command drops this 1-based slot.</summary>
         public void SimulateDrop(int slot) => _drop = slot;
 
+        /// <summary>The next command selects this slot, as its key does (6 the pickaxe).</summary>
+        public void SimulateSelect(int slot) => _slot = slot;
+
         /// <summary>Adds this stick and these held buttons to every command until changed (the autopilot).</summary>
         public void SimulateHold(Vector2 move, CommandButtons held)
         {

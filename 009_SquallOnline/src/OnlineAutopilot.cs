@@ -4,6 +4,7 @@ using Squall.Characters;
 using Squall.Characters.Presentation;
 using Squall.Input;
 using Squall.Simulation;
+using Squall.Weapons;
 using UnityEngine;
 
 namespace Squall.Online
@@ -21,6 +22,7 @@ namespace Squall.Online
 
         PlayerInputSource _input;
         SimCharacter _self;
+        CharacterWeapons _weapons;
         System.Random _random;
         Vector3 _home;
         Vector3 _last;
@@ -36,6 +38,7 @@ namespace Squall.Online
         {
             _input = input;
             _self = input.Character;
+            _weapons = input.GetComponent<CharacterWeapons>();
             // The seed is taken from the clock, so two autopilots started apart don't wander
             // identically.
             _random = new System.Random(Environment.TickCount);
@@ -139,6 +142,8 @@ namespace Squall.Online
                 _burstEnd = _burstStart + 0.4f + 0.8f * (float)_random.NextDouble();
             }
             bool fire = _target != null && now >= _burstStart;
+            // Empty hands take the pickaxe first, as a person presses F.
+            if (fire && _weapons.HeldItem == null) _input.SimulateSelect(CharacterCommand.SelectPickaxe);
 
             // The stick is the goal's direction seen from the view.
             Vector3 local = Quaternion.Euler(0f, -_input.Yaw, 0f) * toGoal.normalized;

@@ -470,6 +470,16 @@ namespace Squall.Tests
             Assert.True(RealTime(() => (remote = Body("Online Laggy")) != null, 10));
             Vector3 seen = remote.Position;
             Assert.True(RealTime(() => Vector3.Distance(seen, remote.Position) > 1f, 10));
+
+            // Walked up to, it takes the pickaxe into its empty hands and its swings hurt the client.
+            PlayerInputSource input = Game.Find<PlayerInputSource>();
+            Assert.True(RealTime(() =>
+            {
+                Vector3 to = remote.Position - input.Character.Position;
+                input.SetLook(Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f);
+                input.SimulateHold(Vector2.up, CommandButtons.Sprint);
+                return input.Character.Vitals.Health < 100;
+            }, 30));
         }
 
         private static SimCharacter Body(string name) =>
