@@ -35,7 +35,7 @@ namespace Squall.UI
             var bodies = new GameObject[BodyNames.Length];
             for (int i = 0; i < bodies.Length; i++) bodies[i] = BodyPrefab(BodyNames[i]);
             root.AddComponent<OnlineMatchSetup>().Configure(bodies, DefaultAssets.Items, DefaultAssets.Rarities, offlineOnly);
-            root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, null, null, null);
+            root.AddComponent<BuildSystem>().Configure(DefaultAssets.Building, Piece(BuildPieceKind.Wall), Piece(BuildPieceKind.Floor), Piece(BuildPieceKind.Ramp));
             root.AddComponent<LootSystem>().Configure(PickupPrefab(), DefaultAssets.Catalog);
             root.AddComponent<ProjectileSystem>();
             root.AddComponent<BuildEffects>().Configure(DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), DefaultAssets.Sound(), new Material((Shader)null));
@@ -179,6 +179,17 @@ namespace Squall.UI
             }
             go.SetActive(true);
             return go;
+        }
+
+        /// <summary>A build piece to copy: its blank model first, the child a hit shudders (BuildEffects), ahead of a ramp's collider.</summary>
+        private static BuildPiece Piece(BuildPieceKind kind)
+        {
+            Transform held = Prefabs().Find(kind.ToString());
+            if (held) return held.GetComponent<BuildPiece>();
+            GameObject go = Inactive(kind.ToString(), Prefabs());
+            Inactive("Model", go.transform).SetActive(true);
+            go.SetActive(true);
+            return go.AddComponent<BuildPiece>();
         }
 
         /// <summary>The glider a dropping body holds (blank: there is no art).</summary>

@@ -57,6 +57,25 @@ namespace Squall.Tests
             Assert.Equal("Build invalid", Ghost().sharedMaterial.name);
         }
 
+        [Fact]
+        public void AHitRampShuddersItsModelAndNotItsCollider()
+        {
+            var match = World.Match();
+            var builder = World.Body("Builder", Vector3.zero);
+            builder.Pocket().AddMaterial(50);
+            var orders = World.Orders(builder);
+            orders.Next.SelectPiece = (int)BuildPieceKind.Ramp;
+            orders.Next.Held = CommandButtons.Fire;
+            match.Run(2);
+            BuildPiece ramp = Assert.Single(BuildSystem.For(match).Pieces);
+            Vector3 collider = ramp.Collider.transform.position, model = ramp.transform.GetChild(0).position;
+
+            BuildSystem.For(match).Damage(ramp, 10, ramp.Center);
+            Game.Run(2);
+            Assert.Equal(collider, ramp.Collider.transform.position);
+            Assert.NotEqual(model, ramp.transform.GetChild(0).position);
+        }
+
         private static Orders Wall(Squall.Characters.SimCharacter builder)
         {
             var orders = World.Orders(builder);
