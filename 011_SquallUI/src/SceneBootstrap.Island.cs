@@ -107,9 +107,7 @@ namespace Squall.UI
                 new LootContainer.Guaranteed { Item = DefaultAssets.Medkit, Count = 1 },
                 new LootContainer.Guaranteed { Item = DefaultAssets.ShieldPotion, Count = 1 },
             });
-            GameObject lid = Inactive("Lid", container.transform);
-            lid.transform.localPosition = new Vector3(0f, 0.8f, -0.4f);
-            lid.SetActive(true);
+            Transform lid = Child("Lid", container.transform, new Vector3(0f, 0.8f, -0.4f));
             Light glow = null;
             AudioSource hum = null;
             if (kind == ContainerKind.Chest)
@@ -117,7 +115,7 @@ namespace Squall.UI
                 glow = Put<Light>("Glow", position + Vector3.up, container.transform);
                 hum = Loop("Hum", container.transform, 1f);
             }
-            container.gameObject.AddComponent<ContainerView>().Configure(lid.transform, glow, hum, DefaultAssets.Sound(), -105f);
+            container.gameObject.AddComponent<ContainerView>().Configure(lid, glow, hum, DefaultAssets.Sound(), -105f);
             return container;
         }
 
@@ -127,12 +125,7 @@ namespace Squall.UI
             GameObject model = Inactive("Model", car.transform);
             model.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
             var seats = new Transform[car.Settings.Seats.Length];
-            for (int i = 0; i < seats.Length; i++)
-            {
-                seats[i] = new GameObject("Seat " + i).transform;
-                seats[i].SetParent(model.transform, false);
-                seats[i].localPosition = car.Settings.Seats[i];
-            }
+            for (int i = 0; i < seats.Length; i++) seats[i] = Child("Seat " + i, model.transform, car.Settings.Seats[i]);
             model.SetActive(true);
             car.gameObject.AddComponent<CarView>().Configure(car, model.transform, System.Array.Empty<Transform>(), seats, DefaultAssets.Sound(),
                 DefaultAssets.Sound(), DefaultAssets.Sound(), new Material((Shader)null), null, null, DefaultAssets.Sound(),
@@ -145,10 +138,8 @@ namespace Squall.UI
             if (_supplyDrop) return _supplyDrop;
             GameObject crate = Container(ContainerKind.SupplyDrop, Vector3.zero, Prefabs()).gameObject;
             _supplyDrop = crate.AddComponent<SupplyDrop>();
-            GameObject balloon = Inactive("Balloon", crate.transform);
-            balloon.transform.localPosition = new Vector3(0f, 6f, 0f);
-            balloon.SetActive(true);
-            crate.AddComponent<SupplyDropView>().Configure(balloon.transform, new Material((Shader)null),
+            Transform balloon = Child("Balloon", crate.transform, new Vector3(0f, 6f, 0f));
+            crate.AddComponent<SupplyDropView>().Configure(balloon, new Material((Shader)null),
                 Put<Light>("Beacon", Vector3.up * 1.5f, crate.transform), DefaultAssets.Sound());
             return _supplyDrop;
         }

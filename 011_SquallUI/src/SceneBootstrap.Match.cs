@@ -167,11 +167,8 @@ namespace Squall.UI
             WeaponModel model = go.AddComponent<WeaponModel>();
             if (weapon.Ballistics != Ballistics.Melee)
             {
-                model.Muzzle = new GameObject("Muzzle").transform;
-                model.Muzzle.SetParent(go.transform, false);
-                model.Muzzle.localPosition = new Vector3(0f, 0.1f, 0.6f);
-                GameObject flash = new GameObject("Flash");
-                flash.transform.SetParent(model.Muzzle, false);
+                model.Muzzle = Child("Muzzle", go.transform, new Vector3(0f, 0.1f, 0.6f));
+                GameObject flash = Child("Flash", model.Muzzle, Vector3.zero).gameObject;
                 MeshRenderer sprite = flash.AddComponent<MeshRenderer>();
                 sprite.sharedMaterial = new Material((Shader)null);
                 model.Flash = flash.AddComponent<MuzzleFlash>();

@@ -85,6 +85,15 @@ namespace Squall.UI
             return go;
         }
 
+        /// <summary>An empty child at a local position, awake with its parent: a placeholder part, an anchor or a bone.</summary>
+        internal static Transform Child(string name, Transform parent, Vector3 localPosition)
+        {
+            var child = Inactive(name, parent).transform;
+            child.localPosition = localPosition;
+            child.gameObject.SetActive(true);
+            return child;
+        }
+
         /// <summary>A dressable body model: two coloured regions and a hat.</summary>
         public static CharacterAppearance BodyModel(string name, Transform parent)
         {
@@ -96,11 +105,7 @@ namespace Squall.UI
             var hat = Inactive("Cap", go.transform);
             // The hands held items and the glider sit in: the bones the animator finds by name.
             for (var side = -1; side <= 1; side += 2)
-            {
-                var hand = new GameObject(side < 0 ? "LeftHand" : "RightHand").transform;
-                hand.SetParent(go.transform, false);
-                hand.localPosition = new Vector3(0.25f * side, 1.1f, 0.3f);
-            }
+                Child(side < 0 ? "LeftHand" : "RightHand", go.transform, new Vector3(0.25f * side, 1.1f, 0.3f));
             var appearance = go.AddComponent<CharacterAppearance>();
             appearance.Configure(skin, new[] { "top", "bottom" },
                 new[] { new CharacterAppearance.Accessory { Object = hat, Slot = "hat" } }, Palettes(), false);

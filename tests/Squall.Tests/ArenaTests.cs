@@ -13,11 +13,7 @@ namespace Squall.Tests
         [Fact]
         public void ARespawnMatchIsFoughtToTheKillTarget()
         {
-            Game.Start(GameScenes.MainMenu);
-            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 3, respawns: true, killsToWin: 5);
-            GameScenes.Load(GameScenes.Arena);
-            Game.Run(1);
-            var flow = Game.Find<ArenaFlow>();
+            var flow = RespawnMatch();
             int back = 0;
             flow.FighterBack += _ => back++;
 
@@ -34,11 +30,7 @@ namespace Squall.Tests
         [Fact]
         public void EveryFighterStartsTheRoundAndEveryRespawnWithAPistol()
         {
-            Game.Start(GameScenes.MainMenu);
-            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 3, respawns: true, killsToWin: 5);
-            GameScenes.Load(GameScenes.Arena);
-            Game.Run(1);
-            var flow = Game.Find<ArenaFlow>();
+            var flow = RespawnMatch();
             Assert.True(Game.RunUntil(() => flow.Round == 1, 60));
             Game.Run(1);
             SimCharacter player = flow.Player, bot = flow.Combatants.Last();
@@ -49,6 +41,16 @@ namespace Squall.Tests
             Assert.True(Game.RunUntil(() => player.IsAlive && bot.IsAlive, 600));
             Game.Run(1);
             Assert.All(new[] { player, bot }, f => Assert.Equal(DefaultAssets.Pistol, f.GetComponent<CharacterWeapons>().HeldItem));
+        }
+
+        /// <summary>An arena of respawns to 5 kills, three a side, loaded from the main menu.</summary>
+        private static ArenaFlow RespawnMatch()
+        {
+            Game.Start(GameScenes.MainMenu);
+            ArenaFlow.Chosen = new MatchRules(GameMode.Arena, 3, respawns: true, killsToWin: 5);
+            GameScenes.Load(GameScenes.Arena);
+            Game.Run(1);
+            return Game.Find<ArenaFlow>();
         }
     }
 }
