@@ -2645,6 +2645,8 @@ namespace Squall.AI
             _buildUntil = -1;
             _wantSlot = -1;
             _strafeAway = false;
+            _hasLandingSpot = false;
+            _jumpAt = -1;
             ReleaseCar();
             ReleaseZipline();
             ForgetTeam();
