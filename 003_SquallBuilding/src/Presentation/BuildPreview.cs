@@ -31,6 +31,13 @@ namespace Squall.Building.Presentation
             _rampModel = ramp;
             _valid = valid;
             _invalid = invalid;
+            // Ghosts already built from the previous fields are rebuilt from the supplied ones.
+            if (_wall != null || _floor != null || _ramp != null)
+            {
+                OnDestroy();
+                _shown = null;
+                Awake();
+            }
         }
 
         private void Awake()
