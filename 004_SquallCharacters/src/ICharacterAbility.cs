@@ -25,6 +25,6 @@ namespace Squall.Characters
         void OnBoarded(SimCharacter character) { }
 
         /// <summary>A knock-down ended any action in progress, as an elimination does.</summary>
-        void OnKnocked(SimCharacter character) => OnBoarded(character);
+        void OnKnocked(SimCharacter character) => OnEliminated(character);
     }
 }
