@@ -127,7 +127,10 @@ namespace Squall.Items
             WorldPickup pickup;
             if (_pickupPrefab != null)
             {
+                var prefabActive = _pickupPrefab.gameObject.activeSelf;
+                _pickupPrefab.gameObject.SetActive(false);
                 pickup = Object.Instantiate(_pickupPrefab, point, Quaternion.identity, _container);
+                _pickupPrefab.gameObject.SetActive(prefabActive);
 
                 // Configure before activation (D6): EntityId assignment on enable must not beat
                 // the stack, and no OnEnable may run against a default-constructed pickup first.
