@@ -51,6 +51,7 @@ namespace Squall.Items
             if (_storm != null)
             {
                 _storm.PhaseStarted -= OnPhaseStarted;
+                _storm = null;
             }
         }
 
