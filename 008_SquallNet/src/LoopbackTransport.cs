@@ -63,6 +63,7 @@ namespace Squall.Net
             }
             else
             {
+                if (Loss >= 1) return true;
                 while (_random.NextDouble() < Loss) at += 2 * Latency + 0.02;
                 // A reliable packet is never delivered before an earlier one in the same
                 // direction, whatever the jitter.

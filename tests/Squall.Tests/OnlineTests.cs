@@ -361,6 +361,12 @@ namespace Squall.Tests
             Assert.Contains(damage, d => d.InstigatorId == host && d.HealthDamage > 0);
             Assert.Equal(100 - body.Vitals.Health, damage.Sum(d => d.HealthDamage));
 
+            // On a link that loses every packet, a reliable one is lost as on a cut link, and the send returns.
+            online.Network.Loss = 1;
+            online.Ready(visitor);
+            Assert.True(Task.Run(() => visitor.Client.Flush()).Wait(5000));
+            online.Network.Loss = 0;
+
             // The client's half: the same bytes, from a host to a client playing the scene, show
             // the host's shots and their damage on the client's own character.
             int bodyId = body.EntityId;
