@@ -42,6 +42,19 @@ namespace Squall.UI
 			_player = player;
 			_style = style;
 			_items = items ?? Array.Empty<ItemDefinition>();
+			_itemNames.Clear();
+			_itemIcons.Clear();
+			foreach (var item in _items)
+				if (item != null)
+				{
+					_itemNames[item.Id] = item.DisplayName;
+					if (item.Icon != null) _itemIcons[item.Id] = item.Icon;
+				}
+			if (isActiveAndEnabled)
+			{
+				OnDisable();
+				OnEnable();
+			}
 		}
 
 		private void Awake()
