@@ -811,6 +811,11 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
 
     private void UpdatePrompt()
     {
+        if (_player == null)
+        {
+            return;
+        }
+
         CharacterMotor motor = _player.Motor;
         bool dead = !_player.IsAlive;
         double now = _match.Clock.Tick * (double)_match.Clock.TickDelta;
