@@ -111,6 +111,12 @@ namespace Squall.UI
             // gives 450 slots, and a zero or negative length still yields 2.
             _capacity = Mathf.Max(2, seconds * match.Clock.TickRate);
             _ticks = new long[_capacity];
+            _frames = null;
+            _carPoses = null;
+            _castScannedId = -1;
+            _count = 0;
+            _frozen = false;
+            _eliminationCounts.Clear();
             _flying = new List<ProjectileSystem.Projectile>[_capacity];
             for (int i = 0; i < _capacity; i++)
             {
