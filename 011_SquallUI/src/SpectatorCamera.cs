@@ -450,7 +450,7 @@ namespace Squall.UI
         /// </summary>
         private bool TeamIn()
         {
-            if (_player.TeamId == 0)
+            if (_player.TeamId == 0 || _combatants == null)
             {
                 return false;
             }
@@ -472,6 +472,10 @@ namespace Squall.UI
             SimCharacter best = null;
             float bestDistance = float.MaxValue;
             bool team = TeamIn();
+            if (_combatants == null)
+            {
+                return best;
+            }
             foreach (SimCharacter character in _combatants)
             {
                 if (character == null || !character.IsAlive || character == _player
