@@ -1173,6 +1173,12 @@ namespace Squall.Vehicles
                 _riders[seat] = null;
             }
 
+            var previous = SeatOf(character);
+            if (previous >= 0)
+            {
+                _riders[previous] = null;
+            }
+
             _riders[seat] = character;
             character.Board(this);
             SeatChanged?.Invoke(character, seat);
