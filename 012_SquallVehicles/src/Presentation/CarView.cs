@@ -90,6 +90,12 @@ namespace Squall.Vehicles.Presentation
             string paintMaterial, SoundSet explosion, Material fire, Material smoke,
             Transform[] driverGrips = null)
         {
+            bool subscribed = isActiveAndEnabled;
+            if (subscribed)
+            {
+                OnDisable();
+            }
+
             _explosion = explosion;
             _fire = fire;
             _smoke = smoke;
@@ -104,6 +110,10 @@ namespace Squall.Vehicles.Presentation
             _crash = crash;
             _burnt = burnt;
             _driverGrips = driverGrips ?? System.Array.Empty<Transform>();
+            if (subscribed)
+            {
+                OnEnable();
+            }
         }
 
         private void Start()
