@@ -23,11 +23,19 @@ namespace Squall.Vehicles.Presentation
         private Transform[][] _anchors;
 
         /// <param name="chairs">Every chair of the lift.</param>
-        public void Configure(ChairliftChair[] chairs) => _chairs = chairs;
+        public void Configure(ChairliftChair[] chairs)
+        {
+            _chairs = chairs;
+            // Awake has already run, so build the anchors for these chairs now.
+            if (_anchors != null)
+            {
+                Awake();
+            }
+        }
 
         private void Awake()
         {
-            // Built in Awake, so chairs set by Configure after that get no anchors.
+            // Built in Awake, and again by Configure when it sets the chairs after Awake.
             _anchors = new Transform[_chairs.Length][];
             for (int chair = 0; chair < _chairs.Length; chair++)
             {
