@@ -31,6 +31,8 @@ namespace Squall.Weapons.Presentation
         {
             _sprites = sprites;
             _light = light;
+            if (_light != null) _lightIntensity = _light.intensity;
+            Show(_timeLeft > 0f);
         }
 
         public void Play()
