@@ -30,6 +30,7 @@ namespace Squall.Weapons.Presentation
         {
             _tracerMaterial = tracer;
             _sparkMaterial = spark;
+            foreach (var impact in _impacts) { impact.GetComponent<ParticleSystemRenderer>().sharedMaterial = spark; }
         }
 
         private void Awake()
