@@ -286,6 +286,11 @@ namespace Squall.World.Presentation
             if (!liveStorm || listener == null)
             {
                 if (_rumble != null && _rumble.isPlaying) _rumble.Stop();
+                _flashAge = 99f;
+                _boltAge = 99f;
+                _flash = 0f;
+                Shader.SetGlobalFloat(FlashId, 0f);
+                foreach (var bolt in _bolts) bolt.enabled = false;
                 SetInside(0f, dt, listener);
                 return;
             }
