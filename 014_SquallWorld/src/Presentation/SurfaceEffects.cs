@@ -50,6 +50,8 @@ namespace Squall.World.Presentation
             // (int)surface.
             _steps = new[] { grass, snow, sand, wood, stone, water };
             _dustMaterial = dust;
+            foreach (ParticleSystem puff in _puffs)
+                puff.GetComponent<ParticleSystemRenderer>().sharedMaterial = dust;
         }
 
         public void SetPlayer(SimCharacter player)
@@ -284,8 +286,8 @@ namespace Squall.World.Presentation
             ParticleSystem.SizeOverLifetimeModule size = ps.sizeOverLifetime;
             size.enabled = true;
             size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 0.6f, 1, 1.6f));
-            // The material is read when the puff is created in Awake, so a material given later
-            // through Configure does not reach the existing puffs.
+            // The material is read when the puff is created in Awake, and a material given later
+            // through Configure is applied to the existing puffs there.
             go.GetComponent<ParticleSystemRenderer>().sharedMaterial = _dustMaterial;
             return ps;
         }
