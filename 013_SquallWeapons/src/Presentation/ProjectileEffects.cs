@@ -63,6 +63,8 @@ namespace Squall.Weapons.Presentation
             _streakMaterial = streak;
             _fireMaterial = fire;
             _smokeMaterial = smoke;
+            foreach (var explosion in _explosions) { explosion.Fire.GetComponent<ParticleSystemRenderer>().sharedMaterial = fire; }
+            if (_smoke != null) { _smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = smoke; }
         }
 
         private void Awake()
