@@ -89,7 +89,7 @@ namespace Squall.AI
         private readonly BotSenses _senses = new BotSenses();
         private readonly BotNavigator _navigator = new BotNavigator();
         private readonly BotAim _aim = new BotAim();
-        private readonly Dictionary<int, double> _ignoreLoot = new Dictionary<int, double>();
+        private readonly Dictionary<int, double> _ignoredUntil = new Dictionary<int, double>();
         private readonly List<IInteractable> _nearby = new List<IInteractable>(64);
 
         private readonly List<Vector3> _driveCorners = new List<Vector3>();
@@ -229,7 +229,7 @@ namespace Squall.AI
             }
             // A car is only worth keeping while it can still move. Seated, we must be its driver.
             // On foot, nobody else may have taken the wheel.
-            bool save = !_car.Wrecked && !_car.Drowned && _car.Fuel > 0f
+            bool usable = !_car.Wrecked && !_car.Drowned && _car.Fuel > 0f
                                       && (seated ? Driving : _car.Driver == null);
             // Seated, we keep driving through most travel goals, and even through a fight unless
             // we are under fire. On foot, only pure travel goals justify walking to the car.
@@ -242,7 +242,7 @@ namespace Squall.AI
             bool arrived = best != BotGoal.Rotate && Follows && AnchorDistance() < LeashNear;
             // On foot, arriving means the car is simply dropped. Seated, it goes through the
             // park-and-exit branch below so the car stops first.
-            if (!save || !wants || arrived && !seated)
+            if (!usable || !wants || arrived && !seated)
             {
                 ReleaseCar();
                 return false;
@@ -297,7 +297,7 @@ namespace Squall.AI
                 if ((walk >= reach && !(walk == reach && best != null && car.EntityId < best.EntityId)) || Mathf.Abs(parked.y - from.y) > 6f) continue;
                 // A car parked further from the destination than we stand would be a detour.
                 if (Flat(to - parked).magnitude > trip) continue;
-                if (_ignoreLoot.TryGetValue(car.EntityId, out double ignored) && now < ignored) continue;
+                if (_ignoredUntil.TryGetValue(car.EntityId, out double ignored) && now < ignored) continue;
                 // Another bot already holds this car through the director; two bots must not walk
                 // to the same seat.
                 if (_director.CarTaken(car.EntityId, this)) continue;
@@ -860,8 +860,8 @@ namespace Squall.AI
                 || !MatchSimulation.InReach(_self.Position, mate.Position))
             {
                 // Walking straight is only attempted at a mate who isn't up above.
-                bool wander = !_navigator.HasPath && !UpAbove(mate.Position);
-                Travel(now, dt, ref command, distance > 6f, wander ? mate.Position : default(Vector3?));
+                bool walkStraight = !_navigator.HasPath && !UpAbove(mate.Position);
+                Travel(now, dt, ref command, distance > 6f, walkStraight ? mate.Position : default(Vector3?));
                 return;
             }
             // a wall toward the threat before kneeling, once per knock
@@ -940,15 +940,14 @@ namespace Squall.AI
                 _senses.Look(_self, _profile, _match, _aim.Yaw, now);
                 SimCharacter mate = FindMate();
                 BotSenses.Contact threat = PickThreat();
-                // alive means the mate is standing; a knocked mate can't revive us.
-                bool alive = mate != null && mate.IsStanding;
-                float mateDistance = alive ? Flat(mate.Position - _self.Position).magnitude : float.MaxValue;
+                bool mateStanding = mate != null && mate.IsStanding;
+                float mateDistance = mateStanding ? Flat(mate.Position - _self.Position).magnitude : float.MaxValue;
                 float threatDistance = threat != null ? Flat(threat.LastKnownPosition - _self.Position).magnitude : float.MaxValue;
                 bool danger = threat != null && threat.Visible && !threat.Character.Knocked
                            && threatDistance < 25f;
 
                 // Already within the mate's reach, we stop crawling so he can revive us.
-                if (alive && MatchSimulation.InReach(mate.Position, _self.Position))
+                if (mateStanding && MatchSimulation.InReach(mate.Position, _self.Position))
                 {
                     _knockedFleeing = false;
                     _navigator.Clear();
@@ -961,7 +960,7 @@ namespace Squall.AI
                     _fleeFrom = threat.LastKnownPosition;
                     if (!_navigator.HasPath || _navigator.StuckChecks >= 3) ThinkFlee(threat, now);
                 }
-                else if (alive)
+                else if (mateStanding)
                 {
                     // Switching from fleeing to the mate drops the flee path first.
                     if (_knockedFleeing) _navigator.Clear();
@@ -1270,7 +1269,7 @@ namespace Squall.AI
                 Vector3 at = station.Position;
                 float walk = Flat(at - from).magnitude;
                 if (walk > ZiplineReach || Mathf.Abs(at.y - from.y) > 8f) continue;
-                if (_ignoreLoot.TryGetValue(station.EntityId, out double ignored) && now < ignored) continue;
+                if (_ignoredUntil.TryGetValue(station.EntityId, out double ignored) && now < ignored) continue;
                 // The saving is the trip minus the walk to the station and the walk on from the
                 // far end. For example, 300 − 20 − 100 = 180.
                 float saving = trip - walk - Flat(to - station.Other.Position).magnitude;
@@ -1566,12 +1565,12 @@ namespace Squall.AI
             float needed = StormExtensions.DistanceInside(position, storm.NextCenter, storm.NextRadius);
             if (needed <= 0f) return 0f;
             double arrival = StormArrival(storm, needed, now);
-            // reachable is the seconds to spare if we ran in now. For example, arrival in 60 s and
+            // spareTime is the seconds to spare if we ran in now. For example, arrival in 60 s and
             // 40 m to run at 8 m/s leaves 55 s.
-            double reachable = arrival - now - needed / _self.Movement.RunSpeed;
+            double spareTime = arrival - now - needed / _self.Movement.RunSpeed;
             // We rotate lightly (0.45) when the spare time is between one and two margins, and
             // urgently (0.85) under one margin.
-            if (reachable >= _stormMargin) return reachable < _stormMargin * 2f ? 0.45f : 0f;
+            if (spareTime >= _stormMargin) return spareTime < _stormMargin * 2f ? 0.45f : 0f;
             return 0.85f;
         }
 
@@ -1656,14 +1655,14 @@ namespace Squall.AI
             if (hits == 0) return;
             // The per-hit damage is body damage at this distance, times the expected pellets
             // landing for shotguns.
-            float pellets = AbstractPellets(definition, distance) * WeaponRules.Damage(definition, weapon.DamageMultiplier, HitZone.Body, distance);
+            float damagePerHit = AbstractPellets(definition, distance) * WeaponRules.Damage(definition, weapon.DamageMultiplier, HitZone.Body, distance);
             SimCharacter victim = target.Character;
             _match.ApplyDamage(new DamageRequest
             {
                 TargetId = victim.EntityId,
                 InstigatorId = _self.EntityId,
                 WeaponId = definition.Id,
-                Amount = Mathf.Max(1, Mathf.RoundToInt(hits * pellets)),
+                Amount = Mathf.Max(1, Mathf.RoundToInt(hits * damagePerHit)),
                 Type = DamageType.Bullet,
                 Zone = HitZone.Body,
                 Point = victim.Position + Vector3.up,
@@ -1682,8 +1681,8 @@ namespace Squall.AI
             float angular = crossingSpeed / range * Mathf.Rad2Deg;
             // Between 50 and 100°/s, the error blends from AimError to UnfocusedError; below 50 it
             // stays calm.
-            float steadiness = Mathf.InverseLerp(50f, 100f, angular);
-            float calm = Mathf.Lerp(profile.AimError, Mathf.Max(profile.AimError, profile.UnfocusedError), steadiness);
+            float unsteadiness = Mathf.InverseLerp(50f, 100f, angular);
+            float calm = Mathf.Lerp(profile.AimError, Mathf.Max(profile.AimError, profile.UnfocusedError), unsteadiness);
             // Tracking lag is the angle the target drifts in one tracking interval, combined in
             // quadrature with the calm error.
             float track = Mathf.Atan2(AbstractTrackingDrift * crossingSpeed * profile.TrackingInterval, range) * Mathf.Rad2Deg;
@@ -1929,7 +1928,7 @@ namespace Squall.AI
                 float distance = toLoot.magnitude;
                 // Loot more than 6 m above or below is skipped; it is likely on another floor.
                 if (distance > LootRange || Mathf.Abs(loot.Position.y - _self.Position.y) > 6f) continue;
-                if (_ignoreLoot.TryGetValue(loot.EntityId, out double ignored) && now < ignored) continue;
+                if (_ignoredUntil.TryGetValue(loot.EntityId, out double ignored) && now < ignored) continue;
                 // A follower still takes back its own put-down item even if it lies too far from
                 // the mate.
                 if (LeftForMate(loot) && (loot is not WorldPickup given || !IsPutDown(given))) continue;
@@ -2045,7 +2044,7 @@ namespace Squall.AI
         /// Ignored entries are keyed by entity id and apply to loot, cars and zipline stations
         /// alike.
         /// </summary>
-        private void Ignore(IInteractable loot, double now, double seconds = 20d) { if (loot != null) _ignoreLoot[loot.EntityId] = now + seconds; }
+        private void Ignore(IInteractable target, double now, double seconds = 20d) { if (target != null) _ignoredUntil[target.EntityId] = now + seconds; }
 
         /// <summary>
         /// Locomotion, aiming and actions for the current goal, every tick.
@@ -2300,7 +2299,7 @@ namespace Squall.AI
             _aim.TurnTowards(yaw, pitch, _profile.TurnSpeed * dt, dt, visible);
 
             // No shot is fired until ReactionTime has passed since the sighting began.
-            bool sees = now - threat.SightingStart >= _profile.ReactionTime;
+            bool reacted = now - threat.SightingStart >= _profile.ReactionTime;
             // On target means within 1.5° once the aim wander error is included.
             bool onThem = _aim.AngleTo(yaw + _aim.Error.x, pitch + _aim.Error.y) < 1.5f;
             float reach = sword ? definition.MeleeRange + 0.3f
@@ -2312,13 +2311,13 @@ namespace Squall.AI
             // Each side of an abstract fight volleys at most once a second.
             if (abstractFight)
             {
-                if (visible && sees && weapon != null && !sword && !weapon.Reloading && now >= _nextAbstractVolley)
+                if (visible && reacted && weapon != null && !sword && !weapon.Reloading && now >= _nextAbstractVolley)
                 {
                     _nextAbstractVolley = now + 1d;
                     AbstractVolley(weapon, threat, distance);
                 }
             }
-            else if (visible && sees && onThem && weapon != null && distance <= reach)
+            else if (visible && reacted && onThem && weapon != null && distance <= reach)
             {
                 if (MateInTheWay(eye, BodyPoint(in snapshot), aimPoint, definition))
                 {
@@ -2345,10 +2344,10 @@ namespace Squall.AI
             if (!visible)
             {
                 _crouch = false;
-                Vector3 stepping = _navigator.Steer(position, now, 2f, out bool between);
-                // When the path runs between obstacles, the contact is made to expire within 1.5
-                // s.
-                if (between) threat.LastSensed = Math.Min(threat.LastSensed, now - _profile.MemoryTime + 1.5);
+                Vector3 stepping = _navigator.Steer(position, now, 2f, out bool arrived);
+                // Once we reach the path's end without seeing him, the contact is made to
+                // expire within 1.5 s.
+                if (arrived) threat.LastSensed = Math.Min(threat.LastSensed, now - _profile.MemoryTime + 1.5);
                 Move(stepping, ref command, false);
                 return;
             }
@@ -2479,10 +2478,10 @@ namespace Squall.AI
                     Travel(now, dt, ref command, _navigator.RemainingDistance(_self.Position) > 15f);
                 else
                 {
-                    Vector3 stepping = _navigator.Steer(_self.Position, now, 0.4f, out bool between);
-                    // Near the loot, we walk straight when the path squeezes between obstacles or
-                    // is spent.
-                    if (between || stepping.sqrMagnitude < 0.0001f) stepping = toLoot / distance;
+                    Vector3 stepping = _navigator.Steer(_self.Position, now, 0.4f, out bool arrived);
+                    // Near the loot, we walk straight once the path's end is reached or the
+                    // path is spent.
+                    if (arrived || stepping.sqrMagnitude < 0.0001f) stepping = toLoot / distance;
                     FaceTowards(toLoot, dt, 0.8f);
                     Move(stepping, ref command, false);
                 }
@@ -2768,7 +2767,7 @@ namespace Squall.AI
             Inventory inventory = Inventory;
             Vitals vitals = _self.Vitals;
             BotSenses.Contact threat = PickThreat();
-            bool have = BotInventory.HasUsableWeapon(inventory);
+            bool armed = BotInventory.HasUsableWeapon(inventory);
             bool sees = threat != null && threat.Visible;
             float distance = threat != null ? Flat(threat.LastKnownPosition - _self.Position).magnitude : float.MaxValue;
             bool dormant = threat != null && threat.Character.Knocked;
@@ -2788,15 +2787,15 @@ namespace Squall.AI
                 float closeness = 1f - Mathf.Clamp01(distance / BotSenses.SightRange(_profile, _match));
                 // The fight score is 0.5 plus up to 0.3 for aggression, 0.15 if seen, and up to
                 // 0.1 for closeness.
-                if (have) fight = 0.5f + 0.3f * _profile.Aggression + (sees ? 0.15f : 0f) + Hysteresis * closeness;
+                if (armed) fight = 0.5f + 0.3f * _profile.Aggression + (sees ? 0.15f : 0f) + Hysteresis * closeness;
                 else if (sees && distance < 5f) fight = CalmTopUp; // swing before he reacts
 
                 bool fleeing = vitals.Health <= _profile.FleeBelow && vitals.Shield == 0 && _healSlot < 0;
                 // We flee when low with no shield and no healing item, or unarmed beyond 5 m.
-                if (danger && (fleeing || !have && distance >= 5f)) flee = 0.9f - 0.3f * _profile.Aggression;
+                if (danger && (fleeing || !armed && distance >= 5f)) flee = 0.9f - 0.3f * _profile.Aggression;
             }
-            IStorm healStorm = _match.Storm;
-            bool inStorm = healStorm != null && healStorm.Active && healStorm.IsOutside(_self.Position);
+            IStorm storm = _match.Storm;
+            bool inStorm = storm != null && storm.Active && storm.IsOutside(_self.Position);
             if (_healSlot >= 0 && !inStorm && _self.Motor.Mode is not (MoveMode.Airborne or MoveMode.Swimming or MoveMode.Seated))
             {
                 bool seen = threat != null && !dormant && Now - threat.LastSensed < 3d;
@@ -2805,7 +2804,7 @@ namespace Squall.AI
                 if (hurt) heal = danger ? Hysteresis : seen ? 0.75f : 0.85f;
                 else if (!danger && !seen) heal = CalmTopUp;  // top up while it's quiet
             }
-            float mission = 0f;
+            float coverScore = 0f;
             if (danger)
             {
                 WeaponState gun = _weapons.Weapon;
@@ -2815,12 +2814,12 @@ namespace Squall.AI
                 // Cover is only wanted when a spot is found. When dry it is 0.95 minus aggression
                 // × 0.2.
                 if ((dry || wounded) && FindCover(threat, now))
-                    mission = dry ? 0.95f - 0.2f * _profile.Aggression
+                    coverScore = dry ? 0.95f - 0.2f * _profile.Aggression
                         : vitals.Health < 50 ? 0.9f : 0.75f;
                 if (dry) fight *= 0.75f;
             }
             // Unarmed, loot counts 1.3×; armed, 0.9×. A visible threat cuts it to 30%.
-            if (loot != null) pick = bestValue * (have ? 0.9f : LootCommitment) * (sees ? 0.3f : 1f);
+            if (loot != null) pick = bestValue * (armed ? 0.9f : LootCommitment) * (sees ? 0.3f : 1f);
             float rotate = RotateScore(now);
             float follow = FollowScore(danger || now - _hitAt < 2d, inStorm);
             float revive = ReviveScore(threat, danger, distance, now);
@@ -2843,7 +2842,7 @@ namespace Squall.AI
             Consider(BotGoal.Heal, heal);
             Consider(BotGoal.Loot, pick);
             Consider(BotGoal.Flee, flee);
-            Consider(BotGoal.Cover, mission);
+            Consider(BotGoal.Cover, coverScore);
             Consider(BotGoal.Rotate, rotate);
             Consider(BotGoal.Follow, follow);
             Consider(BotGoal.Revive, revive);
@@ -2903,7 +2902,7 @@ namespace Squall.AI
             if ((_goal is BotGoal.Explore or BotGoal.Rotate or BotGoal.Follow) && !sees) TakeAZipline(now);
             if (_goal != BotGoal.Fight) _target = null;
             if (_goal != BotGoal.Heal && _goal != BotGoal.Fight)
-                _wantSlot = have ? BotInventory.BestWeaponFor(inventory, 30f, -1) : -1;
+                _wantSlot = armed ? BotInventory.BestWeaponFor(inventory, 30f, -1) : -1;
         }
 
         /// <summary>

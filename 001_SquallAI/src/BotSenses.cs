@@ -80,10 +80,10 @@ namespace Squall.AI
                 // so height does not shrink the view.
                 if (offset.sqrMagnitude <= sightRange2)
                 {
-                    float ahead = Vector3.Angle(facing, offset.Flat());
+                    float offAxisAngle = Vector3.Angle(facing, offset.Flat());
                     // Within AwarenessRadius direction is ignored, but the line of sight must
                     // still be clear.
-                    seen = (offset.magnitude <= profile.AwarenessRadius || ahead <= halfArc) && InSight(eye, other);
+                    seen = (offset.magnitude <= profile.AwarenessRadius || offAxisAngle <= halfArc) && InSight(eye, other);
                 }
 
                 if (seen)
