@@ -149,11 +149,11 @@ namespace Squall.Building
                     foreach (BuildPiece piece in inside)
                     {
                         Vector3 delta = piece.transform.position - feet;
-                        float distance = delta.x * delta.x + delta.z * delta.z;
+                        float sqrDistance = delta.x * delta.x + delta.z * delta.z;
 
                         // On equal distance the lower Id wins, so the result does not depend on
                         // the order pieces sit in a patch.
-                        if (distance >= best && (distance != best || piece.Id >= bestId))
+                        if (sqrDistance >= best && (sqrDistance != best || piece.Id >= bestId))
                         {
                             continue;
                         }
@@ -163,7 +163,7 @@ namespace Squall.Building
                             continue; // another storey
                         }
 
-                        best = distance;
+                        best = sqrDistance;
                         bestId = piece.Id;
                         bestBottom = piece.Slot.Bottom;
                     }

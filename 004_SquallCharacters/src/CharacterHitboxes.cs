@@ -172,51 +172,51 @@ namespace Squall.Characters
             if (Crawling(in s))
             {
                 // The crawl body lies along the dorsal line, slightly ahead of the position.
-                Vector3 bodyUp = s.Position + (Vector3.up * CrawlBodyHeight) - (facing * 0.05f);
+                Vector3 bodyBack = s.Position + (Vector3.up * CrawlBodyHeight) - (facing * 0.05f);
                 // The body capsule runs from 0.05 behind the position to 0.25 ahead along the
                 // facing, at the fixed dorsal height.
-                Vector3 bodyDown = s.Position + (Vector3.up * CrawlBodyHeight) + (facing * 0.25f);
+                Vector3 bodyFront = s.Position + (Vector3.up * CrawlBodyHeight) + (facing * 0.25f);
                 // Legs = a small capsule trailing low behind the body (shootable proned too).
                 Vector3 lowEnd = s.Position + (Vector3.up * 0.15f) - (facing * 0.45f);
                 Vector3 upEnd = s.Position + (Vector3.up * 0.18f) - (facing * 0.15f);
                 return new HitboxSet
                 {
                     Head = new Hitbox(HitZone.Head, head, head, HeadRadius),
-                    Body = new Hitbox(HitZone.Body, bodyUp, bodyDown, CrawlBodyRadius),
+                    Body = new Hitbox(HitZone.Body, bodyBack, bodyFront, CrawlBodyRadius),
                     Legs = new Hitbox(HitZone.Legs, lowEnd, upEnd, 0.15f),
                 };
             }
 
-            bool seated = s.Mode == MoveMode.Swimming || s.Mode == MoveMode.Seated;
+            bool seatedOrSwimming = s.Mode == MoveMode.Swimming || s.Mode == MoveMode.Seated;
 
             // The hips' share of the head height (HipsShare) is the body/legs split. Swimming and
             // seated characters present a single body capsule — there are no legs to shoot.
-            float hips = seated ? 0f : headHeight * HipsShare;
-            Vector3 up = s.Position + (Vector3.up * (hips + 0.192f));
+            float hips = seatedOrSwimming ? 0f : headHeight * HipsShare;
+            Vector3 bodyBottom = s.Position + (Vector3.up * (hips + 0.192f));
             // The body's top end sits one head radius plus one body radius below the head center,
             // so the two spheres just meet, raised 0.06 so they overlap, and leans 70% as far as
             // the head.
-            Vector3 down = s.Position + (Vector3.up * (headHeight - (HeadRadius + BodyRadius) + 0.06f) + (facing * (headForward * 0.7f)));
+            Vector3 bodyTop = s.Position + (Vector3.up * (headHeight - (HeadRadius + BodyRadius) + 0.06f) + (facing * (headForward * 0.7f)));
             // A low head pose (crouched at 1.0 gives top 0.57 against bottom 0.742) would invert
             // the capsule, so the top is clamped to the bottom's height and the capsule shrinks to
             // a sphere.
-            if (down.y < up.y)
+            if (bodyTop.y < bodyBottom.y)
             {
-                down = new Vector3(down.x, up.y, down.z);
+                bodyTop = new Vector3(bodyTop.x, bodyBottom.y, bodyTop.z);
             }
 
             var set = new HitboxSet
             {
                 Head = new Hitbox(HitZone.Head, head, head, HeadRadius),
-                Body = new Hitbox(HitZone.Body, up, down, BodyRadius),
+                Body = new Hitbox(HitZone.Body, bodyBottom, bodyTop, BodyRadius),
             };
-            if (!seated)
+            if (!seatedOrSwimming)
             {
-                Vector3 legsUp = s.Position + (Vector3.up * LegsRadius);
+                Vector3 legsBottom = s.Position + (Vector3.up * LegsRadius);
                 // Keeps the legs capsule from going negative: with hips 0.55 the top is 0.44, and
                 // it never drops below LegsRadius, where it collapses onto the bottom point.
-                Vector3 legsDown = s.Position + (Vector3.up * Mathf.Max(LegsRadius, hips - 0.11f));
-                set.Legs = new Hitbox(HitZone.Legs, legsUp, legsDown, LegsRadius);
+                Vector3 legsTop = s.Position + (Vector3.up * Mathf.Max(LegsRadius, hips - 0.11f));
+                set.Legs = new Hitbox(HitZone.Legs, legsBottom, legsTop, LegsRadius);
             }
             return set;
         }

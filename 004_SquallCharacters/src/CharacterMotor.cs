@@ -221,10 +221,10 @@ namespace Squall.Characters
         {
             // Keeps the current enabled state so restoring a seated body does not turn its
             // controller back on.
-            bool detect = _controller.enabled;
+            bool wasEnabled = _controller.enabled;
             _controller.enabled = false;
             _transform.position = state.Position;
-            _controller.enabled = detect;
+            _controller.enabled = wasEnabled;
             Velocity = state.Velocity;
             Mode = state.Mode;
             Sprinting = state.Sprinting;
@@ -520,8 +520,8 @@ namespace Squall.Characters
                 }
                 if (Mode == MoveMode.Airborne)
                 {
-                    // Measured from the highest point of the air phase, since line 464 lifts
-                    // _fallStartY as the body rises.
+                    // Measured from the highest point of the air phase, since the in-air branch below
+                    // lifts _fallStartY as the body rises.
                     float height = Mathf.Max(0, _fallStartY - _transform.position.y);
                     LastLanding = new Landing { Landed = true, FallHeight = height };
                     Mode = MoveMode.Grounded;
@@ -577,20 +577,20 @@ namespace Squall.Characters
             if (Mode == MoveMode.Skydiving)
             {
                 // Forward input tracks and sinks faster; back input slows the body.
-                float camber = Mathf.Clamp01(move.y);
+                float forward = Mathf.Clamp01(move.y);
                 // Pitch is negated, so looking down is negative Pitch: 0 at -20° or above, 1 at
                 // -60° or below.
-                float brake = knocked ? 0 : Mathf.Clamp01((-Pitch - 20f) / 40f);
-                float trackSpeed = Mathf.Lerp(Settings.SkydiveTrackSpeed, Settings.DiveMoveSpeed, brake);
-                float diveSink = Mathf.Lerp(Settings.TrackFallSpeed, Settings.DiveFallSpeed, brake);
+                float dive = knocked ? 0 : Mathf.Clamp01((-Pitch - 20f) / 40f);
+                float trackSpeed = Mathf.Lerp(Settings.SkydiveTrackSpeed, Settings.DiveMoveSpeed, dive);
+                float diveSink = Mathf.Lerp(Settings.TrackFallSpeed, Settings.DiveFallSpeed, dive);
                 // The sink rate blends from the plain skydive rate toward the track or dive rate
                 // as forward input grows.
-                float sink = Mathf.Lerp(Settings.SkydiveFallSpeed, diveSink, camber);
-                float airChange = Mathf.Min(0, move.y);
+                float sink = Mathf.Lerp(Settings.SkydiveFallSpeed, diveSink, forward);
+                float backward = Mathf.Min(0, move.y);
                 var wish = heading * new Vector3(
                     move.x * Settings.SkydiveMoveSpeed,
                     0,
-                    camber * trackSpeed + airChange * Settings.SkydiveMoveSpeed);
+                    forward * trackSpeed + backward * Settings.SkydiveMoveSpeed);
                 flat = Vector3.MoveTowards(flat, wish, Settings.SkydiveAcceleration * dt);
                 vertical = Mathf.MoveTowards(vertical, -sink,
                     (vertical < -sink ? Settings.SkydiveAcceleration : Settings.Gravity) * dt);

@@ -194,10 +194,10 @@ namespace Squall.Input
                 ? Vector2.Lerp(_weapons.RecoilPrevious, _weapons.RecoilCurrent, alpha)
                 : Vector2.zero;
             // While following another character the camera takes that character's view.
-            bool remote = Following;
-            var yaw = (remote ? state.Yaw : _input.Yaw) + smoothedRecoil.y;
+            bool following = Following;
+            var yaw = (following ? state.Yaw : _input.Yaw) + smoothedRecoil.y;
             // Clamped short of ±90 so the Euler rotation never flips over the top.
-            var pitch = Mathf.Clamp((remote ? state.Pitch : _input.Pitch) + smoothedRecoil.x + _kick, -89f, 89f);
+            var pitch = Mathf.Clamp((following ? state.Pitch : _input.Pitch) + smoothedRecoil.x + _kick, -89f, 89f);
             var rotation = Quaternion.Euler(-pitch, yaw, 0f);
 
             // Free look turns only the view; the aim keeps following `rotation`.
@@ -276,7 +276,7 @@ namespace Squall.Input
 
             // A followed character's aim is its own; the rig leaves the aim point and look
             // override alone.
-            if (remote)
+            if (following)
             {
                 return;
             }
@@ -287,11 +287,11 @@ namespace Squall.Input
             var direction = rotation * Vector3.forward;
             // The ray is moved forward along the aim to the pivot's depth, so nothing
             // between the camera and the character can stop it.
-            var desiredPivot = AimRayOrigin + direction * Mathf.Max(0f, Vector3.Dot(pivot - AimRayOrigin, direction));
-            AimPoint = Physics.Raycast(desiredPivot, direction, out var aim, AimMaxDistance,
+            var rayStart = AimRayOrigin + direction * Mathf.Max(0f, Vector3.Dot(pivot - AimRayOrigin, direction));
+            AimPoint = Physics.Raycast(rayStart, direction, out var aim, AimMaxDistance,
                 AimOrientationMask | CameraCollisionMask, QueryTriggerInteraction.Ignore)
                 ? aim.point
-                : desiredPivot + direction * AimMaxDistance;
+                : rayStart + direction * AimMaxDistance;
 
             _presenter.AimPoint = AimPoint;
             _presenter.LookOverride = new Vector2(_input.Yaw, _input.Pitch);
