@@ -74,7 +74,7 @@ namespace Squall.AI
         private const int GiveUpChecks = 3;
         private const float BackOffTime = 1.2f;
         private const float RoofHeight = 4f;
-        private const int GroundMask = 2561;
+        private const int GroundMask = GameLayers.EnvironmentMask;
 
         [SerializeField] private BotProfile _profile;
 

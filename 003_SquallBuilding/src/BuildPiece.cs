@@ -1,3 +1,4 @@
+using Squall.Characters;
 using Squall.Simulation;
 using UnityEngine;
 
@@ -28,7 +29,7 @@ namespace Squall.Building
             // Set before the colliders are built, so health is full from the moment of placement.
             Health = MaxHealth = health;
             BuilderId = builderId;
-            gameObject.layer = 9;
+            gameObject.layer = GameLayers.Building;
             BuildGrid.Pose(slot, out Vector3 position, out Quaternion rotation);
             transform.SetPositionAndRotation(position, rotation);
             BuildGrid.Box(slot, out Vector3 boxCenter, out Vector3 boxSize, out Quaternion boxRotation);
@@ -40,7 +41,7 @@ namespace Squall.Building
                 // root collider is turned off, and Collider then refers to the child's collider.
                 Collider.enabled = false;
                 // The tilted box lives on a child placed at the box's own pose.
-                var collider = new GameObject("RampCollider") { layer = 9 };
+                var collider = new GameObject("RampCollider") { layer = GameLayers.Building };
                 // The false argument keeps local values at identity, so the next call alone sets
                 // the world pose.
                 collider.transform.SetParent(transform, false);

@@ -21,9 +21,9 @@ namespace Squall.Building
         /// <summary>
         /// Layer bitmasks: bit n stands for physics layer n, so this one covers layers 0 and 11.
         /// </summary>
-        private const int LevelMask = 1 | 1 << 11;
-        private const int SupportMask = 1;
-        private const int CharacterMask = 1 << 8;
+        private const int LevelMask = (1 << GameLayers.Default) | GameLayers.VehicleMask;
+        private const int SupportMask = 1 << GameLayers.Default;
+        private const int CharacterMask = 1 << GameLayers.Character;
 
         private MatchSimulation _match;
         private Transform _root;
@@ -330,9 +330,9 @@ namespace Squall.Building
         {
             // A tenth of a metre larger on every side, so touching the level's geometry counts.
             Vector3 scaled = size * 0.5f + Vector3.one * 0.1f;
-            // Layer mask 1 only, and triggers ignored, so other pieces and characters never count
+            // SupportMask only, and triggers ignored, so other pieces and characters never count
             // as ground.
-            return Physics.CheckBox(center, scaled, rotation, 1, QueryTriggerInteraction.Ignore);
+            return Physics.CheckBox(center, scaled, rotation, SupportMask, QueryTriggerInteraction.Ignore);
         }
 
         private bool BlockedByCharacter(in PieceSlot slot, Vector3 center, Vector3 size, Quaternion rotation, int builderId)

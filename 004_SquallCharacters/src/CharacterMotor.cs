@@ -31,12 +31,12 @@ namespace Squall.Characters
         const float HeadSlideSpeed = 4;
 
         // Layer masks: solid ground, the bed under water, and water volumes.
-        const int SolidLayers = 2561;
+        const int SolidLayers = GameLayers.EnvironmentMask;
         /// <summary>
         /// The bed mask is used only to measure water depth under the surface.
         /// </summary>
-        const int BedLayers = 513;
-        const int WaterLayers = 16;
+        const int BedLayers = GameLayers.StaticMask;
+        const int WaterLayers = GameLayers.WaterMask;
 
         public MovementSettings Settings { get; set; }
         public Vector3 Velocity { get; private set; }

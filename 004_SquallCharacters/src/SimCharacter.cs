@@ -152,7 +152,7 @@ namespace Squall.Characters
         {
             // All bodies share one layer so each one's own capsule can be left out of its
             // movement query while the other layers, notably the vehicles, still collide.
-            gameObject.layer = 8;
+            gameObject.layer = GameLayers.Character;
             // Without an assigned asset the character runs on the field defaults from
             // MovementSettings.
             if (_movement == null) _movement = ScriptableObject.CreateInstance<MovementSettings>();

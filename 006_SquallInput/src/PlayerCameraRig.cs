@@ -22,11 +22,11 @@ namespace Squall.Input
         /// Layer bitmask for what blocks the camera and the aim ray; spherecasts against it ignore
         /// triggers.
         /// </summary>
-        private const int CameraCollisionMask = 513;
+        private const int CameraCollisionMask = GameLayers.StaticMask;
         /// <summary>
         /// Extra layers the aim ray hits on top of the camera collision layers.
         /// </summary>
-        private const int AimOrientationMask = 2304;
+        private const int AimOrientationMask = (1 << GameLayers.Character) | GameLayers.VehicleMask;
         /// <summary>
         /// Even a wall touching the shoulder keeps the camera at least this far behind the head
         /// target.
