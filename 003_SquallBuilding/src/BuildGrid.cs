@@ -129,7 +129,7 @@ namespace Squall.Building
 
         /// <summary>The lattice level of the highest lattice plane at or below a height.</summary>
         public static float LevelBottom(float height, float offset) =>
-            offset + 4f * Mathf.Floor((height + 0.5f - offset) / 4f);
+            offset + Cell * Mathf.Floor((height + 0.5f - offset) / Cell);
 
         /// <summary>
         /// Rounding keeps float noise such as 3.9999 from dropping a level to a different

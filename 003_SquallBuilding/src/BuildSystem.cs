@@ -171,7 +171,7 @@ namespace Squall.Building
             }
 
             // Wraps into one 4 m floor height, e.g. a bottom of 9.5 gives 1.5.
-            return Mathf.Repeat(bestBottom, 4f);
+            return Mathf.Repeat(bestBottom, BuildGrid.Cell);
         }
 
         private static int AreaOf(float coordinate)
