@@ -1877,7 +1877,7 @@ namespace Squall.AI
             Inventory inventory = Inventory;
             int count = 0;
             // Only slots 0–4 are counted, the ones searched for weapons.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < Inventory.SlotCount; i++)
                 if (inventory[i].Item == stack.Item && inventory[i].Rarity == stack.Rarity)
                     count += inventory[i].Count;
             return count;
@@ -2114,9 +2114,9 @@ namespace Squall.AI
                 if (inventory.Selected != _wantSlot && !inventory[_wantSlot].IsEmpty)
                     command.SelectSlot = _wantSlot + 1;
             }
-            else if (_goal == BotGoal.Fight && inventory.Selected != -1
+            else if (_goal == BotGoal.Fight && inventory.Selected != Inventory.PickaxeSlot
                      && !BotInventory.HasUsableWeapon(inventory))
-                command.SelectSlot = 6;
+                command.SelectSlot = CharacterCommand.SelectPickaxe;
         }
 
         private void Travel(double now, float dt, ref CharacterCommand command, bool sprint, Vector3? straightTo = null)
@@ -2520,7 +2520,7 @@ namespace Squall.AI
         {
             Inventory inventory = Inventory;
             // Only slots 0–4 can hold a healing item; anything else forces a think.
-            if (_healSlot < 0 || _healSlot >= 5 || inventory[_healSlot].Item is not ConsumableDefinition)
+            if (_healSlot < 0 || _healSlot >= Inventory.SlotCount || inventory[_healSlot].Item is not ConsumableDefinition)
             { _nextThink = 0L; return; }
             if (inventory.Selected != _healSlot) command.SelectSlot = _healSlot + 1;
             else if (_consumables.Using == null) command.Held |= CommandButtons.Fire;

@@ -28,7 +28,7 @@ namespace Squall.AI
         private const float SwapMargin = 0.1f; // two stacks this close count as equal
 
         // Inventory slots a bot looks at.
-        private const int SlotCount = 5;
+        private const int SlotCount = Inventory.SlotCount;
 
         /// <summary>
         /// Unlisted kinds are worth 0, so WeaponValue and every score built on it are 0 for them.
@@ -255,7 +255,7 @@ namespace Squall.AI
 
                 case MaterialDefinition:
                     // Materials are wanted only below 500 carried, and then only a little.
-                    return inventory.Material < 500 ? 0.1f : 0f;
+                    return inventory.Material < Inventory.MaterialCap ? 0.1f : 0f;
 
                 case WeaponDefinition weapon:
                     var value = StackValue(inventory, stack);

@@ -14,7 +14,7 @@ namespace Squall.Characters
         [SerializeField] private StartingItem[] _startingItems = Array.Empty<StartingItem>();
 
         [Tooltip("Starting ammo per type: Light, Medium, Heavy, Shells, Rockets.")]
-        [SerializeField] private int[] _startingAmmo = new int[5];
+        [SerializeField] private int[] _startingAmmo = new int[AmmoRules.TypeCount];
 
         [SerializeField] private int _startingMaterial;
 
@@ -31,7 +31,7 @@ namespace Squall.Characters
         {
             _startingItems = items ?? Array.Empty<StartingItem>();
             // A null ammo array becomes five zeros, so Restock can always index it.
-            _startingAmmo = ammo ?? new int[5];
+            _startingAmmo = ammo ?? new int[AmmoRules.TypeCount];
             _startingMaterial = material;
             _dropsOnElimination = dropsOnElimination;
         }
@@ -66,7 +66,7 @@ namespace Squall.Characters
             }
             // Only the first five ammo types are read; a shorter array leaves the rest at zero,
             // and extra entries are ignored.
-            for (int i = 0; i < 5 && i < _startingAmmo.Length; i++)
+            for (int i = 0; i < AmmoRules.TypeCount && i < _startingAmmo.Length; i++)
             {
                 Inventory.AddAmmo((AmmoType)i, _startingAmmo[i]);
             }
