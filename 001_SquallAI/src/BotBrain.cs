@@ -899,7 +899,7 @@ namespace Squall.AI
             _goal = BotGoal.Explore;
             _nextThink = 0;
             // For 1.2 s after being revived, GettingUpNow only looks around.
-            _gettingUpUntil = Now + 1.2f;
+            _gettingUpUntil = Now + SimCharacter.GetUpSeconds;
         }
 
         /// <summary>
@@ -1230,7 +1230,7 @@ namespace Squall.AI
 
         /// <summary>The middle of a character's body for its stance.</summary>
         private static Vector3 BodyPoint(in CharacterSnapshot s)
-            => s.Position + Vector3.up * (CharacterHitboxes.Crawling(in s) ? 0.35f : s.Crouched ? 0.8f : 1.15f);
+            => s.Position + Vector3.up * (CharacterHitboxes.Crawling(in s) ? CharacterHitboxes.CrawlBodyHeight : s.Crouched ? 0.8f : 1.15f);
 
         /// <summary>Whether a target is well above us: higher than a step and steeper than a slope.</summary>
         private bool UpAbove(Vector3 target)

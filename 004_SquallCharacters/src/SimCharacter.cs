@@ -133,7 +133,7 @@ namespace Squall.Characters
         }
         /// <summary>Where an explosion reaches this body: its chest, or its flank when down.</summary>
         public Vector3 BlastPoint =>
-            Position + Vector3.up * (CharacterHitboxes.Crawling(Knocked, Motor.Mode) ? 0.35f : 1f);
+            Position + Vector3.up * (CharacterHitboxes.Crawling(Knocked, Motor.Mode) ? CharacterHitboxes.CrawlBodyHeight : 1f);
 
         /// <summary>Seeds the runtime vitals; called once before the character is added to a match.</summary>
         public void Configure(MovementSettings movement, int maxHealth = 100, int maxShield = 100, int startShield = 0)

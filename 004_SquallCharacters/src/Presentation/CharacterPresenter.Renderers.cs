@@ -53,7 +53,7 @@ namespace Squall.Characters.Presentation
         /// <summary>The death variant to show: the given one, or -1 for a
         /// crawling body.</summary>
         private int DeathVariantShown(int deathVariant)
-            => _wasCrawling ? -1 : deathVariant;
+            => _wasCrawling ? CharacterAnimatorParams.CrawlDeathVariant : deathVariant;
 
         private void PlayDeath(int deathVariant)
         {
@@ -61,7 +61,7 @@ namespace Squall.Characters.Presentation
             _animator.SetBool(CharacterAnimatorParams.Dead, true);
             ShownDead = true;
             // The upper-body layer and the aim are dropped for the dead pose.
-            _animator.SetLayerWeight(1, 0f);
+            _animator.SetLayerWeight(CharacterAnimatorParams.UpperBodyLayer, 0f);
             _upperWeight = 0f;
             _aimWeight = 0f;
         }

@@ -298,7 +298,7 @@ namespace Squall.Characters.Presentation
             }
             // Leaving the crawl alive and no longer knocked starts the get-up.
             if (_wasCrawling && !crawling && shown.Alive && !shown.Knocked)
-                _gettingUp = 1.2f;
+                _gettingUp = SimCharacter.GetUpSeconds;
             else if (shown.Knocked || !shown.Alive || shown.UpperBody != UpperBodyAction.None)
                 _gettingUp = 0f;
             else _gettingUp = Mathf.Max(0f, _gettingUp - dt);
@@ -346,7 +346,7 @@ namespace Squall.Characters.Presentation
             HeldPose pose = ShownKnocked ? HeldPose.Unarmed : Pose;
             bool armed = pose == HeldPose.Rifle || pose == HeldPose.Pistol;
             // Crawling uses a fixed top speed of 0.6.
-            float top = crawling ? 0.6f
+            float top = crawling ? CharacterAnimationSpeeds.Crawl
                 : CharacterAnimationSpeeds.TopSpeed(pose, shown.Crouched, swimming);
             _animator.SetFloat(CharacterAnimatorParams.Speed, speed, 0.05f, dt);
             _animator.SetFloat(CharacterAnimatorParams.LocomotionRate,
@@ -389,17 +389,17 @@ namespace Squall.Characters.Presentation
             // The reload and swing clips are scaled to the held item's timings.
             float reloadDuration = HeldItem != null ? HeldItem.ReloadDuration : 0f;
             _animator.SetFloat(CharacterAnimatorParams.ReloadRate,
-                reloadDuration > 0.05f ? 3.3f / reloadDuration : 1f);
+                reloadDuration > 0.05f ? CharacterAnimationSpeeds.RifleReloadLength / reloadDuration : 1f);
             float swingInterval = HeldItem != null ? HeldItem.SwingInterval : 0f;
             _animator.SetFloat(CharacterAnimatorParams.SwingRate,
-                swingInterval > 0.05f ? 2.267f / swingInterval : 1f);
+                swingInterval > 0.05f ? CharacterAnimationSpeeds.PickaxeSwingLength / swingInterval : 1f);
 
             bool upper = shown.Alive && !swimming && !gripping && !ShownKnocked
                 && (shown.UpperBody != UpperBodyAction.None || holding);
             _upperWeight = MathUtil.Damp(_upperWeight, upper ? 1f : 0f,
                 _settings.UpperBodyBlendSharpness, dt);
             // Layer 1 is the upper-body layer; PlayDeath zeroes it as well.
-            _animator.SetLayerWeight(1, _upperWeight);
+            _animator.SetLayerWeight(CharacterAnimatorParams.UpperBodyLayer, _upperWeight);
             // The aim weight follows aiming or firing by a free, upright body.
             bool aiming = shown.Alive && !swimming && !gripping && !ShownKnocked
                 && (shown.UpperBody == UpperBodyAction.Aim || shown.UpperBody == UpperBodyAction.Fire);
