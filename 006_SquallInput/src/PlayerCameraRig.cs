@@ -349,8 +349,7 @@ namespace Squall.Input
         {
             // Zoom of 1 or below leaves the turn rate as it is.
             if (zoom <= 1f) return 1f;
-            const float degreesToRadians = Mathf.PI / 180f;
-            var half = fieldOfView * 0.5f * degreesToRadians;
+            var half = fieldOfView * 0.5f * Mathf.Deg2Rad;
             // E.g. 62° FOV and zoom 2: tan(15.5°)/tan(31°) ≈ 0.277/0.601 ≈ 0.46.
             return Mathf.Tan(half / zoom) / Mathf.Tan(half);
         }
