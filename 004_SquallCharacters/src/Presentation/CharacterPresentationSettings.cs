@@ -7,7 +7,7 @@ namespace Squall.Characters.Presentation
     /// feet may turn away from the way you look while moving, and how the
     /// remaining look is shared between the body parts below the head. One asset
     /// per prefab, as with the other presentation assets - the numbers are
-    /// feature feel (guardrail 4), not engine defaults.
+    /// feature feel, not engine defaults.
     /// </summary>
     [CreateAssetMenu(menuName = "Squall/Character Presentation Settings",
                      fileName = "CharacterPresentationSettings")]
