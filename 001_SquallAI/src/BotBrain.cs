@@ -940,6 +940,7 @@ namespace Squall.AI
                 _senses.Look(_self, _profile, _match, _aim.Yaw, now);
                 SimCharacter mate = FindMate();
                 BotSenses.Contact threat = PickThreat();
+                // A knocked mate can't revive us.
                 bool mateStanding = mate != null && mate.IsStanding;
                 float mateDistance = mateStanding ? Flat(mate.Position - _self.Position).magnitude : float.MaxValue;
                 float threatDistance = threat != null ? Flat(threat.LastKnownPosition - _self.Position).magnitude : float.MaxValue;
