@@ -67,7 +67,7 @@ namespace Squall.UI
         static BotBrain PickMate(SimCharacter player)
         {
             BotBrain first = null;
-            BotBrain first_worn_as = null;
+            BotBrain firstWearingLook = null;
             string wanted = PartyMate.Made ? PartyMate.Look.Body : null;
             foreach (BotBrain bot in Object.FindObjectsByType<BotBrain>(FindObjectsInactive.Exclude))
             {
@@ -79,10 +79,10 @@ namespace Squall.UI
                 var look = bot.GetComponentInChildren<CharacterAppearance>(true);
                 // Matches if the bot's body name contains the wanted body, ignoring case.
                 if (look != null && look.BodyName.IndexOf(wanted, System.StringComparison.OrdinalIgnoreCase) >= 0
-                    && Before(bot, first_worn_as))
-                    first_worn_as = bot;
+                    && Before(bot, firstWearingLook))
+                    firstWearingLook = bot;
             }
-            return first_worn_as != null ? first_worn_as : first;
+            return firstWearingLook != null ? firstWearingLook : first;
         }
 
         // The profile with the smallest aim error among the bots; ties go to the bot that
@@ -90,17 +90,17 @@ namespace Squall.UI
         static BotProfile BestProfile()
         {
             BotProfile best = null;
-            BotBrain best_by = null;
+            BotBrain bestBot = null;
             foreach (BotBrain bot in Object.FindObjectsByType<BotBrain>(FindObjectsInactive.Exclude))
             {
                 if (bot.Profile == null || bot.Character == null) continue;
                 // Keeps the lowest aim error; on equal error the earlier bot by id then name wins,
                 // so the result does not depend on search order.
                 if (best == null || bot.Profile.AimError < best.AimError
-                    || bot.Profile.AimError == best.AimError && Before(bot, best_by))
+                    || bot.Profile.AimError == best.AimError && Before(bot, bestBot))
                 {
                     best = bot.Profile;
-                    best_by = bot;
+                    bestBot = bot;
                 }
             }
             return best;

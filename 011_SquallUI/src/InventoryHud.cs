@@ -580,8 +580,8 @@ namespace Squall.UI
         /// <summary>What the player is using and how far in.</summary>
         private void UpdateUse()
         {
-            ConsumableDefinition using_ = _consumables != null ? _consumables.Using : null;
-            bool visible = using_ != null && _player.IsAlive;
+            ConsumableDefinition consumable = _consumables != null ? _consumables.Using : null;
+            bool visible = consumable != null && _player.IsAlive;
             _useText.gameObject.SetActive(visible);
             _useBack.gameObject.SetActive(visible);
             if (!visible)
@@ -594,21 +594,21 @@ namespace Squall.UI
             }
 
             // Example: a UseTime of 4 and a Progress of 0.25 give 3.0 seconds left.
-            float remaining = using_.UseTime * (1f - _consumables.Progress);
+            float remaining = consumable.UseTime * (1f - _consumables.Progress);
             _useFill.fillAmount = _consumables.Progress;
 
             // Whole tenths, so the text changes at most ten times a second. For example, 1.24 s
             // left gives 12 and shows "1.2".
             int tenths = Mathf.RoundToInt(remaining * 10f);
-            if (ReferenceEquals(using_, _useShown) && tenths == _useTenths)
+            if (ReferenceEquals(consumable, _useShown) && tenths == _useTenths)
             {
                 return;
             }
 
-            _useShown = using_;
+            _useShown = consumable;
             _useTenths = tenths;
-            _useText.text = using_.DisplayName.ToUpperInvariant() + "  " + (tenths / 10f).ToString("0.0");
-            PlaceBeside(_useIcon, _useText, using_.Icon);
+            _useText.text = consumable.DisplayName.ToUpperInvariant() + "  " + (tenths / 10f).ToString("0.0");
+            PlaceBeside(_useIcon, _useText, consumable.Icon);
         }
 
         private void UpdateFeed(float dt)

@@ -88,13 +88,13 @@ namespace Squall.UI
 			return button;
 		}
 
-		public static Button Button(Transform parent, string label, Color color, Color text,
+		public static Button Button(Transform parent, string label, Color color, Color textColor,
 			float textSize, Vector2 anchor, Vector2 position, Vector2 size,
 			UnityAction onClick, SoundSet click)
 		{
 			var box = Box(parent, label, color, anchor, position, size);
 			// The label's rect matches the box, so the centred text spans the whole button.
-			Label(box.transform, label.ToUpperInvariant(), textSize, text,
+			Label(box.transform, label.ToUpperInvariant(), textSize, textColor,
 				TextAlignmentOptions.Center, new Vector2(.5f, .5f), Vector2.zero, size);
 			return Clickable(box, onClick, click);
 		}

@@ -277,8 +277,8 @@ namespace Squall.UI
             }
             // A card's frame is yellow when its duos flag matches the current choice. All the
             // others are dimmed.
-            foreach (var (frame, big) in _modeFrames)
-                frame.color = (big == duos) ? LobbyUi.Yellow : new Color(1, 1, 1, 0.12f);
+            foreach (var (frame, cardDuos) in _modeFrames)
+                frame.color = (cardDuos == duos) ? LobbyUi.Yellow : new Color(1, 1, 1, 0.12f);
             // _partyEmpty and _partyMate are built together in BuildPlay, so one null check covers
             // both.
             if (_partyEmpty != null)
@@ -567,14 +567,14 @@ namespace Squall.UI
                 new Vector2(0, 1), new Vector2(24, -16), new Vector2(420, 26));
             LobbyUi.Label(about.transform, "SHORT AND FAST", 30, Color.white, TextAlignmentOptions.Left,
                 new Vector2(0, 1), new Vector2(24, -44), new Vector2(420, 44));
-            TMPro.TextMeshProUGUI about2 = LobbyUi.Label(about.transform,
+            TMPro.TextMeshProUGUI aboutText = LobbyUi.Label(about.transform,
                 "Start with a pistol on a small field and find better weapons. " +
                 "Rounds: the last team standing takes each one. " +
                 "Respawns: back in seconds, the most kills wins.",
                 19, new Color(1, 1, 1, 0.8f), TextAlignmentOptions.TopLeft, new Vector2(0, 1),
                 new Vector2(24, -94), new Vector2(420, 80));
-            about2.textWrappingMode = TMPro.TextWrappingModes.Normal;
-            about2.fontStyle = FontStyles.Normal;
+            aboutText.textWrappingMode = TMPro.TextWrappingModes.Normal;
+            aboutText.fontStyle = FontStyles.Normal;
             ShowArena();
         }
 

@@ -355,10 +355,10 @@ namespace Squall.UI
 
                 // a dashed line toward the next circle's centre
                 var nextAt = (Flat(storm.NextCenter) - here) * px;
-                bool out_ = StormExtensions.DistanceInside(ReplayHud.PositionOf(_player), storm.NextCenter, storm.NextRadius) > 0;
+                bool outsideNext = StormExtensions.DistanceInside(ReplayHud.PositionOf(_player), storm.NextCenter, storm.NextRadius) > 0;
                 // The dashes start 14 px out so they clear the player's arrow. They show only
                 // outside the next circle and when its centre is more than 14 px away.
-                _miniWay.Set(nextAt.normalized * 14, nextAt, out_ && nextAt.magnitude > 14);
+                _miniWay.Set(nextAt.normalized * 14, nextAt, outsideNext && nextAt.magnitude > 14);
             }
             else
             {
@@ -491,9 +491,9 @@ namespace Squall.UI
             }
 
             // a right click on the map drops the marker, and a second one on the marker takes it off
-            var button = Mouse.current;
-            if (open && button != null && button.rightButton.wasPressedThisFrame
-                && RectTransformUtility.ScreenPointToLocalPointInRectangle(_fullMap, button.position.ReadValue(), null, out var mapAt)
+            var mouse = Mouse.current;
+            if (open && mouse != null && mouse.rightButton.wasPressedThisFrame
+                && RectTransformUtility.ScreenPointToLocalPointInRectangle(_fullMap, mouse.position.ReadValue(), null, out var mapAt)
                 && Mathf.Abs(mapAt.x) <= _fullSize * 0.5f && Mathf.Abs(mapAt.y) <= _fullSize * 0.5f)
             {
                 var site = FromFull(mapAt);

@@ -473,9 +473,9 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             // eliminated me.
             SimCharacter mate = FindMate();
             CombatantResult result = _flow.ResultOf(_player.EntityId);
-            SimCharacter killer = mate != null && mate.IsAlive ? mate
+            SimCharacter target = mate != null && mate.IsAlive ? mate
                 : _match.TryGet(result.EliminatedBy, out SimCharacter k) ? k : null;
-            _spectator.Begin(killer);
+            _spectator.Begin(target);
         }
 
         SetResultsShown(false);

@@ -125,7 +125,7 @@ namespace Squall.UI
     {
         private SimCharacter _player;
         private MatchSimulation _match;
-        private int _melee;
+        private int _meleeWeaponId;
         private Vector3 _lastPosition;
         private bool _hasPosition;
 
@@ -137,7 +137,7 @@ namespace Squall.UI
             _player = player;
             var weapons = player.GetComponent<CharacterWeapons>();
             // -1 is used when there is no pickaxe, so no weapon id is excluded.
-            _melee = weapons != null && weapons.Pickaxe != null ? weapons.Pickaxe.Id : -1;   // ignore hits with the pickaxe
+            _meleeWeaponId = weapons != null && weapons.Pickaxe != null ? weapons.Pickaxe.Id : -1;   // ignore hits with the pickaxe
             // When the component is disabled, OnEnable subscribes later instead.
             if (isActiveAndEnabled) Subscribe();
         }
@@ -176,7 +176,7 @@ namespace Squall.UI
         }
 
         private void OnShot(ShotEvent shot)
-            => Record.Shot(shot, _player.EntityId, _melee, _match.AreTeamMates(_player.EntityId, shot.TargetId));
+            => Record.Shot(shot, _player.EntityId, _meleeWeaponId, _match.AreTeamMates(_player.EntityId, shot.TargetId));
 
         private void OnDamage(DamageEvent damage)
             => Record.Damage(damage, _player.EntityId, _player.Position,

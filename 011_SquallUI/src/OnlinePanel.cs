@@ -841,9 +841,9 @@ namespace Squall.UI
             }
             _launchTaken = true;
 
-            (bool host, string command) = FromCommandLine(Environment.GetCommandLineArgs());
+            (bool host, string join) = FromCommandLine(Environment.GetCommandLineArgs());
             // A join on the command line wins over the address bar's code.
-            return (host, command ?? CodeFromUrl());
+            return (host, join ?? CodeFromUrl());
         }
 
         /// <summary>Whether the player has just come back from a match.</summary>

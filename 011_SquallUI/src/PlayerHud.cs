@@ -87,9 +87,9 @@ namespace Squall.UI
             _hitTime = 99f;
 
             // The archivist's package counts from zero; a live watch reads the standings.
-            var match = Object.FindAnyObjectByType<MatchFlow>();
+            var flow = Object.FindAnyObjectByType<MatchFlow>();
             _eliminations = ReplayHud.EliminationsOf(_player,
-                match != null ? match.ResultOf(_player.EntityId).Eliminations : 0);
+                flow != null ? flow.ResultOf(_player.EntityId).Eliminations : 0);
             // The near-miss ids and any pending hit sound belong to the previous view and are
             // reset.
             _whizzed.Clear();
@@ -277,11 +277,11 @@ namespace Squall.UI
 
         private void LateUpdate()
         {
-            float smooth = Time.unscaledDeltaTime;
+            float dt = Time.unscaledDeltaTime;
             // Exponential smoothing over about 20 frames. The delta is floored at 0.0001 s so a
             // zero-length frame cannot divide by zero; unscaled time keeps the readout true while
             // paused.
-            _fps = Mathf.Lerp(_fps, 1f / Mathf.Max(smooth, 0.0001f), 0.05f);
+            _fps = Mathf.Lerp(_fps, 1f / Mathf.Max(dt, 0.0001f), 0.05f);
 
             var keys = Keyboard.current;
             if (keys != null && keys.f1Key.wasPressedThisFrame) _showStats = !_showStats;
@@ -290,9 +290,9 @@ namespace Squall.UI
             // it can see the knock frame.
             PlayHitSound();
             UpdateCrosshair();
-            UpdateHitMarker(smooth);
-            UpdateNumbers(smooth);
-            UpdateStatus(smooth);
+            UpdateHitMarker(dt);
+            UpdateNumbers(dt);
+            UpdateStatus(dt);
             CheckProjectileNearMisses();
         }
 

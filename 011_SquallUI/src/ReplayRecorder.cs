@@ -205,9 +205,9 @@ namespace Squall.UI
             copy._characters.AddRange(_characters);
             copy._weapons.AddRange(_weapons);
             copy._inventories.AddRange(_inventories);
-            foreach (var fire in _inventoryCopies)
+            foreach (var copies in _inventoryCopies)
             {
-                copy._inventoryCopies.Add(new List<(long, Inventory)>(fire));
+                copy._inventoryCopies.Add(new List<(long, Inventory)>(copies));
             }
             copy._cars.AddRange(_cars);
             if (_frames != null)
@@ -296,15 +296,15 @@ namespace Squall.UI
             _eliminationCounts.Clear();
             // With no match flow in the scene, no counts are kept, and the live values are shown
             // even though the recording is frozen.
-            var results = FindAnyObjectByType<Squall.World.MatchFlow>();
-            if (results == null) { return; }
+            var flow = FindAnyObjectByType<Squall.World.MatchFlow>();
+            if (flow == null) { return; }
             foreach (var character in _characters)
             {
                 // A character destroyed since it was recorded is skipped.
                 if (character == null) { continue; }
                 // Counts are keyed by entity id rather than character, so they can still be looked
                 // up by id.
-                _eliminationCounts[character.EntityId] = results.ResultOf(character.EntityId).Eliminations;
+                _eliminationCounts[character.EntityId] = flow.ResultOf(character.EntityId).Eliminations;
             }
         }
 
@@ -376,12 +376,12 @@ namespace Squall.UI
 
                 // A copy is taken only when the inventory's version has changed.
                 var inventory = _inventories[i] != null ? _inventories[i].Inventory : null;
-                var fire = _inventoryCopies[i];
+                var copies = _inventoryCopies[i];
                 // The inventory is copied only on its first tick or after its version changes, so
                 // an unchanged inventory costs nothing per tick.
-                if (inventory != null && (fire.Count == 0 || fire[fire.Count - 1].Inventory.Version != inventory.Version))
+                if (inventory != null && (copies.Count == 0 || copies[copies.Count - 1].Inventory.Version != inventory.Version))
                 {
-                    fire.Add((tick, inventory.Copy()));
+                    copies.Add((tick, inventory.Copy()));
                 }
             }
 
@@ -395,10 +395,10 @@ namespace Squall.UI
             // Each slot's list is reused from tick to tick, so the previous contents of that slot
             // are cleared first.
             flying.Clear();
-            var ends = _projectiles.Active;
-            for (int i = 0; i < ends.Count; i++)
+            var active = _projectiles.Active;
+            for (int i = 0; i < active.Count; i++)
             {
-                flying.Add(ends[i]);
+                flying.Add(active[i]);
             }
 
             // Drop what has fallen out of the window.
@@ -552,7 +552,7 @@ namespace Squall.UI
             TrimBefore(_explosions, before, e => e.Tick);
             TrimBefore(_eliminations, before, e => e.Tick);
             TrimBefore(_damage, before, e => e.Tick);
-            foreach (var fire in _inventoryCopies)
+            foreach (var copies in _inventoryCopies)
             {
                 // Keeps the last copy taken before the window too, so the rewind's first tick has an
                 // inventory to show rather than none at all.
@@ -560,8 +560,8 @@ namespace Squall.UI
                 // Copies are dropped only while the next one is also at or before the window
                 // start. With copies at ticks 10, 40 and 90 and a window starting at 50, the copy
                 // at 10 goes and the one at 40 stays.
-                while (cut + 1 < fire.Count && fire[cut + 1].Tick <= before) { cut++; }
-                if (cut > 0) { fire.RemoveRange(0, cut); }
+                while (cut + 1 < copies.Count && copies[cut + 1].Tick <= before) { cut++; }
+                if (cut > 0) { copies.RemoveRange(0, cut); }
             }
             TrimBefore(_ends, before, e => e.Tick);
             for (int i = _pieces.Count - 1; i >= 0; i--)

@@ -196,11 +196,11 @@ namespace Squall.UI
                 }
 
                 float x = Offset(LeadAngle(speed, bulletSpeed));
-                foreach (float side2 in new[] { -1f, 1f })
+                foreach (float sign in new[] { -1f, 1f })
                 {
                     Image arm = HudElements.Image(_marks, "Lead", steel,
                         new Vector2(2.5f, height));
-                    arm.rectTransform.anchoredPosition = new Vector2(side2 * x, 0f);
+                    arm.rectTransform.anchoredPosition = new Vector2(sign * x, 0f);
                 }
             }
         }
