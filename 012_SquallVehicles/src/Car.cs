@@ -678,8 +678,8 @@ namespace Squall.Vehicles
             // reverse.
             _speed = Mathf.Clamp(_speed, -_settings.MaxReverse * 1.5f, _settings.MaxSpeed * 1.25f);
 
-            var lock_ = settings.LockAt(_speed);
-            _steer = Mathf.MoveTowards(_steer, steer * lock_, settings.SteerRate * dt);
+            var fullLock = settings.LockAt(_speed);
+            _steer = Mathf.MoveTowards(_steer, steer * fullLock, settings.SteerRate * dt);
 
             // This is the kinematic bicycle model: the turn rate is the speed over the wheelbase
             // times tan(steer). Reversing turns the other way.

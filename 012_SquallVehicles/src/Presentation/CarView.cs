@@ -418,10 +418,10 @@ namespace Squall.Vehicles.Presentation
                 // Floored at 1 so a zero or tiny MaxSteer cannot divide by zero or blow the ratio
                 // up.
                 float steerRange = Mathf.Max(1f, settings.MaxSteer);
-                // Full lean is reached at half the top speed; despite the name this is a 0 to 1
-                // fraction, not a speed.
-                float speedKmh = Mathf.Clamp01(Mathf.Abs(pose.Speed) / (settings.MaxSpeed * 0.5f));
-                float target = -settings.LeanAngle * Mathf.Clamp(pose.Steer / steerRange, -1f, 1f) * speedKmh;
+                // Full lean is reached at half the top speed; this is a 0 to 1 fraction, not a
+                // speed.
+                float leanShare = Mathf.Clamp01(Mathf.Abs(pose.Speed) / (settings.MaxSpeed * 0.5f));
+                float target = -settings.LeanAngle * Mathf.Clamp(pose.Steer / steerRange, -1f, 1f) * leanShare;
                 // 90 degrees per second either way, so the lean eases in and out and never snaps.
                 _lean = Mathf.MoveTowards(_lean, target, 90f * dt);
             }

@@ -90,7 +90,7 @@ namespace Squall.Vehicles.Presentation
             SimulationClock clock = _match.Clock;
             // Tick - 1 + Alpha lands between the previous and the current tick; e.g. tick 100,
             // alpha 0.25 and 0.02 s per tick give 1.985 s.
-            double replay = (double)(clock.Tick - 1 + clock.Alpha) * clock.TickDelta;
+            double time = (double)(clock.Tick - 1 + clock.Alpha) * clock.TickDelta;
             foreach (ChairliftChair chair in _chairs)
             {
                 if (chair == null)
@@ -98,7 +98,7 @@ namespace Squall.Vehicles.Presentation
                     continue;
                 }
 
-                chair.PoseAt(replay, out Vector3 position, out float yaw);
+                chair.PoseAt(time, out Vector3 position, out float yaw);
                 chair.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
             }
         }

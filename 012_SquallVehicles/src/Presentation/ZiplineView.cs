@@ -94,11 +94,11 @@ namespace Squall.Vehicles.Presentation
                 if (simulationRider == null) continue;
                 // The lookup is cached per rider. It is fetched again when the cached presenter
                 // has been destroyed and so compares equal to null.
-                if (!_presenters.TryGetValue(simulationRider, out var character) || character == null)
+                if (!_presenters.TryGetValue(simulationRider, out var presenter) || presenter == null)
                     // Presenters live on a child of the character.
-                    _presenters[simulationRider] = character = simulationRider.GetComponentInChildren<CharacterPresenter>();
-                if (character == null || character.State.Mode != MoveMode.Hanging) continue;
-                ShowTrolley(count++, character.transform);
+                    _presenters[simulationRider] = presenter = simulationRider.GetComponentInChildren<CharacterPresenter>();
+                if (presenter == null || presenter.State.Mode != MoveMode.Hanging) continue;
+                ShowTrolley(count++, presenter.transform);
             }
             return count;
         }
