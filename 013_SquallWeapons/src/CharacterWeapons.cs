@@ -132,15 +132,15 @@ namespace Squall.Weapons
         private void SyncHeldItem(double now)
         {
             // Building empties the hands.
-            bool handsFull = _character != null && _character.Building;
+            bool building = _character != null && _character.Building;
             // Building takes the sentinel rather than the selection, so leaving build mode always
             // differs from the held slot and re-equips.
-            int slot = handsFull ? BuildingHands : Inventory.Selected;
+            int slot = building ? BuildingHands : Inventory.Selected;
             // Negative slots (no selection or the building sentinel) never index the inventory.
             ItemStack stack = slot >= 0 ? Inventory[slot] : ItemStack.Empty;
 
             // No selection holds the pickaxe; building holds nothing.
-            ItemDefinition item = handsFull ? null : (slot == -1 ? _pickaxe : stack.Item);
+            ItemDefinition item = building ? null : (slot == -1 ? _pickaxe : stack.Item);
 
             // An instance change re-resolves — same slot, new instance, its own magazine.
             bool unchanged = slot == _heldSlot && item == HeldItem &&
