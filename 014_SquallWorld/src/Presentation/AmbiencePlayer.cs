@@ -82,9 +82,9 @@ namespace Squall.World.Presentation
             for (int i = 0; i < _sources.Length; i++)
             {
                 if (_sources[i] == null) continue;
-                float set = i < _loops.Length && _loops[i] != null ? _loops[i].Volume : 1f;
+                float loopVolume = i < _loops.Length && _loops[i] != null ? _loops[i].Volume : 1f;
                 // Equal-power crossfade between neighbouring beds
-                _sources[i].volume = Mathf.Sqrt(Mathf.Max(0f, _weights[i])) * env * set;
+                _sources[i].volume = Mathf.Sqrt(Mathf.Max(0f, _weights[i])) * env * loopVolume;
             }
         }
     }
