@@ -684,11 +684,10 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
         // The open panel is rebuilt when what it shows has changed.
         if (ResultsOpen)
         {
-            (bool, int, bool, bool, bool) current = _resultsState;
             (bool, int, bool, bool, bool) now = ResultsState(_won);
             // The panel is compared on the five values from ResultsState; any change destroys and
             // rebuilds it.
-            if (current != now)
+            if (_resultsState != now)
             {
                 ShowResults(_won);
             }
@@ -726,8 +725,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
         float deltaTime = Time.unscaledDeltaTime;
         // Match time taken from ticks, so it moves with the simulation clock rather than the frame
         // clock.
-        double now2 = _match.Clock.Tick * (double)_match.Clock.TickDelta;
-        UpdateStorm(now2, deltaTime);
+        UpdateStorm(_match.Clock.Tick * (double)_match.Clock.TickDelta, deltaTime);
         UpdatePrompt();
 
         _messageAge += deltaTime;

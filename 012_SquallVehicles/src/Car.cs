@@ -314,7 +314,7 @@ namespace Squall.Vehicles
 
             // Explosion damage is scaled and then rounded to whole health; 40 damage with a 1.5
             // multiplier takes off 60 health.
-            var amount = (float)request.Amount * (request.Type == DamageType.Explosion ? _settings.ExplosionMultiplier : 1f);
+            var amount = request.Amount * (request.Type == DamageType.Explosion ? _settings.ExplosionMultiplier : 1f);
             Health = Mathf.Max(0, Health - Mathf.RoundToInt(amount));
             _lastInstigator = request.InstigatorId;
             _lastWeapon = request.WeaponId;

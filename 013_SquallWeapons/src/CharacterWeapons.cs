@@ -361,8 +361,7 @@ namespace Squall.Weapons
 
             // Crossing with world up gives a horizontal side vector; aiming straight up or down
             // makes it zero and all three rays coincide.
-            Vector3 flat = Vector3.Cross(Vector3.up, aim);
-            Vector3 side = flat.normalized;
+            Vector3 side = Vector3.Cross(Vector3.up, aim).normalized;
             // Starting at float.MaxValue lets any contact on the first ray win.
             HitscanResult best = new HitscanResult { Distance = float.MaxValue };
             for (int axis = 0; axis < 3; axis++)
