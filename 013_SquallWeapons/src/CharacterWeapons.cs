@@ -418,7 +418,7 @@ namespace Squall.Weapons
             float length = toPoint.magnitude;
             // Too close to the muzzle for anything to be in between.
             if (length > 0.2f &&
-                Physics.Raycast(muzzle, toPoint / length, out RaycastHit cover, length - 0.1f, 2561,
+                Physics.Raycast(muzzle, toPoint / length, out RaycastHit cover, length - 0.1f, GameLayers.EnvironmentMask,
                     QueryTriggerInteraction.Ignore))
             {
                 hit.Kind = ShotHit.World;

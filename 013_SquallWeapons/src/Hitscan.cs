@@ -31,7 +31,7 @@ namespace Squall.Weapons
 
             // The world is tested first; its distance then caps the hitbox test, so a player
             // behind a wall is never hit.
-            if (Physics.Raycast(origin, direction, out RaycastHit hit, range, 2561, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, direction, out RaycastHit hit, range, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
             {
                 best.Kind = ShotHit.World;
                 best.Point = hit.point;

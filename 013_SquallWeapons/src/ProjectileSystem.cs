@@ -236,7 +236,7 @@ namespace Squall.Weapons
                 float distance = Vector3.Distance(center, body);
                 if (distance > radius) continue;
                 // Cover between the centre and the body blocks the blast entirely.
-                if (Physics.Linecast(center, body, 513, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(center, body, GameLayers.StaticMask, QueryTriggerInteraction.Ignore))
                     continue;
 
                 int amount = WeaponRules.ExplosionDamage(weapon, p.DamageMultiplier, distance);

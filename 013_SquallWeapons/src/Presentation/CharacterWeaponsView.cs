@@ -16,11 +16,10 @@ namespace Squall.Weapons.Presentation
     [DefaultExecutionOrder(20)]
     public sealed class CharacterWeaponsView : MonoBehaviour, IHeldItemView
     {
-        const int CharacterLayer = 9;
         /// <summary>
-        /// Layers 0, the character layer and 11 are the only ones the wood probe can hit.
+        /// Terrain, buildings and vehicles are the only layers the wood probe can hit.
         /// </summary>
-        const int WoodProbeMask = (1 << 0) | (1 << CharacterLayer) | (1 << 11);
+        const int WoodProbeMask = GameLayers.EnvironmentMask;
 
         [SerializeField] CharacterWeapons _weapons;
         [SerializeField] CharacterPresenter _presenter;
@@ -183,9 +182,8 @@ namespace Squall.Weapons.Presentation
                     out RaycastHit hit, 0.3f,
                     WoodProbeMask, QueryTriggerInteraction.Ignore))
                 return false;
-            // Character hits count as wood, though the character sound normally takes precedence
-            // for them.
-            if (hit.collider.gameObject.layer == CharacterLayer) return true;
+            // Hits on the building layer count as wood.
+            if (hit.collider.gameObject.layer == GameLayers.Building) return true;
             if (hit.collider is TerrainCollider && hit.collider.TryGetComponent(out Terrain terrain))
                 return LevelMaterials.OnTerrainTree(terrain, shot.End);
             return LevelMaterials.IsTree(LevelMaterials.ModelName(hit.collider.transform));
