@@ -83,7 +83,7 @@ namespace Squall.Vehicles
                 _settings = ScriptableObject.CreateInstance<CarSettings>();
             }
 
-            gameObject.layer = 11;
+            gameObject.layer = GameLayers.Vehicle;
 
             _body = GetComponent<BoxCollider>();
             _body.size = _settings.BodySize;
@@ -244,14 +244,14 @@ namespace Squall.Vehicles
                 var offset = sidestep == 0 ? side : -side;
                 var spot = anchor + (rotation * new Vector3(offset * _settings.ExitDistance, 0f, 0f));
 
-                if (Physics.Raycast(spot + (Vector3.up * 2f), Vector3.down, out var hit, 4f, 513, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(spot + (Vector3.up * 2f), Vector3.down, out var hit, 4f, GameLayers.StaticMask, QueryTriggerInteraction.Ignore))
                 {
                     // The exit spot is lifted 5 cm above the ground so the capsule check below
                     // does not count the floor as an obstacle.
                     spot.y = hit.point.y + 0.05f;
                 }
 
-                if (!Physics.CheckCapsule(spot + (Vector3.up * 0.45f), spot + (Vector3.up * 1.55f), 0.35f, 2561, QueryTriggerInteraction.Ignore))
+                if (!Physics.CheckCapsule(spot + (Vector3.up * 0.45f), spot + (Vector3.up * 1.55f), 0.35f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                 {
                     return spot;
                 }
@@ -354,7 +354,7 @@ namespace Squall.Vehicles
                     var distance = Vector3.Distance(core, point);
                     // The linecast uses the same ground mask as the wheel probes, so a wall or the
                     // ground between the wreck and a character blocks the blast.
-                    if (distance > _settings.WreckRadius || Physics.Linecast(core, point, 513, QueryTriggerInteraction.Ignore))
+                    if (distance > _settings.WreckRadius || Physics.Linecast(core, point, GameLayers.StaticMask, QueryTriggerInteraction.Ignore))
                     {
                         continue;
                     }
@@ -704,7 +704,7 @@ namespace Squall.Vehicles
                 var distance = move.magnitude;
                 var direction = move / distance;
 
-                var count = Physics.BoxCastNonAlloc(start, halfExtents, direction, _hits, rotation, distance + 0.05f, 2561, QueryTriggerInteraction.Ignore);
+                var count = Physics.BoxCastNonAlloc(start, halfExtents, direction, _hits, rotation, distance + 0.05f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore);
 
                 var nearest = -1;
                 for (var index = 0; index < count; index++)
@@ -764,7 +764,7 @@ namespace Squall.Vehicles
             var half = new Vector3(settings.BodySize.x * 0.5f, (settings.BodySize.y * 0.5f) + 0.2f, (settings.BodySize.z * 0.5f) + 0.1f);
             var centre = position + (Vector3.up * (settings.BodyClearance + (settings.BodySize.y * 0.5f)));
 
-            var count = Physics.OverlapBoxNonAlloc(centre, half, _overlaps, flatRotation, 256, QueryTriggerInteraction.Ignore);
+            var count = Physics.OverlapBoxNonAlloc(centre, half, _overlaps, flatRotation, 1 << GameLayers.Character, QueryTriggerInteraction.Ignore);
             for (var index = 0; index < count; index++)
             {
                 if (!_overlaps[index].TryGetComponent(out SimCharacter other) || !other.IsAlive || other.Vehicle != null || SeatOf(other) >= 0)
@@ -939,7 +939,7 @@ namespace Squall.Vehicles
             var raise = (z * Mathf.Tan(pitch * Mathf.Deg2Rad)) + (x * Mathf.Tan(roll * Mathf.Deg2Rad));
 
             var origin = position + (flatRotation * new Vector3(x, 0f, z)) + (Vector3.up * (raise + reach));
-            var count = Physics.RaycastNonAlloc(origin, Vector3.down, _hits, reach * 2f, 513, QueryTriggerInteraction.Ignore);
+            var count = Physics.RaycastNonAlloc(origin, Vector3.down, _hits, reach * 2f, GameLayers.StaticMask, QueryTriggerInteraction.Ignore);
 
             // Steep surfaces are walls, not ground.
             var best = float.NegativeInfinity;
@@ -959,7 +959,7 @@ namespace Squall.Vehicles
         private bool CheckWater()
         {
             var position = transform.position;
-            var count = Physics.OverlapSphereNonAlloc(position + (Vector3.up * 0.3f), 0.3f, _overlaps, 16, QueryTriggerInteraction.Collide);
+            var count = Physics.OverlapSphereNonAlloc(position + (Vector3.up * 0.3f), 0.3f, _overlaps, GameLayers.WaterMask, QueryTriggerInteraction.Collide);
 
             var surface = float.NegativeInfinity;
             for (var index = 0; index < count; index++)

@@ -165,7 +165,7 @@ namespace Squall.Vehicles
             // The cast runs from 1.5 m above the spot down 3 m. If it finds nothing, the rider is
             // set down at seat height. The 0.05 m keeps the feet just above the hit surface.
             if (Physics.Raycast(to + Vector3.up * 1.5f, Vector3.down,
-                    out RaycastHit hit, 3f, 513, QueryTriggerInteraction.Ignore))
+                    out RaycastHit hit, 3f, GameLayers.StaticMask, QueryTriggerInteraction.Ignore))
                 to.y = hit.point.y + 0.05f;
             _riders[seat] = null;
             // Recorded so Interact can hold back re-boarding for _reentryDelay.
