@@ -119,7 +119,7 @@ namespace Squall.UI
                     {
                         Vector3 high = new Vector3(6f, 200f, -12f);
                         if (Physics.Raycast(high, Vector3.down, out RaycastHit hit, 400f,
-                                            0x0A01, QueryTriggerInteraction.Ignore))
+                                            GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                         {
                             high = hit.point + Vector3.up * 0.05f;
                         }
@@ -182,7 +182,7 @@ namespace Squall.UI
             // and the second 60 outside.
             Vector3 spot = _stormSpot + Vector3.right * (StormOffset + offset);
             if (Physics.Raycast(spot + Vector3.up * 400f, Vector3.down, out RaycastHit hit, 800f,
-                                0x0A01, QueryTriggerInteraction.Ignore))
+                                GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
             {
                 spot.y = hit.point.y + 0.05f;
             }

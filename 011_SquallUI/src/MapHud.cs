@@ -45,7 +45,7 @@ namespace Squall.UI
 
         [SerializeField] private Texture2D _mapImage;
         private const float MaxZoom = 8;
-        private const int GroundMask = 513; // the Default layer and layer 9
+        private const int GroundMask = GameLayers.StaticMask; // the Default and Building layers
 
         private RectTransform _root;
         private RawImage _miniImage; // the texture is drawn straight, because the border map isn't spun with the player

@@ -542,7 +542,7 @@ namespace Squall.UI
                 return;
             }
 
-            const int Layers = (1 << 0) | (1 << 8) | (1 << 9) | (1 << 11);
+            const int Layers = GameLayers.EnvironmentMask | (1 << GameLayers.Character);
             RaycastHit[] hits = Physics.RaycastAll(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)),
                 PingRange, Layers, QueryTriggerInteraction.Ignore);
             // RaycastAll returns hits in no set order, so they are sorted nearest first; the first
