@@ -1,3 +1,4 @@
+using Squall.Characters;
 using UnityEngine;
 
 namespace Squall.World
@@ -21,7 +22,7 @@ namespace Squall.World
         void Setup()
         {
             // Layer 4 is Unity's built-in Water layer.
-            gameObject.layer = 4; // Unity's built-in Water layer
+            gameObject.layer = GameLayers.Water; // Unity's built-in Water layer
             GetComponent<BoxCollider>().isTrigger = true;
         }
     }

@@ -1,3 +1,4 @@
+using Squall.Characters;
 using System;
 using System.Collections.Generic;
 using Squall.Audio;
@@ -363,9 +364,9 @@ namespace Squall.World.Presentation
             }
 
             // The roof test only runs while the listener is inside the storm. It looks 30 m
-            // straight up on the layers in mask 2561 and ignores triggers.
+            // straight up on the layers in GameLayers.EnvironmentMask and ignores triggers.
             var roofed = listener != null && _inside > 0f
-                && Physics.Raycast(listener.transform.position, Vector3.up, 30f, 2561, QueryTriggerInteraction.Ignore);
+                && Physics.Raycast(listener.transform.position, Vector3.up, 30f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore);
             _roof = MathUtil.Damp(_roof, roofed ? 1f : 0f, 6f, dt);
 
             if (_rainParticles != null)

@@ -169,7 +169,7 @@ namespace Squall.World.Presentation
         {
             // Standing in water: the trigger volumes on the built-in Water layer.
             int n = Physics.OverlapSphereNonAlloc(
-                feet + Vector3.up * 0.15f, 0.2f, s_water, 1 << 4,
+                feet + Vector3.up * 0.15f, 0.2f, s_water, GameLayers.WaterMask,
                 QueryTriggerInteraction.Collide);
             // Water wins over anything a raycast would find, so wading over wood or stone still
             // sounds like water.
@@ -178,9 +178,9 @@ namespace Squall.World.Presentation
             // The ray starts 0.5 m above the feet and reaches 1 m below them. With no hit, for
             // example in mid-air, the surface falls back to Grass.
             if (!Physics.Raycast(feet + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1.5f,
-                    1 | 1 << 9 | 1 << 11, QueryTriggerInteraction.Ignore))
+                    GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                 return Surface.Grass;
-            if (hit.collider.gameObject.layer == 9) return Surface.Wood;
+            if (hit.collider.gameObject.layer == GameLayers.Building) return Surface.Wood;
             if (hit.collider is TerrainCollider && hit.collider.TryGetComponent(out Terrain terrain))
                 return TerrainSurface(terrain, hit.point);
 

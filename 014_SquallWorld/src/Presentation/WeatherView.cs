@@ -1,3 +1,4 @@
+using Squall.Characters;
 using System.Collections.Generic;
 using Squall.Audio;
 using Squall.Core;
@@ -500,7 +501,7 @@ namespace Squall.World.Presentation
             var cameraDelta = Time.deltaTime;
 
             // Under a roof the rain doesn't fall: anything overhead within 30 m counts as one.
-            var roofed = camera != null && Physics.Raycast(camera.transform.position, Vector3.up, 30f, 2561, QueryTriggerInteraction.Ignore);
+            var roofed = camera != null && Physics.Raycast(camera.transform.position, Vector3.up, 30f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore);
             // The damped value eases only the sound; the particles switch instantly on the raw
             // test.
             _roof = MathUtil.Damp(_roof, roofed ? 1f : 0f, 6f, cameraDelta);
