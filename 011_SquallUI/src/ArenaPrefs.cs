@@ -76,7 +76,7 @@ namespace Squall.UI
         public static int Minutes
         {
             // Saved minutes are clamped to between 0 and 30, where 0 means no limit.
-            get => Mathf.Clamp(PlayerPrefs.GetInt(MinutesKey, 10), 0, 30);
+            get => Mathf.Clamp(PlayerPrefs.GetInt(MinutesKey, MatchRules.DefaultTimeLimitMinutes), 0, MatchRules.MaxTimeLimitMinutes);
             set => Set(MinutesKey, value);
         }
 

@@ -174,7 +174,7 @@ namespace Squall.UI
             if (player.Match.Storm is Squall.World.StormSystem storm && _stormSpot == Vector3.zero)
             {
                 _stormSpot = player.Position;
-                storm.ForceCircle(_stormSpot - Vector3.right * 340f, 400f);
+                storm.ForceCircle(_stormSpot - Vector3.right * 340f, StormRadius);
             }
 
             // Offsets of -60 and +60 give spots 0 and 120 east of the stored position. With the

@@ -55,8 +55,8 @@ namespace Squall.UI
         private bool _playerLost;
         private bool _playerDrops;
         private CharacterInventory _playerInventory;
-        private readonly ItemStack[] _keptSlots = new ItemStack[5];
-        private readonly int[] _keptAmmo = new int[5];
+        private readonly ItemStack[] _keptSlots = new ItemStack[Inventory.SlotCount];
+        private readonly int[] _keptAmmo = new int[AmmoRules.TypeCount];
         private int _keptMaterial;
         private int _keptSelected;
         private long _nextDuelTick = -1L;
@@ -294,7 +294,7 @@ namespace Squall.UI
             CharacterInventory inventory = _bot.GetComponent<CharacterInventory>();
             // Five ammo entries of 999, matching the five AmmoType slots the kept loadout also
             // assumes, so the bot never runs dry in a duel.
-            int[] ammo = new int[5];
+            int[] ammo = new int[AmmoRules.TypeCount];
             for (int i = 0; i < ammo.Length; i++)
             {
                 ammo[i] = 999;

@@ -489,11 +489,11 @@ namespace Squall.UI
             bool changed = _ammoShown == null;
             if (_ammoShown == null)
             {
-                _ammoShown = new int[2 + 5];
+                _ammoShown = new int[2 + AmmoRules.TypeCount];
             }
 
             changed |= _ammoShown[0] != (int)selected || _ammoShown[1] != inventory.Material;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < AmmoRules.TypeCount; i++)
             {
                 changed |= _ammoShown[i + 2] != inventory.Ammo((AmmoType)i);
             }
@@ -505,13 +505,13 @@ namespace Squall.UI
 
             _ammoShown[0] = (int)selected;
             _ammoShown[1] = inventory.Material;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < AmmoRules.TypeCount; i++)
             {
                 _ammoShown[i + 2] = inventory.Ammo((AmmoType)i);
             }
 
             StringBuilder b = _ammoBuilder.Clear();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < AmmoRules.TypeCount; i++)
             {
                 int count = inventory.Ammo((AmmoType)i);
                 bool mine = i == (int)selected;

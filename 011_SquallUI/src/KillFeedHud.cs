@@ -69,7 +69,7 @@ namespace Squall.UI
 
 			_root = HudElements.Canvas(transform, "KillFeedHUD", 12);
 			_aliveText = HudElements.Badge(_root, "Alive", HudElements.Person,
-				new Vector2(-116f, -24f), 60f);
+				new Vector2(-116f, -24f), HudElements.BadgeSize);
 		}
 
 		private MatchSimulation _match;

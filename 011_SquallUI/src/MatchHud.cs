@@ -119,7 +119,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             ClientMatch.ArrivedLate += WatchFromTheStart;
             if (_recorder != null)
             {
-                _recorder.Configure(_match, 15);
+                _recorder.Configure(_match, ReplayRecorder.DefaultSeconds);
             }
 
             _drops = _match.GetComponent<SupplyDropSystem>();

@@ -280,7 +280,7 @@ namespace Squall.UI
                 new Vector2(-660, 10), new Vector2(520, 620)).transform;
             float y = -20;
             Caption(left, "YOUR NAME", 0, y, 460);
-            _name = Field(left, "Name", new Vector2(0, y - 30), new Vector2(460, 56), "NAME", 30, 16);
+            _name = Field(left, "Name", new Vector2(0, y - 30), new Vector2(460, 56), "NAME", 30, NetProtocol.MaxNameLength);
             _name.text = SavedName();
             _name.onEndEdit.AddListener(SaveName);
 
@@ -470,11 +470,11 @@ namespace Squall.UI
 
             Caption(form, "MATCH NAME", FormRight, -236, FormColumn);
             _matchName = Field(form, "MatchName", new Vector2(FormRight, -266),
-                new Vector2(FormColumn, 56), "", 28, 24);
+                new Vector2(FormColumn, 56), "", 28, MatchListing.MaxNameLength);
             _matchName.text = PlayerPrefs.GetString(MatchNameKey, "");
             Caption(form, "PASSWORD (OPTIONAL)", FormRight, -334, FormColumn);
             _hostPassword = Field(form, "HostPassword", new Vector2(FormRight, -364),
-                new Vector2(FormColumn, 56), "NONE", 28, 32, password: true);
+                new Vector2(FormColumn, 56), "NONE", 28, NetProtocol.MaxPasswordLength, password: true);
 
             GameObject room = Column(form, "Room", FormRight);
             ((RectTransform)room.transform).anchoredPosition = new Vector2(FormRight, -440);
@@ -586,7 +586,7 @@ namespace Squall.UI
             _promptTitle = LobbyUi.Label(box, "", 26, Color.white, TextAlignmentOptions.Center,
                 Top, new Vector2(0, -26), new Vector2(620, 40));
             _promptPassword = Field(box, "PromptPassword", new Vector2(0, -86),
-                new Vector2(600, 56), "PASSWORD", 28, 32, password: true);
+                new Vector2(600, 56), "PASSWORD", 28, NetProtocol.MaxPasswordLength, password: true);
             _promptPassword.onSubmit.AddListener((_) => JoinPrompted());
             LobbyUi.Button(box, "Join", LobbyUi.Yellow, LobbyUi.Ink, 26, Top,
                 new Vector2(-150, -196), new Vector2(280, 64), JoinPrompted, _click);
@@ -999,7 +999,7 @@ namespace Squall.UI
         {
             // Sets the next automatic refresh ListSeconds (10 s) away; a manual refresh also
             // resets it.
-            _nextList = Time.unscaledTime + 10f;
+            _nextList = Time.unscaledTime + ListSeconds;
             if (_listing)
             {
                 _listAgain = true;
@@ -1103,7 +1103,7 @@ namespace Squall.UI
                 row.Players.text = match.max > 0 ? $"{match.players}/{match.max}" : $"{match.players}";
 
                 // With no maximum, a match counts as full at 100 players.
-                bool full = match.players >= (match.max > 0 ? match.max : 100);
+                bool full = match.players >= (match.max > 0 ? match.max : NetProtocol.MatchPlaces);
                 if (!match.SameVersion)
                 {
                     row.State.text = "OTHER VERSION";
@@ -1198,7 +1198,7 @@ namespace Squall.UI
                 return;
             }
             // Everything below is redrawn at most four times a second.
-            _nextRefresh = Time.unscaledTime + 0.25f;
+            _nextRefresh = Time.unscaledTime + RefreshSeconds;
 
             if (_browse.activeSelf)
             {

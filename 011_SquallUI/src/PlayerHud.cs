@@ -534,7 +534,7 @@ namespace Squall.UI
             Anchor(_messageText.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0f, -170f), new Vector2(1200f, 60f));
             _messageText.alpha = 0f;
 
-            _counterText = Squall.UI.HudElements.Badge(_root, "Eliminations", Squall.UI.HudElements.Skull, new Vector2(-40f, -24f), 60f);
+            _counterText = Squall.UI.HudElements.Badge(_root, "Eliminations", Squall.UI.HudElements.Skull, new Vector2(-40f, -24f), Squall.UI.HudElements.BadgeSize);
             _statsText = CreateText("Stats", 20f, TextAlignmentOptions.TopLeft);
             Anchor(_statsText.rectTransform, new Vector2(0f, 1f), new Vector2(30f, -24f), new Vector2(1200f, 30f));
             _statsText.color = new Color(1f, 1f, 1f, 0.75f);
