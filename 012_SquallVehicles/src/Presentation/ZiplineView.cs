@@ -73,14 +73,14 @@ namespace Squall.Vehicles.Presentation
             var lateral = Mathf.Abs(point.x * delta.y - point.y * delta.x) / length;
             // The body should sit 2.25 m below the cable at the same fraction t. A cable at y 10
             // and a body at y 7.75 give a difference of 0, which passes.
-            return lateral < 1f && Mathf.Abs(body.y + 2.25f - _line.CablePoint(t).y) < 2f;
+            return lateral < 1f && Mathf.Abs(body.y + Zipline.HangDepth - _line.CablePoint(t).y) < 2f;
         }
 
         private void ShowTrolley(int index, Transform body)
         {
             var trolley = Trolley(index);
             // The 2.25 m lift matches the hang offset tested in Under.
-            trolley.SetPositionAndRotation(body.position + Vector3.up * 2.25f,
+            trolley.SetPositionAndRotation(body.position + Vector3.up * Zipline.HangDepth,
                 body.rotation);
             trolley.gameObject.SetActive(true);
         }
