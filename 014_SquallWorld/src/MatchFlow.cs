@@ -63,8 +63,8 @@ namespace Squall.World
         /// entity id (0 if nobody is left).</summary>
         public event Action<int> Ended;
 
-        /// <summary>Fires as each team is first decided: entity id, placement
-        /// (1 for the winning team).</summary>
+        /// <summary>Fires as each team is wiped out: entity id, placement. The winners'
+        /// 1st place comes with Ended.</summary>
         public event Action<int, int> Placed;
 
         public void Configure(FlyingBus bus, StormSystem storm)
