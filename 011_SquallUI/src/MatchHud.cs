@@ -119,7 +119,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             ClientMatch.ArrivedLate += WatchFromTheStart;
             if (_recorder != null)
             {
-                _recorder.Configure(_match, 15);
+                _recorder.Configure(_match, ReplayRecorder.DefaultSeconds);
             }
 
             _drops = _match.GetComponent<SupplyDropSystem>();
@@ -473,9 +473,9 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
             // eliminated me.
             SimCharacter mate = FindMate();
             CombatantResult result = _flow.ResultOf(_player.EntityId);
-            SimCharacter killer = mate != null && mate.IsAlive ? mate
+            SimCharacter target = mate != null && mate.IsAlive ? mate
                 : _match.TryGet(result.EliminatedBy, out SimCharacter k) ? k : null;
-            _spectator.Begin(killer);
+            _spectator.Begin(target);
         }
 
         SetResultsShown(false);
@@ -684,11 +684,10 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
         // The open panel is rebuilt when what it shows has changed.
         if (ResultsOpen)
         {
-            (bool, int, bool, bool, bool) current = _resultsState;
             (bool, int, bool, bool, bool) now = ResultsState(_won);
             // The panel is compared on the five values from ResultsState; any change destroys and
             // rebuilds it.
-            if (current != now)
+            if (_resultsState != now)
             {
                 ShowResults(_won);
             }
@@ -726,8 +725,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
         float deltaTime = Time.unscaledDeltaTime;
         // Match time taken from ticks, so it moves with the simulation clock rather than the frame
         // clock.
-        double now2 = _match.Clock.Tick * (double)_match.Clock.TickDelta;
-        UpdateStorm(now2, deltaTime);
+        UpdateStorm(_match.Clock.Tick * (double)_match.Clock.TickDelta, deltaTime);
         UpdatePrompt();
 
         _messageAge += deltaTime;

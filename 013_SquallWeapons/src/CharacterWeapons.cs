@@ -132,15 +132,15 @@ namespace Squall.Weapons
         private void SyncHeldItem(double now)
         {
             // Building empties the hands.
-            bool handsFull = _character != null && _character.Building;
+            bool building = _character != null && _character.Building;
             // Building takes the sentinel rather than the selection, so leaving build mode always
             // differs from the held slot and re-equips.
-            int slot = handsFull ? BuildingHands : Inventory.Selected;
+            int slot = building ? BuildingHands : Inventory.Selected;
             // Negative slots (no selection or the building sentinel) never index the inventory.
             ItemStack stack = slot >= 0 ? Inventory[slot] : ItemStack.Empty;
 
             // No selection holds the pickaxe; building holds nothing.
-            ItemDefinition item = handsFull ? null : (slot == -1 ? _pickaxe : stack.Item);
+            ItemDefinition item = building ? null : (slot == -1 ? _pickaxe : stack.Item);
 
             // An instance change re-resolves — same slot, new instance, its own magazine.
             bool unchanged = slot == _heldSlot && item == HeldItem &&
@@ -361,8 +361,7 @@ namespace Squall.Weapons
 
             // Crossing with world up gives a horizontal side vector; aiming straight up or down
             // makes it zero and all three rays coincide.
-            Vector3 flat = Vector3.Cross(Vector3.up, aim);
-            Vector3 side = flat.normalized;
+            Vector3 side = Vector3.Cross(Vector3.up, aim).normalized;
             // Starting at float.MaxValue lets any contact on the first ray win.
             HitscanResult best = new HitscanResult { Distance = float.MaxValue };
             for (int axis = 0; axis < 3; axis++)
@@ -419,7 +418,7 @@ namespace Squall.Weapons
             float length = toPoint.magnitude;
             // Too close to the muzzle for anything to be in between.
             if (length > 0.2f &&
-                Physics.Raycast(muzzle, toPoint / length, out RaycastHit cover, length - 0.1f, 2561,
+                Physics.Raycast(muzzle, toPoint / length, out RaycastHit cover, length - 0.1f, GameLayers.EnvironmentMask,
                     QueryTriggerInteraction.Ignore))
             {
                 hit.Kind = ShotHit.World;
