@@ -364,11 +364,11 @@ namespace Squall.Online
             }
             // The first pass seats those without a BotBrain and the second the bots, so the player
             // and other people are placed before bots fill the gaps.
-            foreach (bool forBrainsFirst in new[] { false, true })
+            foreach (bool botsPass in new[] { false, true })
             {
                 foreach (SimCharacter fighter in _combatants)
                 {
-                    if (fighter.TeamId != 0 || fighter.TryGetComponent(out BotBrain brain) != forBrainsFirst) continue;
+                    if (fighter.TeamId != 0 || fighter.TryGetComponent(out BotBrain brain) != botsPass) continue;
                     // Ties go to team 1, so with an odd count team 1 has the extra fighter.
                     int team = filled[1] <= filled[2] ? 1 : 2;
                     fighter.TeamId = team;
@@ -579,7 +579,7 @@ namespace Squall.Online
             }
             // Signed z of the fighter's own start line: the spawn's z for team 1, its mirror for
             // team 2.
-            float mineSign = character.TeamId == 2 ? -_southSpawn.z : _southSpawn.z;
+            float ownLineZ = character.TeamId == 2 ? -_southSpawn.z : _southSpawn.z;
             Vector3 best = Vector3.zero;
             float bestDistance = -1f;
             // At most 16 usable candidates out of 200 draws, so a half with few points still gives
@@ -589,7 +589,7 @@ namespace Squall.Online
                 Vector3 candidate = _lootPoints[random.Range(0, _lootPoints.Length)];
                 // A candidate counts as on its own half only within 60% of the start line's
                 // distance; e.g. start z -63 allows z from about -100.8 to -25.2.
-                if (!FreeForAll && Mathf.Abs(candidate.z - mineSign) > Mathf.Abs(mineSign) * 0.6f) continue;
+                if (!FreeForAll && Mathf.Abs(candidate.z - ownLineZ) > Mathf.Abs(ownLineZ) * 0.6f) continue;
                 tried++;
                 float nearestEnemy = float.MaxValue;
                 foreach (SimCharacter other in _combatants)

@@ -258,14 +258,14 @@ namespace Squall.Online
                     break;
 
                 case GameMessage.MatchStarted:
-                    var (at, start, length) = OnlineMessages.ReadMatchStarted(_reader, _teams);
+                    var (startTick, busAngle, busSide) = OnlineMessages.ReadMatchStarted(_reader, _teams);
                     if (!_reader.Failed && _flow != null)
                     {
                         ApplyTeams();
-                        _flow.Follow(at, start, length);
+                        _flow.Follow(startTick, busAngle, busSide);
                         // An owner state already more than a second past the start means the
                         // bus has been left on the host: step off it here too.
-                        if (Started && _latestOwner > at + _match.Clock.TickRate && _ownerState.Alive && _local.IsAlive) StepOffBus(_ownerState.Motor);
+                        if (Started && _latestOwner > startTick + _match.Clock.TickRate && _ownerState.Alive && _local.IsAlive) StepOffBus(_ownerState.Motor);
                     }
 
                     break;
@@ -594,13 +594,13 @@ namespace Squall.Online
             _driven.Restore(corrected);
             _carStates[slot] = corrected;
             float delta = _match.Clock.TickDelta;
-            for (long resolve = tick + 1; resolve <= _match.Clock.Tick; resolve++)
+            for (long laterTick = tick + 1; laterTick <= _match.Clock.Tick; laterTick++)
             {
-                int later = Slot(resolve);
+                int later = Slot(laterTick);
                 // Both the character history and the car history must hold this tick; a tick
                 // recorded before taking the wheel has no car command to replay.
-                if (_ticks[later] != resolve || _carTicks[later] != resolve) continue;
-                _driven.Replay(new TickContext(_match, resolve, delta), _carCommands[later]);
+                if (_ticks[later] != laterTick || _carTicks[later] != laterTick) continue;
+                _driven.Replay(new TickContext(_match, laterTick, delta), _carCommands[later]);
                 _carStates[later] = _driven.Capture();
             }
 
@@ -770,10 +770,10 @@ namespace Squall.Online
             _then.CopyFrom(guessed);
             // Every guess after this one assumed the same thing, and was wrong in the
             // same way: each is rebased onto the host's.
-            for (long tick2 = tick + 1; tick2 <= _match.Clock.Tick; tick2++)
+            for (long laterTick = tick + 1; laterTick <= _match.Clock.Tick; laterTick++)
             {
-                int later = Slot(tick2);
-                if (_ticks[later] != tick2) continue;
+                int later = Slot(laterTick);
+                if (_ticks[later] != laterTick) continue;
                 // Each later guess is rebased in place onto the host's, carrying forward only what
                 // changed locally after this tick.
                 _inventories[later].Rebase(_hostInventory, _then, _inventories[later]);
@@ -1011,13 +1011,13 @@ namespace Squall.Online
             int count = (int)Math.Min(_reader.ReadVarUInt(), 256u);
             for (int i = 0; i < count && !_reader.Failed; i++)
             {
-                var (netId, mask) = OnlineMessages.ReadCharacterHead(_reader);
+                var (netId, baselineAge) = OnlineMessages.ReadCharacterHead(_reader);
                 // A change is read against the baseline the host wrote it against.
                 CharacterWire baseline = default;
-                // mask == 0 means a whole character with no baseline needed; a change needs a
+                // baselineAge == 0 means a whole character with no baseline needed; a change needs a
                 // whole packet and the baseline it was written against, else it cannot be decoded.
-                bool hasBaseline = mask == 0 || whole && _snapshots.TryBaseline(sequence, mask, netId, out baseline);
-                var wire = OnlineMessages.ReadCharacterBody(_reader, netId, mask, baseline);
+                bool hasBaseline = baselineAge == 0 || whole && _snapshots.TryBaseline(sequence, baselineAge, netId, out baseline);
+                var wire = OnlineMessages.ReadCharacterBody(_reader, netId, baselineAge, baseline);
                 if (_reader.Failed) break;
                 // An undecodable character still had its bytes read, so the reader stays aligned;
                 // the packet is just not complete enough to become a baseline.
@@ -1026,7 +1026,7 @@ namespace Squall.Online
                 if (whole) _snapshots.Add(sequence, wire);
 
                 ReadCharacters++;
-                if (mask > 0) ChangedCharacters++;
+                if (baselineAge > 0) ChangedCharacters++;
                 var state = OnlineMessages.StateOf(wire, header.Tick);
                 if (_remotes.TryGetValue(state.NetId, out var remote))
                 {
@@ -1167,12 +1167,12 @@ namespace Squall.Online
             _local.Motor.Restore(host);
             _predicted[slot] = host;
             float step = _match.Clock.TickDelta;
-            for (long resolve = tick + 1; resolve <= _match.Clock.Tick; resolve++)
+            for (long laterTick = tick + 1; laterTick <= _match.Clock.Tick; laterTick++)
             {
-                int later = Slot(resolve);
+                int later = Slot(laterTick);
                 // A tick missing from the history, for instance after a respawn cleared it, is
                 // skipped rather than replayed with a stale command.
-                if (_ticks[later] != resolve) continue;
+                if (_ticks[later] != laterTick) continue;
                 _local.ReplayMovement(_commands[later], _limits[later], step);
                 _predicted[later] = _local.Motor.Capture();
             }

@@ -732,8 +732,8 @@ namespace Squall.Online
                 int mark = _writer.Length;
                 CharacterState state = StateOf(_shown[next]);
                 CharacterWire current = OnlineMessages.Quantise(in state);
-                sent.TryBaseline(current.NetId, sequence, out CharacterWire baseline, out int baselineSequence);
-                OnlineMessages.WriteCharacter(_writer, in current, baselineSequence, in baseline);
+                sent.TryBaseline(current.NetId, sequence, out CharacterWire baseline, out int baselineAge);
+                OnlineMessages.WriteCharacter(_writer, in current, baselineAge, in baseline);
                 // One byte is kept free past the characters, for the car section's count that
                 // always follows. A character that does not fit is cut off and is left for the
                 // next packet, and it is not added to the baselines, so the next packet still
@@ -1687,7 +1687,7 @@ namespace Squall.Online
                 case Car car: seat.Seat = car.SeatOf(body); break;
                 case ChairliftChair chair: seat.Seat = chair.SeatOf(body); break;
                 case Zipline zip:
-                    if (zip.TryGetRide(body, out float along, out int at)) { seat.Seat = at; seat.Along = along; }
+                    if (zip.TryGetRide(body, out float along, out int direction)) { seat.Seat = direction; seat.Along = along; }
                     break;
             }
             OnlineMessages.WriteVehicleSeat(_writer, in seat);

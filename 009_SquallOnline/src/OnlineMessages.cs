@@ -35,7 +35,7 @@ namespace Squall.Online
         public const int MaxLookBytes = 64;
 
         /// <summary>
-        /// Caps the member list of the lobby state. It also bounds each team entry's NetId read
+        /// Caps the member list of the lobby state. It also bounds each team entry's team read
         /// from MatchStarted.
         /// </summary>
         public const int MaxLobbyMembers = 128;
@@ -1217,7 +1217,7 @@ namespace Squall.Online
         }
 
         public static void WriteMatchStarted(NetWriter writer, long tick, float busAngle, float busSide,
-            System.Collections.Generic.IReadOnlyList<(int Key, int NetId)> teams = null)
+            System.Collections.Generic.IReadOnlyList<(int NetId, int Team)> teams = null)
         {
             Type(writer, GameMessage.MatchStarted);
             writer.WriteVarUInt((uint)System.Math.Max(0L, tick));
@@ -1225,12 +1225,12 @@ namespace Squall.Online
             writer.WriteFloat(busSide);
             // A null list sends zero teams. More than 256 are cut off, and the count matches what
             // follows.
-            int teams_ = (teams != null ? Mathf.Min(teams.Count, 256) : 0);
-            writer.WriteVarUInt((uint)teams_);
-            for (int i = 0; i < teams_; i++)
+            int count = (teams != null ? Mathf.Min(teams.Count, 256) : 0);
+            writer.WriteVarUInt((uint)count);
+            for (int i = 0; i < count; i++)
             {
-                writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].Key));
                 writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].NetId));
+                writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].Team));
             }
         }
 
@@ -1238,7 +1238,7 @@ namespace Squall.Online
             => ReadMatchStarted(reader, null);
 
         public static (long Tick, float BusAngle, float BusSide) ReadMatchStarted(NetReader reader,
-            System.Collections.Generic.List<(int Key, int NetId)> teams)
+            System.Collections.Generic.List<(int NetId, int Team)> teams)
         {
             (uint Tick, float BusAngle, float BusSide) head = (reader.ReadVarUInt(),
                 Finite(reader.ReadFloat()), Mathf.Clamp(Finite(reader.ReadFloat()), -1f, 1f));
@@ -1248,9 +1248,9 @@ namespace Squall.Online
             int count = (int)Mathf.Min(reader.ReadVarUInt(), 256u);
             for (int i = 0; i < count && !reader.Failed; i++)
             {
-                // Each team NetId is capped at MaxLobbyMembers rather than passed through ReadId.
-                int key = ReadId(reader), netId = (int)Mathf.Min(reader.ReadVarUInt(), MaxLobbyMembers);
-                teams?.Add((key, netId));
+                // Each team is capped at MaxLobbyMembers rather than passed through ReadId.
+                int netId = ReadId(reader), team = (int)Mathf.Min(reader.ReadVarUInt(), MaxLobbyMembers);
+                teams?.Add((netId, team));
             }
             return (head.Tick, head.BusAngle, head.BusSide);
         }
