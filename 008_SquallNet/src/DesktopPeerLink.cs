@@ -99,8 +99,8 @@ namespace Squall.Net
 
         private RTCDataChannel Open(string label, Channel channel, RTCDataChannelInit init)
         {
-            var data = _connection.CreateDataChannel(label, init);
-            data.OnMessage = delegate(byte[] bytes)
+            var dataChannel = _connection.CreateDataChannel(label, init);
+            dataChannel.OnMessage = delegate(byte[] bytes)
             {
                 // _wasConnected is set only by the State getter. A caller that reads State late
                 // can therefore hit this cap on a link that is already open.
@@ -112,7 +112,7 @@ namespace Squall.Net
                 }
                 _received.Enqueue(new Packet(channel, bytes));
             };
-            return data;
+            return dataChannel;
         }
 
         public override Status State
@@ -251,21 +251,21 @@ namespace Squall.Net
 
         public override bool Send(Channel channel, byte[] data, int length)
         {
-            var out_ = channel == Channel.Reliable ? _reliable : _unreliable;
-            if (_closed || out_.ReadyState != RTCDataChannelState.Open) return false;
+            var dataChannel = channel == Channel.Reliable ? _reliable : _unreliable;
+            if (_closed || dataChannel.ReadyState != RTCDataChannelState.Open) return false;
             try
             {
                 // A full array goes through the managed overload. A shorter length needs the
                 // pointer overload, so the array is pinned just for the duration of the call.
                 if (length == data.Length)
                 {
-                    out_.Send(data);
+                    dataChannel.Send(data);
                 }
                 else
                 {
                     var handle = System.Runtime.InteropServices.GCHandle.Alloc(data,
                         System.Runtime.InteropServices.GCHandleType.Pinned);
-                    try { out_.Send(handle.AddrOfPinnedObject(), length); }
+                    try { dataChannel.Send(handle.AddrOfPinnedObject(), length); }
                     finally { handle.Free(); }
                 }
                 return true;

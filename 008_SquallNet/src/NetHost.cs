@@ -202,18 +202,18 @@ namespace Squall.Net
                         // A rejoin with a token takes its holder's spot over,
                         // but only once the holder has stopped talking to us.
                         ulong rejoin = payload.Rejoin;
-                        Player was = rejoin != 0 ? FindByToken(rejoin) : null;
+                        Player holder = rejoin != 0 ? FindByToken(rejoin) : null;
                         // A holder heard from less than RejoinSilence seconds ago keeps their
                         // spot, and the newcomer is admitted as a fresh player with no rejoin.
-                        if (was != null && _now - was.Connection.LastReceived < RejoinSilence)
+                        if (holder != null && _now - holder.Connection.LastReceived < RejoinSilence)
                         {
-                            was = null;
+                            holder = null;
                             rejoin = 0;
                         }
                         // The old spot is dropped before the count is taken, so a rejoin into a
                         // full match frees the place it then takes.
-                        if (was != null)
-                            Drop(was, DisconnectReason.Lost);
+                        if (holder != null)
+                            Drop(holder, DisconnectReason.Lost);
 
                         // PlayerCount counts the host; a host that does not
                         // play takes no spot.

@@ -102,16 +102,16 @@ namespace Squall.Net
                     _reader.Reset(piece, 1, -1);
                     while (!_reader.AtEnd)
                     {
-                        uint packet = _reader.ReadVarUInt();
+                        uint length = _reader.ReadVarUInt();
                         // A zero length, or one running past the piece, fails the whole batch;
                         // messages already added stay in the list.
-                        if (_reader.Failed || packet == 0 || packet > (uint)MaxMessage || packet > (uint)_reader.Remaining) return Fail();
+                        if (_reader.Failed || length == 0 || length > (uint)MaxMessage || length > (uint)_reader.Remaining) return Fail();
                         // Converts the reader's remaining count back to an index into the piece.
                         int position = piece.Length - _reader.Remaining;
-                        var inner = new byte[(int)packet];
-                        Array.Copy(piece, position, inner, 0, (int)packet);
+                        var inner = new byte[(int)length];
+                        Array.Copy(piece, position, inner, 0, (int)length);
                         messages.Add(inner);
-                        _reader.Reset(piece, position + (int)packet, -1);
+                        _reader.Reset(piece, position + (int)length, -1);
                     }
                     return true;
 
