@@ -250,13 +250,13 @@ namespace Squall.Items
                 return;
             }
 
-            var inventory_component = target.GetComponent<CharacterInventory>();
-            if (inventory_component == null || !inventory_component.DropsOnElimination)
+            var component = target.GetComponent<CharacterInventory>();
+            if (component == null || !component.DropsOnElimination)
             {
                 return;
             }
 
-            var held = inventory_component.Inventory;
+            var held = component.Inventory;
 
             // The capacity is 5 slots + 5 ammo pools + 1 material.
             var stacks = new System.Collections.Generic.List<ItemStack>(11);
@@ -313,7 +313,7 @@ namespace Squall.Items
         {
             // NegativeInfinity means nothing was hit yet. It is the only case in which the point
             // is returned unchanged.
-            var others = float.NegativeInfinity;
+            var highestY = float.NegativeInfinity;
             var hitCount = Physics.RaycastNonAlloc(point + Vector3.up * GroundProbeHeight, Vector3.down, _hits,
                                                    FallProbeDepth + GroundProbeHeight, GroundMask,
                                                    QueryTriggerInteraction.Ignore);
@@ -325,9 +325,9 @@ namespace Squall.Items
                     continue;
                 }
 
-                if (_hits[i].point.y > others)
+                if (_hits[i].point.y > highestY)
                 {
-                    others = _hits[i].point.y;
+                    highestY = _hits[i].point.y;
                 }
             }
 
@@ -336,13 +336,13 @@ namespace Squall.Items
             if (Physics.Raycast(point + Vector3.up * WaterProbeHeight, Vector3.down, out RaycastHit water,
                                 FallProbeDepth + WaterProbeHeight, WaterMask,
                                 QueryTriggerInteraction.Collide)
-                && water.point.y > others)
+                && water.point.y > highestY)
             {
-                others = water.point.y;
+                highestY = water.point.y;
             }
 
             // With no ground and no water below, the drop keeps its own height.
-            return float.IsNegativeInfinity(others) ? point : new Vector3(point.x, others, point.z);
+            return float.IsNegativeInfinity(highestY) ? point : new Vector3(point.x, highestY, point.z);
         }
 
         /// <summary>
