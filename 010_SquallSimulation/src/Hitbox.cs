@@ -105,9 +105,8 @@ namespace Squall.Simulation
             float axisSq = Vector3.Dot(axis, axis);
             float alongDir = Vector3.Dot(axis, direction);
             float alongOrigin = Vector3.Dot(axis, relative);
-            // Despite its name this is direction·relative, the linear term of the cylinder
-            // quadratic.
-            float dirSq = Vector3.Dot(direction, relative);
+            // This is direction·relative, the linear term of the cylinder quadratic.
+            float dirDotRelative = Vector3.Dot(direction, relative);
             float originSq = Vector3.Dot(relative, relative);
 
             float quadA = axisSq - alongDir * alongDir;
@@ -118,7 +117,7 @@ namespace Squall.Simulation
             // then.
             if (quadA > 1e-8f)
             {
-                float halfB = axisSq * dirSq - alongOrigin * alongDir;
+                float halfB = axisSq * dirDotRelative - alongOrigin * alongDir;
                 float c = axisSq * originSq - alongOrigin * alongOrigin
                     - radius * radius * axisSq;
                 float discriminant = halfB * halfB - quadA * c;
