@@ -986,8 +986,7 @@ namespace Squall.Online
                 if (mate.HasValue && header.Tick > _latestMate)
                 {
                     _latestMate = header.Tick;
-                    var state = mate.Value;
-                    ShowMate(state);
+                    ShowMate(mate.Value);
                 }
             }
 
@@ -998,8 +997,7 @@ namespace Squall.Online
                 if (watched.HasValue && header.Tick > _latestWatched)
                 {
                     _latestWatched = header.Tick;
-                    var state = watched.Value;
-                    ShowVitals(state);
+                    ShowVitals(watched.Value);
                 }
             }
 

@@ -393,8 +393,8 @@ namespace Squall.Online
             writer.WriteAngle(command.LookYaw);
             writer.WriteAngle(command.LookPitch);
             // Button masks travel as varints, so only the set low bits cost bytes.
-            writer.WriteVarUInt((uint)(int)command.Held);
-            writer.WriteVarUInt((uint)(int)command.Pressed);
+            writer.WriteVarUInt((uint)command.Held);
+            writer.WriteVarUInt((uint)command.Pressed);
 
             // Each optional field has one bit. A field whose value is the default (0, or no aim
             // origin) is left out entirely, and the reader leaves it at its default.
@@ -445,8 +445,8 @@ namespace Squall.Online
                 Move = Vector2.ClampMagnitude(new Vector2((sbyte)reader.ReadByte(), (sbyte)reader.ReadByte()) / 127f, 1f),
                 LookYaw = reader.ReadAngle(),
                 LookPitch = Mathf.Clamp(reader.ReadPitch(), -90f, 90f),
-                Held = (CommandButtons)(int)reader.ReadVarUInt(),
-                Pressed = (CommandButtons)(int)reader.ReadVarUInt(),
+                Held = (CommandButtons)reader.ReadVarUInt(),
+                Pressed = (CommandButtons)reader.ReadVarUInt(),
             };
 
             // Unknown bits cannot occur: all eight bits of the byte are defined extras.
