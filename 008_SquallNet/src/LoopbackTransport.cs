@@ -37,7 +37,7 @@ namespace Squall.Net
             _links.Add(link);
             client.Link = link;
             Schedule(_host, link, _now + Latency, TransportEvent.Connected(link.Peer));
-            Schedule(client, link, _now + Latency, TransportEvent.Connected(0));
+            Schedule(client, link, _now + Latency, TransportEvent.Connected(NetProtocol.HostPeer));
             return client;
         }
 
@@ -74,7 +74,7 @@ namespace Squall.Net
             var copy = new byte[length];
             Array.Copy(data, copy, length);
             var to = toHost ? _host : link.Client;
-            Schedule(to, link, at, TransportEvent.Received(toHost ? link.Peer : 0, channel, copy));
+            Schedule(to, link, at, TransportEvent.Received(toHost ? link.Peer : NetProtocol.HostPeer, channel, copy));
             return true;
         }
 
@@ -89,12 +89,12 @@ namespace Squall.Net
             // The disconnect arrives after every reliable packet already sent in that direction.
             var at = Math.Max(_now + Latency, toHost ? link.LastReliableToHost : link.LastReliableToClient);
             Schedule(toHost ? _host : link.Client, link, at,
-                TransportEvent.Disconnected(toHost ? link.Peer : 0, "The link closed"));
+                TransportEvent.Disconnected(toHost ? link.Peer : NetProtocol.HostPeer, "The link closed"));
         }
 
         internal void CloseAll(LoopbackTransport from)
         {
-            if (!from.IsHost) Close(from, 0);
+            if (!from.IsHost) Close(from, NetProtocol.HostPeer);
             else foreach (var link in _links) Close(from, link.Peer);
         }
 

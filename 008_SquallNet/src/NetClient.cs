@@ -87,13 +87,13 @@ namespace Squall.Net
             // Stops reading as soon as the session ends, so no events are handled after End.
             while (State != Phase.Ended && _transport.TryReceive(out TransportEvent evt))
             {
-                if (evt.Peer != 0) continue; // a client talks to one peer
+                if (evt.Peer != NetProtocol.HostPeer) continue; // a client talks to one peer
                 switch (evt.Kind)
                 {
                     case TransportEventKind.Connected:
                         // A second Connected event is ignored, so the join is never sent twice.
                         if (Host != null) continue;
-                        Host = new NetConnection(_transport, 0, now);
+                        Host = new NetConnection(_transport, NetProtocol.HostPeer, now);
                         _writer.Clear();
                         new JoinMessage
                         {
@@ -179,7 +179,7 @@ namespace Squall.Net
                     // A missing byte or None is reported as HostLeft, so the reason is never
                     // empty.
                     var reason = (DisconnectReason)reader.ReadByte();
-                    _transport.Disconnect(0);
+                    _transport.Disconnect(NetProtocol.HostPeer);
                     End(reader.Failed || reason == DisconnectReason.None
                             ? DisconnectReason.HostLeft : reason);
                     break;
@@ -218,7 +218,7 @@ namespace Squall.Net
                 // the disconnect.
                 Host.SendAlone(_writer);
             }
-            _transport.Disconnect(0);
+            _transport.Disconnect(NetProtocol.HostPeer);
             End(reason);
         }
 

@@ -140,7 +140,7 @@ namespace Squall.Net
             }
 
             // A guest whose link to the host is already up no longer needs the service.
-            var host = Find(0);
+            var host = Find(HostPeer);
             if (host?.Connected != true) EndClient(sentAnnouncement ? "Lost the signalling service" : "Could not reach the signalling service");
         }
 
