@@ -148,9 +148,9 @@ namespace Squall.Online
                     Character = _local,
                     Weapons = _local.GetComponent<CharacterWeapons>(),
                     Inventory = _local.GetComponent<CharacterInventory>(),
-                    Owner = 0,
-                    Body = 0,
-                    LobbyId = 0,
+                    Owner = NetProtocol.HostPeer,
+                    Body = NetProtocol.HostPeer,
+                    LobbyId = NetProtocol.HostPeer,
                     Look = PlayerLook.Load(),
                     HasLook = true
                 });
@@ -407,7 +407,7 @@ namespace Squall.Online
             {
                 bool taken = false;
                 foreach (NetCharacter character in _characters)
-                    taken |= character.Place == place && character.Owner != 0;
+                    taken |= character.Place == place && character.Owner != NetProtocol.HostPeer;
                 if (!taken) return place;
             }
         }
@@ -1400,7 +1400,7 @@ namespace Squall.Online
         /// <summary>A connected player's body; 0 is the host.</summary>
         private SimCharacter CharacterOf(int playerId)
         {
-            if (playerId == 0) return _local;
+            if (playerId == NetProtocol.HostPeer) return _local;
             return _players.TryGetValue(playerId, out Player player) ? player.Character?.Character : null;
         }
 

@@ -30,7 +30,7 @@ namespace Squall.Online
             public int Wants = -1;
             /// <summary>0 when teams don't apply; 1 or 2 when the match is a team arena.</summary>
             public int Team;
-            public bool IsHost => Id == 0;
+            public bool IsHost => Id == NetProtocol.HostPeer;
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace Squall.Online
             Rules = rules;
             Dedicated = false;
             StartsIn = 0;
-            _members.Add(new Member { Id = 0, Name = hostName ?? "", Look = hostLook, HasLook = true, Ready = true });
+            _members.Add(new Member { Id = NetProtocol.HostPeer, Name = hostName ?? "", Look = hostLook, HasLook = true, Ready = true });
             Version++;
         }
 
@@ -178,7 +178,7 @@ namespace Squall.Online
         /// which doesn't show when it's hosting (Q9g).</summary>
         public bool HostLook(CharacterLook look)
         {
-            var m = Find(0);
+            var m = Find(NetProtocol.HostPeer);
             if (m == null)
                 return false;
             m.Look = look;
@@ -279,7 +279,7 @@ namespace Squall.Online
         /// ready carries (Q9g); false on no change.</summary>
         public bool HostWants(int id)
         {
-            var m = Find(0);
+            var m = Find(NetProtocol.HostPeer);
             if (m == null)
                 return false;
             // The host's own id goes through the same normalisation, so asking for itself stores
@@ -310,7 +310,7 @@ namespace Squall.Online
         /// on no change.</summary>
         public bool HostTeam(int team)
         {
-            var m = Find(0);
+            var m = Find(NetProtocol.HostPeer);
             team = TeamWanted(team);
             if (m == null || m.Team == team)
                 return false;

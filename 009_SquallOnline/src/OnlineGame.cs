@@ -461,7 +461,7 @@ namespace Squall.Online
                     return _wants;
                 }
                 // On the host the choice is kept in the lobby under player 0, not in _wants.
-                return _lobby.Find(0)?.Wants ?? -1;
+                return _lobby.Find(NetProtocol.HostPeer)?.Wants ?? -1;
             }
         }
 
@@ -490,7 +490,7 @@ namespace Squall.Online
                 {
                     return _team;
                 }
-                return _lobby.TeamOf(0);
+                return _lobby.TeamOf(NetProtocol.HostPeer);
             }
         }
 
@@ -577,7 +577,7 @@ namespace Squall.Online
         public void Kick(int player)
         {
             // Player 0 is the host itself.
-            if (_session.Current == NetSession.Role.Host && player != 0)
+            if (_session.Current == NetSession.Role.Host && player != NetProtocol.HostPeer)
             {
                 _session.Host?.Kick(player);
             }
