@@ -108,7 +108,7 @@ namespace Squall.Online
         private string _dedicatedName = "Squall server";
         private MatchRules _dedicatedRules = MatchRules.BattleRoyale(1);
         private readonly MatchLobby _lobby = new MatchLobby();
-        private int _wants = -1;
+        private int _wants = MatchLobby.NoOne;
         private MatchRules _rules = MatchRules.Default;
         private double _lobbySentAt = double.NegativeInfinity;
 
@@ -461,7 +461,7 @@ namespace Squall.Online
                     return _wants;
                 }
                 // On the host the choice is kept in the lobby under player 0, not in _wants.
-                return _lobby.Find(NetProtocol.HostPeer)?.Wants ?? -1;
+                return _lobby.Find(NetProtocol.HostPeer)?.Wants ?? MatchLobby.NoOne;
             }
         }
 
@@ -609,7 +609,7 @@ namespace Squall.Online
                 _wantedByDropped.Clear();
                 _lobbyOpen = false;
                 _ready = false;
-                _wants = -1;
+                _wants = MatchLobby.NoOne;
                 _rules = MatchRules.Default;
                 _wantsDropped = false;
                 _team = 0;
@@ -634,7 +634,7 @@ namespace Squall.Online
             }
             // The bot takes a partner only while it has none, picking the first member who asked
             // for it.
-            if (_wants != -1)
+            if (_wants != MatchLobby.NoOne)
             {
                 return;
             }
@@ -717,7 +717,7 @@ namespace Squall.Online
                     // Message kinds are told apart by their first byte. This one carries a
                     // client's lobby choice, read from byte 1 on. It is consumed even when it
                     // fails to read, so the match never sees it.
-                    if (hostEvent.Message[0] == 44)
+                    if (hostEvent.Message[0] == (byte)GameMessage.LobbyChoice)
                     {
                         _reader.Reset(hostEvent.Message, 1, -1);
                         LobbyChoice choice = OnlineMessages.ReadLobbyChoice(_reader);
@@ -825,7 +825,7 @@ namespace Squall.Online
             // A lobby state from the host. The chosen partner may have left, so the choice is
             // dropped but remembered as dropped. A later state that still shows this player
             // wanting someone takes that choice back.
-            if (message[0] == 45)
+            if (message[0] == (byte)GameMessage.LobbyState)
             {
                 _reader.Reset(message, 1, -1);
                 if (_lobby.Take(_reader))
@@ -834,16 +834,16 @@ namespace Squall.Online
                 }
                 // Returning here keeps the check below from restoring the same choice in the very
                 // message that dropped it.
-                if (_wants != -1 && _lobby.Find(_wants) == null)
+                if (_wants != MatchLobby.NoOne && _lobby.Find(_wants) == null)
                 {
-                    _wants = -1;
+                    _wants = MatchLobby.NoOne;
                     _wantsDropped = true;
                     return;
                 }
-                if (_wantsDropped && _wants == -1 && _session.Client != null)
+                if (_wantsDropped && _wants == MatchLobby.NoOne && _session.Client != null)
                 {
                     MatchLobby.Member self = _lobby.Find(_session.Client.PlayerId);
-                    if (self != null && self.Wants != -1)
+                    if (self != null && self.Wants != MatchLobby.NoOne)
                     {
                         _wants = self.Wants;
                         _wantsDropped = false;
@@ -853,7 +853,7 @@ namespace Squall.Online
             }
             // The host's back-to-lobby message. It is ignored outside a match, so a repeat or a
             // late copy does not reload the menu.
-            if (message[0] == 50)
+            if (message[0] == (byte)GameMessage.BackToLobby)
             {
                 if (MatchScene != null)
                 {
@@ -861,7 +861,7 @@ namespace Squall.Online
                 }
                 return;
             }
-            if (message[0] == 16)
+            if (message[0] == (byte)GameMessage.StartMatch)
             {
                 _reader.Reset(message, 1, -1);
                 string scene = OnlineMessages.ReadStartMatch(_reader, out MatchStart start, out uint fingerprint, out MatchRules rules);
