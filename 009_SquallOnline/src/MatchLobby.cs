@@ -27,7 +27,7 @@ namespace Squall.Online
             /// <summary>Who this member wants as a partner, by id — -1 for nobody. Asks, not
             /// mutual demands: <see cref="PartnerOf"/> finds the pairs when both have asked.
             /// Slice 30 Q9a.</summary>
-            public int Wants = -1;
+            public int Wants = NoOne;
             /// <summary>0 when teams don't apply; 1 or 2 when the match is a team arena.</summary>
             public int Team;
             public bool IsHost => Id == NetProtocol.HostPeer;

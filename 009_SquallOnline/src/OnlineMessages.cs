@@ -1483,7 +1483,7 @@ namespace Squall.Online
             Look = reader.ReadLook(),
             Ready = reader.ReadBool(),
             // -1 ("don't care") and a positive roster INDEX, never an id.
-            Wants = Mathf.Max(-1, reader.ReadVarInt()),
+            Wants = Mathf.Max(MatchLobby.NoOne, reader.ReadVarInt()),
             Team = Mathf.Clamp((int)reader.ReadByte(), 0, 2),
         };
 
@@ -1536,7 +1536,7 @@ namespace Squall.Online
                     Id = ReadId(reader),
                     Name = reader.ReadString(MaxSceneBytes),
                     Ready = reader.ReadBool(),
-                    Wants = Mathf.Max(-1, reader.ReadVarInt()),
+                    Wants = Mathf.Max(MatchLobby.NoOne, reader.ReadVarInt()),
                     Team = Mathf.Clamp((int)reader.ReadByte(), 0, 2),
                 };
                 member.HasLook = reader.ReadBool();
