@@ -35,7 +35,7 @@ namespace Squall.Net
         public string state;
 
         /// <summary>Whether this listing is of a match this version can play</summary>
-        public bool SameVersion => game == 22;
+        public bool SameVersion => game == NetProtocol.Version;
 
         /// <summary>Whether the match is still in its lobby — after that it
         /// belongs to the fight, and likely to refuse a join</summary>

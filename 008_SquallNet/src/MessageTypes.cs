@@ -6,7 +6,7 @@ namespace Squall.Net
     public static class MessageTypes
     {
         /// <summary>Message types from here on are the game's own.</summary>
-        private const byte FirstGameMessage = 16;
+        private const byte FirstGameMessage = (byte)MessageType.FirstGame;
 
         public static bool AllowedOn(MessageType type, Channel channel)
         {

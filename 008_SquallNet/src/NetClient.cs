@@ -55,7 +55,7 @@ namespace Squall.Net
         public NetConnection Host { get; private set; }
 
         public NetClient(ITransport transport, string name, string password,
-                         ushort protocol = 22, ulong rejoin = 0)
+                         ushort protocol = NetProtocol.Version, ulong rejoin = 0)
         {
             _transport = transport;
             Name = NetProtocol.CleanName(name);

@@ -32,7 +32,7 @@ namespace Squall.Net
         public const double RejoinSilence = 2;
 
         /// <summary>Message types from here on are the game's own.</summary>
-        private const byte FirstGameMessage = 16;
+        private const byte FirstGameMessage = (byte)MessageType.FirstGame;
 
         /// <summary>The messages one received packet carried.</summary>
         private readonly List<byte[]> _messages = new List<byte[]>();

@@ -188,7 +188,7 @@ namespace Squall.Net
                 mode = Rules.ListingMode,
                 // A dedicated host is not a player.
                 players = Dedicated ? 0 : 1,
-                max = MaxPlayers > 0 ? Math.Min(MaxPlayers, 100) : 0,
+                max = MaxPlayers > 0 ? Math.Min(MaxPlayers, NetProtocol.MatchPlaces) : 0,
                 locked = password.Length > 0,
                 game = NetProtocol.Version,
                 state = "lobby",
@@ -203,7 +203,7 @@ namespace Squall.Net
             {
                 Name = name,
                 Password = password,
-                MaxPlayers = MaxPlayers > 0 ? Math.Min(MaxPlayers, 100) : 100,
+                MaxPlayers = MaxPlayers > 0 ? Math.Min(MaxPlayers, NetProtocol.MatchPlaces) : NetProtocol.MatchPlaces,
                 HostPlays = !Dedicated,
                 Seed = new System.Random().Next(),
             });

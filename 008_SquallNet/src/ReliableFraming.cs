@@ -65,7 +65,7 @@ namespace Squall.Net
     public sealed class ReliableAssembler
     {
         // The largest batch piece accepted, its kind byte included.
-        private const int BatchMax = 1160;
+        private const int BatchMax = NetConnection.MaxBatch;
 
         /// <summary>The largest message it will assemble.</summary>
         public int MaxMessage = ReliableFraming.MaxMessage;
