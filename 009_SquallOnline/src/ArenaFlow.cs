@@ -234,10 +234,10 @@ namespace Squall.Online
 
         private void Awake()
         {
-            Rules = Chosen ?? MatchRules.Arena(_defaultTeamSize, 3);
+            Rules = Chosen ?? MatchRules.Arena(_defaultTeamSize, MatchRules.DefaultRoundsToWin);
             // Chosen may hold rules for another mode; only arena rules are kept, otherwise the
             // default team size with 3 as the second argument is used.
-            if (!Rules.IsArena) Rules = MatchRules.Arena(_defaultTeamSize, 3);
+            if (!Rules.IsArena) Rules = MatchRules.Arena(_defaultTeamSize, MatchRules.DefaultRoundsToWin);
             // Only as many bots are switched on as the match needs.
             int extra = Mathf.Min(_bots.Length, Rules.ArenaPlaces - 1);
             for (int i = 0; i < _bots.Length; i++)
@@ -574,7 +574,7 @@ namespace Squall.Online
             // An open field with no loot points: a ring place, or their own start.
             if (_lootPoints.Length == 0)
             {
-                if (FreeForAll) return RingPlace(random.Range(0, 8), 8);
+                if (FreeForAll) return RingPlace(random.Range(0, MatchRules.FreeForAllPlaces), MatchRules.FreeForAllPlaces);
                 return TeamPlace(character.TeamId, 0);
             }
             // Signed z of the fighter's own start line: the spawn's z for team 1, its mirror for

@@ -1358,7 +1358,7 @@ namespace Squall.Online
         {
             // The newest commands, up to three, so a dropped datagram is covered by the next.
             int count = 0;
-            while (count < 3 && _ticks[Slot(tick - count)] == tick - count) count++;
+            while (count < OnlineMessages.CommandsPerMessage && _ticks[Slot(tick - count)] == tick - count) count++;
             if (count == 0) return;
             OnlineMessages.WriteCommandHeader(_writer, new CommandHeader
             {

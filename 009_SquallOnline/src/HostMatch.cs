@@ -67,7 +67,7 @@ namespace Squall.Online
         public bool IsOver => MatchOver;
 
         /// <summary>How long a dropped player's character waits for his return.</summary>
-        public double KeepSeconds { get; set; } = 60d;
+        public double KeepSeconds { get; set; } = RejoinSeconds;
 
         private NetHost _host;
         private OnlineMatchSetup _setup;
@@ -738,7 +738,7 @@ namespace Squall.Online
                 // always follows. A character that does not fit is cut off and is left for the
                 // next packet, and it is not added to the baselines, so the next packet still
                 // deltas it against what the client acked.
-                if (_writer.Length + 1 > 1160) { _writer.Truncate(mark); break; }
+                if (_writer.Length + 1 > NetConnection.MaxUnreliable) { _writer.Truncate(mark); break; }
                 // The state is recorded under this sequence only once it is known to be in the
                 // packet; acknowledging the sequence later makes it a baseline.
                 sent.Add(sequence, in current);
@@ -758,7 +758,7 @@ namespace Squall.Online
                 OnlineMessages.WriteCar(_writer, StateOf(_carsShown[next]));
                 // Unlike the character section, nothing follows the cars, so the packet may be
                 // filled to the full 1160 bytes.
-                if (_writer.Length > 1160) { _writer.Truncate(mark); break; }
+                if (_writer.Length > NetConnection.MaxUnreliable) { _writer.Truncate(mark); break; }
             }
             // An empty car section is removed entirely, count byte and all. The client must
             // therefore treat a missing section as no cars.
@@ -927,7 +927,7 @@ namespace Squall.Online
                 Vector3 at = CentreOf(player);
                 // This is EventRange squared: a client more than 800 from both points gets
                 // nothing.
-                if ((at - from).sqrMagnitude > 800f * 800f && (at - to).sqrMagnitude > 800f * 800f) continue;
+                if ((at - from).sqrMagnitude > EventRange * EventRange && (at - to).sqrMagnitude > EventRange * EventRange) continue;
                 Host.Send(player.Id, Channel.Reliable, _writer);
             }
         }

@@ -370,9 +370,7 @@ namespace Squall.Online
             {
                 return 0;
             }
-            // The all-ready window is written as a bare 10.0 rather than DedicatedAllReadySeconds,
-            // which has the same value.
-            double target = now + (ready == players ? 10.0 : DedicatedWaitSeconds);
+            double target = now + (ready == players ? DedicatedAllReadySeconds : DedicatedWaitSeconds);
             return startAt > 0 && target >= startAt ? startAt : target;
         }
 
