@@ -16,7 +16,7 @@ namespace Squall.Simulation
         /// One counter per AmmoType index; the size must match AmmoRules.TypeCount and the ammo
         /// caps.
         /// </summary>
-        private readonly int[] _ammo = new int[5];
+        private readonly int[] _ammo = new int[AmmoRules.TypeCount];
 
         public int Selected { get; private set; }
         public int Material { get; private set; }
@@ -347,7 +347,7 @@ namespace Squall.Simulation
         /// <summary>
         /// Sized to match Inventory's ammo array so Save and Load copy every type.
         /// </summary>
-        public readonly int[] Ammo = new int[5];
+        public readonly int[] Ammo = new int[AmmoRules.TypeCount];
         public int Material;
         public int Selected;
 
