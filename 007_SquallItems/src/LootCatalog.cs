@@ -11,7 +11,7 @@ namespace Squall.Items
     public sealed class LootCatalog : ScriptableObject
     {
         [Tooltip("One per AmmoType, in order: Light, Medium, Heavy, Shells, Rockets.")]
-        public AmmoDefinition[] Ammo = new AmmoDefinition[5];
+        public AmmoDefinition[] Ammo = new AmmoDefinition[AmmoRules.TypeCount];
 
         public MaterialDefinition Material;
 

@@ -262,14 +262,14 @@ namespace Squall.Items
             var stacks = new System.Collections.Generic.List<ItemStack>(11);
             // This assumes the inventory has at least 5 slots. Empty slots are added here but
             // skipped by Scatter.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < Inventory.SlotCount; i++)
             {
                 stacks.Add(held[i]);
             }
 
             if (_catalog != null)
             {
-                for (var i = 0; i < 5; i++)
+                for (var i = 0; i < AmmoRules.TypeCount; i++)
                 {
                     // Casting 0..4 to AmmoType assumes five ammo types. Pools of zero and types
                     // with no catalogue entry are dropped.
