@@ -457,18 +457,18 @@ namespace Squall.Online
                 command.AimOrigin = ReadPosition(reader);
             }
             if ((extras & CommandExtras.SelectSlot) != 0)
-                command.SelectSlot = Mathf.Clamp((int)reader.ReadByte(), 0, 6);
+                command.SelectSlot = Mathf.Clamp((int)reader.ReadByte(), 0, CharacterCommand.SelectPickaxe);
             if ((extras & CommandExtras.CycleSlot) != 0)
                 command.CycleSlot = Mathf.Clamp(reader.ReadVarInt(), -5, 5);
             if ((extras & CommandExtras.SelectPiece) != 0)
                 command.SelectPiece = Mathf.Clamp((int)reader.ReadByte(), 0, 3);
             if ((extras & CommandExtras.Swap) != 0)
             {
-                command.SwapSlotA = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
-                command.SwapSlotB = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
+                command.SwapSlotA = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
+                command.SwapSlotB = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
             }
             if ((extras & CommandExtras.Drop) != 0)
-                command.DropSlot = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
+                command.DropSlot = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
             if ((extras & CommandExtras.ViewTick) != 0)
                 command.ViewTick = System.Math.Max(0d,
                     tick - reader.ReadVarUInt() / 100d);
@@ -1025,8 +1025,8 @@ namespace Squall.Online
             if (id == 0) return ItemStack.Empty;
 
             int level = reader.ReadByte();
-            int count = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
-            int charge = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
+            int count = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
+            int charge = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
 
             ItemDefinition item = items.Item(id);
             // An id the lookup doesn't know, or a count of 0, becomes an empty stack rather than
@@ -1062,7 +1062,7 @@ namespace Squall.Online
         }
 
         public static (int NetId, int Count) ReadPickupCount(NetReader reader)
-            => (ReadId(reader), (int)Mathf.Min(reader.ReadVarUInt(), 10000u));
+            => (ReadId(reader), (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount));
 
         public static void WriteRemoved(NetWriter writer, int netId)
         {
@@ -1101,8 +1101,8 @@ namespace Squall.Online
         {
             // Exactly five slots and five ammo kinds, with no count on the wire. The reader uses
             // the same fixed loops, so both sizes must change together.
-            for (int slot = 0; slot < 5; slot++) writer.WriteStack(inventory.Slots[slot]);
-            for (int kind = 0; kind < 5; kind++)
+            for (int slot = 0; slot < Inventory.SlotCount; slot++) writer.WriteStack(inventory.Slots[slot]);
+            for (int kind = 0; kind < AmmoRules.TypeCount; kind++)
                 writer.WriteVarUInt((uint)Mathf.Clamp(inventory.Ammo[kind], 0, MaxStackCount));
             writer.WriteVarUInt((uint)Mathf.Clamp(inventory.Material, 0, MaxStackCount));
             // Selected is signed so that -1 can travel. The reader clamps it to -1..4.
@@ -1114,12 +1114,12 @@ namespace Squall.Online
         {
             // Overwrites the slots and counts of the passed state in place. Its arrays must hold
             // at least five entries each.
-            for (int slot = 0; slot < 5; slot++) into.Slots[slot] = reader.ReadStack(items);
-            for (int kind = 0; kind < 5; kind++)
-                into.Ammo[kind] = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
+            for (int slot = 0; slot < Inventory.SlotCount; slot++) into.Slots[slot] = reader.ReadStack(items);
+            for (int kind = 0; kind < AmmoRules.TypeCount; kind++)
+                into.Ammo[kind] = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
             // Material is capped at 500 on read.
-            into.Material = (int)Mathf.Min(reader.ReadVarUInt(), 500u);
-            into.Selected = Mathf.Clamp(reader.ReadVarInt(), -1, 4);
+            into.Material = (int)Mathf.Min(reader.ReadVarUInt(), (uint)Inventory.MaterialCap);
+            into.Selected = Mathf.Clamp(reader.ReadVarInt(), Inventory.PickaxeSlot, 4);
         }
 
         public static void WritePickupMoved(NetWriter writer, int netId, Vector3 position)
