@@ -32,9 +32,9 @@ namespace Squall.Items
         private const float WaterProbeHeight = 50f;
 
         // Layers probed for ground, for walls and for water.
-        private const int GroundMask = 513;
-        private const int WallMask = 2561;
-        private const int WaterMask = 16;
+        private const int GroundMask = GameLayers.StaticMask;
+        private const int WallMask = GameLayers.EnvironmentMask;
+        private const int WaterMask = GameLayers.WaterMask;
 
         [SerializeField, Tooltip("Prefab with a WorldPickup (and its view) that loot is spawned from.")]
         private WorldPickup _pickupPrefab;

@@ -1,4 +1,5 @@
 using System;
+using Squall.Characters;
 using Squall.Core;
 using Squall.Simulation;
 using UnityEngine;
@@ -17,7 +18,7 @@ namespace Squall.Items
 
         private const float ProbeHeight = 0.5f;
         private const float FallProbeDepth = 3000f;
-        private const int GroundMask = 513;
+        private const int GroundMask = GameLayers.StaticMask;
 
         private LootContainer _container;
         private MatchSimulation _match;

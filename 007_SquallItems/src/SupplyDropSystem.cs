@@ -1,3 +1,4 @@
+using Squall.Characters;
 using Squall.Core;
 using Squall.Simulation;
 using UnityEngine;
@@ -11,7 +12,7 @@ namespace Squall.Items
     /// </summary>
     public sealed class SupplyDropSystem : MonoBehaviour
     {
-        private const int SurfaceMask = 2561;
+        private const int SurfaceMask = GameLayers.EnvironmentMask;
 
         [SerializeField] private SupplyDrop _prefab;
 
