@@ -610,7 +610,7 @@ namespace Squall.Online
         private static Vector3 Ground(Vector3 position)
         {
             // Cast from 200 m above, 400 m down, against a fixed layer mask; triggers are not hit.
-            if (!Physics.Raycast(new Vector3(position.x, 200f, position.z), Vector3.down, out RaycastHit hit, 400f, 2561, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(new Vector3(position.x, 200f, position.z), Vector3.down, out RaycastHit hit, 400f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                 return position;
             // Raised 5 cm so the character does not start in the ground.
             return hit.point + Vector3.up * 0.05f;
