@@ -255,7 +255,7 @@ namespace Squall.Online
 
         public static ArenaFlow.State ReadArenaState(NetReader reader)
         {
-            // An unknown stage byte becomes Running.
+            // An unknown stage byte becomes Fighting.
             int stage = reader.ReadByte();
             ArenaFlow.State state = new()
             {
