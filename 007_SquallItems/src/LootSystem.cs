@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// The match's map of loot (D7, D8): every pickup on the ground, and the authority's eliminated-
+    /// The match's map of loot: every pickup on the ground, and the authority's eliminated-
     /// player drops. Other systems create loot through Spawn/Place/Drop/Scatter only — this is the
     /// single choke point where stacks become entities.
     /// </summary>
@@ -67,7 +67,7 @@ namespace Squall.Items
             return match.gameObject.AddComponent<LootSystem>();
         }
 
-        /// <summary>Bootstrap's hook (P22): the pickup prefab and the catalogue.</summary>
+        /// <summary>Bootstrap's hook: the pickup prefab and the catalogue.</summary>
         public void Configure(WorldPickup pickupPrefab, LootCatalog catalog)
         {
             _pickupPrefab = pickupPrefab;
@@ -132,7 +132,7 @@ namespace Squall.Items
                 pickup = Object.Instantiate(_pickupPrefab, point, Quaternion.identity, _container);
                 _pickupPrefab.gameObject.SetActive(prefabActive);
 
-                // Configure before activation (D6): EntityId assignment on enable must not beat
+                // Configure before activation: EntityId assignment on enable must not beat
                 // the stack, and no OnEnable may run against a default-constructed pickup first.
                 pickup.gameObject.SetActive(false);
             }
@@ -167,12 +167,12 @@ namespace Squall.Items
 
         /// <summary>
         /// Spreads several loot entities around a center (chests). They draw on the match's host
-        /// stream (D12).
+        /// stream.
         /// </summary>
         /// <param name="facing">A supply drop's descent direction: entities spread across the drift so
-        /// each lands in its own slot instead of stacking at one point (Run 025). Without
+        /// each lands in its own slot instead of stacking at one point. Without
         /// it — a chest — they spread evenly around a random start.</param>
-        /// <param name="settle">Drops rest where they land — on buildings, cliffs, water (Run 026) —
+        /// <param name="settle">Drops rest where they land — on buildings, cliffs, water —
         /// instead of snapping to the ground at their slot.</param>
         public void Scatter(System.Collections.Generic.IReadOnlyList<ItemStack> stacks, Vector3 center,
                             Vector3? facing = null, float radius = 1f, bool settle = false)
@@ -347,7 +347,7 @@ namespace Squall.Items
 
         /// <summary>
         /// Pickups resting on a destroyed piece would drop with it to the bottom of a collapsing
-        /// stack; they settle again instead (Run 024). Authority-side, like the destruction.
+        /// stack; they settle again instead. Authority-side, like the destruction.
         /// </summary>
         private BuildSystem _builds;
 

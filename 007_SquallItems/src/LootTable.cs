@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// What a spawn point rolls (Run 030): entries weighted by item, each rolled at a rarity the
+    /// What a spawn point rolls: entries weighted by item, each rolled at a rarity the
     /// entry allows. Weights and rarities are data.
     /// </summary>
     [CreateAssetMenu(menuName = "Squall/Loot Table", fileName = "LootTable")]

@@ -7,8 +7,8 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// A care package under its balloon (Run 030, D14): descends until it rests on whatever is
-    /// below, then opens to everyone. Movement is authority-side (D7) and deterministic (D10).
+    /// A care package under its balloon: descends until it rests on whatever is
+    /// below, then opens to everyone. Movement is authority-side and deterministic.
     /// </summary>
     [RequireComponent(typeof(LootContainer))]
     public sealed class SupplyDrop : MonoBehaviour, ISimEntity

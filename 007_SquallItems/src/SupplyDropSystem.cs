@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// The care-package policy (Run 030, D14): when a shrink phase begins, packages fly to random points
+    /// The care-package policy: when a shrink phase begins, packages fly to random points
     /// inside the next safe zone (authority-side spawn, so every replica sees the same schedule).
     /// Dev placement shares the spawn primitive.
     /// </summary>

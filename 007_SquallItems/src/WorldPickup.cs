@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// A lootable item on the ground (D8): a stack entity resting on the terrain, a building piece
+    /// A lootable item on the ground: a stack entity resting on the terrain, a building piece
     /// or water, collected on walking over it or by interaction. Behaviour lives here; the view
     /// only shows it.
     /// </summary>
@@ -30,13 +30,13 @@ namespace Squall.Items
 
         public string Prompt => "Pick up " + Describe(_stack);
 
-        /// <summary>Ammo and material pool (D8, part 2): walking over them takes them.</summary>
+        /// <summary>Ammo and material pool: walking over them takes them.</summary>
         private bool AutoCollect =>
             _stack.Item != null
             && (_stack.Item.Category == ItemCategory.Ammo || _stack.Item.Category == ItemCategory.Material);
 
         /// <summary>
-        /// Stackable consumables top the wearer's stock up when walked over (Run 050, D24) — no prompt.
+        /// Stackable consumables top the wearer's stock up when walked over — no prompt.
         /// </summary>
         private bool TopsUp =>
             _stack.Item != null && _stack.Item.Category == ItemCategory.Consumable && _stack.Item.MaxStack > 1;
@@ -77,7 +77,7 @@ namespace Squall.Items
                 return;
             }
 
-            // Radius AND a body-height band (Run 025): a fallen character lying under a drop is
+            // Radius AND a body-height band: a fallen character lying under a drop is
             // not "walked over" it.
             var gap = character.Position - Position;
             // A character 1.0 away horizontally and 0.5 below is taken. One 2 below, or 1.3 away
@@ -87,7 +87,7 @@ namespace Squall.Items
                 return;
             }
 
-            // Ammo and material pool; consumables top up what is already held (D8, part 2).
+            // Ammo and material pool; consumables top up what is already held.
             if (AutoCollect)
             {
                 Collect(character, match);
@@ -99,7 +99,7 @@ namespace Squall.Items
         }
 
         /// <summary>
-        /// Walking over a consumable that shares an available stack (Run 050, D24) tops the wearer's
+        /// Walking over a consumable that shares an available stack tops the wearer's
         /// stock up without a prompt. Only what actually fits is taken — the rest stays for someone else.
         /// </summary>
         private void TopUp(SimCharacter character, MatchSimulation match)

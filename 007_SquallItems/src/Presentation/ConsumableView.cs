@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Squall.Items.Presentation
 {
     /// <summary>
-    /// The wearer's use-time audio (Run 056, D24): the looping use sound while a consumable is being
+    /// The wearer's use-time audio: the looping use sound while a consumable is being
     /// used, the completion sound when it finishes, and the cancel sound when the use was broken off.
     /// </summary>
     public sealed class ConsumableView : MonoBehaviour

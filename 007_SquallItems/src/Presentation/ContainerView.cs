@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Squall.Items.Presentation
 {
     /// <summary>
-    /// A container's world-space feedback (Run 027): the lid swings open over ~0.35s with a slight
+    /// A container's world-space feedback: the lid swings open over ~0.35s with a slight
     /// overshoot, the loot glow dies away, and chests hum softly while closed. Every machine runs
     /// this off the same open signal.
     /// </summary>
