@@ -9,7 +9,7 @@ namespace Squall.Online
     /// whole (OnlineMessages.WriteLobbyState) every time it changes; a joiner's copy is whatever
     /// the last one said. Ids are connection ids (the host is always 0, the others what the
     /// host's server hands out), so a member keeps its id while everyone else's come and go.
-    /// Changes are versioned for the waiting room's event log, not its redraw. (Slice 29.)
+    /// Changes are versioned for the waiting room's event log, not its redraw.
     /// </summary>
     public sealed class MatchLobby
     {
@@ -25,8 +25,7 @@ namespace Squall.Online
             public bool HasLook;
             public bool Ready;
             /// <summary>Who this member wants as a partner, by id — -1 for nobody. Asks, not
-            /// mutual demands: <see cref="PartnerOf"/> finds the pairs when both have asked.
-            /// Slice 30 Q9a.</summary>
+            /// mutual demands: <see cref="PartnerOf"/> finds the pairs when both have asked.</summary>
             public int Wants = NoOne;
             /// <summary>0 when teams don't apply; 1 or 2 when the match is a team arena.</summary>
             public int Team;
@@ -70,7 +69,7 @@ namespace Squall.Online
         }
 
         /// <summary>The id this one wants to land with, or <see cref="NoOne"/>. Mutual only — a
-        /// want nobody reciprocates is nothing (Q9a). Only a duos match has partners.</summary>
+        /// want nobody reciprocates is nothing. Only a duos match has partners.</summary>
         public int PartnerOf(int id)
         {
             if (!Duos)
@@ -99,7 +98,7 @@ namespace Squall.Online
         }
 
         /// <summary>How many non-host members are ready, out of how many everyone could hope for
-        /// — the count the waiting room shows and the start waits on (8c).</summary>
+        /// — the count the waiting room shows and the start waits on.</summary>
         public (int ready, int of) Readiness()
         {
             int ready = 0, of = 0;
@@ -147,7 +146,7 @@ namespace Squall.Online
         }
 
         /// <summary>Open a match with nobody in it. It waits for the first to land, starts when they
-        /// all go ready, and refuses players once it has run once. (Slice 30 pocket B.)</summary>
+        /// all go ready, and refuses players once it has run once.</summary>
         public void OpenDedicated(MatchRules rules)
         {
             _members.Clear();
@@ -161,11 +160,11 @@ namespace Squall.Online
         public bool Dedicated { get; private set; }
 
         /// <summary>When the host said go: seconds until the drop, once everyone was ready. Zero
-        /// before that. The join client has no clock of its own — it reads this (Q9e).</summary>
+        /// before that. The join client has no clock of its own — it reads this.</summary>
         public float StartsIn { get; set; }
 
         /// <summary>Everyone answers ready again: a player changed the loadout after declaring, so
-        /// whoever said go has to say it once more on what they're actually bringing (Q9g). The
+        /// whoever said go has to say it once more on what they're actually bringing. The
         /// host is ready to the end of its own match — a host has nobody to wait for anyway.</summary>
         public void ClearReady()
         {
@@ -175,7 +174,7 @@ namespace Squall.Online
         }
 
         /// <summary>The host changed its own look in the room — done here, not in the right pane,
-        /// which doesn't show when it's hosting (Q9g).</summary>
+        /// which doesn't show when it's hosting.</summary>
         public bool HostLook(CharacterLook look)
         {
             var m = Find(NetProtocol.HostPeer);
@@ -205,8 +204,7 @@ namespace Squall.Online
             if (m == null || m.IsHost)
                 return false;
             _members.Remove(m);
-            // A want pointed at them points at nobody now — not at whoever the id is reused for
-            // (Q9, slice 30).
+            // A want pointed at them points at nobody now — not at whoever the id is reused for.
             foreach (var other in _members)
                 if (other.Wants == id)
                     other.Wants = NoOne;
@@ -215,7 +213,7 @@ namespace Squall.Online
         }
 
         /// <summary>Who wanted <paramref name="id"/> — every member whose want points at them,
-        /// never themselves (slice 31 need 3, free-fire test).</summary>
+        /// never themselves.</summary>
         public List<int> WantersOf(int id)
         {
             var list = new List<int>();
@@ -242,7 +240,7 @@ namespace Squall.Online
         }
 
         /// <summary>Everything one ready screen change says, from one player — look, ready, who
-        /// they want, and their team (slice 31). Versioned once, however much of it changed;
+        /// they want, and their team. Versioned once, however much of it changed;
         /// applied here (the host's copy) and there (a joiner's mirror) by the same method, so
         /// "what the room showed" and "what the host is about to send" can't disagree.
         /// False when nothing changed. The host's own seat is <see cref="Find"/> + <see cref="HostLook"/>:
@@ -276,7 +274,7 @@ namespace Squall.Online
             && (a.Face ?? "") == (b.Face ?? "") && (a.Back ?? "") == (b.Back ?? "");
 
         /// <summary>The host wants <paramref name="id"/> as a partner — same exchange a joiner's
-        /// ready carries (Q9g); false on no change.</summary>
+        /// ready carries; false on no change.</summary>
         public bool HostWants(int id)
         {
             var m = Find(NetProtocol.HostPeer);
@@ -293,7 +291,7 @@ namespace Squall.Online
         }
 
         /// <summary>What a want that nobody would match is sent and stored as: nobody — never a
-        /// dead end the joiner is waiting on. Only a duos match has partners (Q9h: ffa duos =
+        /// dead end the joiner is waiting on. Only a duos match has partners (ffa duos =
         /// plain deathmatch).</summary>
         int Wanted(int asking, int wanted)
             => Duos && wanted != asking && Find(wanted) != null ? wanted : NoOne;
@@ -302,7 +300,7 @@ namespace Squall.Online
 
         /// <summary>Teams are only a thing in a team arena — anywhere else every team byte is 0.
         /// The same gate sits on the host in <see cref="Decide"/>; this one keeps a late screen
-        /// frame from putting teams back after the room has cancelled them (slice 31).</summary>
+        /// frame from putting teams back after the room has cancelled them.</summary>
         int TeamWanted(int team)
             => ArenaTeams && (team == 1 || team == 2) ? team : 0;
 

@@ -6,7 +6,7 @@ namespace Squall.Online
 {
     /// <summary>
     /// The honest number the prediction bar is drawn against: what playing the network is costing
-    /// you right now (SLICE_29 §13, slice 30 Q1). Ping is what the echo has measured all along;
+    /// you right now. Ping is what the echo has measured all along;
     /// the correction count is how many times the simulation had to be taken back this session
     /// (<see cref="ClientMatch.Corrections"/>) — zero along a clean link, the thing to watch when
     /// one isn't. When hosting it shows the player count instead.

@@ -4,14 +4,14 @@ using UnityEngine;
 namespace Squall.Online
 {
     /// <summary>
-    /// One simulated character's commands, as they arrived over the network (SLICE_29 §3.4).
+    /// One simulated character's commands, as they arrived over the network.
     /// <para>
     /// The host keeps what it receives in a ring of its own, and predicts what it <i>doesn't</i>
     /// have: a character whose player went quiet keeps doing what it was doing, aim and all — the
     /// same read a bot's repeated last command gives (<see cref="CommandReplay"/>). Button bits are
     /// the exception: a player who stops pressing stops firing, it doesn't fire every tick of a
     /// silence. A gap longer than <see cref="HoldTicks"/> ticks isn't lag — the player left — so
-    /// it falls through to the character quiet it really is (slice 30 Q9).
+    /// it falls through to the character quiet it really is.
     /// </para>
     /// <para>
     /// A command landing <see cref="Capacity"/> or more ticks early would write over one still
@@ -63,7 +63,7 @@ namespace Squall.Online
         /// <see cref="SquallGame.Advance"/> leaves a bot's slot untouched on purpose (its
         /// controller sits in the character) and zeroes a person's; a simulated character has no
         /// controller of its own for either to write into, so it stands down to its own read of
-        /// nobody home (slice 30 Q9) — the default is the quiet character's, nothing held, nothing
+        /// nobody home — the default is the quiet character's, nothing held, nothing
         /// aimed.</summary>
         public ICommandSource Quiet { get; set; }
 
@@ -189,7 +189,7 @@ namespace Squall.Online
                     command.ViewTick += tick - _lastTick;
                 command.Pressed = 0; // held still fires; a released key does not repeat itself
                 command.SelectSlot = command.CycleSlot = command.SelectPiece = 0; // a keypress does not repeat itself
-                command.SwapSlotA = command.SwapSlotB = 0; // nor does putting a toy away (slice 33)
+                command.SwapSlotA = command.SwapSlotB = 0; // nor does putting a toy away
                 command.DropSlot = 0;
                 // _lastTick < 0 means no command has ever been applied, so the quiet read is used
                 // from the very first tick.
