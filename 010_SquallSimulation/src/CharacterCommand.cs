@@ -28,7 +28,7 @@ namespace Squall.Simulation
         /// Aiming from the character's tick-rounded position would make the aim origin a
         /// rewound command field while movement is a timeline, and the intent—and its
         /// records and confirmations—would disagree about where the character is looking
-        /// from [decisions S21]. Absent, the intent falls back to the body position.
+        /// from. Absent, the intent falls back to the body position.
         /// </summary>
         public Vector3 AimOrigin;
         /// <summary>
@@ -47,7 +47,7 @@ namespace Squall.Simulation
 
         /// <summary>
         /// Tick time this command was lifted from, for history-rewinding rules (View reads,
-        /// ranged aim). 0 when the command backs no tick [decisions S54, doc/connect.md].
+        /// ranged aim). 0 when the command backs no tick [doc/connect.md].
         /// </summary>
         public double ViewTick;
 
@@ -71,7 +71,7 @@ namespace Squall.Simulation
         /// <summary>0 none, else the BuildPieceKind to build.</summary>
         public int SelectPiece;
 
-        /// <summary>1-based slots to swap; 0 when none ([decisions NL11]).</summary>
+        /// <summary>1-based slots to swap; 0 when none.</summary>
         public int SwapSlotA, SwapSlotB;
 
         /// <summary>Slot edge: drop this 1-based slot; 0 none.</summary>

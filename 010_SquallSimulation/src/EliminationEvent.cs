@@ -114,7 +114,7 @@ namespace Squall.Simulation
         public readonly int WeaponId;
         public readonly Vector3 Position;
         public readonly float Radius;
-        /// <summary>The detonation came from a projectile [decisions B9].</summary>
+        /// <summary>The detonation came from a projectile.</summary>
         public readonly bool FromProjectile;
 
         public ExplosionEvent(int instigatorId, int weaponId, Vector3 position, float radius, bool fromProjectile = false)

@@ -91,7 +91,7 @@ namespace Squall.Simulation
             Touch();
         }
 
-        // True modulo over six choices (five slots plus the pickaxe) [decisions S30].
+        // True modulo over six choices (five slots plus the pickaxe).
         public void Cycle(int direction)
         {
             if (direction == 0)
@@ -339,7 +339,7 @@ namespace Squall.Simulation
 
     /// <summary>
     /// Snapshot of an inventory's slots, ammo, material and selection, kept per tick
-    /// for comparison and rebasing [decisions NL11].
+    /// for comparison and rebasing.
     /// </summary>
     public sealed class InventoryState
     {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Squall.Simulation
 {
     /// <summary>
-    /// Data, never identity [NL1]: inventories and events carry the derived state, so a new
+    /// Data, never identity: inventories and events carry the derived state, so a new
     /// item is one asset, not a code path.
     /// </summary>
     public abstract class ItemDefinition : ScriptableObject

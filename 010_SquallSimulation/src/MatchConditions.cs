@@ -32,7 +32,7 @@ namespace Squall.Simulation
                 weather < 0.50f ? Weather.Clear : weather < 0.75f ? Weather.Fog : Weather.Rain);
         }
 
-        /// <summary>Multiplies sight rays (detection, healing LOS) [NL10].</summary>
+        /// <summary>Multiplies sight rays (detection, healing LOS).</summary>
         public float SightFactor =>
             (Time == TimeOfDay.Day ? 1f : Time == TimeOfDay.Dusk ? 0.85f : 0.6f)
             * (Weather == Weather.Fog ? 0.5f : Weather == Weather.Rain ? 0.8f : 1f);
