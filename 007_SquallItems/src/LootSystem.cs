@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// The match's map of loot (D7, D8): every pickup on the ground, and the authority's eliminated-
+    /// The match's map of loot: every pickup on the ground, and the authority's eliminated-
     /// player drops. Other systems create loot through Spawn/Place/Drop/Scatter only — this is the
     /// single choke point where stacks become entities.
     /// </summary>
@@ -32,9 +32,9 @@ namespace Squall.Items
         private const float WaterProbeHeight = 50f;
 
         // Layers probed for ground, for walls and for water.
-        private const int GroundMask = 513;
-        private const int WallMask = 2561;
-        private const int WaterMask = 16;
+        private const int GroundMask = GameLayers.StaticMask;
+        private const int WallMask = GameLayers.EnvironmentMask;
+        private const int WaterMask = GameLayers.WaterMask;
 
         [SerializeField, Tooltip("Prefab with a WorldPickup (and its view) that loot is spawned from.")]
         private WorldPickup _pickupPrefab;
@@ -67,7 +67,7 @@ namespace Squall.Items
             return match.gameObject.AddComponent<LootSystem>();
         }
 
-        /// <summary>Bootstrap's hook (P22): the pickup prefab and the catalogue.</summary>
+        /// <summary>Bootstrap's hook: the pickup prefab and the catalogue.</summary>
         public void Configure(WorldPickup pickupPrefab, LootCatalog catalog)
         {
             _pickupPrefab = pickupPrefab;
@@ -132,7 +132,7 @@ namespace Squall.Items
                 pickup = Object.Instantiate(_pickupPrefab, point, Quaternion.identity, _container);
                 _pickupPrefab.gameObject.SetActive(prefabActive);
 
-                // Configure before activation (D6): EntityId assignment on enable must not beat
+                // Configure before activation: EntityId assignment on enable must not beat
                 // the stack, and no OnEnable may run against a default-constructed pickup first.
                 pickup.gameObject.SetActive(false);
             }
@@ -167,12 +167,12 @@ namespace Squall.Items
 
         /// <summary>
         /// Spreads several loot entities around a center (chests). They draw on the match's host
-        /// stream (D12).
+        /// stream.
         /// </summary>
         /// <param name="facing">A supply drop's descent direction: entities spread across the drift so
-        /// each lands in its own slot instead of stacking at one point (Run 025). Without
+        /// each lands in its own slot instead of stacking at one point. Without
         /// it — a chest — they spread evenly around a random start.</param>
-        /// <param name="settle">Drops rest where they land — on buildings, cliffs, water (Run 026) —
+        /// <param name="settle">Drops rest where they land — on buildings, cliffs, water —
         /// instead of snapping to the ground at their slot.</param>
         public void Scatter(System.Collections.Generic.IReadOnlyList<ItemStack> stacks, Vector3 center,
                             Vector3? facing = null, float radius = 1f, bool settle = false)
@@ -250,26 +250,26 @@ namespace Squall.Items
                 return;
             }
 
-            var inventory_component = target.GetComponent<CharacterInventory>();
-            if (inventory_component == null || !inventory_component.DropsOnElimination)
+            var component = target.GetComponent<CharacterInventory>();
+            if (component == null || !component.DropsOnElimination)
             {
                 return;
             }
 
-            var held = inventory_component.Inventory;
+            var held = component.Inventory;
 
             // The capacity is 5 slots + 5 ammo pools + 1 material.
             var stacks = new System.Collections.Generic.List<ItemStack>(11);
             // This assumes the inventory has at least 5 slots. Empty slots are added here but
             // skipped by Scatter.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < Inventory.SlotCount; i++)
             {
                 stacks.Add(held[i]);
             }
 
             if (_catalog != null)
             {
-                for (var i = 0; i < 5; i++)
+                for (var i = 0; i < AmmoRules.TypeCount; i++)
                 {
                     // Casting 0..4 to AmmoType assumes five ammo types. Pools of zero and types
                     // with no catalogue entry are dropped.
@@ -313,7 +313,7 @@ namespace Squall.Items
         {
             // NegativeInfinity means nothing was hit yet. It is the only case in which the point
             // is returned unchanged.
-            var others = float.NegativeInfinity;
+            var highestY = float.NegativeInfinity;
             var hitCount = Physics.RaycastNonAlloc(point + Vector3.up * GroundProbeHeight, Vector3.down, _hits,
                                                    FallProbeDepth + GroundProbeHeight, GroundMask,
                                                    QueryTriggerInteraction.Ignore);
@@ -325,9 +325,9 @@ namespace Squall.Items
                     continue;
                 }
 
-                if (_hits[i].point.y > others)
+                if (_hits[i].point.y > highestY)
                 {
-                    others = _hits[i].point.y;
+                    highestY = _hits[i].point.y;
                 }
             }
 
@@ -336,18 +336,18 @@ namespace Squall.Items
             if (Physics.Raycast(point + Vector3.up * WaterProbeHeight, Vector3.down, out RaycastHit water,
                                 FallProbeDepth + WaterProbeHeight, WaterMask,
                                 QueryTriggerInteraction.Collide)
-                && water.point.y > others)
+                && water.point.y > highestY)
             {
-                others = water.point.y;
+                highestY = water.point.y;
             }
 
             // With no ground and no water below, the drop keeps its own height.
-            return float.IsNegativeInfinity(others) ? point : new Vector3(point.x, others, point.z);
+            return float.IsNegativeInfinity(highestY) ? point : new Vector3(point.x, highestY, point.z);
         }
 
         /// <summary>
         /// Pickups resting on a destroyed piece would drop with it to the bottom of a collapsing
-        /// stack; they settle again instead (Run 024). Authority-side, like the destruction.
+        /// stack; they settle again instead. Authority-side, like the destruction.
         /// </summary>
         private BuildSystem _builds;
 

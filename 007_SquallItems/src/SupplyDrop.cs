@@ -1,4 +1,5 @@
 using System;
+using Squall.Characters;
 using Squall.Core;
 using Squall.Simulation;
 using UnityEngine;
@@ -6,8 +7,8 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// A care package under its balloon (Run 030, D14): descends until it rests on whatever is
-    /// below, then opens to everyone. Movement is authority-side (D7) and deterministic (D10).
+    /// A care package under its balloon: descends until it rests on whatever is
+    /// below, then opens to everyone. Movement is authority-side and deterministic.
     /// </summary>
     [RequireComponent(typeof(LootContainer))]
     public sealed class SupplyDrop : MonoBehaviour, ISimEntity
@@ -17,7 +18,7 @@ namespace Squall.Items
 
         private const float ProbeHeight = 0.5f;
         private const float FallProbeDepth = 3000f;
-        private const int GroundMask = 513;
+        private const int GroundMask = GameLayers.StaticMask;
 
         private LootContainer _container;
         private MatchSimulation _match;

@@ -1,3 +1,4 @@
+using Squall.Characters;
 using Squall.Core;
 using Squall.Simulation;
 using UnityEngine;
@@ -5,13 +6,13 @@ using UnityEngine;
 namespace Squall.Items
 {
     /// <summary>
-    /// The care-package policy (Run 030, D14): when a shrink phase begins, packages fly to random points
+    /// The care-package policy: when a shrink phase begins, packages fly to random points
     /// inside the next safe zone (authority-side spawn, so every replica sees the same schedule).
     /// Dev placement shares the spawn primitive.
     /// </summary>
     public sealed class SupplyDropSystem : MonoBehaviour
     {
-        private const int SurfaceMask = 2561;
+        private const int SurfaceMask = GameLayers.EnvironmentMask;
 
         [SerializeField] private SupplyDrop _prefab;
 

@@ -234,10 +234,10 @@ namespace Squall.Online
 
         private void Awake()
         {
-            Rules = Chosen ?? MatchRules.Arena(_defaultTeamSize, 3);
+            Rules = Chosen ?? MatchRules.Arena(_defaultTeamSize, MatchRules.DefaultRoundsToWin);
             // Chosen may hold rules for another mode; only arena rules are kept, otherwise the
             // default team size with 3 as the second argument is used.
-            if (!Rules.IsArena) Rules = MatchRules.Arena(_defaultTeamSize, 3);
+            if (!Rules.IsArena) Rules = MatchRules.Arena(_defaultTeamSize, MatchRules.DefaultRoundsToWin);
             // Only as many bots are switched on as the match needs.
             int extra = Mathf.Min(_bots.Length, Rules.ArenaPlaces - 1);
             for (int i = 0; i < _bots.Length; i++)
@@ -364,11 +364,11 @@ namespace Squall.Online
             }
             // The first pass seats those without a BotBrain and the second the bots, so the player
             // and other people are placed before bots fill the gaps.
-            foreach (bool forBrainsFirst in new[] { false, true })
+            foreach (bool botsPass in new[] { false, true })
             {
                 foreach (SimCharacter fighter in _combatants)
                 {
-                    if (fighter.TeamId != 0 || fighter.TryGetComponent(out BotBrain brain) != forBrainsFirst) continue;
+                    if (fighter.TeamId != 0 || fighter.TryGetComponent(out BotBrain brain) != botsPass) continue;
                     // Ties go to team 1, so with an odd count team 1 has the extra fighter.
                     int team = filled[1] <= filled[2] ? 1 : 2;
                     fighter.TeamId = team;
@@ -574,12 +574,12 @@ namespace Squall.Online
             // An open field with no loot points: a ring place, or their own start.
             if (_lootPoints.Length == 0)
             {
-                if (FreeForAll) return RingPlace(random.Range(0, 8), 8);
+                if (FreeForAll) return RingPlace(random.Range(0, MatchRules.FreeForAllPlaces), MatchRules.FreeForAllPlaces);
                 return TeamPlace(character.TeamId, 0);
             }
             // Signed z of the fighter's own start line: the spawn's z for team 1, its mirror for
             // team 2.
-            float mineSign = character.TeamId == 2 ? -_southSpawn.z : _southSpawn.z;
+            float ownLineZ = character.TeamId == 2 ? -_southSpawn.z : _southSpawn.z;
             Vector3 best = Vector3.zero;
             float bestDistance = -1f;
             // At most 16 usable candidates out of 200 draws, so a half with few points still gives
@@ -589,7 +589,7 @@ namespace Squall.Online
                 Vector3 candidate = _lootPoints[random.Range(0, _lootPoints.Length)];
                 // A candidate counts as on its own half only within 60% of the start line's
                 // distance; e.g. start z -63 allows z from about -100.8 to -25.2.
-                if (!FreeForAll && Mathf.Abs(candidate.z - mineSign) > Mathf.Abs(mineSign) * 0.6f) continue;
+                if (!FreeForAll && Mathf.Abs(candidate.z - ownLineZ) > Mathf.Abs(ownLineZ) * 0.6f) continue;
                 tried++;
                 float nearestEnemy = float.MaxValue;
                 foreach (SimCharacter other in _combatants)
@@ -610,7 +610,7 @@ namespace Squall.Online
         private static Vector3 Ground(Vector3 position)
         {
             // Cast from 200 m above, 400 m down, against a fixed layer mask; triggers are not hit.
-            if (!Physics.Raycast(new Vector3(position.x, 200f, position.z), Vector3.down, out RaycastHit hit, 400f, 2561, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(new Vector3(position.x, 200f, position.z), Vector3.down, out RaycastHit hit, 400f, GameLayers.EnvironmentMask, QueryTriggerInteraction.Ignore))
                 return position;
             // Raised 5 cm so the character does not start in the ground.
             return hit.point + Vector3.up * 0.05f;

@@ -67,7 +67,7 @@ namespace Squall.Online
         public bool IsOver => MatchOver;
 
         /// <summary>How long a dropped player's character waits for his return.</summary>
-        public double KeepSeconds { get; set; } = 60d;
+        public double KeepSeconds { get; set; } = RejoinSeconds;
 
         private NetHost _host;
         private OnlineMatchSetup _setup;
@@ -148,9 +148,9 @@ namespace Squall.Online
                     Character = _local,
                     Weapons = _local.GetComponent<CharacterWeapons>(),
                     Inventory = _local.GetComponent<CharacterInventory>(),
-                    Owner = 0,
-                    Body = 0,
-                    LobbyId = 0,
+                    Owner = NetProtocol.HostPeer,
+                    Body = NetProtocol.HostPeer,
+                    LobbyId = NetProtocol.HostPeer,
                     Look = PlayerLook.Load(),
                     HasLook = true
                 });
@@ -407,7 +407,7 @@ namespace Squall.Online
             {
                 bool taken = false;
                 foreach (NetCharacter character in _characters)
-                    taken |= character.Place == place && character.Owner != 0;
+                    taken |= character.Place == place && character.Owner != NetProtocol.HostPeer;
                 if (!taken) return place;
             }
         }
@@ -732,13 +732,13 @@ namespace Squall.Online
                 int mark = _writer.Length;
                 CharacterState state = StateOf(_shown[next]);
                 CharacterWire current = OnlineMessages.Quantise(in state);
-                sent.TryBaseline(current.NetId, sequence, out CharacterWire baseline, out int baselineSequence);
-                OnlineMessages.WriteCharacter(_writer, in current, baselineSequence, in baseline);
+                sent.TryBaseline(current.NetId, sequence, out CharacterWire baseline, out int baselineAge);
+                OnlineMessages.WriteCharacter(_writer, in current, baselineAge, in baseline);
                 // One byte is kept free past the characters, for the car section's count that
                 // always follows. A character that does not fit is cut off and is left for the
                 // next packet, and it is not added to the baselines, so the next packet still
                 // deltas it against what the client acked.
-                if (_writer.Length + 1 > 1160) { _writer.Truncate(mark); break; }
+                if (_writer.Length + 1 > NetConnection.MaxUnreliable) { _writer.Truncate(mark); break; }
                 // The state is recorded under this sequence only once it is known to be in the
                 // packet; acknowledging the sequence later makes it a baseline.
                 sent.Add(sequence, in current);
@@ -758,7 +758,7 @@ namespace Squall.Online
                 OnlineMessages.WriteCar(_writer, StateOf(_carsShown[next]));
                 // Unlike the character section, nothing follows the cars, so the packet may be
                 // filled to the full 1160 bytes.
-                if (_writer.Length > 1160) { _writer.Truncate(mark); break; }
+                if (_writer.Length > NetConnection.MaxUnreliable) { _writer.Truncate(mark); break; }
             }
             // An empty car section is removed entirely, count byte and all. The client must
             // therefore treat a missing section as no cars.
@@ -927,7 +927,7 @@ namespace Squall.Online
                 Vector3 at = CentreOf(player);
                 // This is EventRange squared: a client more than 800 from both points gets
                 // nothing.
-                if ((at - from).sqrMagnitude > 800f * 800f && (at - to).sqrMagnitude > 800f * 800f) continue;
+                if ((at - from).sqrMagnitude > EventRange * EventRange && (at - to).sqrMagnitude > EventRange * EventRange) continue;
                 Host.Send(player.Id, Channel.Reliable, _writer);
             }
         }
@@ -1400,7 +1400,7 @@ namespace Squall.Online
         /// <summary>A connected player's body; 0 is the host.</summary>
         private SimCharacter CharacterOf(int playerId)
         {
-            if (playerId == 0) return _local;
+            if (playerId == NetProtocol.HostPeer) return _local;
             return _players.TryGetValue(playerId, out Player player) ? player.Character?.Character : null;
         }
 
@@ -1687,7 +1687,7 @@ namespace Squall.Online
                 case Car car: seat.Seat = car.SeatOf(body); break;
                 case ChairliftChair chair: seat.Seat = chair.SeatOf(body); break;
                 case Zipline zip:
-                    if (zip.TryGetRide(body, out float along, out int at)) { seat.Seat = at; seat.Along = along; }
+                    if (zip.TryGetRide(body, out float along, out int direction)) { seat.Seat = direction; seat.Along = along; }
                     break;
             }
             OnlineMessages.WriteVehicleSeat(_writer, in seat);

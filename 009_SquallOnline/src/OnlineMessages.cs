@@ -35,7 +35,7 @@ namespace Squall.Online
         public const int MaxLookBytes = 64;
 
         /// <summary>
-        /// Caps the member list of the lobby state. It also bounds each team entry's NetId read
+        /// Caps the member list of the lobby state. It also bounds each team entry's team read
         /// from MatchStarted.
         /// </summary>
         public const int MaxLobbyMembers = 128;
@@ -255,7 +255,7 @@ namespace Squall.Online
 
         public static ArenaFlow.State ReadArenaState(NetReader reader)
         {
-            // An unknown stage byte becomes Running.
+            // An unknown stage byte becomes Fighting.
             int stage = reader.ReadByte();
             ArenaFlow.State state = new()
             {
@@ -393,8 +393,8 @@ namespace Squall.Online
             writer.WriteAngle(command.LookYaw);
             writer.WriteAngle(command.LookPitch);
             // Button masks travel as varints, so only the set low bits cost bytes.
-            writer.WriteVarUInt((uint)(int)command.Held);
-            writer.WriteVarUInt((uint)(int)command.Pressed);
+            writer.WriteVarUInt((uint)command.Held);
+            writer.WriteVarUInt((uint)command.Pressed);
 
             // Each optional field has one bit. A field whose value is the default (0, or no aim
             // origin) is left out entirely, and the reader leaves it at its default.
@@ -445,8 +445,8 @@ namespace Squall.Online
                 Move = Vector2.ClampMagnitude(new Vector2((sbyte)reader.ReadByte(), (sbyte)reader.ReadByte()) / 127f, 1f),
                 LookYaw = reader.ReadAngle(),
                 LookPitch = Mathf.Clamp(reader.ReadPitch(), -90f, 90f),
-                Held = (CommandButtons)(int)reader.ReadVarUInt(),
-                Pressed = (CommandButtons)(int)reader.ReadVarUInt(),
+                Held = (CommandButtons)reader.ReadVarUInt(),
+                Pressed = (CommandButtons)reader.ReadVarUInt(),
             };
 
             // Unknown bits cannot occur: all eight bits of the byte are defined extras.
@@ -457,18 +457,18 @@ namespace Squall.Online
                 command.AimOrigin = ReadPosition(reader);
             }
             if ((extras & CommandExtras.SelectSlot) != 0)
-                command.SelectSlot = Mathf.Clamp((int)reader.ReadByte(), 0, 6);
+                command.SelectSlot = Mathf.Clamp((int)reader.ReadByte(), 0, CharacterCommand.SelectPickaxe);
             if ((extras & CommandExtras.CycleSlot) != 0)
                 command.CycleSlot = Mathf.Clamp(reader.ReadVarInt(), -5, 5);
             if ((extras & CommandExtras.SelectPiece) != 0)
                 command.SelectPiece = Mathf.Clamp((int)reader.ReadByte(), 0, 3);
             if ((extras & CommandExtras.Swap) != 0)
             {
-                command.SwapSlotA = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
-                command.SwapSlotB = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
+                command.SwapSlotA = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
+                command.SwapSlotB = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
             }
             if ((extras & CommandExtras.Drop) != 0)
-                command.DropSlot = Mathf.Clamp((int)reader.ReadByte(), 0, 5);
+                command.DropSlot = Mathf.Clamp((int)reader.ReadByte(), 0, Inventory.SlotCount);
             if ((extras & CommandExtras.ViewTick) != 0)
                 command.ViewTick = System.Math.Max(0d,
                     tick - reader.ReadVarUInt() / 100d);
@@ -1025,8 +1025,8 @@ namespace Squall.Online
             if (id == 0) return ItemStack.Empty;
 
             int level = reader.ReadByte();
-            int count = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
-            int charge = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
+            int count = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
+            int charge = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
 
             ItemDefinition item = items.Item(id);
             // An id the lookup doesn't know, or a count of 0, becomes an empty stack rather than
@@ -1062,7 +1062,7 @@ namespace Squall.Online
         }
 
         public static (int NetId, int Count) ReadPickupCount(NetReader reader)
-            => (ReadId(reader), (int)Mathf.Min(reader.ReadVarUInt(), 10000u));
+            => (ReadId(reader), (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount));
 
         public static void WriteRemoved(NetWriter writer, int netId)
         {
@@ -1101,8 +1101,8 @@ namespace Squall.Online
         {
             // Exactly five slots and five ammo kinds, with no count on the wire. The reader uses
             // the same fixed loops, so both sizes must change together.
-            for (int slot = 0; slot < 5; slot++) writer.WriteStack(inventory.Slots[slot]);
-            for (int kind = 0; kind < 5; kind++)
+            for (int slot = 0; slot < Inventory.SlotCount; slot++) writer.WriteStack(inventory.Slots[slot]);
+            for (int kind = 0; kind < AmmoRules.TypeCount; kind++)
                 writer.WriteVarUInt((uint)Mathf.Clamp(inventory.Ammo[kind], 0, MaxStackCount));
             writer.WriteVarUInt((uint)Mathf.Clamp(inventory.Material, 0, MaxStackCount));
             // Selected is signed so that -1 can travel. The reader clamps it to -1..4.
@@ -1114,12 +1114,12 @@ namespace Squall.Online
         {
             // Overwrites the slots and counts of the passed state in place. Its arrays must hold
             // at least five entries each.
-            for (int slot = 0; slot < 5; slot++) into.Slots[slot] = reader.ReadStack(items);
-            for (int kind = 0; kind < 5; kind++)
-                into.Ammo[kind] = (int)Mathf.Min(reader.ReadVarUInt(), 10000u);
+            for (int slot = 0; slot < Inventory.SlotCount; slot++) into.Slots[slot] = reader.ReadStack(items);
+            for (int kind = 0; kind < AmmoRules.TypeCount; kind++)
+                into.Ammo[kind] = (int)Mathf.Min(reader.ReadVarUInt(), (uint)MaxStackCount);
             // Material is capped at 500 on read.
-            into.Material = (int)Mathf.Min(reader.ReadVarUInt(), 500u);
-            into.Selected = Mathf.Clamp(reader.ReadVarInt(), -1, 4);
+            into.Material = (int)Mathf.Min(reader.ReadVarUInt(), (uint)Inventory.MaterialCap);
+            into.Selected = Mathf.Clamp(reader.ReadVarInt(), Inventory.PickaxeSlot, 4);
         }
 
         public static void WritePickupMoved(NetWriter writer, int netId, Vector3 position)
@@ -1217,7 +1217,7 @@ namespace Squall.Online
         }
 
         public static void WriteMatchStarted(NetWriter writer, long tick, float busAngle, float busSide,
-            System.Collections.Generic.IReadOnlyList<(int Key, int NetId)> teams = null)
+            System.Collections.Generic.IReadOnlyList<(int NetId, int Team)> teams = null)
         {
             Type(writer, GameMessage.MatchStarted);
             writer.WriteVarUInt((uint)System.Math.Max(0L, tick));
@@ -1225,12 +1225,12 @@ namespace Squall.Online
             writer.WriteFloat(busSide);
             // A null list sends zero teams. More than 256 are cut off, and the count matches what
             // follows.
-            int teams_ = (teams != null ? Mathf.Min(teams.Count, 256) : 0);
-            writer.WriteVarUInt((uint)teams_);
-            for (int i = 0; i < teams_; i++)
+            int count = (teams != null ? Mathf.Min(teams.Count, 256) : 0);
+            writer.WriteVarUInt((uint)count);
+            for (int i = 0; i < count; i++)
             {
-                writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].Key));
                 writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].NetId));
+                writer.WriteVarUInt((uint)Mathf.Max(0, teams[i].Team));
             }
         }
 
@@ -1238,7 +1238,7 @@ namespace Squall.Online
             => ReadMatchStarted(reader, null);
 
         public static (long Tick, float BusAngle, float BusSide) ReadMatchStarted(NetReader reader,
-            System.Collections.Generic.List<(int Key, int NetId)> teams)
+            System.Collections.Generic.List<(int NetId, int Team)> teams)
         {
             (uint Tick, float BusAngle, float BusSide) head = (reader.ReadVarUInt(),
                 Finite(reader.ReadFloat()), Mathf.Clamp(Finite(reader.ReadFloat()), -1f, 1f));
@@ -1248,9 +1248,9 @@ namespace Squall.Online
             int count = (int)Mathf.Min(reader.ReadVarUInt(), 256u);
             for (int i = 0; i < count && !reader.Failed; i++)
             {
-                // Each team NetId is capped at MaxLobbyMembers rather than passed through ReadId.
-                int key = ReadId(reader), netId = (int)Mathf.Min(reader.ReadVarUInt(), MaxLobbyMembers);
-                teams?.Add((key, netId));
+                // Each team is capped at MaxLobbyMembers rather than passed through ReadId.
+                int netId = ReadId(reader), team = (int)Mathf.Min(reader.ReadVarUInt(), MaxLobbyMembers);
+                teams?.Add((netId, team));
             }
             return (head.Tick, head.BusAngle, head.BusSide);
         }
@@ -1483,7 +1483,7 @@ namespace Squall.Online
             Look = reader.ReadLook(),
             Ready = reader.ReadBool(),
             // -1 ("don't care") and a positive roster INDEX, never an id.
-            Wants = Mathf.Max(-1, reader.ReadVarInt()),
+            Wants = Mathf.Max(MatchLobby.NoOne, reader.ReadVarInt()),
             Team = Mathf.Clamp((int)reader.ReadByte(), 0, 2),
         };
 
@@ -1536,7 +1536,7 @@ namespace Squall.Online
                     Id = ReadId(reader),
                     Name = reader.ReadString(MaxSceneBytes),
                     Ready = reader.ReadBool(),
-                    Wants = Mathf.Max(-1, reader.ReadVarInt()),
+                    Wants = Mathf.Max(MatchLobby.NoOne, reader.ReadVarInt()),
                     Team = Mathf.Clamp((int)reader.ReadByte(), 0, 2),
                 };
                 member.HasLook = reader.ReadBool();

@@ -16,7 +16,7 @@ namespace Squall.Simulation
         /// One counter per AmmoType index; the size must match AmmoRules.TypeCount and the ammo
         /// caps.
         /// </summary>
-        private readonly int[] _ammo = new int[5];
+        private readonly int[] _ammo = new int[AmmoRules.TypeCount];
 
         public int Selected { get; private set; }
         public int Material { get; private set; }
@@ -91,7 +91,7 @@ namespace Squall.Simulation
             Touch();
         }
 
-        // True modulo over six choices (five slots plus the pickaxe) [decisions S30].
+        // True modulo over six choices (five slots plus the pickaxe).
         public void Cycle(int direction)
         {
             if (direction == 0)
@@ -339,7 +339,7 @@ namespace Squall.Simulation
 
     /// <summary>
     /// Snapshot of an inventory's slots, ammo, material and selection, kept per tick
-    /// for comparison and rebasing [decisions NL11].
+    /// for comparison and rebasing.
     /// </summary>
     public sealed class InventoryState
     {
@@ -347,7 +347,7 @@ namespace Squall.Simulation
         /// <summary>
         /// Sized to match Inventory's ammo array so Save and Load copy every type.
         /// </summary>
-        public readonly int[] Ammo = new int[5];
+        public readonly int[] Ammo = new int[AmmoRules.TypeCount];
         public int Material;
         public int Selected;
 
