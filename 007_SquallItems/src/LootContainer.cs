@@ -160,14 +160,14 @@ namespace Squall.Items
                 // along with the rest.
                 var weapon = _weapons != null ? _weapons.Roll(rng) : ItemStack.Empty;
                 stacks.Add(weapon);
-                if (weapon.Item is Squall.Weapons.WeaponDefinition kind && kind.UsesAmmo && catalog != null)
+                if (weapon.Item is Squall.Weapons.WeaponDefinition definition && definition.UsesAmmo && catalog != null)
                 {
-                    var ammo = catalog.AmmoFor(kind.Ammo);
+                    var ammo = catalog.AmmoFor(definition.Ammo);
                     if (ammo != null)
                     {
                         // Container weapons come with two pickup amounts of their ammo, double a
                         // floor spot's.
-                        stacks.Add(new ItemStack(ammo, null, AmmoRules.PickupAmount(kind.Ammo) * 2));
+                        stacks.Add(new ItemStack(ammo, null, AmmoRules.PickupAmount(definition.Ammo) * 2));
                     }
                 }
 
