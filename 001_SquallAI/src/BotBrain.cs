@@ -1563,7 +1563,7 @@ namespace Squall.AI
             Vector3 position = _self.Position;
             // Already outside, moving in (0.95) beats almost everything.
             if (storm.IsOutside(position)) return 0.95f;
-            float needed = StormExtensions.DistanceInside(position, storm.NextCenter, storm.NextRadius);
+            float needed = StormExtensions.DistanceOutside(position, storm.NextCenter, storm.NextRadius);
             if (needed <= 0f) return 0f;
             double arrival = StormArrival(storm, needed, now);
             // spareTime is the seconds to spare if we ran in now. For example, arrival in 60 s and
@@ -1847,7 +1847,7 @@ namespace Squall.AI
             IStorm storm = _match.Storm;
             // Points inside the next circle are cut to a tenth, so bots spread outward and rotate
             // in later.
-            if (storm != null && storm.Active && StormExtensions.DistanceInside(point, storm.NextCenter, storm.NextRadius) > 0f)
+            if (storm != null && storm.Active && StormExtensions.DistanceOutside(point, storm.NextCenter, storm.NextRadius) > 0f)
                 near *= 0.1f;
             return near;
         }

@@ -18,10 +18,9 @@ namespace Squall.Simulation
         }
 
         /// <summary>How far beyond the boundary, horizontally; 0 when inside.</summary>
-        public static float DistanceInside(this Vector3 position, Vector3 center, float radius)
+        public static float DistanceOutside(this Vector3 position, Vector3 center, float radius)
         {
-            // Returns distance beyond the boundary despite the name; height is ignored like in
-            // IsOutside.
+            // Height is ignored like in IsOutside.
             Vector3 ground = Flat(position - center);
             return Mathf.Max(0, ground.magnitude - radius);
         }

@@ -355,7 +355,7 @@ namespace Squall.UI
 
                 // a dashed line toward the next circle's centre
                 var nextAt = (Flat(storm.NextCenter) - here) * px;
-                bool outsideNext = StormExtensions.DistanceInside(ReplayHud.PositionOf(_player), storm.NextCenter, storm.NextRadius) > 0;
+                bool outsideNext = StormExtensions.DistanceOutside(ReplayHud.PositionOf(_player), storm.NextCenter, storm.NextRadius) > 0;
                 // The dashes start 14 px out so they clear the player's arrow. They show only
                 // outside the next circle and when its centre is more than 14 px away.
                 _miniWay.Set(nextAt.normalized * 14, nextAt, outsideNext && nextAt.magnitude > 14);

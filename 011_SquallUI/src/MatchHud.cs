@@ -754,7 +754,7 @@ public sealed class MatchHud : MonoBehaviour, IHudTarget
         bool alive = ReplayHud.IsAlive(view);
         Vector3 position = ReplayHud.PositionOf(view);
         // Where to walk: only for someone on the ground who is outside the next safe zone.
-        float toEdge = alive && !view.InTheAir ? position.DistanceInside(_storm.NextCenter, _storm.NextRadius) : 0f;
+        float toEdge = alive && !view.InTheAir ? position.DistanceOutside(_storm.NextCenter, _storm.NextRadius) : 0f;
         // The key uses whole seconds and metres, so the text is rebuilt at most about once a
         // second or per metre moved.
         var key = (_storm.Phase, _storm.Shrinking, (int)seconds,
