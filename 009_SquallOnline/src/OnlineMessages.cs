@@ -1482,7 +1482,7 @@ namespace Squall.Online
         {
             Look = reader.ReadLook(),
             Ready = reader.ReadBool(),
-            // -1 ("don't care") and a positive roster INDEX, never an id.
+            // -1 (nobody) or the id of the member asked for, as MatchLobby keeps it.
             Wants = Mathf.Max(MatchLobby.NoOne, reader.ReadVarInt()),
             Team = Mathf.Clamp((int)reader.ReadByte(), 0, 2),
         };
