@@ -42,14 +42,7 @@ namespace Squall.UI
 			_player = player;
 			_style = style;
 			_items = items ?? Array.Empty<ItemDefinition>();
-			_itemNames.Clear();
-			_itemIcons.Clear();
-			foreach (var item in _items)
-				if (item != null)
-				{
-					_itemNames[item.Id] = item.DisplayName;
-					if (item.Icon != null) _itemIcons[item.Id] = item.Icon;
-				}
+			IndexItems();
 			if (isActiveAndEnabled)
 			{
 				OnDisable();
@@ -57,8 +50,10 @@ namespace Squall.UI
 			}
 		}
 
-		private void Awake()
+		private void IndexItems()
 		{
+			_itemNames.Clear();
+			_itemIcons.Clear();
 			// Later items with the same id overwrite earlier ones; null entries are skipped.
 			foreach (var item in _items)
 				if (item != null)
@@ -66,7 +61,11 @@ namespace Squall.UI
 					_itemNames[item.Id] = item.DisplayName;
 					if (item.Icon != null) _itemIcons[item.Id] = item.Icon;
 				}
+		}
 
+		private void Awake()
+		{
+			IndexItems();
 			_root = HudElements.Canvas(transform, "KillFeedHUD", 12);
 			_aliveText = HudElements.Badge(_root, "Alive", HudElements.Person,
 				new Vector2(-116f, -24f), HudElements.BadgeSize);
