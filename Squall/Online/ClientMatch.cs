@@ -1132,7 +1132,7 @@ namespace Squall.Online
             // same thing. Those are confirmed by mode alone.
             bool riding
                 = host.Mode == MoveMode.Riding
-                || host.Mode is MoveMode.Hanging or MoveMode.Airborne;
+                || host.Mode is MoveMode.Hanging or MoveMode.Seated;
             // The && binds tighter than ||: either a riding mode that matches, or a position
             // within Tolerance with the same mode and crouch, counts as confirmed.
             if (riding && kept.Mode == host.Mode || error <= Tolerance && kept.Mode == host.Mode && kept.Crouched == host.Crouched)

@@ -410,6 +410,28 @@ namespace Squall.Tests
             Assert.True(shooter > 0 && shooter != local.EntityId);
             Assert.Contains(shots, s => s.ShooterId == shooter && s.TargetId == local.EntityId);
             Assert.Equal(damage.Sum(d => d.HealthDamage), hurt.Where(d => d.TargetId == local.EntityId).Sum(d => d.HealthDamage));
+
+            // Mid-jump, the host saw the character three metres further east: a fall is checked by
+            // position like walking, so the client is put right.
+            byte[] Snapshot(long tick, CharacterMotor.State motor)
+            {
+                writer.Clear();
+                OnlineMessages.WriteSnapshotHeader(writer, new SnapshotHeader { Tick = tick, HasOwner = true });
+                OnlineMessages.WriteOwner(writer, new OwnerState { NetId = bodyId, Motor = motor, Alive = true, Health = 100 });
+                writer.WriteInventory(new InventoryState());
+                writer.WriteMate(null);
+                writer.WriteVarUInt(0);
+                return writer.ToArray();
+            }
+            clientMatch.OnMessage(Snapshot(100, local.Motor.Capture()));
+            setup.LocalInput.SimulatePress(CommandButtons.Jump);
+            for (int frame = 0; frame < 6; frame++) PlayerLoop.Frame(Game.Frame);
+            Assert.Equal(MoveMode.Airborne, local.Motor.Mode);
+            CharacterMotor.State fall = local.Motor.Capture();
+            fall.Position += Vector3.right * 3f;
+            int corrections = clientMatch.Corrections;
+            clientMatch.OnMessage(Snapshot(setup.Match.Clock.Tick - 1, fall));
+            Assert.Equal(corrections + 1, clientMatch.Corrections);
         }
 
         [Fact]
