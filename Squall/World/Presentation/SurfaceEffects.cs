@@ -8,12 +8,6 @@ using UnityEngine;
 namespace Squall.World.Presentation
 {
     /// <summary>
-    /// The order matches the six slots of _steps, and Step indexes that array by the enum's value,
-    /// so a new surface must be added in both places.
-    /// </summary>
-    public enum Surface { Grass, Snow, Sand, Wood, Stone, Water }
-
-    /// <summary>
     /// What the feet touch. Footsteps of every living character near the
     /// camera, by the surface underfoot and by the gait, and a puff of dust,
     /// snow or spray on landings and on entering the water.
