@@ -423,9 +423,9 @@ namespace Squall.Tests
                 writer.WriteVarUInt(0);
                 return writer.ToArray();
             }
-            clientMatch.OnMessage(Snapshot(100, local.Motor.Capture()));
+            clientMatch.OnMessage(Snapshot(100, local.Motor.Capture()));   // the first owner state starts the clock
             setup.LocalInput.SimulatePress(CommandButtons.Jump);
-            for (int frame = 0; frame < 6; frame++) PlayerLoop.Frame(Game.Frame);
+            Game.Run(6);
             Assert.Equal(MoveMode.Airborne, local.Motor.Mode);
             CharacterMotor.State fall = local.Motor.Capture();
             fall.Position += Vector3.right * 3f;
